@@ -1,0 +1,58 @@
+using System.ComponentModel;
+using System.Linq;
+using Maps.Common.Services;
+using Maps.Plugins.Interfaces;
+using Maps.Plugins.Interfaces.Services;
+
+namespace Maps.Plugins.Services.Layers.DataCache
+{
+    /// <summary>
+    /// Layer data cache for visible layers; loads without a contract resolver.
+    /// </summary>
+    public class VisibleLayerDataCache<T> : LayerDataCache<T> where T : class, INotifyPropertyChanged, new()
+    {
+        public VisibleLayerDataCache(System.Guid pluginGuid, IServiceLocator serviceFactory) : base(pluginGuid, serviceFactory) { }
+
+        protected override T GetParameters(ILayer layer, bool createIfNotExist)
+        {
+            IVisibleLayer baseCameraLayer = layer as IVisibleLayer;
+            if (baseCameraLayer == null)
+            {
+                return null;
+            }
+            lock (cache)
+            {
+                if (!cache.Keys.Contains(baseCameraLayer))
+                {
+                    // The cast to ILayerPluginInfo throws if a visible layer does not implement
+                    // it.
+                    T parameters = configProvider.GetLayerData<T>(pluginGuid, (ILayerPluginInfo) baseCameraLayer, null);
+                    if (parameters == null)
+                    {
+                        if (createIfNotExist)
+                        {
+                            // Defaults are queued for saving at once, so they persist on the next
+                            // save.
+                            parameters = new T();
+
+                            lock (saveQueue)
+                            {
+                                if (saveQueue.Keys.Contains(baseCameraLayer) == false)
+                                {
+                                    saveQueue.Add(baseCameraLayer, parameters);
+                                }
+                            }
+                        }
+                        else
+                        {
+                            return null;
+                        }
+                    }
+                    cache.Add(baseCameraLayer, parameters);
+                    HandleCreatedParameters(baseCameraLayer);
+                }
+                return cache[baseCameraLayer];
+            }
+        }
+    }
+}
