@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Rendario.Applications.Perseus.Interfaces;
-using Rendario.Applications.Perseus.Project;
 using Maps.Common.Utils;
 using Maps.Plugins.Interfaces.Services;
 

@@ -235,10 +235,10 @@ namespace Maps.Plugins.Services.LoggingService
 
         #region IAdapterLoggingService
 
-        public void LogTrace(string logMessage, Originator core)
+        public void LogTrace(string logMessage, Originator core = Originator.Application, Exception exception = null)
         {
             // Trace messages go only to the trace log, with the project log as fallback.
-            LogInfo(logMessage, core, LogTarget.TraceLog);
+            LogInfo(exception == null ? logMessage : FormatMessage(logMessage, exception), core, LogTarget.TraceLog);
         }
 
         #endregion IAdapterLoggingService

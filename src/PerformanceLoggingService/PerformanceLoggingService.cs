@@ -3,7 +3,9 @@ using System.IO;
 using Rendario.Applications.Common.Services.PerformanceLoggingService;
 using Rendario.Applications.Perseus.Base.Types;
 using Maps.Common.Services.Logging;
-using Maps.LoggingService;
+using Maps.Plugins.Services.Logging;
+using Maps.Plugins.Data.Logging;
+using Maps.Plugins.Interfaces.DataStructures.Logging;
 
 namespace Maps.Plugins.Services.PerformanceLoggingService
 {

@@ -1,6 +1,6 @@
 using System;
 using Maps.Common.Services;
-using Maps.Common.Services.LoggingService;
+using Maps.Common.Services.Logging;
 
 
 namespace Maps.Plugins.Services.Properties

@@ -1,0 +1,39 @@
+// The host's part: builds the stand-in host application, starts the services and reports what they
+// did.
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Maps.Common.Services.Logging;
+using Maps.Plugins.Services;
+using Rendario.Applications.Perseus;
+
+internal static class Program
+{
+    private static int Main(string[] args)
+    {
+        var application = new PerseusApplication();
+        var locator = ServicesStartup.Start(application);
+
+        var logging = locator.GetService<ILoggingService>();
+        logging.LogInfo("Example host started", Originator.Application);
+
+        Console.WriteLine("Log folder: " + Path.GetFullPath(logging.LogLocation));
+        var applicationLog = Path.Combine(logging.LogLocation, "Maps3.Infra.log");
+        Console.WriteLine("Lines in " + Path.GetFileName(applicationLog) + ":");
+        foreach (var line in ReadLog(applicationLog))
+        {
+            Console.WriteLine("  " + line);
+        }
+        return 0;
+    }
+
+    private static string[] ReadLog(string path)
+    {
+        using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+        using (var reader = new StreamReader(stream, Encoding.UTF8))
+        {
+            return reader.ReadToEnd().TrimEnd('\0').Split('\n').Where(l => l.Length > 0).ToArray();
+        }
+    }
+}

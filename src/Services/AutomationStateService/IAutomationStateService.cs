@@ -1,0 +1,7 @@
+namespace Maps.Plugins.Services.Services.AutomationStateService
+{
+    public interface IAutomationStateService
+    {
+        bool IsThisAnAutomationRun { get; }
+    }
+}
