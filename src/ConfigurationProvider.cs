@@ -116,7 +116,7 @@ namespace Maps.Plugins.Services
                 }
                 catch (Exception e)
                 {
-                    Common.Utils.Log.Error("Cannot create settings directory " + this.CurrentVersionAppDataFullPath, e);
+                    Log.Error("Cannot create settings directory " + this.CurrentVersionAppDataFullPath, e);
                 }
             }
 
@@ -147,7 +147,7 @@ namespace Maps.Plugins.Services
         {
             if (Directory.Exists(directoryPath) == false)
             {
-                Common.Utils.Log.Trace("Cannot upgrade settings for " + directoryPath + ", since directory doest not exist.");
+                Log.Trace("Cannot upgrade settings for " + directoryPath + ", since directory doest not exist.");
                 return false;
             }
 
@@ -161,7 +161,7 @@ namespace Maps.Plugins.Services
             }
             catch (UnauthorizedAccessException exc)
             {
-                Common.Utils.Log.Error("Cannot upgrade settings for " + directoryPath, exc);
+                Log.Error("Cannot upgrade settings for " + directoryPath, exc);
                 return false;
             }
 
@@ -175,7 +175,7 @@ namespace Maps.Plugins.Services
                     {
                         if (rule.AccessControlType == AccessControlType.Deny)
                         {
-                            Common.Utils.Log.Warning("Cannot upgrade settings for " + directoryPath + ", since user account does have read permission.");
+                            Log.Warning("Cannot upgrade settings for " + directoryPath + ", since user account does have read permission.");
                             return false;
                         }
                     }
@@ -299,7 +299,7 @@ namespace Maps.Plugins.Services
             }
             catch (Exception err)
             {
-                Common.Utils.Log.Error("Exception thrown while trying to touch file: " + fullPath, err);
+                Log.Error("Exception thrown while trying to touch file: " + fullPath, err);
 
             }
             return false;
@@ -315,7 +315,7 @@ namespace Maps.Plugins.Services
             }
             catch (Exception err)
             {
-                Common.Utils.Log.Error("Exception thrown while trying to touch folder: " + fullPath, err);
+                Log.Error("Exception thrown while trying to touch folder: " + fullPath, err);
 
             }
             return false;
@@ -348,7 +348,7 @@ namespace Maps.Plugins.Services
             }
             catch (Exception ex)
             {
-                Common.Utils.Log.Error("Exception thrown when trying to create settings stream", ex);
+                Log.Error("Exception thrown when trying to create settings stream", ex);
                 return null;
             }
         }
@@ -368,7 +368,7 @@ namespace Maps.Plugins.Services
             }
             catch (Exception ex)
             {
-                Common.Utils.Log.Error("Exception thrown when trying to create project data stream", ex);
+                Log.Error("Exception thrown when trying to create project data stream", ex);
                 return null;
             }
         }
@@ -406,7 +406,7 @@ namespace Maps.Plugins.Services
             }
             catch (Exception ex)
             {
-                Common.Utils.Log.Error("Exception thrown when trying to create layer data stream", ex);
+                Log.Error("Exception thrown when trying to create layer data stream", ex);
                 return null;
             }
         }

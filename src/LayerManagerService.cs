@@ -1,10 +1,8 @@
 namespace Maps.Plugins.Services
 {
-  using Rendario.Applications.Common.Utils;
   using Rendario.Applications.Perseus.Base.Types;
   using Rendario.Applications.Perseus.Interfaces;
   using Rendario.Applications.Perseus.Project;
-  using Rendario.Applications.Perseus.Workflows;
   using Rendario.Types;
   using Maps.Common;
   using Maps.Common.Extensions;
@@ -14,16 +12,13 @@ namespace Maps.Plugins.Services
   using Maps.Common.Utils;
   using Maps.Common.Utils.IO;
   using Maps.Common.Various;
-  using Maps.Minerva;
   using Maps.Plugins.Data;
-  using Maps.Plugins.Data.Annotation;
   using Maps.Plugins.Data.Layers.Adapters;
   using Maps.Plugins.Data.ModelView;
   using Maps.Plugins.Hardware.Annotation;
   using Maps.Plugins.Interfaces;
   using Maps.Plugins.Interfaces.Services;
   using Maps.Plugins.Interfaces.Services.DialogService;
-  using Maps.Plugins.Interfaces.Services.ViewerSuspendService;
   using Maps.Plugins.Services;
   using Maps.Plugins.Services.Properties;
   using System;
@@ -35,6 +30,7 @@ namespace Maps.Plugins.Services
   using System.Threading.Tasks;
   using System.Windows;
   using BaseTypes = Rendario.Applications.Perseus.Base.Types;
+  using IHistogramService = Rendario.Applications.Perseus.Interfaces.IHistogramService;
   using ILayer = Maps.Plugins.Interfaces.ILayer;
   using ILayerGroup = Maps.Plugins.Interfaces.ILayerGroup;
   using IMultiChannelVisibleLayer = Maps.Plugins.Interfaces.IMultiChannelVisibleLayer;
@@ -965,7 +961,7 @@ namespace Maps.Plugins.Services
     /// <param name="layer">The layer.</param>
     public void MoveLayerBack(ILayer layer)
     {
-      var projectLayer = Adapters.CreateAdapter(layer);
+      var projectLayer = Adapters.GetLayerForAdapter(layer);
       this.DispatchIfNecessary(() => { MoveLayerBackInternal(projectLayer); });
     }
 
@@ -975,7 +971,7 @@ namespace Maps.Plugins.Services
     /// <param name="layer">The layer.</param>
     public void MoveLayerForward(ILayer layer)
     {
-      var projectLayer = Adapters.CreateAdapter(layer);
+      var projectLayer = Adapters.GetLayerForAdapter(layer);
       this.DispatchIfNecessary(() => { MoveLayerForwardInternal(projectLayer); });
     }
 

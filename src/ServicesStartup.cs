@@ -11,6 +11,8 @@ using Maps.Plugins.Services.Services.AutomationStateService;
 using Rendario.Applications.Common.Services.PerformanceLoggingService;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Interfaces.Services.JobControl;
+using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
+using Rendario.Applications.Perseus.Plugin.Services;
 
 namespace Maps.Plugins.Services
 {
@@ -50,6 +52,31 @@ namespace Maps.Plugins.Services
             var timeEstimation = Once(() => new JobControlTimeEstimationService());
             locator.RegisterService<IJobControlTimeEstimationService>(timeEstimation);
             locator.RegisterService<IJobControlTimeEstimationContainerService>(timeEstimation);
+
+            var layersManager = Once(() => Initialized(
+                new LayerManagerService(application, application.StitchManager, locator.GetService<IImagePyramidManager>()),
+                s => s.Initialize(application.PluginContainer)));
+            locator.RegisterService<ILayersManagerService>(layersManager);
+            locator.RegisterService<ICoreLayersManagerService>(layersManager);
+            locator.RegisterService<IViewerSuspendService>(Once(() => new ViewerSuspendService()));
+            locator.RegisterService<IProjectManagerService>(Once(() => new ProjectManagerService(application.ProjectWatcher, locator.GetService<IProjectHistory>())));
+            locator.RegisterService<IProjectAutoSaveService>(Once(() => new ProjectAutoSaveService()));
+            locator.RegisterService<IConfigurationProvider>(Once(() => Initialized(new ConfigurationProvider(null), s => s.Initialize())));
+            locator.RegisterService<IDataStorageService>(Once(() => new DataStorageService()));
+            var jobTasks = Once(() => new JobTaskService());
+            locator.RegisterService<IJobTaskService>(jobTasks);
+            locator.RegisterService<IJobTaskServiceHandler>(jobTasks);
+            locator.RegisterService<IInfoService>(Once(() => new InfoService(locator.GetService<IProjectService>(), locator.GetService<ILayersManagerService>())));
+
+            // The project log follows the host's current project.
+            application.ProjectWatcher.ProjectChanged += (sender, e) =>
+            {
+                var logging = locator.GetService<ILoggingService>();
+                if (e.NewProject != null)
+                    logging.SetProjectLog(e.NewProject.FileSystemLocation);
+                else
+                    logging.DisableProjectLog();
+            };
 
             return locator;
         }

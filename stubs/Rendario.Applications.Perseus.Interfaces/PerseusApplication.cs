@@ -6,6 +6,14 @@ namespace Rendario.Applications.Perseus.Interfaces
     {
         /// <summary>True when the host was started by UI automation.</summary>
         bool IsAutomationRun { get; }
+
+        /// <summary>Tells of changes to the current project.</summary>
+        IProjectWatcher ProjectWatcher { get; }
+
+        /// <summary>The plug-ins the host has loaded.</summary>
+        IPluginContainer PluginContainer { get; }
+
+        IStitchManager StitchManager { get; }
     }
 
     public interface IDispatcherContainer
@@ -21,5 +29,42 @@ namespace Rendario.Applications.Perseus
     public class PerseusApplication : IPerseusApplication
     {
         public bool IsAutomationRun { get; set; }
+
+        /// <summary>The host's parts; appDataDir (default: the user's application data, "Maps") holds the program's settings.</summary>
+        public PerseusApplication(string appDataDir = null)
+        {
+            appDataDir = appDataDir ?? System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "Maps");
+            ProjectService = new ProjectService(ProjectWatcher, ProjectHistory);
+            ConfigurationService = new ConfigurationService(appDataDir, appDataDir, typeof(PerseusApplication).Assembly.GetName().Version);
+            ImagePyramidManager = new ImagePyramidManager(ProjectService);
+            TileLayerService = new TileLayerService(ProjectService);
+        }
+
+        public ProjectWatcher ProjectWatcher { get; } = new ProjectWatcher();
+        public PluginContainer PluginContainer { get; } = new PluginContainer();
+        public StitchManager StitchManager { get; } = new StitchManager();
+        public ProjectHistory ProjectHistory { get; } = new ProjectHistory();
+        public ProjectService ProjectService { get; }
+        public ConfigurationService ConfigurationService { get; }
+        public DialogService DialogService { get; } = new DialogService();
+        public ImagePyramidManager ImagePyramidManager { get; }
+        public HistogramManager HistogramManager { get; } = new HistogramManager();
+        public TileLayerService TileLayerService { get; }
+
+        IProjectWatcher IPerseusApplication.ProjectWatcher => ProjectWatcher;
+        IPluginContainer IPerseusApplication.PluginContainer => PluginContainer;
+        IStitchManager IPerseusApplication.StitchManager => StitchManager;
+
+        /// <summary>Registers the host's own services with the locator that the services' start made.</summary>
+        public void RegisterHostServices(Maps.Plugins.Interfaces.Services.ServiceLocator.IPluginsServiceLocator locator)
+        {
+            locator.RegisterService<IProjectService>(() => ProjectService);
+            locator.RegisterService<IProjectHistory>(() => ProjectHistory);
+            locator.RegisterService<IConfigurationService>(() => ConfigurationService);
+            locator.RegisterService<Maps.Plugins.Interfaces.Services.DialogService.IDialogService>(() => DialogService);
+            locator.RegisterService<IImagePyramidManager>(() => ImagePyramidManager);
+            locator.RegisterService<IHistogramService>(() => HistogramManager);
+            locator.RegisterService<ITileLayerService>(() => TileLayerService);
+        }
     }
 }

@@ -1,0 +1,65 @@
+// Stand-in for the plug-in SDK's adapters (Maps.Plugins.Data.Adapters): they present the host's
+// project and layers through the plug-in interfaces and turn them back. There is one adapter per host
+// object, so adapters of the same layer are the same object.
+using System.Runtime.CompilerServices;
+using Maps.Plugins.Data.Layers.Adapters;
+using Maps.Plugins.Data.Projects.Adapters;
+using Maps.Plugins.Interfaces;
+using Rendario.Applications.Perseus.Project;
+using HostLayer = Rendario.Applications.Perseus.Project.ILayer;
+using HostLayerGroup = Rendario.Applications.Perseus.Project.ILayerGroup;
+using ILayer = Maps.Plugins.Interfaces.ILayer;
+using ILayerGroup = Maps.Plugins.Interfaces.ILayerGroup;
+
+namespace Maps.Plugins.Data
+{
+    public class Adapters
+    {
+        private static readonly ConditionalWeakTable<object, object> adapters = new ConditionalWeakTable<object, object>();
+
+        /// <summary>Nothing to set up: adapters are made on first request and kept per host object.</summary>
+        public void Initialize()
+        {
+        }
+
+        public static IProject CreateAdapter(PerseusProject project) =>
+            project == null ? null : (IProject)adapters.GetValue(project, p => new ProjectAdapter((PerseusProject)p));
+
+        /// <summary>The adapter for the layer's kind: group, tile, image, annotation, visible or plain layer.</summary>
+        public static ILayer CreateAdapter(HostLayer layer) =>
+            layer == null ? null : (ILayer)adapters.GetValue(layer, NewAdapter);
+
+        public static ILayerGroup CreateAdapter(HostLayerGroup group) => (ILayerGroup)CreateAdapter((HostLayer)group);
+
+        public static ITileLayer CreateAdapter(TileLayer tileLayer) => (ITileLayer)CreateAdapter((HostLayer)tileLayer);
+
+        public static IImageLayer CreateAdapter(ImagePyramidLayer imageLayer) => (IImageLayer)CreateAdapter((HostLayer)imageLayer);
+
+        public static IAnnotationLayer CreateAdapter(AnnotationLayer annotationLayer) => (IAnnotationLayer)CreateAdapter((HostLayer)annotationLayer);
+
+        /// <summary>The host layer behind an adapter, or null for anything that is no adapter.</summary>
+        public static HostLayer GetLayerForAdapter(ILayer layer) => (layer as LayerAdapter)?.Layer;
+
+        public static TileLayer GetTileLayerForAdapter(ITileLayer layer) => GetLayerForAdapter(layer) as TileLayer;
+
+        public static PerseusProject GetProjectFromAdapter(IProject project) => (project as ProjectAdapter)?.Project;
+
+        private static object NewAdapter(object layer)
+        {
+            switch (layer)
+            {
+                case LayerGroup group: return new GroupLayerAdapter(group);
+                case TileLayer tileLayer: return new TileLayerAdapter(tileLayer);
+                case ImagePyramidLayer imageLayer: return new ImageLayerAdapter(imageLayer);
+                case AnnotationLayer annotationLayer: return new AnnotationLayerAdapter(annotationLayer);
+                case VisibleLayer visibleLayer: return new VisibleLayerAdapter(visibleLayer);
+                default: return new LayerAdapter((HostLayer)layer);
+            }
+        }
+    }
+
+    public static class AdapterExtensions
+    {
+        public static TileLayer GetTileLayerForAdapter(this ITileLayer layer) => Adapters.GetTileLayerForAdapter(layer);
+    }
+}

@@ -1,0 +1,96 @@
+// Stand-in for the plug-in SDK's layer adapters (Maps.Plugins.Data.Layers.Adapters): each forwards to
+// the host layer it wraps. Made only by Maps.Plugins.Data.Adapters.
+using System;
+using Maps.Common.Extensions;
+using Maps.Plugins.DataTypes;
+using Maps.Plugins.Interfaces;
+using Rendario.Applications.Perseus.Project;
+using HostLayer = Rendario.Applications.Perseus.Project.ILayer;
+using ILayer = Maps.Plugins.Interfaces.ILayer;
+using ILayerGroup = Maps.Plugins.Interfaces.ILayerGroup;
+using IMultiChannelVisibleLayer = Maps.Plugins.Interfaces.IMultiChannelVisibleLayer;
+
+namespace Maps.Plugins.Data.Layers.Adapters
+{
+    public class LayerAdapter : ILayer
+    {
+        internal LayerAdapter(HostLayer layer)
+        {
+            Layer = layer;
+        }
+
+        internal HostLayer Layer { get; }
+
+        public Guid Guid => Layer.Guid;
+        public string DisplayName => Layer.DisplayName;
+        public bool IsDestroyed => Layer.IsDestroyed;
+        public string MetaDataLocation => Layer.MetaDataLocation;
+    }
+
+    public class VisibleLayerAdapter : LayerAdapter, IVisibleLayer
+    {
+        internal VisibleLayerAdapter(VisibleLayer layer) : base(layer)
+        {
+        }
+
+        public bool Visible => ((VisibleLayer)Layer).Visible;
+    }
+
+    public class GroupLayerAdapter : VisibleLayerAdapter, ILayerGroup
+    {
+        internal GroupLayerAdapter(LayerGroup layer) : base(layer)
+        {
+        }
+    }
+
+    public class AnnotationLayerAdapter : VisibleLayerAdapter, IAnnotationLayer
+    {
+        internal AnnotationLayerAdapter(AnnotationLayer layer) : base(layer)
+        {
+        }
+    }
+
+    public class ImageLayerAdapter : VisibleLayerAdapter, IImageLayer
+    {
+        internal ImageLayerAdapter(ImagePyramidLayer layer) : base(layer)
+        {
+        }
+
+        public string ProjectFileSystemPath => ((ImagePyramidLayer)Layer).ProjectFileSystemPath;
+    }
+
+    public class TileLayerAdapter : VisibleLayerAdapter, ITileLayer
+    {
+        internal TileLayerAdapter(TileLayer layer) : base(layer)
+        {
+        }
+
+        private TileLayer TileLayer => (TileLayer)Layer;
+
+        public Guid PluginGuid => TileLayer.PluginGuid;
+        public StagePosition Origin => TileLayer.Origin.ToPluginType();
+
+        public uint Columns
+        {
+            get => TileLayer.Columns;
+            set => TileLayer.Columns = value;
+        }
+
+        public uint Rows
+        {
+            get => TileLayer.Rows;
+            set => TileLayer.Rows = value;
+        }
+
+        public Length TileHfw
+        {
+            get => TileLayer.TileHfw.ToPluginType();
+            set => TileLayer.TileHfw = value.ToRendarioType();
+        }
+
+        public Length TileVfw => TileLayer.TileVfw.ToPluginType();
+        public Length HorizontalOverlap => TileLayer.OverlapHorizontal.ToPluginType();
+        public Length VerticalOverlap => TileLayer.OverlapVertical.ToPluginType();
+        public Angle ScanRotation => TileLayer.LayerRotation.ToPluginType();
+    }
+}

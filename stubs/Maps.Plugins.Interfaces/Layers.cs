@@ -1,0 +1,119 @@
+// Stand-in for the plug-in SDK's data model contracts (Maps.Plugins.Interfaces): layers, tiles,
+// projects, channels and the plug-in roles that own layers, as plug-ins see them.
+using System;
+using Maps.Plugins.DataTypes;
+
+namespace Maps.Plugins.Interfaces
+{
+    public interface ILayerPluginInfo
+    {
+        /// <summary>The layer's metadata folder, relative to the project folder.</summary>
+        string MetaDataLocation { get; }
+    }
+
+    public interface ILayer : ILayerPluginInfo
+    {
+        Guid Guid { get; }
+        string DisplayName { get; }
+        bool IsDestroyed { get; }
+    }
+
+    public interface IVisibleLayer : ILayer
+    {
+        bool Visible { get; }
+    }
+
+    public interface ILayerGroup : IVisibleLayer
+    {
+    }
+
+    public interface IMultiChannelVisibleLayer : IVisibleLayer
+    {
+    }
+
+    public interface IImageLayer : IMultiChannelVisibleLayer
+    {
+        /// <summary>The layer's image data folder, relative to the project folder.</summary>
+        string ProjectFileSystemPath { get; }
+    }
+
+    public interface IAnnotationLayer : IVisibleLayer
+    {
+    }
+
+    public interface ITileLayer : IMultiChannelVisibleLayer
+    {
+        Guid PluginGuid { get; }
+        StagePosition Origin { get; }
+        uint Columns { get; set; }
+        uint Rows { get; set; }
+        Length TileHfw { get; set; }
+        Length TileVfw { get; }
+        Length HorizontalOverlap { get; }
+        Length VerticalOverlap { get; }
+        Angle ScanRotation { get; }
+    }
+
+    public interface ITile
+    {
+        int Row { get; }
+        int Column { get; }
+    }
+
+    public interface IProject
+    {
+        Guid Guid { get; }
+        string DisplayName { get; }
+        string FileSystemLocation { get; }
+    }
+
+    public interface IChannelDefinition
+    {
+        Guid Guid { get; }
+    }
+
+    public interface IChannelGroup
+    {
+    }
+
+    public interface IPluginDescriptor
+    {
+    }
+
+    public interface IHistogram
+    {
+        void Add(int value);
+    }
+
+    /// <summary>A plug-in that owns tile layers.</summary>
+    public interface ITileLayerManager
+    {
+        Guid PluginGuid { get; }
+    }
+
+    /// <summary>A plug-in told about the image layers made for it.</summary>
+    public interface IImageLayerManager
+    {
+        void OnCreateNewImageLayer(IImageLayer layer);
+    }
+
+    public class LayerNotFoundException : Exception
+    {
+        public LayerNotFoundException(Guid layerGuid) : base(string.Format("Layer {0} is not found in the current project.", layerGuid))
+        {
+            LayerGuid = layerGuid;
+        }
+
+        public Guid LayerGuid { get; }
+    }
+}
+
+namespace Maps.Plugins.Interfaces.Exceptions
+{
+    public class NoProjectException : Exception
+    {
+        public NoProjectException() : base("No project is open.")
+        {
+        }
+    }
+}

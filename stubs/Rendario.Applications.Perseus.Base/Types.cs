@@ -1,0 +1,77 @@
+// Stand-in for the host framework's base value types (Rendario.Applications.Perseus.Base.Types): a
+// length, an angle, a stage position and a data size, with the arithmetic their callers use.
+using System;
+
+namespace Rendario.Applications.Perseus.Base.Types
+{
+    public struct Length
+    {
+        public enum LengthUnit { Meters, Millimeters, Micrometers, Nanometers }
+
+        public Length(double value, LengthUnit unit)
+        {
+            Meters = value * Factor(unit);
+        }
+
+        public double Meters { get; }
+
+        public static Length FromMeters(double meters) => new Length(meters, LengthUnit.Meters);
+
+        private static double Factor(LengthUnit unit) =>
+            unit == LengthUnit.Millimeters ? 1e-3 : unit == LengthUnit.Micrometers ? 1e-6 : unit == LengthUnit.Nanometers ? 1e-9 : 1.0;
+
+        public static Length operator +(Length a, Length b) => FromMeters(a.Meters + b.Meters);
+        public static Length operator -(Length a, Length b) => FromMeters(a.Meters - b.Meters);
+        public static Length operator *(Length a, double f) => FromMeters(a.Meters * f);
+        public static Length operator /(Length a, double d) => FromMeters(a.Meters / d);
+
+        public override string ToString() => Meters + " m";
+    }
+
+    public struct Angle
+    {
+        public Angle(double degrees)
+        {
+            Degrees = degrees;
+        }
+
+        public double Degrees { get; }
+
+        public static Angle Empty => new Angle(0);
+
+        public static Angle operator +(Angle a, Angle b) => new Angle(a.Degrees + b.Degrees);
+        public static Angle operator -(Angle a, Angle b) => new Angle(a.Degrees - b.Degrees);
+    }
+
+    /// <summary>A stage position; Z and R are optional.</summary>
+    public struct Position
+    {
+        public Position(Length x, Length y, Length? z = null, Angle? r = null)
+        {
+            X = x;
+            Y = y;
+            Z = z;
+            R = r;
+        }
+
+        public Length X { get; }
+        public Length Y { get; }
+        public Length? Z { get; }
+        public Angle? R { get; }
+    }
+
+    /// <summary>Bytes of acquired data, of all data once complete, and per channel.</summary>
+    public struct DataSize
+    {
+        public DataSize(long acquired, long total, long perChannel)
+        {
+            Acquired = acquired;
+            Total = total;
+            PerChannel = perChannel;
+        }
+
+        public long Acquired { get; }
+        public long Total { get; }
+        public long PerChannel { get; }
+    }
+}

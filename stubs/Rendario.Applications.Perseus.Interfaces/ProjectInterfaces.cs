@@ -1,0 +1,216 @@
+// Stand-in for the host application's interfaces (Rendario.Applications.Perseus.Interfaces) around
+// the project: its watcher, service and history, the recent-project record, the configuration, and
+// the host services that keep stitching data, image pyramids, histograms and tile layers, with only
+// the members that the services use.
+using System;
+using System.Collections.ObjectModel;
+using Maps.Common.Pyramid;
+using Maps.Common.Utils;
+using Maps.Common.Various;
+using Maps.Plugins.Hardware.Annotation;
+using Maps.Plugins.Interfaces;
+using Maps.Plugins.Interfaces.Services;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Common.Quantities;
+using Rendario.Types;
+using ILayer = Rendario.Applications.Perseus.Project.ILayer;
+using ILayerGroup = Rendario.Applications.Perseus.Project.ILayerGroup;
+using IMultiChannelVisibleLayer = Rendario.Applications.Perseus.Project.IMultiChannelVisibleLayer;
+using Sal = Rendario.Applications.SAL;
+using TileLayerResizedEventArgs = Rendario.Applications.Perseus.Project.TileLayerResizedEventArgs;
+
+namespace Rendario.Applications.Perseus.Interfaces
+{
+    public class ProjectChangeEventArgs : EventArgs
+    {
+        public ProjectChangeEventArgs(PerseusProject oldProject, PerseusProject newProject)
+        {
+            OldProject = oldProject;
+            NewProject = newProject;
+        }
+
+        public PerseusProject OldProject { get; }
+        public PerseusProject NewProject { get; }
+    }
+
+    public class CurrentProjectChangedEventArgs : EventArgs
+    {
+        public CurrentProjectChangedEventArgs(PerseusProject previousProject, PerseusProject newProject)
+        {
+            PreviousProject = previousProject;
+            NewProject = newProject;
+        }
+
+        public PerseusProject PreviousProject { get; }
+        public PerseusProject NewProject { get; }
+    }
+
+    public class TileChangedEventArgs : EventArgs
+    {
+        public TileChangedEventArgs(TileData tileData, string propertyName)
+        {
+            TileData = tileData;
+            PropertyName = propertyName;
+        }
+
+        public TileData TileData { get; }
+        public string PropertyName { get; }
+    }
+
+    public class ChannelPropertyChangedEventArgs : EventArgs
+    {
+        public ChannelPropertyChangedEventArgs(IMultiChannelVisibleLayer layer, ChannelDefinition channel, string propertyName)
+        {
+            Layer = layer;
+            Channel = channel;
+            PropertyName = propertyName;
+        }
+
+        public IMultiChannelVisibleLayer Layer { get; }
+        public ChannelDefinition Channel { get; }
+        public string PropertyName { get; }
+    }
+
+    public class ChannelGroupPropertyChangedEventArgs : EventArgs
+    {
+        public ChannelGroupPropertyChangedEventArgs(IMultiChannelVisibleLayer layer, IChannelGroup channelGroup, string propertyName)
+        {
+            Layer = layer;
+            ChannelGroup = channelGroup;
+            PropertyName = propertyName;
+        }
+
+        public IMultiChannelVisibleLayer Layer { get; }
+        public IChannelGroup ChannelGroup { get; }
+        public string PropertyName { get; }
+    }
+
+    /// <summary>Tells of changes to the current project.</summary>
+    public interface IProjectWatcher
+    {
+        event EventHandler<ProjectChangeEventArgs> ProjectChanged;
+        event EventHandler<ProjectChangeEventArgs> ProjectPostChanged;
+        event EventHandler<LayerAddedEventArgs> LayerAdded;
+        event EventHandler<LayerRemovedEventArgs> LayerBeingRemoved;
+        event EventHandler<LayerRemovedEventArgs> LayerRemoved;
+        event EventHandler<LayerMovedEventArgs> LayerMoved;
+        event EventHandler<TileLayerResetEventArgs> TileLayerReset;
+        event EventHandler<TileLayerPlaneResetEventArgs> TileLayerPlaneReset;
+        event EventHandler<TileLayerResizedEventArgs> TileLayerResized;
+        event EventHandler<TileLayerChangedEventArgs> TileLayerChanged;
+        event EventHandler<TilesQueuedStateInvalidatedEventArgs> TilesQueuedStateInvalidated;
+        event EventHandler<TileChangedEventArgs> TileChanged;
+        event EventHandler CurrentLayerChanged;
+        event EventHandler<ChannelGroupPropertyChangedEventArgs> ChannelGroupPropertyChanged;
+        event EventHandler<ChannelPropertyChangedEventArgs> ChannelPropertyChanged;
+
+        /// <summary>Holds back the added and removed events of the layer until released.</summary>
+        void SuspendEventsForLayer(ILayer layer);
+        void ReleaseEventsForLayer(ILayer layer);
+        void SignalLayerMoved(ILayerGroup oldParent, ILayer layer);
+    }
+
+    public interface IProjectService
+    {
+        PerseusProject CurrentProject { get; }
+        event EventHandler<CurrentProjectChangedEventArgs> CurrentProjectChanged;
+        void SaveProject(bool autoSave, bool showProgress);
+    }
+
+    /// <summary>A project the host has opened.</summary>
+    public class ProjectInfo
+    {
+        public ProjectInfo(Guid guid, string displayName)
+        {
+            Guid = guid;
+            DisplayName = displayName;
+        }
+
+        public Guid Guid { get; }
+        public string DisplayName { get; }
+        public string Description { get; set; }
+        public string FileSystemLocation { get; set; }
+
+        /// <summary>Equal when the Guids are, so a lookup by a new record finds the stored one.</summary>
+        public override bool Equals(object obj) => obj is ProjectInfo other && other.Guid == Guid;
+
+        public override int GetHashCode() => Guid.GetHashCode();
+    }
+
+    /// <summary>The projects the host has opened, latest first.</summary>
+    public interface IProjectHistory
+    {
+        ObservableCollection<ProjectInfo> Projects { get; }
+    }
+
+    public interface IConfigurationService
+    {
+        /// <summary>The folder of the program's settings.</summary>
+        string AppDataDir { get; }
+        /// <summary>The folder of the user's own files.</summary>
+        string AppDataFullPath { get; }
+        Version Version { get; }
+        T GetSettings<T>();
+    }
+
+    public interface IStitchManager
+    {
+        void ClearStitchingDataStore(TileLayer tileLayer, string projectPath);
+        void StopRegistration(TileLayer tileLayer);
+    }
+
+    public interface IImagePyramidCreator
+    {
+        event EventHandler<BackgroundProcessFinishedEventArgs> Finished;
+        void Run();
+    }
+
+    public interface IPyramidDataSizeCalculator
+    {
+        long AcquiredSpace { get; }
+        long TotalSpace { get; }
+        long SpacePerChannel { get; }
+        event EventHandler<BackgroundProcessFinishedEventArgs> Finished;
+        void Run();
+    }
+
+    public interface IImagePyramidManager
+    {
+        ImagePyramid Get(Guid layerGuid);
+        IImagePyramidCreator CreatePyramidFromImage(ImageFileHelper imageFile, ImagePyramidLayer layer);
+        bool RemoveChannelFromPyramidOnDisc(ImagePyramidLayer layer, int channelIndex);
+        void RefreshImagePyramidLayer(ImagePyramidLayer layer);
+        void ClearPyramid(Guid layerGuid);
+        void StopQueuedPyramidUpdates(TileLayer tileLayer);
+        IPyramidDataSizeCalculator EstimatePyramidDataSize(TileLayer tileLayer, int? channelsToProcess);
+    }
+
+    /// <summary>The host's histograms, one per channel.</summary>
+    public interface IHistogramService
+    {
+        IHistogram GetOrCreateHistogram(Guid channelGuid);
+        void UnregisterHistogram(Guid channelGuid);
+        void UnregisterHistogram(ILayer layer);
+    }
+
+    public interface ITileLayerService
+    {
+        TileLayer CreateNewTileLayer(TileLayerCreationParameters parameters);
+        TileLayer CopyGrid(TileLayer tileLayer, ILayerGroup targetGroup, string name, Guid? newPluginGuid);
+        AnnotationLayer CreateNewAnnotationLayer(IAnnotationManager annotationManager, ILayerGroup targetGroup, string name,
+            Sal.Position position, SizeLength size, Angle rotation, bool hiddenInTreeview, bool expandParent, bool withCenterCrosshairs, bool checkDisplayName);
+        void DeleteChannelInTileLayer(TileLayer tileLayer, ChannelDefinition channelDefinition);
+    }
+
+    /// <summary>The plug-ins the host has loaded.</summary>
+    public interface IPluginContainer
+    {
+        ITileLayerManager GetTileLayerManager(ITileLayer tileLayer);
+    }
+
+    /// <summary>The layer manager as the host uses it.</summary>
+    public interface ICoreLayersManagerService
+    {
+        TileLayer CreateNewTileLayer(TileLayerCreationParameters parameters);
+    }
+}

@@ -1,0 +1,227 @@
+// Stand-in for the host application's project (Rendario.Applications.Perseus.Project.PerseusProject):
+// a folder on disk with a tree of layer groups and layers kept in memory. Layers added to or removed
+// from the tree, by the project's own methods or through its collections, are told to the watcher of
+// the current project; Save writes the project file that keeps the project's Guid and name.
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace Rendario.Applications.Perseus.Project
+{
+    public class PerseusProject
+    {
+        public const string ProjectFileName = "Project.xml";
+        public const string MetadataFolder = "Metadata";
+
+        private PerseusProject(Guid guid, string displayName, string fileSystemLocation)
+        {
+            Guid = guid;
+            DisplayName = displayName;
+            FileSystemLocation = fileSystemLocation;
+            LayerGroups.CollectionChanged += (s, e) => OnLayersChanged(null, e);
+        }
+
+        public Guid Guid { get; }
+        public string DisplayName { get; }
+        public string FileSystemLocation { get; }
+        public ObservableCollection<LayerGroup> LayerGroups { get; } = new ObservableCollection<LayerGroup>();
+        public HolderLayer Holder { get; set; }
+
+        /// <summary>The watcher that is told of changes while this is the host's current project.</summary>
+        internal Rendario.Applications.Perseus.ProjectWatcher Watcher { get; set; }
+
+        /// <summary>Opens the project in folder, creating the folder and the project when missing.</summary>
+        public static PerseusProject Open(string folder)
+        {
+            folder = Path.GetFullPath(folder);
+            var file = Path.Combine(folder, ProjectFileName);
+            if (File.Exists(file))
+            {
+                var root = XElement.Load(file);
+                return new PerseusProject(Guid.Parse((string)root.Element("Guid")), (string)root.Element("DisplayName"), folder);
+            }
+
+            Directory.CreateDirectory(folder);
+            var project = new PerseusProject(Guid.NewGuid(), Path.GetFileName(folder.TrimEnd(Path.DirectorySeparatorChar)), folder);
+            project.Save();
+            return project;
+        }
+
+        public void Save()
+        {
+            new XElement("Project", new XElement("Guid", Guid), new XElement("DisplayName", DisplayName))
+                .Save(Path.Combine(FileSystemLocation, ProjectFileName));
+        }
+
+        /// <summary>The metadata folder of a layer, or of the project for null, relative to the project folder.</summary>
+        public static string GetMetadataLocation(ILayer layer) => layer == null ? MetadataFolder : layer.MetaDataLocation;
+
+        public long GetAvailableDiskSpace() => new DriveInfo(Path.GetPathRoot(FileSystemLocation)).AvailableFreeSpace;
+
+        /// <summary>Every layer of the tree of type T, depth first, groups before their layers.</summary>
+        public IEnumerable<T> AllLayers<T>() => LayerGroups.SelectMany(Descendants).OfType<T>();
+
+        public ILayer FindLayer(Guid guid) => AllLayers<ILayer>().FirstOrDefault(l => l.Guid == guid);
+
+        /// <summary>The group that holds layer, or null for a root group or a layer not in the tree.</summary>
+        public ILayerGroup FindParentLayer(ILayer layer) =>
+            AllLayers<ILayerGroup>().FirstOrDefault(g => g.Layers.Contains(layer));
+
+        /// <summary>Takes the layer out of the tree; the watcher hears of it before and after.</summary>
+        public void DeleteLayer(ILayer layer)
+        {
+            Watcher?.OnLayerBeingRemoved(layer);
+            var parent = FindParentLayer(layer);
+            if (parent != null)
+                parent.Layers.Remove(layer);
+            else
+                LayerGroups.Remove(layer as LayerGroup);
+            if (layer is Layer projectLayer)
+                projectLayer.IsDestroyed = true;
+        }
+
+        /// <summary>Numbers the layer's name, "name (2)" and on, while a layer beside it in the target (the root for null) has it.</summary>
+        public void AssignUniqueLayerName(ILayerGroup targetGroup, ILayer layer)
+        {
+            var siblings = targetGroup != null ? targetGroup.Layers.ToList() : LayerGroups.Cast<ILayer>().ToList();
+            var name = layer.DisplayName;
+            for (int n = 2; siblings.Any(s => s != layer && s.DisplayName == name); n++)
+                name = string.Format("{0} ({1})", layer.DisplayName, n);
+            layer.DisplayName = name;
+        }
+
+        private static IEnumerable<ILayer> Descendants(ILayer layer)
+        {
+            yield return layer;
+            if (layer is ILayerGroup group)
+                foreach (var child in group.Layers.ToList().SelectMany(Descendants))
+                    yield return child;
+        }
+
+        private void OnLayersChanged(ILayerGroup parent, NotifyCollectionChangedEventArgs e)
+        {
+            if (e.Action == NotifyCollectionChangedAction.Move)
+                return;
+            foreach (ILayer layer in e.OldItems ?? new ILayer[0])
+            {
+                Detach(layer);
+                Watcher?.OnLayerRemoved(layer);
+            }
+            foreach (ILayer layer in e.NewItems ?? new ILayer[0])
+            {
+                Attach(layer, parent);
+                Watcher?.OnLayerAdded(layer);
+            }
+        }
+
+        private void Attach(ILayer layer, ILayerGroup parent)
+        {
+            layer.ParentGuid = parent?.Guid ?? Guid.Empty;
+            if (layer is Layer projectLayer)
+                projectLayer.Project = this;
+            if (layer is LayerGroup group)
+            {
+                group.Layers.CollectionChanged += OnGroupLayersChanged;
+                foreach (var child in group.Layers)
+                    Attach(child, group);
+            }
+        }
+
+        private void Detach(ILayer layer)
+        {
+            if (layer is Layer projectLayer)
+                projectLayer.Project = null;
+            if (layer is LayerGroup group)
+            {
+                group.Layers.CollectionChanged -= OnGroupLayersChanged;
+                foreach (var child in group.Layers)
+                    Detach(child);
+            }
+        }
+
+        private void OnGroupLayersChanged(object sender, NotifyCollectionChangedEventArgs e) =>
+            OnLayersChanged(AllLayers<LayerGroup>().First(g => g.Layers == sender), e);
+    }
+
+    public class LayerAddedEventArgs : EventArgs
+    {
+        public LayerAddedEventArgs(ILayer layer) { Layer = layer; }
+
+        public ILayer Layer { get; }
+    }
+
+    public class LayerRemovedEventArgs : EventArgs
+    {
+        public LayerRemovedEventArgs(ILayer layer) { Layer = layer; }
+
+        public ILayer Layer { get; }
+    }
+
+    public class LayerMovedEventArgs : EventArgs
+    {
+        public LayerMovedEventArgs(ILayerGroup oldParent, ILayer layer)
+        {
+            OldParent = oldParent;
+            Layer = layer;
+        }
+
+        public ILayerGroup OldParent { get; }
+        public ILayer Layer { get; }
+    }
+
+    public class TileLayerResetEventArgs : EventArgs
+    {
+        public TileLayerResetEventArgs(TileLayer tileLayer) { TileLayer = tileLayer; }
+
+        public TileLayer TileLayer { get; }
+    }
+
+    public class TileLayerPlaneResetEventArgs : TileLayerResetEventArgs
+    {
+        public TileLayerPlaneResetEventArgs(TileLayer tileLayer, int plane) : base(tileLayer) { Plane = plane; }
+
+        public int Plane { get; }
+    }
+
+    public class TileLayerResizedEventArgs : EventArgs
+    {
+        public TileLayerResizedEventArgs(TileLayer tileLayer, bool left, bool up, uint oldColumns, uint oldRows)
+        {
+            TileLayer = tileLayer;
+            Left = left;
+            Up = up;
+            OldColumns = oldColumns;
+            OldRows = oldRows;
+        }
+
+        public TileLayer TileLayer { get; }
+        public bool Left { get; }
+        public bool Up { get; }
+        public uint OldColumns { get; }
+        public uint OldRows { get; }
+    }
+
+    public class TileLayerChangedEventArgs : EventArgs
+    {
+        public TileLayerChangedEventArgs(TileLayer tileLayer, PropertyChangedEventArgs propertyChangedEventArgs)
+        {
+            TileLayer = tileLayer;
+            PropertyChangedEventArgs = propertyChangedEventArgs;
+        }
+
+        public TileLayer TileLayer { get; }
+        public PropertyChangedEventArgs PropertyChangedEventArgs { get; }
+    }
+
+    public class TilesQueuedStateInvalidatedEventArgs : EventArgs
+    {
+        public TilesQueuedStateInvalidatedEventArgs(TileLayer tileLayer) { TileLayer = tileLayer; }
+
+        public TileLayer TileLayer { get; }
+    }
+}

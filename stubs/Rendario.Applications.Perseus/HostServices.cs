@@ -1,0 +1,217 @@
+// Stand-ins for the host application's services that the project's services fetch: configuration,
+// dialogs, stitching data, histograms, tile layers and the plug-in container. Each works on the host's
+// current project and on files on disk.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Maps.Common.Extensions;
+using Maps.Common.ImageAnalysis;
+using Maps.Plugins.Data;
+using Maps.Plugins.Hardware.Annotation;
+using Maps.Plugins.Interfaces;
+using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Interfaces.Services.DialogService;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Common.Quantities;
+using Rendario.Types;
+using ILayer = Rendario.Applications.Perseus.Project.ILayer;
+using ILayerGroup = Rendario.Applications.Perseus.Project.ILayerGroup;
+using IMultiChannelVisibleLayer = Rendario.Applications.Perseus.Project.IMultiChannelVisibleLayer;
+using Sal = Rendario.Applications.SAL;
+
+namespace Rendario.Applications.Perseus
+{
+    public class ConfigurationService : IConfigurationService
+    {
+        private readonly List<object> settings = new List<object>();
+
+        public ConfigurationService(string appDataDir, string appDataFullPath, Version version)
+        {
+            AppDataDir = appDataDir;
+            AppDataFullPath = appDataFullPath;
+            Version = version;
+        }
+
+        public string AppDataDir { get; }
+        public string AppDataFullPath { get; }
+        public Version Version { get; }
+
+        /// <summary>Settings objects the host keeps; GetSettings hands out the one of type T.</summary>
+        public void AddSettings(object settingsObject) => settings.Add(settingsObject);
+
+        public T GetSettings<T>() => settings.OfType<T>().First();
+    }
+
+    /// <summary>Shows nothing; keeps each message it is asked to show.</summary>
+    public class DialogService : IDialogService
+    {
+        public List<string> Shown { get; } = new List<string>();
+
+        public void ShowUnexpectedError(string message, Exception exception) =>
+            Shown.Add(message + ": " + exception.Message);
+    }
+
+    /// <summary>Keeps the tile layers under registration and their stitching data under the tiles folder.</summary>
+    public class StitchManager : IStitchManager
+    {
+        public const string StitchingDataFolder = "Stitching";
+
+        public HashSet<Guid> Registering { get; } = new HashSet<Guid>();
+
+        public void ClearStitchingDataStore(TileLayer tileLayer, string projectPath)
+        {
+            var folder = Path.Combine(tileLayer.GetTilesLocation(projectPath), StitchingDataFolder);
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
+        }
+
+        public void StopRegistration(TileLayer tileLayer) => Registering.Remove(tileLayer.Guid);
+    }
+
+    public class HistogramManager : Rendario.Applications.Perseus.Interfaces.IHistogramService
+    {
+        private readonly Dictionary<Guid, IHistogram> histograms = new Dictionary<Guid, IHistogram>();
+
+        public IHistogram GetOrCreateHistogram(Guid channelGuid)
+        {
+            lock (histograms)
+            {
+                if (!histograms.TryGetValue(channelGuid, out var histogram))
+                    histograms.Add(channelGuid, histogram = new Histogram(ushort.MaxValue));
+                return histogram;
+            }
+        }
+
+        public void UnregisterHistogram(Guid channelGuid)
+        {
+            lock (histograms)
+                histograms.Remove(channelGuid);
+        }
+
+        /// <summary>Unregisters the histograms of all the layer's channels.</summary>
+        public void UnregisterHistogram(ILayer layer)
+        {
+            if (layer is IMultiChannelVisibleLayer multiChannelLayer)
+                foreach (var channel in multiChannelLayer.ChannelDefinitions)
+                    UnregisterHistogram(channel.Guid);
+        }
+    }
+
+    /// <summary>Makes tile and annotation layers in the current project; a layer with no target group gets a new root group.</summary>
+    public class TileLayerService : ITileLayerService
+    {
+        private readonly IProjectService projectService;
+
+        public TileLayerService(IProjectService projectService)
+        {
+            this.projectService = projectService;
+        }
+
+        public TileLayer CreateNewTileLayer(TileLayerCreationParameters parameters)
+        {
+            var tileLayer = new TileLayer(parameters.Name ?? "Tile Set")
+            {
+                PluginGuid = parameters.TileLayerManager?.PluginGuid ?? Guid.Empty,
+                Origin = parameters.Position.ToSal(),
+                TileHfw = parameters.TileHfw.ToRendarioType(),
+                TileVfw = parameters.TileHfw.ToRendarioType(),
+                LayerRotation = parameters.AreaRotation.ToRendarioType(),
+                Columns = parameters.Columns,
+                Rows = parameters.Rows
+            };
+            tileLayer.ChannelDefinitions.Add(new ChannelDefinition("Channel 1"));
+            Add(Adapters.GetLayerForAdapter(parameters.TargetGroup) as ILayerGroup, tileLayer, true);
+            return tileLayer;
+        }
+
+        /// <summary>A new tile layer with the grid, tile sizes, overlaps, rotation and channels of tileLayer; no tiles are copied.</summary>
+        public TileLayer CopyGrid(TileLayer tileLayer, ILayerGroup targetGroup, string name, Guid? newPluginGuid)
+        {
+            var copy = new TileLayer(name)
+            {
+                PluginGuid = newPluginGuid ?? tileLayer.PluginGuid,
+                Origin = tileLayer.Origin,
+                TileHfw = tileLayer.TileHfw,
+                TileVfw = tileLayer.TileVfw,
+                OverlapHorizontal = tileLayer.OverlapHorizontal,
+                OverlapVertical = tileLayer.OverlapVertical,
+                LayerRotation = tileLayer.LayerRotation,
+                ScanResolution = tileLayer.ScanResolution,
+                BitsPerPixel = tileLayer.BitsPerPixel,
+                Columns = tileLayer.Columns,
+                Rows = tileLayer.Rows
+            };
+            foreach (var channel in tileLayer.ChannelDefinitions)
+                copy.ChannelDefinitions.Add(new ChannelDefinition(channel.DisplayName));
+            Add(targetGroup, copy, true);
+            return copy;
+        }
+
+        public AnnotationLayer CreateNewAnnotationLayer(IAnnotationManager annotationManager, ILayerGroup targetGroup, string name,
+            Sal.Position position, SizeLength size, Angle rotation, bool hiddenInTreeview, bool expandParent, bool withCenterCrosshairs, bool checkDisplayName)
+        {
+            var layer = new AnnotationLayer(name, annotationManager)
+            {
+                StagePosition = position,
+                Size = size,
+                LayerRotation = rotation,
+                HiddenInTreeview = hiddenInTreeview,
+                HasCenterCrosshairs = withCenterCrosshairs
+            };
+            if (expandParent && targetGroup is LayerGroup group)
+                group.IsExpanded = true;
+            Add(targetGroup, layer, checkDisplayName);
+            return layer;
+        }
+
+        /// <summary>Takes the channel out of the layer and deletes its image files.</summary>
+        public void DeleteChannelInTileLayer(TileLayer tileLayer, ChannelDefinition channelDefinition)
+        {
+            int channel = tileLayer.ChannelDefinitions.IndexOf(channelDefinition);
+            if (channel < 0)
+                return;
+            var folder = tileLayer.GetTilesLocation(projectService.CurrentProject.FileSystemLocation);
+            foreach (var tile in tileLayer.Tiles)
+            {
+                for (int t = 0; tile != null && t < tileLayer.TimeFrames; t++)
+                {
+                    for (int plane = tileLayer.FirstPlaneIndex; plane < tileLayer.FirstPlaneIndex + tileLayer.Planes; plane++)
+                    {
+                        var file = tile.GetImageFilename(channel, plane, t);
+                        if (file != null && File.Exists(Path.Combine(folder, file)))
+                            File.Delete(Path.Combine(folder, file));
+                    }
+                }
+            }
+            tileLayer.ChannelDefinitions.Remove(channelDefinition);
+        }
+
+        private void Add(ILayerGroup targetGroup, Layer layer, bool uniqueName)
+        {
+            var project = projectService.CurrentProject;
+            if (uniqueName)
+                project.AssignUniqueLayerName(targetGroup, layer);
+            if (targetGroup != null)
+            {
+                targetGroup.Layers.Add(layer);
+                return;
+            }
+            var group = new LayerGroup { DisplayName = layer.DisplayName };
+            project.AssignUniqueLayerName(null, group);
+            group.Layers.Add(layer);
+            project.LayerGroups.Add(group);
+        }
+    }
+
+    /// <summary>The plug-in services the host has loaded.</summary>
+    public class PluginContainer : IPluginContainer
+    {
+        public List<object> Plugins { get; } = new List<object>();
+
+        /// <summary>The loaded tile layer manager whose plug-in owns the tile layer, or null.</summary>
+        public ITileLayerManager GetTileLayerManager(ITileLayer tileLayer) =>
+            Plugins.OfType<ITileLayerManager>().FirstOrDefault(m => m.PluginGuid == tileLayer.PluginGuid);
+    }
+}

@@ -1,0 +1,129 @@
+// Stand-in for the host application's image pyramid manager. A layer's pyramid is a folder in the
+// current project (the layer's ProjectFileSystemPath for an image layer, "Pyramid" beside the tiles
+// for a tile layer) with one folder per channel ("C" and the channel's index when it was made) holding
+// the full-resolution image; the stand-in makes no lower-resolution levels.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Maps.Common.Pyramid;
+using Maps.Common.Utils;
+using Maps.Common.Various;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Project;
+
+namespace Rendario.Applications.Perseus
+{
+    public class ImagePyramidManager : IImagePyramidManager
+    {
+        private readonly IProjectService projectService;
+        private readonly Dictionary<Guid, ImagePyramid> pyramids = new Dictionary<Guid, ImagePyramid>();
+
+        public ImagePyramidManager(IProjectService projectService)
+        {
+            this.projectService = projectService;
+        }
+
+        /// <summary>Tile layers whose pyramid updates are queued.</summary>
+        public HashSet<Guid> QueuedUpdates { get; } = new HashSet<Guid>();
+
+        public ImagePyramid Get(Guid layerGuid)
+        {
+            lock (pyramids)
+            {
+                if (!pyramids.TryGetValue(layerGuid, out var pyramid))
+                {
+                    var layer = projectService.CurrentProject.FindLayer(layerGuid);
+                    pyramids.Add(layerGuid, pyramid = new ImagePyramid(layerGuid, GetPyramidFolder(layer)));
+                }
+                return pyramid;
+            }
+        }
+
+        public IImagePyramidCreator CreatePyramidFromImage(ImageFileHelper imageFile, ImagePyramidLayer layer) =>
+            new ImagePyramidCreator(imageFile.FilePath, GetPyramidFolder(layer));
+
+        /// <summary>Deletes the channel's folder; false when the pyramid has no such channel.</summary>
+        public bool RemoveChannelFromPyramidOnDisc(ImagePyramidLayer layer, int channelIndex)
+        {
+            var folder = Path.Combine(GetPyramidFolder(layer), ImagePyramid.ChannelFolderName(channelIndex));
+            if (!Directory.Exists(folder))
+                return false;
+            Directory.Delete(folder, true);
+            return true;
+        }
+
+        /// <summary>Drops what is known of the layer's pyramid, so that it is read again from disk.</summary>
+        public void RefreshImagePyramidLayer(ImagePyramidLayer layer) => ClearPyramid(layer.Guid);
+
+        public void ClearPyramid(Guid layerGuid)
+        {
+            lock (pyramids)
+                pyramids.Remove(layerGuid);
+        }
+
+        public void StopQueuedPyramidUpdates(TileLayer tileLayer) => QueuedUpdates.Remove(tileLayer.Guid);
+
+        public IPyramidDataSizeCalculator EstimatePyramidDataSize(TileLayer tileLayer, int? channelsToProcess) =>
+            new PyramidDataSizeCalculator(tileLayer, channelsToProcess);
+
+        private string GetPyramidFolder(ILayer layer)
+        {
+            var projectPath = projectService.CurrentProject.FileSystemLocation;
+            return layer is ImagePyramidLayer imageLayer
+                ? Path.Combine(projectPath, imageLayer.ProjectFileSystemPath)
+                : Path.Combine(projectPath, layer.MetaDataLocation, "Pyramid");
+        }
+
+        /// <summary>Copies the image into the pyramid's first channel.</summary>
+        private class ImagePyramidCreator : BackgroundProcess, IImagePyramidCreator
+        {
+            private readonly string imagePath;
+            private readonly string pyramidFolder;
+
+            public ImagePyramidCreator(string imagePath, string pyramidFolder)
+            {
+                this.imagePath = imagePath;
+                this.pyramidFolder = pyramidFolder;
+            }
+
+            protected override void DoWork()
+            {
+                var folder = Path.Combine(pyramidFolder, ImagePyramid.ChannelFolderName(0));
+                Directory.CreateDirectory(folder);
+                File.Copy(imagePath, Path.Combine(folder, "0" + Path.GetExtension(imagePath)), true);
+            }
+        }
+
+        /// <summary>
+        /// Counts the full-resolution bytes of each tile image, acquired ones and all of the grid, and adds
+        /// a third for the lower-resolution levels.
+        /// </summary>
+        private class PyramidDataSizeCalculator : BackgroundProcess, IPyramidDataSizeCalculator
+        {
+            private readonly TileLayer tileLayer;
+            private readonly int? channelsToProcess;
+
+            public PyramidDataSizeCalculator(TileLayer tileLayer, int? channelsToProcess)
+            {
+                this.tileLayer = tileLayer;
+                this.channelsToProcess = channelsToProcess;
+            }
+
+            public long AcquiredSpace { get; private set; }
+            public long TotalSpace { get; private set; }
+            public long SpacePerChannel { get; private set; }
+
+            protected override void DoWork()
+            {
+                int channels = Math.Min(channelsToProcess ?? tileLayer.ChannelDefinitions.Count, tileLayer.ChannelDefinitions.Count);
+                long bytesPerImage = (tileLayer.BitsPerPixel == 16 ? 2L : 1L) * tileLayer.ScanResolution.Width * tileLayer.ScanResolution.Height * 4 / 3;
+                var tiles = tileLayer.Tiles.Cast<TileData>().Where(t => t != null).ToList();
+                long images = (long)tileLayer.TimeFrames * tileLayer.Planes;
+                SpacePerChannel = tiles.Count * images * bytesPerImage;
+                TotalSpace = SpacePerChannel * channels;
+                AcquiredSpace = tiles.Count(t => t.Acquired) * images * bytesPerImage * channels;
+            }
+        }
+    }
+}

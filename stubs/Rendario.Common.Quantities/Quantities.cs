@@ -1,0 +1,40 @@
+// Stand-in for the host framework's physical quantities (Rendario.Common.Quantities): a length in
+// meters and an angle in radians.
+using System;
+using Rendario.Types;
+
+namespace Rendario.Common.Quantities
+{
+    public struct Length
+    {
+        public Length(double meters)
+        {
+            Meters = meters;
+        }
+
+        public double Meters { get; }
+
+        public double GetValue(LinearUnit unit) =>
+            Meters / (unit == LinearUnit.Millimeters ? 1e-3 : unit == LinearUnit.Micrometers ? 1e-6 : unit == LinearUnit.Nanometers ? 1e-9 : 1.0);
+
+        public static Length operator +(Length a, Length b) => new Length(a.Meters + b.Meters);
+        public static Length operator -(Length a, Length b) => new Length(a.Meters - b.Meters);
+        public static Length operator *(Length a, double f) => new Length(a.Meters * f);
+        public static Length operator *(double f, Length a) => new Length(a.Meters * f);
+        public static Length operator /(Length a, double d) => new Length(a.Meters / d);
+    }
+
+    public struct Angle
+    {
+        public Angle(double radians)
+        {
+            Radians = radians;
+        }
+
+        public double Radians { get; }
+
+        public double Degrees => Radians * 180.0 / Math.PI;
+
+        public static Angle FromDegrees(double degrees) => new Angle(degrees * Math.PI / 180.0);
+    }
+}
