@@ -1,12 +1,15 @@
-// The host's part: builds the stand-in host application, starts the services and reports what they
-// did.
+// The host's part: builds the stand-in host application, starts the services, opens the project
+// folder named on the command line (default: ExampleProject, created when missing) and reports what
+// the services did and see.
 using System;
 using System.IO;
 using System.Linq;
 using System.Text;
 using Maps.Common.Services.Logging;
+using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Services;
 using Rendario.Applications.Perseus;
+using Rendario.Applications.Perseus.Project;
 
 internal static class Program
 {
@@ -14,6 +17,7 @@ internal static class Program
     {
         var application = new PerseusApplication();
         var locator = ServicesStartup.Start(application);
+        application.RegisterHostServices(locator);
 
         var logging = locator.GetService<ILoggingService>();
         logging.LogInfo("Example host started", Originator.Application);
@@ -24,6 +28,24 @@ internal static class Program
         foreach (var line in ReadLog(applicationLog))
         {
             Console.WriteLine("  " + line);
+        }
+
+        var projectManager = locator.GetService<IProjectManagerService>();
+        var layersManager = locator.GetService<ILayersManagerService>();
+        var project = application.ProjectService.OpenProject(args.Length > 0 ? args[0] : "ExampleProject");
+        project.LayerGroups.Add(new LayerGroup { DisplayName = "Example group" });
+
+        var current = projectManager.CurrentProject;
+        Console.WriteLine("Current project: " + current.DisplayName + " (" + current.Guid + ") in " + current.FileSystemLocation);
+        Console.WriteLine("Recent projects:");
+        foreach (var info in projectManager.Projects)
+        {
+            Console.WriteLine("  " + info.DisplayName + " in " + info.FileSystemLocation);
+        }
+        Console.WriteLine("Root layer groups:");
+        foreach (var group in layersManager.GetRootLayerGroups())
+        {
+            Console.WriteLine("  " + group.DisplayName + " (" + group.Guid + ")");
         }
         return 0;
     }
