@@ -72,17 +72,17 @@ namespace Rendario.Applications.Perseus.Project
         public ILayerGroup FindParentLayer(ILayer layer) =>
             AllLayers<ILayerGroup>().FirstOrDefault(g => g.Layers.Contains(layer));
 
-        /// <summary>Takes the layer out of the tree; the watcher hears of it before and after.</summary>
+        /// <summary>Takes the layer out of the tree for good; the watcher hears of it before and after.</summary>
         public void DeleteLayer(ILayer layer)
         {
             Watcher?.OnLayerBeingRemoved(layer);
             var parent = FindParentLayer(layer);
+            if (layer is Layer projectLayer)
+                projectLayer.IsDestroyed = true;
             if (parent != null)
                 parent.Layers.Remove(layer);
             else
                 LayerGroups.Remove(layer as LayerGroup);
-            if (layer is Layer projectLayer)
-                projectLayer.IsDestroyed = true;
         }
 
         /// <summary>Numbers the layer's name, "name (2)" and on, while a layer beside it in the target (the root for null) has it.</summary>
