@@ -51,18 +51,21 @@ namespace Maps.Plugins.Services.Tests
         {
             var layers = Get<ILayersManagerService>();
             var project = Open();
+            ImagePyramidLayer image = null;
             var seen = new List<string>();
             layers.LayerAdded += (s, e) => seen.Add("added " + e.Layer.DisplayName);
             layers.LayerBeingRemoved += (s, e) => seen.Add("removing " + e.Layer.DisplayName + " " + (layers.FindLayer(e.Layer.Guid) == e.Layer));
             layers.LayerRemoved += (s, e) => seen.Add("removed " + e.Layer.DisplayName + " " + e.Layer.IsDestroyed);
             layers.CurrentLayerChanged += (s, e) => seen.Add("current");
+            layers.ChannelPropertyChanged += (s, e) => seen.Add(e.PropertyName + " " + (e.Layer == layers.FindLayer(image.Guid)));
 
             var group = Add(project, null, new LayerGroup { DisplayName = "G" });
-            var image = Add(project, group, new ImagePyramidLayer("I", false));
+            image = Add(project, group, new ImagePyramidLayer("I", false));
             app.ProjectWatcher.CurrentLayer = image;
+            image.ChannelDefinitions[0].DisplayName = "Renamed";
             project.DeleteLayer(image);
 
-            Assert.Equal(new[] { "added G", "added I", "current", "removing I True", "removed I True" }, seen);
+            Assert.Equal(new[] { "added G", "added I", "current", "DisplayName True", "removing I True", "removed I True" }, seen);
         }
 
         [Fact]

@@ -1,6 +1,6 @@
-// Stand-in for the host application's image pyramid manager. A layer's pyramid is a folder in the
-// current project (the layer's ProjectFileSystemPath for an image layer, "Pyramid" beside the tiles
-// for a tile layer) with one folder per channel ("C" and the channel's index when it was made) holding
+// Stand-in for the host application's image pyramid manager. A layer's pyramid is the folder
+// "Pyramid" in the layer's metadata folder in the current project (an image layer's
+// ProjectFileSystemPath) with one folder per channel ("C" and the channel's index when it was made) holding
 // the full-resolution image; the stand-in makes no lower-resolution levels.
 using System;
 using System.Collections.Generic;
@@ -32,21 +32,18 @@ namespace Rendario.Applications.Perseus
             lock (pyramids)
             {
                 if (!pyramids.TryGetValue(layerGuid, out var pyramid))
-                {
-                    var layer = projectService.CurrentProject.FindLayer(layerGuid);
-                    pyramids.Add(layerGuid, pyramid = new ImagePyramid(layerGuid, GetPyramidFolder(layer)));
-                }
+                    pyramids.Add(layerGuid, pyramid = new ImagePyramid(layerGuid, GetPyramidFolder(layerGuid)));
                 return pyramid;
             }
         }
 
         public IImagePyramidCreator CreatePyramidFromImage(ImageFileHelper imageFile, ImagePyramidLayer layer) =>
-            new ImagePyramidCreator(imageFile.FilePath, GetPyramidFolder(layer));
+            new ImagePyramidCreator(imageFile.FilePath, GetPyramidFolder(layer.Guid));
 
         /// <summary>Deletes the channel's folder; false when the pyramid has no such channel.</summary>
         public bool RemoveChannelFromPyramidOnDisc(ImagePyramidLayer layer, int channelIndex)
         {
-            var folder = Path.Combine(GetPyramidFolder(layer), ImagePyramid.ChannelFolderName(channelIndex));
+            var folder = Path.Combine(GetPyramidFolder(layer.Guid), ImagePyramid.ChannelFolderName(channelIndex));
             if (!Directory.Exists(folder))
                 return false;
             Directory.Delete(folder, true);
@@ -67,13 +64,9 @@ namespace Rendario.Applications.Perseus
         public IPyramidDataSizeCalculator EstimatePyramidDataSize(TileLayer tileLayer, int? channelsToProcess) =>
             new PyramidDataSizeCalculator(tileLayer, channelsToProcess);
 
-        private string GetPyramidFolder(ILayer layer)
-        {
-            var projectPath = projectService.CurrentProject.FileSystemLocation;
-            return layer is ImagePyramidLayer imageLayer
-                ? Path.Combine(projectPath, imageLayer.ProjectFileSystemPath)
-                : Path.Combine(projectPath, layer.MetaDataLocation, "Pyramid");
-        }
+        /// <summary>Known from the Guid alone, so that a pyramid can be made before its layer joins the project.</summary>
+        private string GetPyramidFolder(Guid layerGuid) =>
+            Path.Combine(projectService.CurrentProject.FileSystemLocation, PerseusProject.MetadataFolder, layerGuid.ToString(), ImagePyramidLayer.PyramidFolder);
 
         /// <summary>Copies the image into the pyramid's first channel.</summary>
         private class ImagePyramidCreator : BackgroundProcess, IImagePyramidCreator

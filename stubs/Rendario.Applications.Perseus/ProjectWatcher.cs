@@ -1,6 +1,7 @@
 // Stand-in for the host application's project watcher: raises the events of the current project,
 // which the project and its layers report to it, and holds back a layer's added and removed events
-// while they are suspended.
+// while they are suspended. The stand-in's layers have no channel groups, so nothing raises
+// ChannelGroupPropertyChanged.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -86,6 +87,15 @@ namespace Rendario.Applications.Perseus
 
         internal void OnTilesQueuedStateInvalidated(TileLayer tileLayer) =>
             TilesQueuedStateInvalidated?.Invoke(this, new TilesQueuedStateInvalidatedEventArgs(tileLayer));
+
+        internal void OnTileLayerReset(TileLayer tileLayer) =>
+            TileLayerReset?.Invoke(this, new TileLayerResetEventArgs(tileLayer));
+
+        internal void OnTileLayerPlaneReset(TileLayer tileLayer, int plane) =>
+            TileLayerPlaneReset?.Invoke(this, new TileLayerPlaneResetEventArgs(tileLayer, plane));
+
+        internal void OnChannelPropertyChanged(IMultiChannelVisibleLayer layer, ChannelDefinition channel, string propertyName) =>
+            ChannelPropertyChanged?.Invoke(this, new ChannelPropertyChangedEventArgs(layer, channel, propertyName));
 
         internal void OnTileChanged(TileData tile, string propertyName) =>
             TileChanged?.Invoke(this, new TileChangedEventArgs(tile, propertyName));
