@@ -4,7 +4,10 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Maps.Common.PerseusBase;
 using Maps.Common.Services.Logging;
+using Maps.Plugins.Interfaces;
+using Maps.Plugins.Interfaces.Services.IsSimulationService;
 using Maps.Plugins.Services;
 using Rendario.Applications.Perseus;
 
@@ -14,6 +17,12 @@ internal static class Program
     {
         var application = new PerseusApplication();
         var locator = ServicesStartup.Start(application);
+
+        // The pieces that plug-ins provide. This host loads no plug-ins, so their loading is
+        // finished right after the start.
+        locator.RegisterService<IMicroscopeManager>(() => application.ActiveMicroscopeManager);
+        locator.RegisterService<IAcquisitionJobDirector>(() => new AcquisitionJobDirector());
+        locator.GetService<IIsSimulationService>().MarkPluginsInitialized();
 
         var logging = locator.GetService<ILoggingService>();
         logging.LogInfo("Example host started", Originator.Application);

@@ -1,13 +1,25 @@
 using System;
 using System.Threading;
+using Maps.Common.PerseusBase;
 using Maps.Common.Services;
 using Maps.Common.Services.Logging;
+using Maps.Licensing;
+using Maps.Licensing.Interfaces;
 using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Interfaces.Services.AutoUpdateService;
+using Maps.Plugins.Interfaces.Services.BugreportService;
+using Maps.Plugins.Interfaces.Services.DialogService;
+using Maps.Plugins.Interfaces.Services.InternetService;
+using Maps.Plugins.Interfaces.Services.IsSimulationService;
 using Maps.Plugins.Interfaces.Services.JobControl;
+using Maps.Plugins.Interfaces.Services.JobEstimationStatisticsService;
 using Maps.Plugins.Interfaces.Services.NotificationsService;
 using Maps.Plugins.Interfaces.Services.ServiceLocator;
 using Maps.Plugins.Services.JobControl;
 using Maps.Plugins.Services.Services.AutomationStateService;
+using Maps.Plugins.Services.Services.IsSimulationService;
+using Maps.Plugins.Services.Services.JobEstimationStatisticsService;
+using Maps.Common.Services.BusinessAnalyticsService;
 using Rendario.Applications.Common.Services.PerformanceLoggingService;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Interfaces.Services.JobControl;
@@ -50,6 +62,23 @@ namespace Maps.Plugins.Services
             var timeEstimation = Once(() => new JobControlTimeEstimationService());
             locator.RegisterService<IJobControlTimeEstimationService>(timeEstimation);
             locator.RegisterService<IJobControlTimeEstimationContainerService>(timeEstimation);
+
+            // The host's own pieces, and the licence service that always refuses here.
+            locator.RegisterService<IProjectService>(() => application.ProjectService);
+            locator.RegisterService<IDialogService>(() => application.DialogService);
+            locator.RegisterService<IConfigurationService>(() => application.ConfigurationService);
+            locator.RegisterService<ILicenseService>(Once(() => new LicenseService()));
+
+            // The job director is a plug-in's: the host registers it before the monitor is fetched.
+            locator.RegisterService<IDiskSpaceMonitor>(Once(() => Initialized(
+                new DiskSpaceMonitor(MapsServices.GetService<IAcquisitionJobDirector>(), application.ProjectWatcher),
+                s => s.Initialize())));
+            locator.RegisterService<IIsSimulationService>(Once(() => new IsSimulationService()));
+            locator.RegisterService<IInternetService>(Once(() => new InternetService.InternetService()));
+            locator.RegisterService<IBugReportService>(Once(() => new BugReportService.BugReportService()));
+            locator.RegisterService<IAutoUpdateService>(Once(() => new AutoUpdateService.AutoUpdateService()));
+            locator.RegisterService<IJobEstimationStatisticsService>(Once(() => new JobEstimationStatisticsService()));
+            locator.RegisterService<IBusinessAnalyticsService>(Once(() => new BusinessAnalyticsService()));
 
             return locator;
         }

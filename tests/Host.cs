@@ -1,3 +1,6 @@
+using Maps.Common.PerseusBase;
+using Maps.Plugins.Interfaces;
+using Maps.Plugins.Interfaces.Services.IsSimulationService;
 using Maps.Plugins.Services;
 using Rendario.Applications.Perseus;
 using Xunit;
@@ -9,7 +12,20 @@ namespace Maps.Plugins.Services.Tests
     /// <summary>Plays the host: builds the stand-in application and starts the services.</summary>
     internal static class Host
     {
-        public static ServiceLocator.ServiceLocator Start(PerseusApplication application = null) =>
-            ServicesStartup.Start(application ?? new PerseusApplication());
+        /// <summary>
+        /// Starts the services, registers the pieces that plug-ins provide (the application's
+        /// microscope manager and the given or a new job director) and tells the services that
+        /// plug-in loading has finished.
+        /// </summary>
+        public static ServiceLocator.ServiceLocator Start(PerseusApplication application = null, IAcquisitionJobDirector jobDirector = null)
+        {
+            application = application ?? new PerseusApplication();
+            var locator = ServicesStartup.Start(application);
+            locator.RegisterService<IMicroscopeManager>(() => application.ActiveMicroscopeManager);
+            var director = jobDirector ?? new AcquisitionJobDirector();
+            locator.RegisterService<IAcquisitionJobDirector>(() => director);
+            locator.GetService<IIsSimulationService>().MarkPluginsInitialized();
+            return locator;
+        }
     }
 }

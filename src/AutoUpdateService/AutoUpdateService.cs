@@ -276,7 +276,7 @@ namespace Maps.Plugins.Services.AutoUpdateService
         {
             get
             {
-                return "http://192.168.0.2:3003";
+                return ConfigurationManager.AppSettings["MapsServerAddress"] ?? "http://192.168.0.2:3003";
             }
         }
 

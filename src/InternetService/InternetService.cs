@@ -74,7 +74,7 @@ namespace Maps.Plugins.Services.InternetService
 
         private void SetupClient()
         {
-            var url = "http://192.168.0.2:3003";
+            var url = ConfigurationManager.AppSettings["MapsServerAddress"] ?? "http://192.168.0.2:3003";
             this.client = new RestClient(url);
             // RestSharp takes this timeout in milliseconds, so each attempt waits at most three
             // seconds.

@@ -6,5 +6,7 @@ namespace Rendario.Applications.Perseus.Base.Types
         public EventArgs(T value) { Value = value; }
 
         public T Value { get; }
+
+        public T Data => Value;
     }
 }

@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Maps.Common.Services;
 using Maps.Licensing.Interfaces;
-using Maps.LoggingService;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services.InternetService;
 using Maps.Plugins.Interfaces.Services.IsSimulationService;
@@ -155,7 +154,7 @@ namespace Maps.Plugins.Services.Services.JobEstimationStatisticsService
 
         private void CreateClient()
         {
-            string baseUrl = @"http://192.168.0.2:3003";
+            string baseUrl = System.Configuration.ConfigurationManager.AppSettings["MapsServerAddress"] ?? @"http://192.168.0.2:3003";
             client = new RestClient(baseUrl);
 
             if (InternetService.UseProxy)

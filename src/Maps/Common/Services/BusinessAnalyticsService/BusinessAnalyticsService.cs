@@ -10,7 +10,7 @@ using Rendario.Applications.Perseus.Interfaces;
 using GoogleAnalyticsTracker.Core;
 using GoogleAnalyticsTracker.Core.TrackerParameters;
 using GoogleAnalyticsTracker.Simple;
-using Maps.Plugins.Interfaces.Services.LicenseService;
+using Maps.Licensing.Interfaces;
 using Maps.Plugins.Services.Properties;
 
 namespace Maps.Common.Services.BusinessAnalyticsService
@@ -78,7 +78,7 @@ namespace Maps.Common.Services.BusinessAnalyticsService
                 CreateTracker();
             }
             // Every finished performance log entry is forwarded as a timing hit.
-            PerformanceLoggingService.LogEnded += PerformanceLoggingService_LogEnded;
+            PerformanceLoggingService.PerformanceEntryLogged += PerformanceLoggingService_LogEnded;
             Log.Info("[Business Analytics] Started");
         }
 

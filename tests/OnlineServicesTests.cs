@@ -1,0 +1,338 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using Maps.Common.PerseusBase;
+using Maps.Common.Services;
+using Maps.Common.Services.BusinessAnalyticsService;
+using Maps.Common.Services.Logging;
+using Maps.Plugins.Interfaces;
+using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Interfaces.Services.AutoUpdateService;
+using Maps.Plugins.Interfaces.Services.BugreportService;
+using Maps.Plugins.Interfaces.Services.DialogService;
+using Maps.Plugins.Interfaces.Services.InternetService;
+using Maps.Plugins.Interfaces.Services.IsSimulationService;
+using Maps.Plugins.Interfaces.Services.JobEstimationStatisticsService;
+using Maps.Plugins.Services.AutoUpdateService.Cron;
+using Maps.Server;
+using Newtonsoft.Json.Linq;
+using Rendario.Applications.Common.Services.PerformanceLoggingService;
+using Rendario.Applications.Perseus;
+using Rendario.Applications.Perseus.Interfaces;
+using Rendario.Applications.Perseus.Project;
+using Rendario.Types;
+using Xunit;
+
+namespace Maps.Plugins.Services.Tests
+{
+    /// <summary>
+    /// The online and machine services. tests/App.config points their server addresses at the
+    /// server stand-in on 127.0.0.1.
+    /// </summary>
+    public class OnlineServicesTests
+    {
+        private const string ServerAddress = "http://127.0.0.1:39573";
+        private static readonly Guid SimulatorPlugin = new Guid("{bb3b6396-7dbc-41da-810a-32b583f4d214}");
+
+        private static string TempDir()
+        {
+            var path = Path.Combine(Path.GetTempPath(), "OnlineServicesTests", Guid.NewGuid().ToString());
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
+        private static MapsServer StartServer(string updatesFolder = null)
+        {
+            var server = new MapsServer(ServerAddress, updatesFolder ?? TempDir());
+            server.Start();
+            return server;
+        }
+
+        private static int CountInLog(string file, string text)
+        {
+            var path = Path.Combine(MapsServices.GetService<ILoggingService>().LogLocation, file);
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var reader = new StreamReader(stream, Encoding.UTF8))
+            {
+                var log = reader.ReadToEnd();
+                var count = 0;
+                for (var i = log.IndexOf(text, StringComparison.Ordinal); i >= 0; i = log.IndexOf(text, i + 1, StringComparison.Ordinal))
+                {
+                    count++;
+                }
+                return count;
+            }
+        }
+
+        /// <summary>A host with a microscope plug-in, an open project and its own settings folder.</summary>
+        private static PerseusApplication HostWithProject(string project)
+        {
+            var pluginGuid = Guid.NewGuid();
+            var plugins = new PluginContainer();
+            plugins.Plugins.Add(new PluginFactory { PluginGuid = pluginGuid, DisplayName = "Test microscope", Version = new Version(1, 2, 3) });
+            return new PerseusApplication
+            {
+                ActiveMicroscopeManager = new MicroscopeManager
+                {
+                    PluginGuid = pluginGuid, IsConnected = true, MicroscopeModel = "Model X", MicroscopeVersion = new Version(2, 1),
+                    Hfw = Length.FromMeters(0.001), CurrentMode = "SEM"
+                },
+                PluginContainer = plugins,
+                ConfigurationService = new ConfigurationService { AppDataFullPath = TempDir() },
+                ProjectService = new ProjectService { CurrentProject = new PerseusProject(project) },
+            };
+        }
+
+        [Fact]
+        public void IsSimulation_OnlyForASimulatorPluginWhileTheSimulatorRuns()
+        {
+            var simulatorHost = new PerseusApplication { ActiveMicroscopeManager = new MicroscopeManager { PluginGuid = SimulatorPlugin } };
+            Assert.False(Host.Start(simulatorHost).GetService<IIsSimulationService>().IsSimulation);
+
+            // A process under the simulator's name.
+            var simulator = Path.Combine(TempDir(), "RendarioScuBoardSimulator");
+            File.Copy("/bin/sleep", simulator);
+            using (var process = Process.Start(simulator, "30"))
+            {
+                try
+                {
+                    Assert.True(Host.Start(simulatorHost).GetService<IIsSimulationService>().IsSimulation);
+                    var otherHost = new PerseusApplication { ActiveMicroscopeManager = new MicroscopeManager { PluginGuid = Guid.NewGuid() } };
+                    Assert.False(Host.Start(otherHost).GetService<IIsSimulationService>().IsSimulation);
+                    Assert.False(Host.Start().GetService<IIsSimulationService>().IsSimulation);
+                }
+                finally
+                {
+                    process.Kill();
+                }
+            }
+        }
+
+        [Fact]
+        public void DiskSpaceMonitor_StopsARunningJobWhenATileIsAcquiredOnALowDisk()
+        {
+            var watcher = new ProjectWatcher();
+            var dialogs = new DialogService();
+            var application = new PerseusApplication
+            {
+                ProjectWatcher = watcher, DialogService = dialogs,
+                ProjectService = new ProjectService { CurrentProject = new PerseusProject(TempDir()) },
+            };
+            var director = new AcquisitionJobDirector();
+            Host.Start(application, director).GetService<IDiskSpaceMonitor>();
+
+            watcher.OnTileChanged(new TileData { Acquired = true }, "Acquired"); // no job running
+            director.Start();
+            watcher.OnTileChanged(new TileData { Acquired = true }, "Position");
+            watcher.OnTileChanged(new TileData { Acquired = false }, "Acquired");
+            Assert.Equal(JobState.Running, director.State);
+
+            watcher.OnTileChanged(new TileData { Acquired = true }, "Acquired");
+            Assert.True(SpinWait.SpinUntil(() => dialogs.Shown.Count > 0, 5000));
+            Assert.Equal(JobState.Idle, director.State);
+            Assert.Equal("Disk Space Low", Assert.Single(dialogs.Shown).Title);
+        }
+
+        [Fact]
+        public void Internet_AvailableWhenTheServerAnswersElseNotEvenThroughTheProxy()
+        {
+            using (var server = StartServer())
+            {
+                var internet = Host.Start().GetService<IInternetService>();
+                Assert.True(internet.IsInternetAvailable);
+                Assert.False(internet.UseProxy);
+                Assert.Contains("GET /api", server.Requests);
+            }
+
+            var offline = Host.Start().GetService<IInternetService>();
+            Assert.False(offline.IsInternetAvailable);
+            Assert.False(offline.UseProxy);
+            var proxy = offline.GetProxy();
+            Assert.Equal(new Uri("http://127.0.0.1:39574"), proxy.Address);
+            var credentials = proxy.Credentials.GetCredential(proxy.Address, "Basic");
+            Assert.Equal("user", credentials.UserName);
+            Assert.Equal("secret", credentials.Password);
+        }
+
+        [Fact]
+        public void BugReport_ZipsDescriptionMachineFactsLogsAndProjectFiles()
+        {
+            var project = TempDir();
+            File.WriteAllText(Path.Combine(project, "ProjectLog.log"), "project log");
+            File.WriteAllText(Path.Combine(project, "Project.maps"), "project data");
+            var application = HostWithProject(project);
+            var report = Host.Start(application).GetService<IBugReportService>().GenerateBugReport("stage hangs");
+
+            var folder = Path.Combine(application.ConfigurationService.AppDataFullPath, "BugReports");
+            Assert.Equal(folder, Path.GetDirectoryName(report));
+            Assert.Empty(Directory.GetDirectories(folder));
+            using (var zip = ZipFile.OpenRead(report))
+            {
+                var names = zip.Entries.Select(e => e.Name).ToList();
+                Assert.Contains("ProjectLog.log", names);
+                Assert.Contains("Project.maps", names);
+                Assert.Contains("Maps3.Infra.log", names);
+                using (var reader = new StreamReader(zip.Entries.Single(e => e.Name == "BugReport.txt").Open()))
+                {
+                    var text = reader.ReadToEnd();
+                    Assert.Contains("Description: stage hangs", text);
+                    Assert.Contains("Plugin Name: Test microscope", text);
+                    Assert.Contains("Model: Model X", text);
+                    Assert.Contains("Logical Processors: " + Environment.ProcessorCount, text);
+                    Assert.Contains("Project-Log file: ProjectLog.log", text);
+                }
+            }
+        }
+
+        [Fact]
+        public void BugReportUpload_RefusedByTheLicenceAndSentBehindIt()
+        {
+            var service = Host.Start(HostWithProject(TempDir())).GetService<IBugReportService>();
+            Assert.False(service.IsOnlineBugReportAvailable);
+
+            // Behind the check: the upload to the crash report server.
+            using (var server = StartServer())
+            {
+                var report = service.GenerateBugReport("upload me");
+                var content = File.ReadAllBytes(report);
+                service.SendReport(report);
+                var crash = Assert.Single(server.Crashes);
+                Assert.Equal(Environment.MachineName, crash.Fields["hostname"]);
+                Assert.Equal(Path.GetFileName(report), crash.FileName);
+                Assert.Equal(content, crash.Content);
+                Assert.False(File.Exists(report));
+
+                service.CreateAndSendBugReport();
+                Assert.Equal(2, server.Crashes.Count);
+            }
+
+            // With no server the report stays for a later try.
+            var kept = service.GenerateBugReport("kept");
+            service.SendReport(kept);
+            Assert.True(File.Exists(kept));
+        }
+
+        [Fact]
+        public void AutoUpdate_RefusedByTheLicenceAndDownloadsANewerVersionBehindIt()
+        {
+            var refusals = CountInLog("Maps3.Trace.log", "Disabled by Internal License not available");
+            var service = Host.Start().GetService<IAutoUpdateService>();
+            Assert.False(service.IsLicenseEnabled);
+            Assert.True(SpinWait.SpinUntil(() => CountInLog("Maps3.Trace.log", "Disabled by Internal License not available") > refusals, 5000));
+            Assert.False(service.IsUpdateAvailable);
+
+            // Behind the check: the update check and download from the update server.
+            var updates = TempDir();
+            var newer = new Version(9, 0, Environment.TickCount & 0xFFFF);
+            var downloaded = Path.Combine(Path.GetTempPath(), "mapsUpdates", newer.ToString());
+            try
+            {
+                using (var zip = ZipFile.Open(Path.Combine(updates, "0.9.0.zip"), ZipArchiveMode.Create))
+                {
+                    zip.CreateEntry("setup.exe");
+                }
+                using (var server = StartServer(updates))
+                {
+                    Assert.False(service.CheckForUpdate());
+                    Assert.False(service.IsUpdateAvailable);
+
+                    File.Copy(Path.Combine(updates, "0.9.0.zip"), Path.Combine(updates, newer + ".zip"));
+                    Assert.True(service.CheckForUpdate());
+                    Assert.Equal(newer, service.NewVersion);
+                    Assert.True(service.IsUpdateAvailable);
+                    Assert.True(service.IsUpdateReady);
+                    Assert.True(File.Exists(Path.Combine(downloaded, "setup.exe")));
+                    Assert.Contains("GET /api/maps/versions/" + newer + "/installer", server.Requests);
+                }
+            }
+            finally
+            {
+                if (Directory.Exists(downloaded))
+                {
+                    Directory.Delete(downloaded, true);
+                }
+            }
+        }
+
+        [Fact]
+        public void Cron_SchedulesMatchFiveFieldsAndJobsRunOnlyAtTheirTime()
+        {
+            var schedule = new CronSchedule("*/15 8-17 * 1,7 1-5");
+            var monday = new DateTime(2024, 1, 15, 8, 30, 0);
+            Assert.True(schedule.IsTime(monday));
+            Assert.False(schedule.IsTime(monday.AddMinutes(1)));
+            Assert.False(schedule.IsTime(monday.AddHours(10)));
+            Assert.False(schedule.IsTime(monday.AddMonths(1)));
+            Assert.False(schedule.IsTime(monday.AddDays(5))); // Saturday
+            Assert.False(new CronSchedule().IsTime(monday));
+
+            Assert.True(schedule.isValid("5 * * * *"));
+            foreach (var invalid in new[] { "60 * * * *", "* * * *", "a * * * *", "5-1 * * * *", "*/0 * * * *", "* * 0 * *" })
+            {
+                Assert.False(schedule.isValid(invalid), invalid);
+            }
+            Assert.Throws<ArgumentException>(() => new CronSchedule("* * * 13 *"));
+
+            var ran = new ManualResetEvent(false);
+            var job = new CronJob("5 * * * *", () => ran.Set());
+            job.Execute(new DateTime(2024, 1, 15, 8, 6, 0));
+            Assert.False(ran.WaitOne(200));
+            job.Execute(new DateTime(2024, 1, 15, 9, 5, 0));
+            Assert.True(ran.WaitOne(5000));
+        }
+
+        [Fact]
+        public void JobStatistics_AddsMicroscopeFactsAndSendsNothingWithoutTheLicence()
+        {
+            using (var server = StartServer())
+            {
+                var service = Host.Start(HostWithProject(TempDir())).GetService<IJobEstimationStatisticsService>();
+                var parameters = new JObject { ["tiles"] = 4 };
+                service.LogJobRuntime("Acquisition", parameters, TimeSpan.FromSeconds(3));
+
+                Assert.True(SpinWait.SpinUntil(() => parameters["MapsVersion"] != null, 5000));
+                Assert.Equal("Model X", (string)parameters["microscopeModel"]);
+                Assert.Equal("2.1", (string)parameters["MicroscopeVersion"]);
+                Assert.Equal(0.001, (double)parameters["Hfw"]);
+                Assert.Equal("SEM", (string)parameters["CurrentMode"]);
+                Thread.Sleep(300);
+                Assert.Empty(server.Jobs);
+            }
+        }
+
+        [Fact]
+        public void BusinessAnalytics_FollowsPerformanceEntriesAndTracksNothingWithoutTheLicence()
+        {
+            var configuration = new ConfigurationService { AppDataFullPath = TempDir() };
+            var locator = Host.Start(new PerseusApplication { ConfigurationService = configuration });
+            var analytics = (BusinessAnalyticsService)locator.GetService<IBusinessAnalyticsService>();
+            Assert.False(analytics.IsAvailable);
+            Assert.False(analytics.IsEnabled);
+
+            // The user's choice is saved; the licence still refuses.
+            analytics.IsEnabled = false;
+            Assert.True(configuration.Settings.IsBusinessAnalyticsDisabled);
+            Assert.True(File.Exists(Path.Combine(configuration.AppDataFullPath, "UserSettings.xml")));
+            analytics.IsEnabled = true;
+            Assert.False(configuration.Settings.IsBusinessAnalyticsDisabled);
+            Assert.False(analytics.IsEnabled);
+
+            var performance = locator.GetService<IPerformanceLoggingService>();
+            var logged = (Delegate)performance.GetType().GetField("PerformanceEntryLogged", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(performance);
+            Assert.Contains(logged.GetInvocationList(), d => d.Target == analytics);
+
+            // No tracker was made, so a hit that passed the check would fail and be logged.
+            var failures = CountInLog("Maps3.Infra.log", "Failed to track");
+            performance.LogExplicitTime("stitch", "Test", TimeSpan.FromSeconds(1), false);
+            analytics.TrackScreenView("Layers");
+            analytics.TrackException("boom");
+            Thread.Sleep(300);
+            Assert.Equal(failures, CountInLog("Maps3.Infra.log", "Failed to track"));
+        }
+    }
+}
