@@ -5,8 +5,11 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Maps.Common.PerseusBase;
 using Maps.Common.Services.Logging;
 using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Interfaces;
+using Maps.Plugins.Interfaces.Services.IsSimulationService;
 using Maps.Plugins.Services;
 using Rendario.Applications.Perseus;
 using Rendario.Applications.Perseus.Project;
@@ -18,6 +21,12 @@ internal static class Program
         var application = new PerseusApplication();
         var locator = ServicesStartup.Start(application);
         application.RegisterHostServices(locator);
+
+        // The pieces that plug-ins provide. This host loads no plug-ins, so their loading is
+        // finished right after the start.
+        locator.RegisterService<IMicroscopeManager>(() => application.ActiveMicroscopeManager);
+        locator.RegisterService<IAcquisitionJobDirector>(() => new AcquisitionJobDirector());
+        locator.GetService<IIsSimulationService>().MarkPluginsInitialized();
 
         var logging = locator.GetService<ILoggingService>();
         logging.LogInfo("Example host started", Originator.Application);

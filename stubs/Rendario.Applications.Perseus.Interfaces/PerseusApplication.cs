@@ -14,6 +14,9 @@ namespace Rendario.Applications.Perseus.Interfaces
         IPluginContainer PluginContainer { get; }
 
         IStitchManager StitchManager { get; }
+
+        /// <summary>The microscope plug-in's manager, or null while none is active.</summary>
+        Maps.Plugins.Interfaces.IMicroscopeManager ActiveMicroscopeManager { get; }
     }
 
     public interface IDispatcherContainer
@@ -38,7 +41,10 @@ namespace Rendario.Applications.Perseus
             ConfigurationService = new ConfigurationService(appDataDir, appDataDir, typeof(PerseusApplication).Assembly.GetName().Version);
             ImagePyramidManager = new ImagePyramidManager(ProjectService);
             TileLayerService = new TileLayerService(ProjectService);
+            ConfigurationService.AddSettings(new UserSettings());
         }
+
+        public Maps.Plugins.Interfaces.IMicroscopeManager ActiveMicroscopeManager { get; set; }
 
         public ProjectWatcher ProjectWatcher { get; } = new ProjectWatcher();
         public PluginContainer PluginContainer { get; } = new PluginContainer();

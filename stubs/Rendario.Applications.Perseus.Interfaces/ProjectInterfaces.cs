@@ -151,6 +151,7 @@ namespace Rendario.Applications.Perseus.Interfaces
         string AppDataFullPath { get; }
         Version Version { get; }
         T GetSettings<T>();
+        void SaveSettings();
     }
 
     public interface IStitchManager
@@ -206,6 +207,22 @@ namespace Rendario.Applications.Perseus.Interfaces
     public interface IPluginContainer
     {
         ITileLayerManager GetTileLayerManager(ITileLayer tileLayer);
+        /// <summary>The loaded plug-in with this id, or null.</summary>
+        IPluginFactory GetPlugin(Guid pluginGuid);
+    }
+
+    public interface IPluginFactory
+    {
+        Guid PluginGuid { get; }
+        string DisplayName { get; }
+        Version Version { get; }
+    }
+
+    public class PluginFactory : IPluginFactory
+    {
+        public Guid PluginGuid { get; set; }
+        public string DisplayName { get; set; }
+        public Version Version { get; set; }
     }
 
     /// <summary>The layer manager as the host uses it.</summary>

@@ -5,6 +5,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Collections.Concurrent;
+using System.Xml.Serialization;
+using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
 using Maps.Common.Extensions;
 using Maps.Common.ImageAnalysis;
 using Maps.Plugins.Data;
@@ -42,15 +45,47 @@ namespace Rendario.Applications.Perseus
         public void AddSettings(object settingsObject) => settings.Add(settingsObject);
 
         public T GetSettings<T>() => settings.OfType<T>().First();
+
+        /// <summary>Saves each settings object as XML (named after its type) in the user's folder.</summary>
+        public void SaveSettings()
+        {
+            Directory.CreateDirectory(AppDataFullPath);
+            foreach (var settingsObject in settings)
+                using (var stream = File.Create(Path.Combine(AppDataFullPath, settingsObject.GetType().Name + ".xml")))
+                    new XmlSerializer(settingsObject.GetType()).Serialize(stream, settingsObject);
+        }
     }
 
-    /// <summary>Shows nothing; keeps each message it is asked to show.</summary>
+    public class ShownMessage
+    {
+        public ShownMessage(string title, string message, MessageDialog.ButtonPreset buttons, MessageDialog.DialogIcon icon)
+        {
+            Title = title;
+            Message = message;
+            Buttons = buttons;
+            Icon = icon;
+        }
+
+        public string Title { get; }
+        public string Message { get; }
+        public MessageDialog.ButtonPreset Buttons { get; }
+        public MessageDialog.DialogIcon Icon { get; }
+    }
+
+    /// <summary>Shows no window: records each message and answers as its default button would.</summary>
     public class DialogService : IDialogService
     {
-        public List<string> Shown { get; } = new List<string>();
+        public ConcurrentQueue<ShownMessage> Shown { get; } = new ConcurrentQueue<ShownMessage>();
 
         public void ShowUnexpectedError(string message, Exception exception) =>
-            Shown.Add(message + ": " + exception.Message);
+            Shown.Enqueue(new ShownMessage("Unexpected error", message + ": " + exception.Message, MessageDialog.ButtonPreset.Ok, MessageDialog.DialogIcon.Error));
+
+        public MessageDialog.Result ShowMessage(string title, string message, MessageDialog.ButtonPreset buttons, MessageDialog.DialogIcon icon)
+        {
+            Shown.Enqueue(new ShownMessage(title, message, buttons, icon));
+            // OK is the default button of every preset used here.
+            return MessageDialog.Result.Ok;
+        }
     }
 
     /// <summary>Keeps the tile layers under registration and their stitching data under the tiles folder.</summary>
@@ -213,5 +248,9 @@ namespace Rendario.Applications.Perseus
         /// <summary>The loaded tile layer manager whose plug-in owns the tile layer, or null.</summary>
         public ITileLayerManager GetTileLayerManager(ITileLayer tileLayer) =>
             Plugins.OfType<ITileLayerManager>().FirstOrDefault(m => m.PluginGuid == tileLayer.PluginGuid);
+
+        /// <summary>The loaded plug-in with this id, or null.</summary>
+        public IPluginFactory GetPlugin(Guid pluginGuid) =>
+            Plugins.OfType<IPluginFactory>().FirstOrDefault(p => p.PluginGuid == pluginGuid);
     }
 }

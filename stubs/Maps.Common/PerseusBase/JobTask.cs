@@ -4,8 +4,6 @@ using System;
 
 namespace Maps.Common.PerseusBase
 {
-    public enum JobState { Idle, Running }
-
     public interface IJobTask
     {
         Guid Guid { get; }

@@ -1,0 +1,12 @@
+// Stand-in for the plug-in SDK's message dialog presets (Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs).
+namespace Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs
+{
+    public static class MessageDialog
+    {
+        public enum ButtonPreset { Ok }
+
+        public enum DialogIcon { Info, Error }
+
+        public enum Result { Ok }
+    }
+}
