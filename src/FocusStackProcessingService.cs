@@ -1,7 +1,6 @@
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Project;
 using Maps.Common.Services;
-using Maps.Common.ViewLogic.MultipleSelectionHelper;
 using Maps.Plugins.Data;
 using Maps.Plugins.DataTypes;
 using Maps.Plugins.Interfaces;
@@ -21,7 +20,7 @@ namespace Maps.Plugins.Services
         public ITileLayer CreateMergedLayer(ITileLayer tileLayer)
         {
             var sourceLayer = tileLayer.GetTileLayerForAdapter();
-            var parentLayer = this.projectService.CurrentProject.FindOwnerGroup(sourceLayer);
+            var parentLayer = this.projectService.CurrentProject.FindParentLayer(sourceLayer);
 
             // The copy keeps the source's tiles and settings; Origin is copied again below so the
             // new layer does not share it with the source.

@@ -27,6 +27,9 @@ using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Services.DialogService;
 using CommonServices=Maps.Common.Services.MapsServices;
 using ILayer=Rendario.Applications.Perseus.Project.ILayer;
+using ILayerGroup=Rendario.Applications.Perseus.Project.ILayerGroup;
+using IVisibleLayer=Rendario.Applications.Perseus.Project.IVisibleLayer;
+using IHistogramService=Rendario.Applications.Perseus.Interfaces.IHistogramService;
 
 namespace Maps.Plugins.Services {
         /// <summary>

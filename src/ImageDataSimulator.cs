@@ -5,7 +5,7 @@ using Maps.Common.Services;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Services.DialogService;
-using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
+using static Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -71,7 +71,7 @@ namespace Maps.Plugins.Services
                 {
                     MapsServices.GetService<IDialogService>().ShowMessage("SimulatedProjectPath",
                                         "SimulatedProjectPath is set in config file but the path indicated cannot be found.  Either remove the entry, or fill in a valid project path.",
-                                        ButtonPreset.OK, DialogIcon.Warning);
+                                        ButtonPreset.Ok, DialogIcon.Warning);
                     return;
                 }
                 // The map is keyed by tile-set folder name, taken from

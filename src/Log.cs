@@ -62,6 +62,13 @@ namespace Maps.Plugins.Services
             loggingService.LogError(logMessage, Originator.Plugin, exception);
         }
 
+        /// <summary> Gives the caller's location, to pass on as the sourceFilePath of the other methods. </summary>
+        /// <param name="sourceFilePath">name of the file where this method call was instantiated</param>
+        public static string CurrentLocation([CallerFilePath] string sourceFilePath = "")
+        {
+            return sourceFilePath;
+        }
+
         private static string addServicename(string logMessage, string sourceFilePath)
         {
             // Messages from files outside a matching folder are logged unchanged, without a

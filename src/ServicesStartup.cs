@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using Maps.Common.OpenCV;
 using Maps.Common.PerseusBase;
 using Maps.Common.Services;
 using Maps.Common.Services.Logging;
@@ -79,6 +80,14 @@ namespace Maps.Plugins.Services
             locator.RegisterService<IJobTaskService>(jobTasks);
             locator.RegisterService<IJobTaskServiceHandler>(jobTasks);
             locator.RegisterService<IInfoService>(Once(() => new InfoService(locator.GetService<IProjectService>(), locator.GetService<ILayersManagerService>())));
+
+            var imageData = Once(() => Initialized(new ImageDataService(locator.GetService<IImagePyramidManager>()), s => s.Initialize()));
+            locator.RegisterService<IImageDataService>(imageData);
+            locator.RegisterService<IImageNameGenerator>(imageData);
+            locator.RegisterService<IImageProcessingService>(Once(() => new ImageProcessingService(locator.GetService<IImageDataService>(), new OpenCVWrapper())));
+            locator.RegisterService<Maps.Plugins.Interfaces.IHistogramService>(Once(() => new HistogramService()));
+            locator.RegisterService<IGridDetectionService>(Once(() => new GridDetectionService()));
+            locator.RegisterService<IFocusStackProcessingService>(Once(() => new FocusStackProcessingService()));
 
             // The project log follows the host's current project.
             application.ProjectWatcher.ProjectChanged += (sender, e) =>

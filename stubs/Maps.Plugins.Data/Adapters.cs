@@ -61,5 +61,14 @@ namespace Maps.Plugins.Data
     public static class AdapterExtensions
     {
         public static TileLayer GetTileLayerForAdapter(this ITileLayer layer) => Adapters.GetTileLayerForAdapter(layer);
+
+        public static ITileLayer CreateAdapter(this TileLayer tileLayer) => Adapters.CreateAdapter(tileLayer);
+
+        public static IAnnotationLayer CreateAdapter(this AnnotationLayer annotationLayer) => Adapters.CreateAdapter(annotationLayer);
+
+        public static ILayerGroup CreateAdapter(this LayerGroup group) => Adapters.CreateAdapter((HostLayerGroup)group);
+
+        /// <summary>The host tile behind a tile adapter.</summary>
+        public static TileData CreateAdapter(this ITile tile) => ((Layers.Adapters.TileAdapter)tile).TileData;
     }
 }

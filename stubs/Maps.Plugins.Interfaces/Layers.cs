@@ -21,6 +21,12 @@ namespace Maps.Plugins.Interfaces
     public interface IVisibleLayer : ILayer
     {
         bool Visible { get; }
+        StagePosition StagePosition { get; }
+        Length Width { get; }
+        Length Height { get; }
+        Angle LayerRotation { get; }
+        /// <summary>The layer's transforms applied in turn.</summary>
+        System.Windows.Media.Matrix AggregatedTransform { get; }
     }
 
     public interface ILayerGroup : IVisibleLayer
@@ -52,6 +58,7 @@ namespace Maps.Plugins.Interfaces
         Length HorizontalOverlap { get; }
         Length VerticalOverlap { get; }
         Angle ScanRotation { get; }
+        int Planes { get; }
     }
 
     public interface ITile
@@ -83,12 +90,16 @@ namespace Maps.Plugins.Interfaces
     public interface IHistogram
     {
         void Add(int value);
+        ushort MaxPixelIntensity { get; set; }
     }
 
     /// <summary>A plug-in that owns tile layers.</summary>
     public interface ITileLayerManager
     {
         Guid PluginGuid { get; }
+        bool CanServe(ITileLayer tileLayer);
+        /// <summary>Copies the plug-in's own data of the grid; true when done.</summary>
+        bool OnCopyGrid(ITileLayer source, ITileLayer target);
     }
 
     /// <summary>A plug-in told about the image layers made for it.</summary>

@@ -26,6 +26,18 @@ namespace Rendario.Applications.Perseus.Base.Types
         public static Length operator /(Length a, double d) => FromMeters(a.Meters / d);
 
         public override string ToString() => Meters + " m";
+
+        public Length(double meters) : this(meters, LengthUnit.Meters)
+        {
+        }
+
+        public double Micrometers => Meters / 1e-6;
+
+        public static Length operator *(double f, Length a) => FromMeters(a.Meters * f);
+        public static bool operator ==(Length a, Length b) => a.Meters == b.Meters;
+        public static bool operator !=(Length a, Length b) => a.Meters != b.Meters;
+        public override bool Equals(object obj) => obj is Length other && other.Meters == Meters;
+        public override int GetHashCode() => Meters.GetHashCode();
     }
 
     public struct Angle
@@ -41,6 +53,9 @@ namespace Rendario.Applications.Perseus.Base.Types
 
         public static Angle operator +(Angle a, Angle b) => new Angle(a.Degrees + b.Degrees);
         public static Angle operator -(Angle a, Angle b) => new Angle(a.Degrees - b.Degrees);
+
+        public static Angle FromDegrees(double degrees) => new Angle(degrees);
+        public static Angle FromRadians(double radians) => new Angle(radians * 180.0 / Math.PI);
     }
 
     /// <summary>A stage position; Z and R are optional.</summary>
@@ -54,10 +69,17 @@ namespace Rendario.Applications.Perseus.Base.Types
             R = r;
         }
 
-        public Length X { get; }
-        public Length Y { get; }
+        public Length? X { get; }
+        public Length? Y { get; }
         public Length? Z { get; }
         public Angle? R { get; }
+
+        /// <summary>With the stage's two tilts, which these services keep no further.</summary>
+        public Position(Length? x, Length? y, Length? z, Angle? r, Angle? t, Angle? b) : this(x ?? default(Length), y ?? default(Length), z, r)
+        {
+            X = x;
+            Y = y;
+        }
     }
 
     /// <summary>Bytes of acquired data, of all data once complete, and per channel.</summary>

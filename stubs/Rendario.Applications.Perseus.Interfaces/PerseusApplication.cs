@@ -42,6 +42,7 @@ namespace Rendario.Applications.Perseus
             ImagePyramidManager = new ImagePyramidManager(ProjectService);
             TileLayerService = new TileLayerService(ProjectService);
             ConfigurationService.AddSettings(new UserSettings());
+            ConfigurationService.AddSettings(new Rendario.Applications.Perseus.Base.Interfaces.NavigationSettings());
         }
 
         public Maps.Plugins.Interfaces.IMicroscopeManager ActiveMicroscopeManager { get; set; }

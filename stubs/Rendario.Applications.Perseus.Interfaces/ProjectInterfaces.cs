@@ -160,7 +160,7 @@ namespace Rendario.Applications.Perseus.Interfaces
         void StopRegistration(TileLayer tileLayer);
     }
 
-    public interface IImagePyramidCreator
+    public interface IImagePyramidCreator : IDisposable
     {
         event EventHandler<BackgroundProcessFinishedEventArgs> Finished;
         void Run();
@@ -184,6 +184,10 @@ namespace Rendario.Applications.Perseus.Interfaces
         void ClearPyramid(Guid layerGuid);
         void StopQueuedPyramidUpdates(TileLayer tileLayer);
         IPyramidDataSizeCalculator EstimatePyramidDataSize(TileLayer tileLayer, int? channelsToProcess);
+        IImagePyramidCreator CreatePyramidFromLargeImage(LargeImageLayer layer);
+        ITileImageProvider GetTileImageProvider(Guid layerGuid);
+        /// <summary>The layer's pyramid folder.</summary>
+        string GetPyramidLocation(ImagePyramidLayer layer);
     }
 
     /// <summary>The host's histograms, one per channel.</summary>

@@ -124,7 +124,7 @@ namespace Rendario.Applications.Perseus.Project
             layer.ParentGuid = parent?.Guid ?? Guid.Empty;
             if (layer is Layer projectLayer)
                 projectLayer.Project = this;
-            if (layer is LayerGroup group)
+            if (layer is ILayerGroup group)
             {
                 group.Layers.CollectionChanged += OnGroupLayersChanged;
                 foreach (var child in group.Layers)
@@ -136,7 +136,7 @@ namespace Rendario.Applications.Perseus.Project
         {
             if (layer is Layer projectLayer)
                 projectLayer.Project = null;
-            if (layer is LayerGroup group)
+            if (layer is ILayerGroup group)
             {
                 group.Layers.CollectionChanged -= OnGroupLayersChanged;
                 foreach (var child in group.Layers)
@@ -145,7 +145,29 @@ namespace Rendario.Applications.Perseus.Project
         }
 
         private void OnGroupLayersChanged(object sender, NotifyCollectionChangedEventArgs e) =>
-            OnLayersChanged(AllLayers<LayerGroup>().First(g => g.Layers == sender), e);
+            OnLayersChanged(AllLayers<ILayerGroup>().First(g => g.Layers == sender), e);
+
+        /// <summary>The group new layers go to: the one the host made current, else the first root group.</summary>
+        public LayerGroup CurrentLayerGroup { get; set; }
+
+        public ILayerGroup GetCurrentLayerGroup() => CurrentLayerGroup ?? LayerGroups.FirstOrDefault();
+
+        /// <summary>Every layer of type T; hidden ones (HiddenInTreeview) only when includeHidden.</summary>
+        public IEnumerable<T> AllLayers<T>(bool includeHidden) => AllLayers<T>().Where(l => includeHidden || !(l is ILayer layer && layer.HiddenInTreeview));
+
+        /// <summary>name, or "name (2)" and on, so that no layer beside it in the group but ignoredLayer has it; ignoreCase for names that become file names.</summary>
+        public string GetUniqueLayerName(ILayerGroup targetGroup, string name, bool ignoreCase, ILayer ignoredLayer)
+        {
+            var siblings = targetGroup != null ? targetGroup.Layers.ToList() : LayerGroups.Cast<ILayer>().ToList();
+            var comparison = ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+            var unique = name;
+            for (int n = 2; siblings.Any(s => s != ignoredLayer && string.Equals(s.DisplayName, unique, comparison)); n++)
+                unique = string.Format("{0} ({1})", name, n);
+            return unique;
+        }
+
+        public void AssignUniqueLayerName(ILayerGroup targetGroup, ILayer layer, bool ignoreCase) =>
+            layer.DisplayName = GetUniqueLayerName(targetGroup, layer.DisplayName, ignoreCase, layer);
     }
 
     public class LayerAddedEventArgs : EventArgs

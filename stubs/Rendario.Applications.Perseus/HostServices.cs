@@ -86,6 +86,34 @@ namespace Rendario.Applications.Perseus
             // OK is the default button of every preset used here.
             return MessageDialog.Result.Ok;
         }
+
+        public void ShowUnexpectedError(string message, Exception exception, bool offerBugReport) => ShowUnexpectedError(message, exception);
+
+        /// <summary>The titles of the waiting dialogs now open.</summary>
+        public ConcurrentDictionary<object, string> Waiting { get; } = new ConcurrentDictionary<object, string>();
+
+        /// <summary>Every waiting dialog shown, by title.</summary>
+        public ConcurrentQueue<string> WaitingShown { get; } = new ConcurrentQueue<string>();
+
+        public IDisposable ShowWaitingDialog(string title, string message)
+        {
+            var dialog = new WaitingDialog(this);
+            Waiting[dialog] = title;
+            WaitingShown.Enqueue(title);
+            return dialog;
+        }
+
+        private class WaitingDialog : IDisposable
+        {
+            private readonly DialogService owner;
+
+            public WaitingDialog(DialogService owner)
+            {
+                this.owner = owner;
+            }
+
+            public void Dispose() => owner.Waiting.TryRemove(this, out _);
+        }
     }
 
     /// <summary>Keeps the tile layers under registration and their stitching data under the tiles folder.</summary>

@@ -118,5 +118,40 @@ namespace Rendario.Applications.Perseus
                 AcquiredSpace = tiles.Count(t => t.Acquired) * images * bytesPerImage * channels;
             }
         }
+
+        public IImagePyramidCreator CreatePyramidFromLargeImage(LargeImageLayer layer) =>
+            new LargeImagePyramidCreator(layer, GetPyramidFolder(layer.Guid));
+
+        /// <summary>A multi-channel provider for a pyramid folder laid out by time frame, plane and channel; else the first channel's.</summary>
+        public ITileImageProvider GetTileImageProvider(Guid layerGuid)
+        {
+            var folder = GetPyramidFolder(layerGuid);
+            if (MultiChannelTileImageProvider.Holds(folder))
+                return new MultiChannelTileImageProvider(folder);
+            return new PerseusTileImageProvider(Path.Combine(folder, ImagePyramid.ChannelFolderName(0)), Get(layerGuid).TileSize,
+                ImagePyramid.DefaultTilePathTemplate, null, true);
+        }
+
+        public string GetPyramidLocation(ImagePyramidLayer layer) => GetPyramidFolder(layer.Guid);
+
+        /// <summary>Writes the layer's loaded image into the pyramid's first channel as PNG.</summary>
+        private class LargeImagePyramidCreator : BackgroundProcess, IImagePyramidCreator
+        {
+            private readonly LargeImageLayer layer;
+            private readonly string pyramidFolder;
+
+            public LargeImagePyramidCreator(LargeImageLayer layer, string pyramidFolder)
+            {
+                this.layer = layer;
+                this.pyramidFolder = pyramidFolder;
+            }
+
+            protected override void DoWork()
+            {
+                var folder = Path.Combine(pyramidFolder, ImagePyramid.ChannelFolderName(0));
+                Directory.CreateDirectory(folder);
+                layer.ImageContent.Save(Path.Combine(folder, "0.png"), System.Drawing.Imaging.ImageFormat.Png);
+            }
+        }
     }
 }

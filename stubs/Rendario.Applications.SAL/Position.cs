@@ -9,5 +9,7 @@ namespace Rendario.Applications.SAL
         public Length Y { get; set; }
         public Length? Z { get; set; }
         public Angle? R { get; set; }
+
+        public Position Copy() => this;
     }
 }

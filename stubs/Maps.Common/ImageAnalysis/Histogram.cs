@@ -21,6 +21,33 @@ namespace Maps.Common.ImageAnalysis
         {
             Bins[Math.Min(Math.Max(value, 0), Bins.Length - 1)]++;
         }
+
+        /// <summary>The largest intensity the image's pixels can have.</summary>
+        public ushort MaxPixelIntensity { get; set; }
+
+        /// <summary>Bins for every 16-bit value up to maxValue.</summary>
+        public static Histogram Create16Bit(ushort maxValue) => new Histogram(maxValue) { MaxPixelIntensity = maxValue };
+
+        /// <summary>Bins for every 8-bit value up to maxValue.</summary>
+        public static Histogram Create8Bit(byte maxValue) => new Histogram(maxValue) { MaxPixelIntensity = maxValue };
+    }
+
+    /// <summary>Adds the pixels of image buffers to a histogram.</summary>
+    public class ImageHistogramCalculator
+    {
+        private IHistogram histogram;
+
+        public void Initialize(IHistogram histogram)
+        {
+            this.histogram = histogram;
+        }
+
+        public void AddBitmapBuffer(Maps.Common.Utils.ImageBuffer buffer)
+        {
+            for (int y = 0; y < buffer.Height; y++)
+                for (int x = 0; x < buffer.Width; x++)
+                    histogram.Add(buffer.GetIntensity(x, y));
+        }
     }
 
     public class ImagePyramidHistogramCalculator : BackgroundProcess

@@ -9,6 +9,7 @@ using HostLayer = Rendario.Applications.Perseus.Project.ILayer;
 using ILayer = Maps.Plugins.Interfaces.ILayer;
 using ILayerGroup = Maps.Plugins.Interfaces.ILayerGroup;
 using IMultiChannelVisibleLayer = Maps.Plugins.Interfaces.IMultiChannelVisibleLayer;
+using IVisibleLayer = Maps.Plugins.Interfaces.IVisibleLayer;
 
 namespace Maps.Plugins.Data.Layers.Adapters
 {
@@ -34,6 +35,30 @@ namespace Maps.Plugins.Data.Layers.Adapters
         }
 
         public bool Visible => ((VisibleLayer)Layer).Visible;
+
+        /// <summary>An image's or annotation's centre, a tile layer's origin.</summary>
+        public StagePosition StagePosition =>
+            Layer is ImagePyramidLayer image ? image.StagePosition.ToPluginType()
+            : Layer is AnnotationLayer annotation ? annotation.StagePosition.ToPluginType()
+            : Layer is TileLayer tileLayer ? tileLayer.Origin.ToPluginType() : default(StagePosition);
+
+        /// <summary>An image's field width, an annotation's width, a tile grid's width.</summary>
+        public Length Width =>
+            Layer is ImagePyramidLayer image ? image.HorizontalFieldWidth.ToPluginType()
+            : Layer is AnnotationLayer annotation ? annotation.Size.Width.ToPluginType()
+            : Layer is TileLayer tileLayer ? ((tileLayer.TileHfw - tileLayer.OverlapHorizontal) * tileLayer.Columns + tileLayer.OverlapHorizontal).ToPluginType() : default(Length);
+
+        public Length Height =>
+            Layer is ImagePyramidLayer image ? image.VerticalFieldWidth.ToPluginType()
+            : Layer is AnnotationLayer annotation ? annotation.Size.Height.ToPluginType()
+            : Layer is TileLayer tileLayer ? ((tileLayer.TileVfw - tileLayer.OverlapVertical) * tileLayer.Rows + tileLayer.OverlapVertical).ToPluginType() : default(Length);
+
+        public Angle LayerRotation =>
+            Layer is ImagePyramidLayer image ? image.LayerRotation.ToPluginType()
+            : Layer is AnnotationLayer annotation ? annotation.LayerRotation.ToPluginType()
+            : Layer is TileLayer tileLayer ? tileLayer.LayerRotation.ToPluginType() : default(Angle);
+
+        public System.Windows.Media.Matrix AggregatedTransform => ((VisibleLayer)Layer).AggregatedTransform;
     }
 
     public class GroupLayerAdapter : VisibleLayerAdapter, ILayerGroup
@@ -92,5 +117,12 @@ namespace Maps.Plugins.Data.Layers.Adapters
         public Length HorizontalOverlap => TileLayer.OverlapHorizontal.ToPluginType();
         public Length VerticalOverlap => TileLayer.OverlapVertical.ToPluginType();
         public Angle ScanRotation => TileLayer.LayerRotation.ToPluginType();
+
+        public int Planes => TileLayer.Planes;
+
+        /// <summary>A further adapter of a tile layer of the project.</summary>
+        public TileLayerAdapter(TileLayer layer, PerseusProject project) : this(layer)
+        {
+        }
     }
 }

@@ -8,5 +8,8 @@ namespace Maps.Plugins.Interfaces.Services.DialogService
     {
         void ShowUnexpectedError(string message, Exception exception);
         MessageDialog.Result ShowMessage(string title, string message, MessageDialog.ButtonPreset buttons, MessageDialog.DialogIcon icon);
+        void ShowUnexpectedError(string message, Exception exception, bool offerBugReport);
+        /// <summary>A dialog shown until the returned object is disposed.</summary>
+        IDisposable ShowWaitingDialog(string title, string message);
     }
 }
