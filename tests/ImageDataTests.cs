@@ -1,0 +1,297 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using Maps.Common.ImageAnalysis;
+using Maps.Common.Pyramid;
+using Maps.Plugins.Data;
+using Maps.Plugins.Data.Layers.Adapters;
+using Maps.Plugins.Interfaces;
+using Maps.Plugins.Interfaces.Services;
+using Rendario.Applications.Perseus;
+using Rendario.Applications.Perseus.Base.Interfaces;
+using Rendario.Applications.Perseus.Project;
+using Xunit;
+using BaseTypes = Rendario.Applications.Perseus.Base.Types;
+using IHistogramService = Maps.Plugins.Interfaces.IHistogramService;
+using Length = Rendario.Common.Quantities.Length;
+using Sal = Rendario.Applications.SAL;
+
+namespace Maps.Plugins.Services.Tests
+{
+    public class ImageDataTests
+    {
+        private readonly PerseusApplication app = new PerseusApplication(Host.NewFolder());
+        private readonly ServiceLocator.ServiceLocator locator;
+        private readonly PerseusProject project;
+        private readonly LayerGroup group = new LayerGroup { DisplayName = "G" };
+        private readonly TileLayer tiles = new TileLayer("Tiles") { Columns = 2, Rows = 2, TimeFrames = 2, DisplayPlane = 1 };
+
+        public ImageDataTests()
+        {
+            locator = Host.Start(app);
+            project = app.ProjectService.OpenProject(Host.NewFolder());
+            project.LayerGroups.Add(group);
+            group.Layers.Add(tiles);
+        }
+
+        private T Get<T>() => locator.GetService<T>();
+
+        private IImageDataService Data => Get<IImageDataService>();
+
+        private static BaseTypes.Length Um(double micrometers) => new BaseTypes.Length(micrometers, BaseTypes.Length.LengthUnit.Micrometers);
+
+        /// <summary>A PNG of the given size, filled, then drawn on.</summary>
+        private static string Png(int width, int height, Color fill, Action<Graphics> draw = null)
+        {
+            var path = Path.Combine(Host.NewFolder(), "image.png");
+            using (var bitmap = new Bitmap(width, height, PixelFormat.Format24bppRgb))
+            {
+                using (var graphics = Graphics.FromImage(bitmap))
+                {
+                    graphics.Clear(fill);
+                    draw?.Invoke(graphics);
+                }
+                bitmap.Save(path, ImageFormat.Png);
+            }
+            return path;
+        }
+
+        private static Color Pixel(string path, int x, int y)
+        {
+            using (var bitmap = new Bitmap(path))
+                return bitmap.GetPixel(x, y);
+        }
+
+        [Fact]
+        public void TileFilenames_SplitBackIntoTheirParts()
+        {
+            var name = Data.GetTileFilename(1, 2, 3, 1, 0, "Group.info.DAPI", ".tif");
+            Data.SplitTileFilename(name, out var raw, out var info, out var extension);
+            Assert.Equal(("Tile_001-002-000003_1-000", "Group.info.DAPI", ".tif"), (raw, info, extension));
+            Data.SplitTileFilename(Get<IImageNameGenerator>().GetTileFilename(1, 2, 3, 1, 0, ".tif"), out raw, out info, out extension);
+            Assert.Equal(("Tile_001-002-000003_1-000", null, ".tif"), (raw, info, extension));
+        }
+
+        [Fact]
+        public void TileProgressAndRawImages_AreRecordedOnTheTile()
+        {
+            var finished = new List<string>();
+            Data.TileAcquisitionFinished += (s, e) => finished.Add(e.Row + "," + e.Column);
+            Data.TileStarted(tiles.Guid, 1, 0);
+            Assert.True(tiles.Tiles[0, 1].InProgress);
+            Data.TileFinished(tiles.Guid, 1, 0);
+            Assert.False(tiles.Tiles[0, 1].InProgress);
+            Assert.Equal(new[] { "1,0" }, finished);
+
+            var source = Png(4, 4, Color.Red);
+            Data.AddRawImage(source, tiles.Guid, 1, 0, 2, 0, 1, true);
+            Data.AddRawImage(source, tiles.Guid, 1, 0, 2, 0, 1, false);
+            var stored = Path.Combine(tiles.GetRawDataLocation(project.FileSystemLocation), "Tile_001-000-000002_0-001.png");
+            Assert.True(File.Exists(stored));
+            Assert.False(File.Exists(source));
+
+            Assert.Throws<LayerNotFoundException>(() => Data.TileStarted(group.Guid, 0, 0));
+            Assert.Throws<TileNotFoundException>(() => Data.TileFinished(tiles.Guid, 0, 2));
+            Assert.Throws<TileNotFoundException>(() => Data.AddRawImage(stored, tiles.Guid, -1, 0, 0, 0, 0, true));
+            tiles.Tiles[1, 1] = null;
+            Assert.Throws<TileNotFoundException>(() => Data.TileStarted(tiles.Guid, 1, 1));
+        }
+
+        [Fact]
+        public void TileImages_AreFoundOnlyWhenRecordedAndOnDisk()
+        {
+            var tile = tiles.Tiles[1, 0];
+            Assert.False(Data.HasTileImage(tiles.Guid, 0, 1, 1, 0, 1));
+            Assert.Null(Data.GetTileImageStream(tiles.Guid, 0, 1, 1, 0, 1));
+            tile.SetImageFilename(0, 1, 1, "t.png");
+            Assert.True(Data.HasTileImage(new TileAdapter(tile), 1, 0, 1));
+            Assert.Null(Data.GetTileImageStream(tiles.Guid, 0, 1, 1, 0, 1));
+
+            var path = Data.GetTileFilePath(tiles.Guid, 0, 1, 0);
+            Assert.Equal(tiles.GetFullTileName(project.FileSystemLocation, "t.png"), path);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, "pixels");
+            using (var stream = Data.GetTileImageStream(tiles.Guid, 0, 1, 1, 0, 1))
+                Assert.Equal("pixels", new StreamReader(stream).ReadToEnd());
+            Assert.Throws<TileNotFoundException>(() => Data.HasTileImage(tiles.Guid, 2, 0, 1, 0, 1));
+            Assert.Throws<LayerNotFoundException>(() => Data.GetTileFilePath(group.Guid, 0, 0, 0));
+        }
+
+        [Fact]
+        public void Snapshots_AreMovedIntoTheProjectWithTheirPyramidAndHistogram()
+        {
+            var source = Png(40, 30, Color.FromArgb(200, 200, 200));
+            var bounds = Data.AddSnapshotToProject(source, new ImageGroupDescriptor("Cam"), new BaseTypes.Position(Um(10), Um(20)), Um(100));
+            var second = Data.AddSnapshotToProject(Png(40, 30, Color.Black), "Cam", new BaseTypes.Position(Um(0), Um(0)), Um(100), null, true);
+
+            var layers = group.Layers.OfType<ImagePyramidLayer>().ToList();
+            Assert.Equal(new[] { "Cam Snapshot (2)", "Tiles", "Cam Snapshot" }, group.Layers.Select(l => l.DisplayName));
+            Assert.False(File.Exists(source));
+            Assert.Equal(75e-6, bounds.Height.Meters, 12);
+            Assert.Equal(20e-6, bounds.Center.Y.Value.Meters, 12);
+            var snapshot = layers.Single(l => l.DisplayName == "Cam Snapshot");
+            Assert.True(File.Exists(Data.GetImagePath(snapshot.Guid)));
+            Assert.Null(Data.GetImagePath(tiles.Guid));
+            var histogram = (Histogram)app.HistogramManager.GetOrCreateHistogram(snapshot.ChannelDefinitions[0].Guid);
+            Assert.Equal(1200, histogram.Bins[200]);
+
+            Data.AddPreviewTileToProject(Png(8, 8, Color.White), Adapters.CreateAdapter(tiles), new BaseTypes.Position(Um(0), Um(0)), Um(10));
+            Assert.Single(tiles.PreviewTileLayer.Layers);
+            Assert.Throws<FileNotFoundException>(() => Data.AddSnapshotToProject("missing.png", "Cam", new BaseTypes.Position(Um(0), Um(0)), Um(10)));
+        }
+
+        [Fact]
+        public void NavigationImages_TakeTheSavedAlignment()
+        {
+            var aligned = new ImagePyramidLayer("Nav", false);
+            group.Layers.Add(aligned);
+            aligned.TransformHistory.Add(new TransformData { OffsetX = 5 });
+            Assert.False(Data.NavigationImageAlignmentExists());
+            Data.SaveNavigationImageAlignment(Adapters.CreateAdapter(aligned));
+            aligned.TransformHistory.Clear();
+            Assert.True(Data.NavigationImageAlignmentExists());
+
+            Data.AddNavigationImageToProject(Png(20, 10, Color.Blue), "Overview", new BaseTypes.Position(Um(1), Um(2)), Um(200), Um(100));
+            var navigation = group.Layers.OfType<LargeImageLayer>().Single();
+            Assert.Equal(("Overview", LargeImageLayer.ImageSource.CameraSnapshot, true), (navigation.DisplayName, navigation.Source, navigation.IsAligned));
+            Assert.Equal(5, navigation.TransformHistory.Single().OffsetX);
+            Assert.Equal(Color.Blue.ToArgb(), Data.GetPyramidForLayer(navigation.Guid).ReadImage(new Rectangle(0, 0, 20, 10)).GetPixel(19, 9).ToArgb());
+
+            Data.ClearNavigationImageAlignment();
+            Assert.False(Data.NavigationImageAlignmentExists());
+            Data.AddNavigationImageToProject(Png(20, 10, Color.Blue), "Overview");
+            var unaligned = group.Layers.OfType<LargeImageLayer>().Last();
+            Assert.Equal(("Overview (2)", false), (unaligned.DisplayName, unaligned.IsAligned));
+            Assert.Empty(unaligned.TransformHistory);
+        }
+
+        [Fact]
+        public void Pyramids_AreDrawnToFilesAndSplitByChannel()
+        {
+            var image = new ImagePyramidLayer("Multi", false);
+            group.Layers.Add(image);
+            var pyramid = app.ImagePyramidManager.GetPyramidLocation(image);
+            foreach (var (folder, color) in new[] { ("T000-Z000-CH0", Color.Red), ("T002-Z001-CH1", Color.Lime) })
+            {
+                Directory.CreateDirectory(Path.Combine(pyramid, folder, "data"));
+                File.Move(Png(6, 4, color), Path.Combine(pyramid, folder, "data", "0.png"));
+            }
+
+            var channel = Data.CreateSingleChannelPyramid(Adapters.CreateAdapter(image), 1, 1, 2, new PerseusBitmapCache());
+            Assert.Equal(new Size(6, 4), channel.ImageSize);
+            Assert.Equal(Color.Lime.ToArgb(), channel.ReadImage(new Rectangle(2, 1, 3, 2)).GetPixel(2, 1).ToArgb());
+            var file = Path.Combine(Host.NewFolder(), "out.png");
+            Data.DrawPyramidToFile(image.Guid, file, null, ImageFormat.Bmp);
+            Assert.Equal("BM", File.ReadAllText(file).Substring(0, 2));
+            Assert.Equal(Color.Red.ToArgb(), Pixel(file, 5, 3).ToArgb());
+
+            Data.AddSnapshotToProject(Png(4, 4, Color.Red), "S", new BaseTypes.Position(Um(0), Um(0)), Um(10));
+            var single = Adapters.CreateAdapter(group.Layers.OfType<ImagePyramidLayer>().Last());
+            Assert.Throws<ArgumentException>(() => Data.CreateSingleChannelPyramid(single, 0, 0, 0, null));
+        }
+
+        /// <summary>Two views of one textured scene, the second 30 pixels right and 20 down of the first.</summary>
+        private static (string, string) ShiftedViews()
+        {
+            var random = new Random(1);
+            var scene = Png(300, 300, Color.Black, g =>
+            {
+                for (int i = 0; i < 150; i++)
+                    g.FillEllipse(new SolidBrush(Color.FromArgb(random.Next(256), random.Next(256), random.Next(256))), random.Next(290), random.Next(290), 4 + random.Next(25), 4 + random.Next(25));
+            });
+            using (var bitmap = new Bitmap(scene))
+            {
+                var first = Path.Combine(Host.NewFolder(), "first.png");
+                var second = Path.Combine(Host.NewFolder(), "second.png");
+                bitmap.Clone(new Rectangle(0, 0, 220, 220), bitmap.PixelFormat).Save(first, ImageFormat.Png);
+                bitmap.Clone(new Rectangle(30, 20, 220, 220), bitmap.PixelFormat).Save(second, ImageFormat.Png);
+                return (first, second);
+            }
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task FeatureMatching_FindsTheShiftAndItsStagePosition()
+        {
+            var processing = Get<IImageProcessingService>();
+            var (first, second) = ShiftedViews();
+            var offset = await processing.MatchImageOffsetAsync(first, second);
+            Assert.True(offset.Item2);
+            Assert.Equal((30, 20, 0), ((int)Math.Round(offset.Item1.XOffset), (int)Math.Round(offset.Item1.YOffset), (int)Math.Round(offset.Item1.ROffset)));
+
+            var result = await processing.MatchImageAsync(new MatchImageParameters
+            {
+                FirstImageFile = first, SecondImageFile = second, PixelSize = Um(2), PatternWidth = 220, PatternHeight = 220,
+                SecondImageStagePosition = new BaseTypes.Position(Um(1000), Um(0)), SecondImageRotation = new BaseTypes.Angle(0)
+            });
+            Assert.True(result.Passed);
+            Assert.InRange(result.FoundLocation.Position.X.Value.Micrometers, 938.5, 941.5);
+            Assert.InRange(result.FoundLocation.Position.Y.Value.Micrometers, 38.5, 41.5);
+            Assert.Equal(440, result.FoundLocation.Width.Micrometers, 6);
+
+            var blank = Png(50, 50, Color.Gray);
+            var failed = await processing.MatchImageOffsetAsync(blank, Png(50, 50, Color.Gray));
+            Assert.Equal((null, false), (failed.Item1, failed.Item2));
+            Assert.False((await processing.MatchImageAsync(new MatchImageParameters { FirstImageFile = blank, SecondImageFile = blank })).Passed);
+        }
+
+        [Fact]
+        public void ImageFiles_AreRotatedAndFocusStacksMerged()
+        {
+            var processing = Get<IImageProcessingService>();
+            var turned = Png(40, 20, Color.Black, g => g.FillRectangle(Brushes.White, 0, 0, 20, 20));
+            processing.RotateImage(turned, new BaseTypes.Angle(180));
+            Assert.Equal((Color.Black.ToArgb(), Color.White.ToArgb()), (Pixel(turned, 5, 10).ToArgb(), Pixel(turned, 35, 10).ToArgb()));
+            processing.RotateImageAndKeepData(turned, new BaseTypes.Angle(90));
+            using (var bitmap = new Bitmap(turned))
+                Assert.Equal(new Size(20, 40), bitmap.Size);
+
+            Action<Graphics> stripes = g => { for (int x = 0; x < 80; x += 4) g.FillRectangle(Brushes.White, x, 0, 2, 40); };
+            var sharpLeft = Png(80, 40, Color.Black, g => { stripes(g); g.FillRectangle(Brushes.Gray, 40, 0, 40, 40); });
+            var sharpRight = Png(80, 40, Color.Black, g => { stripes(g); g.FillRectangle(Brushes.Gray, 0, 0, 40, 40); });
+            var merged = Path.Combine(Host.NewFolder(), "merged.png");
+            processing.MergeFocusStack(new List<string> { sharpLeft, sharpRight }, merged);
+            Assert.Equal(new[] { 255, 255, 0, 0 }, new[] { 8, 48, 10, 50 }.Select(x => (int)Pixel(merged, x, 20).R));
+        }
+
+        [Fact]
+        public void Histograms_AreSizedByBitDepthAndKeepTheirMaximum()
+        {
+            var histograms = Get<IHistogramService>();
+            Assert.Equal(256, ((Histogram)histograms.CreateEmpty8BitHistogram()).Bins.Length);
+            Assert.Equal(65536, ((Histogram)histograms.CreateEmpty16BitHistogram()).Bins.Length);
+            var channel = Guid.NewGuid();
+            histograms.SetMaxPixelIntensity(channel, 4095);
+            Assert.Equal(4095, app.HistogramManager.GetOrCreateHistogram(channel).MaxPixelIntensity);
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task GridSquares_AreKeptBesideTheirTileLayerAndMaskIt()
+        {
+            var grids = Get<IGridDetectionService>();
+            tiles.TileHfw = tiles.TileVfw = new Length(1e-3);
+            tiles.Origin = new Sal.Position { X = new Length(0), Y = new Length(0) };
+            var changes = 0;
+            grids.GridTileLayersChanged += (s, e) => changes++;
+            Assert.False(grids.IsLayerWithDetectedSquares(tiles.Guid));
+            Assert.Equal(5, grids.ClearSquaresDetected(tiles.Guid, null, 5));
+
+            var square = new FovRectangle(new DataTypes.StagePosition(new DataTypes.Length(-0.5e-3), new DataTypes.Length(0.5e-3), null, null),
+                new DataTypes.Length(0.4e-3), new DataTypes.Length(0.4e-3), new DataTypes.Angle(0));
+            grids.AddSquaresDetectedOnLayer(tiles.Guid, new[] { square });
+            Assert.True(grids.IsLayerWithDetectedSquares(tiles.Guid));
+            Assert.Equal(new[] { tiles.Guid }, grids.GetGridTileLayers().Select(l => l.Guid));
+            Assert.Single(tiles.Layers.OfType<GridSquaresLayer>().Single().Layers);
+
+            var tileLayer = Adapters.CreateAdapter(tiles);
+            await grids.ApplyGridMaskAsync(tileLayer, tileLayer);
+            Assert.Equal(new[] { true, false, true, true }, tiles.Tiles.Cast<TileData>().Select(t => t == null));
+            Assert.Empty(app.DialogService.Waiting);
+            await grids.ApplyGridMaskAsync(tileLayer, null);
+            Assert.DoesNotContain(null, tiles.Tiles.Cast<TileData>());
+            Assert.Equal(1, changes);
+        }
+    }
+}
