@@ -13,6 +13,7 @@ using System.Threading;
 using EventArgs = System.EventArgs;
 using ILayer = Rendario.Applications.Perseus.Project.ILayer;
 using ILayerGroup = Rendario.Applications.Perseus.Project.ILayerGroup;
+using IMultiChannelVisibleLayer = Rendario.Applications.Perseus.Project.IMultiChannelVisibleLayer;
 
 namespace Maps.Plugins.Services
 {

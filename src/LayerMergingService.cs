@@ -10,6 +10,7 @@ using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService;
 using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
 using Maps.Common.Services;
+using Maps.Common.ImageAnalysis;
 using Maps.Plugins.Data;
 using Maps.Plugins.Interfaces.Services.DialogService;
 using ILayer = Maps.Plugins.Interfaces.ILayer;
@@ -49,7 +50,7 @@ namespace Maps.Plugins.Services
             if (!CanMergeLayers(layersToMerge, out var reason))
             {
                 dialogService.ShowMessage("Unable to Merge", "Passed layers are not able to be merged.\n" + reason,
-                    MessageDialog.ButtonPreset.OK, MessageDialog.DialogIcon.Error);
+                    MessageDialog.ButtonPreset.Ok, MessageDialog.DialogIcon.Error);
                 return;
             }
 
@@ -102,7 +103,7 @@ namespace Maps.Plugins.Services
             catch (Exception ex)
             {
                 Log.Error("Failed to merge requested layers", ex);
-                dialogService.ShowMessage("Error", "Failed to merge requested layers. See logs for details.", MessageDialog.ButtonPreset.OK, MessageDialog.DialogIcon.Failed);
+                dialogService.ShowMessage("Error", "Failed to merge requested layers. See logs for details.", MessageDialog.ButtonPreset.Ok, MessageDialog.DialogIcon.Failed);
                 return;
             }
         }

@@ -7,6 +7,7 @@ using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Data;
 using ILayer = Maps.Plugins.Interfaces.ILayer;
+using ILayerGroup = Maps.Plugins.Interfaces.ILayerGroup;
 
 namespace Maps.Plugins.Services
 {
@@ -86,7 +87,7 @@ namespace Maps.Plugins.Services
             CheckAvailability();
             // Layer selection never appends, so selecting a layer always replaces the previous
             // layer selection.
-            SelectionServiceHandler.Select(Adapters.CreateAdapter(layer), false);
+            SelectionServiceHandler.Select(Adapters.GetLayerForAdapter(layer), false);
         }
 
         /// <summary>
@@ -96,13 +97,13 @@ namespace Maps.Plugins.Services
         public ILayerGroup SelectParentLayer(ILayer layer)
         {
             CheckAvailability();
-            return Adapters.CreateAdapter(SelectionServiceHandler.SelectParent(Adapters.CreateAdapter(layer)));
+            return Adapters.CreateAdapter(SelectionServiceHandler.SelectParent(Adapters.GetLayerForAdapter(layer)));
         }
 
         public void SelectTile(ITile tile, bool append)
         {
             CheckAvailability();
-            SelectionServiceHandler.Select(Adapters.CreateAdapter(tile), append);
+            SelectionServiceHandler.Select(Adapters.GetTileForAdapter(tile), append);
         }
 
         /// <summary>
@@ -115,7 +116,7 @@ namespace Maps.Plugins.Services
             List<TileData> tileData = new List<TileData>();
             foreach (ITile t in tiles)
             {
-                tileData.Add(Adapters.CreateAdapter(t));
+                tileData.Add(Adapters.GetTileForAdapter(t));
             }
             // With append false the host replaces the current tile selection; with true it adds to
             // it.

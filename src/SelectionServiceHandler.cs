@@ -6,6 +6,7 @@ using Maps.Plugins.Interfaces.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using TileLayerResizedEventArgs = Rendario.Applications.Perseus.Project.TileLayerResizedEventArgs;
 
 namespace Maps.Plugins.Services
 {

@@ -6,6 +6,7 @@ using Maps.Common.Services.Logging;
 using Maps.Licensing;
 using Maps.Licensing.Interfaces;
 using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Interfaces.Services.AnalyticsService;
 using Maps.Plugins.Interfaces.Services.AutoUpdateService;
 using Maps.Plugins.Interfaces.Services.BugreportService;
 using Maps.Plugins.Interfaces.Services.DialogService;
@@ -79,6 +80,13 @@ namespace Maps.Plugins.Services
             locator.RegisterService<IJobTaskService>(jobTasks);
             locator.RegisterService<IJobTaskServiceHandler>(jobTasks);
             locator.RegisterService<IInfoService>(Once(() => new InfoService(locator.GetService<IProjectService>(), locator.GetService<ILayersManagerService>())));
+
+            locator.RegisterService<ISelectionServiceHandler>(Once(() => Initialized(new SelectionServiceHandler(), s => s.Initialize(application.ProjectWatcher))));
+            locator.RegisterService<ISelectionService>(Once(() => Initialized(new SelectionService(), s => s.Initialize())));
+            locator.RegisterService<ILayerMergingService>(Once(() => new LayerMergingService()));
+            locator.RegisterService<ILayerExporterFactory>(Once(() => new LayerExporterFactory()));
+            locator.RegisterService<ILayerExportService>(Once(() => new LayerExportService(locator.GetService<ILayerExporterFactory>())));
+            locator.RegisterService<IAnalyticsService>(Once(() => new AnalyticsService.AnalyticsService()));
 
             // The project log follows the host's current project.
             application.ProjectWatcher.ProjectChanged += (sender, e) =>

@@ -44,6 +44,12 @@ namespace Maps.Plugins.Data
 
         public static PerseusProject GetProjectFromAdapter(IProject project) => (project as ProjectAdapter)?.Project;
 
+        public static ITile CreateAdapter(TileData tile) =>
+            tile == null ? null : (ITile)adapters.GetValue(tile, t => new TileAdapter((TileData)t));
+
+        /// <summary>The host tile behind an adapter, or null for anything that is no adapter.</summary>
+        public static TileData GetTileForAdapter(ITile tile) => (tile as TileAdapter)?.TileData;
+
         private static object NewAdapter(object layer)
         {
             switch (layer)
@@ -61,5 +67,9 @@ namespace Maps.Plugins.Data
     public static class AdapterExtensions
     {
         public static TileLayer GetTileLayerForAdapter(this ITileLayer layer) => Adapters.GetTileLayerForAdapter(layer);
+        public static HostLayer GetLayerForAdapter(this ILayer layer) => Adapters.GetLayerForAdapter(layer);
+        public static PerseusProject GetProjectFromAdapter(this IProject project) => Adapters.GetProjectFromAdapter(project);
+        public static IProject CreateAdapter(this PerseusProject project) => Adapters.CreateAdapter(project);
+        public static ITileLayer CreateAdapter(this TileLayer tileLayer) => Adapters.CreateAdapter(tileLayer);
     }
 }

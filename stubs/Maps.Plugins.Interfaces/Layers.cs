@@ -9,6 +9,8 @@ namespace Maps.Plugins.Interfaces
     {
         /// <summary>The layer's metadata folder, relative to the project folder.</summary>
         string MetaDataLocation { get; }
+        /// <summary>The plug-in that owns the layer; empty for a layer no plug-in owns.</summary>
+        Guid PluginGuid { get; }
     }
 
     public interface ILayer : ILayerPluginInfo
@@ -35,6 +37,10 @@ namespace Maps.Plugins.Interfaces
     {
         /// <summary>The layer's image data folder, relative to the project folder.</summary>
         string ProjectFileSystemPath { get; }
+        int WidthInPixels { get; }
+        int HeightInPixels { get; }
+        int NumPlanes { get; }
+        int NumTimeFrames { get; }
     }
 
     public interface IAnnotationLayer : IVisibleLayer
@@ -58,6 +64,7 @@ namespace Maps.Plugins.Interfaces
     {
         int Row { get; }
         int Column { get; }
+        bool IsDestroyed { get; }
     }
 
     public interface IProject
@@ -89,6 +96,10 @@ namespace Maps.Plugins.Interfaces
     public interface ITileLayerManager
     {
         Guid PluginGuid { get; }
+        bool CanServe(ITileLayer tileLayer);
+        bool CanBeExported(ITileLayer tileLayer);
+        /// <summary>Told of a tile layer exported to another project, with its clone there.</summary>
+        void OnExportLayer(ITileLayer sourceLayer, ITileLayer exportedLayer, Services.IConfigurationProvider configurationProvider);
     }
 
     /// <summary>A plug-in told about the image layers made for it.</summary>

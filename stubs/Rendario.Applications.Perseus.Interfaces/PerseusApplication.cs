@@ -56,6 +56,7 @@ namespace Rendario.Applications.Perseus
         public ImagePyramidManager ImagePyramidManager { get; }
         public HistogramManager HistogramManager { get; } = new HistogramManager();
         public TileLayerService TileLayerService { get; }
+        public DialogFactoryService DialogFactoryService { get; } = new DialogFactoryService();
 
         IProjectWatcher IPerseusApplication.ProjectWatcher => ProjectWatcher;
         IPluginContainer IPerseusApplication.PluginContainer => PluginContainer;
@@ -71,6 +72,7 @@ namespace Rendario.Applications.Perseus
             locator.RegisterService<IImagePyramidManager>(() => ImagePyramidManager);
             locator.RegisterService<IHistogramService>(() => HistogramManager);
             locator.RegisterService<ITileLayerService>(() => TileLayerService);
+            locator.RegisterService<Maps.Plugins.Interfaces.Services.DialogFactoryService.IDialogFactoryService>(() => DialogFactoryService);
         }
     }
 }

@@ -108,6 +108,10 @@ namespace Rendario.Applications.Perseus.Interfaces
         void SuspendEventsForLayer(ILayer layer);
         void ReleaseEventsForLayer(ILayer layer);
         void SignalLayerMoved(ILayerGroup oldParent, ILayer layer);
+        /// <summary>Raised before the current project changes.</summary>
+        event EventHandler ProjectChanging;
+        event EventHandler<SelectedItemChangedEventArgs> LayerTreeSelectedItemChanged;
+        event EventHandler<GroupRemovedEventArgs> GroupRemoved;
     }
 
     public interface IProjectService
@@ -115,6 +119,9 @@ namespace Rendario.Applications.Perseus.Interfaces
         PerseusProject CurrentProject { get; }
         event EventHandler<CurrentProjectChangedEventArgs> CurrentProjectChanged;
         void SaveProject(bool autoSave, bool showProgress);
+        /// <summary>Makes a project in a new folder named projectName under projectLocation (a new Guid for an empty one).</summary>
+        PerseusProject NewProject(string projectName, string description, string projectLocation, Guid guid, bool openProject, bool addToProjectHistory);
+        void SaveProject(PerseusProject project, bool saveToFile, bool updateLastSave);
     }
 
     /// <summary>A project the host has opened.</summary>
@@ -184,6 +191,13 @@ namespace Rendario.Applications.Perseus.Interfaces
         void ClearPyramid(Guid layerGuid);
         void StopQueuedPyramidUpdates(TileLayer tileLayer);
         IPyramidDataSizeCalculator EstimatePyramidDataSize(TileLayer tileLayer, int? channelsToProcess);
+        /// <summary>The layer's pyramid folder in the current project.</summary>
+        string GetPyramidLocation(ImagePyramidLayer layer);
+        /// <summary>The folder, relative to a pyramid folder, of a time frame, plane and channel.</summary>
+        string GetPyramidFolderName(int timeFrame, int plane, int channel);
+        string GetPyramidFolderForPyramidLayer(ImagePyramidLayer layer, int timeFrame, int plane, int channel);
+        PyramidPreprocessParameters CreatePreprocessParameters(ObservableCollection<ChannelDefinition> channels, ObservableCollection<ChannelGroup> channelGroups,
+            IHistogramService histogramService, Action<double> progress);
     }
 
     /// <summary>The host's histograms, one per channel.</summary>
@@ -192,6 +206,9 @@ namespace Rendario.Applications.Perseus.Interfaces
         IHistogram GetOrCreateHistogram(Guid channelGuid);
         void UnregisterHistogram(Guid channelGuid);
         void UnregisterHistogram(ILayer layer);
+        void RegisterHistogram(Guid channelGuid, IHistogram histogram);
+        /// <summary>Gives the channel of the target project a copy of the channel's histogram.</summary>
+        void ExportHistogramToProject(Guid channelGuid, PerseusProject targetProject, Guid targetChannelGuid);
     }
 
     public interface ITileLayerService

@@ -146,6 +146,59 @@ namespace Rendario.Applications.Perseus.Project
 
         private void OnGroupLayersChanged(object sender, NotifyCollectionChangedEventArgs e) =>
             OnLayersChanged(AllLayers<LayerGroup>().First(g => g.Layers == sender), e);
+
+        private ILayer currentLayer;
+
+        /// <summary>The layer the user works on; while the project is the current one, the watcher's.</summary>
+        public ILayer CurrentLayer
+        {
+            get => Watcher != null ? Watcher.CurrentLayer : currentLayer;
+            set
+            {
+                if (Watcher != null)
+                    Watcher.CurrentLayer = value;
+                else
+                    currentLayer = value;
+            }
+        }
+
+        /// <summary>When the project was last saved with its save time updated, or null.</summary>
+        public DateTime? LastSaved { get; set; }
+
+        /// <summary>Makes a new project with the given Guid in folder.</summary>
+        public static PerseusProject Create(string folder, string displayName, Guid guid)
+        {
+            Directory.CreateDirectory(folder);
+            var project = new PerseusProject(guid, displayName, Path.GetFullPath(folder));
+            project.Save();
+            return project;
+        }
+
+        /// <summary>The current layer if it is a group, else the group holding it, else the first root group.</summary>
+        public ILayerGroup GetCurrentLayerGroup() =>
+            CurrentLayer as ILayerGroup ?? (CurrentLayer != null ? FindParentLayer(CurrentLayer) : null) ?? LayerGroups.FirstOrDefault();
+
+        /// <summary>The first layer of the tree with this name, or null.</summary>
+        public ILayer FindLayer(string displayName) => AllLayers<ILayer>().FirstOrDefault(l => l.DisplayName == displayName);
+
+        /// <summary>
+        /// The name, numbered "name (2)" and on while a layer has it: among every layer of the project when
+        /// wholeProject is set, else among the layers of the target group (the root groups for null).
+        /// ignoredLayer does not count.
+        /// </summary>
+        public string GetUniqueLayerName(ILayerGroup targetGroup, string name, bool wholeProject, ILayer ignoredLayer = null)
+        {
+            var others = (wholeProject ? AllLayers<ILayer>() : targetGroup != null ? targetGroup.Layers : LayerGroups.Cast<ILayer>())
+                .Where(l => l != ignoredLayer).Select(l => l.DisplayName).ToList();
+            var unique = name;
+            for (int n = 2; others.Contains(unique); n++)
+                unique = string.Format("{0} ({1})", name, n);
+            return unique;
+        }
+
+        /// <summary>Makes the layer's data folder in this project. Every layer's folder lies flat in the metadata folder, whatever its parent.</summary>
+        public void UpdateProjectFileSystemPath(ILayerGroup parentGroup, ILayer layer) =>
+            Directory.CreateDirectory(Path.Combine(FileSystemLocation, layer.MetaDataLocation));
     }
 
     public class LayerAddedEventArgs : EventArgs

@@ -125,6 +125,19 @@ namespace Rendario.Applications.Perseus
                 histograms.Remove(channelGuid);
         }
 
+        public void RegisterHistogram(Guid channelGuid, IHistogram histogram)
+        {
+            lock (histograms)
+                histograms[channelGuid] = histogram;
+        }
+
+        /// <summary>Histograms are kept by channel Guid for every project, so the copy is registered under the target channel.</summary>
+        public void ExportHistogramToProject(Guid channelGuid, PerseusProject targetProject, Guid targetChannelGuid)
+        {
+            if (GetOrCreateHistogram(channelGuid) is Histogram histogram)
+                RegisterHistogram(targetChannelGuid, histogram.Clone());
+        }
+
         /// <summary>Unregisters the histograms of all the layer's channels.</summary>
         public void UnregisterHistogram(ILayer layer)
         {

@@ -4,6 +4,7 @@
 // the full-resolution image; the stand-in makes no lower-resolution levels.
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using Maps.Common.Pyramid;
@@ -63,6 +64,19 @@ namespace Rendario.Applications.Perseus
 
         public IPyramidDataSizeCalculator EstimatePyramidDataSize(TileLayer tileLayer, int? channelsToProcess) =>
             new PyramidDataSizeCalculator(tileLayer, channelsToProcess);
+
+        public string GetPyramidLocation(ImagePyramidLayer layer) => GetPyramidFolder(layer.Guid);
+
+        /// <summary>The first plane of the first time frame is the channel's folder; other planes and time frames have their own.</summary>
+        public string GetPyramidFolderName(int timeFrame, int plane, int channel) =>
+            timeFrame == 0 && plane == 0 ? ImagePyramid.ChannelFolderName(channel) : string.Format("T{0}Z{1}{2}", timeFrame, plane, ImagePyramid.ChannelFolderName(channel));
+
+        public string GetPyramidFolderForPyramidLayer(ImagePyramidLayer layer, int timeFrame, int plane, int channel) =>
+            Path.Combine(GetPyramidLocation(layer), GetPyramidFolderName(timeFrame, plane, channel));
+
+        public PyramidPreprocessParameters CreatePreprocessParameters(ObservableCollection<ChannelDefinition> channels, ObservableCollection<ChannelGroup> channelGroups,
+            IHistogramService histogramService, Action<double> progress) =>
+            new PyramidPreprocessParameters(channels, channelGroups, histogramService, progress);
 
         /// <summary>Known from the Guid alone, so that a pyramid can be made before its layer joins the project.</summary>
         private string GetPyramidFolder(Guid layerGuid) =>

@@ -32,6 +32,7 @@ namespace Rendario.Applications.Perseus
         /// <summary>Makes the project in folder the current one; it moves to the front of the history.</summary>
         public PerseusProject OpenProject(string folder)
         {
+            watcher.OnProjectChanging();
             var previous = CurrentProject;
             var project = PerseusProject.Open(folder);
             CurrentProject = project;
@@ -50,6 +51,23 @@ namespace Rendario.Applications.Perseus
         public void SaveProject(bool autoSave, bool showProgress)
         {
             CurrentProject?.Save();
+        }
+
+        public PerseusProject NewProject(string projectName, string description, string projectLocation, Guid guid, bool openProject, bool addToProjectHistory)
+        {
+            var folder = System.IO.Path.Combine(projectLocation, projectName);
+            var project = PerseusProject.Create(folder, projectName, guid == Guid.Empty ? Guid.NewGuid() : guid);
+            if (addToProjectHistory)
+                history.Projects.Insert(0, new ProjectInfo(project.Guid, project.DisplayName) { Description = description, FileSystemLocation = project.FileSystemLocation });
+            return openProject ? OpenProject(folder) : project;
+        }
+
+        public void SaveProject(PerseusProject project, bool saveToFile, bool updateLastSave)
+        {
+            if (saveToFile)
+                project.Save();
+            if (updateLastSave)
+                project.LastSaved = DateTime.Now;
         }
     }
 }

@@ -77,6 +77,8 @@ namespace Rendario.Applications.Perseus
         {
             if (!suspended.Contains(layer.Guid))
                 LayerRemoved?.Invoke(this, new LayerRemovedEventArgs(layer));
+            if (layer is ILayerGroup group)
+                GroupRemoved?.Invoke(this, new GroupRemovedEventArgs(group));
         }
 
         internal void OnTileLayerResized(TileLayer tileLayer, uint oldColumns, uint oldRows) =>
@@ -99,5 +101,14 @@ namespace Rendario.Applications.Perseus
 
         internal void OnTileChanged(TileData tile, string propertyName) =>
             TileChanged?.Invoke(this, new TileChangedEventArgs(tile, propertyName));
+
+        public event EventHandler ProjectChanging;
+        public event EventHandler<SelectedItemChangedEventArgs> LayerTreeSelectedItemChanged;
+        public event EventHandler<GroupRemovedEventArgs> GroupRemoved;
+
+        internal void OnProjectChanging() => ProjectChanging?.Invoke(this, EventArgs.Empty);
+
+        internal void OnLayerTreeSelectedItemChanged(ILayer layer, bool selected) =>
+            LayerTreeSelectedItemChanged?.Invoke(this, new SelectedItemChangedEventArgs(layer, selected));
     }
 }

@@ -21,6 +21,13 @@ namespace Maps.Common.ImageAnalysis
         {
             Bins[Math.Min(Math.Max(value, 0), Bins.Length - 1)]++;
         }
+
+        public Histogram Clone()
+        {
+            var clone = new Histogram(Bins.Length - 1);
+            Bins.CopyTo(clone.Bins, 0);
+            return clone;
+        }
     }
 
     public class ImagePyramidHistogramCalculator : BackgroundProcess

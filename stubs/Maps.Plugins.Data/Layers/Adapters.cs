@@ -19,12 +19,13 @@ namespace Maps.Plugins.Data.Layers.Adapters
             Layer = layer;
         }
 
-        internal HostLayer Layer { get; }
+        public HostLayer Layer { get; }
 
         public Guid Guid => Layer.Guid;
         public string DisplayName => Layer.DisplayName;
         public bool IsDestroyed => Layer.IsDestroyed;
         public string MetaDataLocation => Layer.MetaDataLocation;
+        public virtual Guid PluginGuid => Guid.Empty;
     }
 
     public class VisibleLayerAdapter : LayerAdapter, IVisibleLayer
@@ -57,6 +58,10 @@ namespace Maps.Plugins.Data.Layers.Adapters
         }
 
         public string ProjectFileSystemPath => ((ImagePyramidLayer)Layer).ProjectFileSystemPath;
+        public int WidthInPixels => ((ImagePyramidLayer)Layer).WidthInPixels;
+        public int HeightInPixels => ((ImagePyramidLayer)Layer).HeightInPixels;
+        public int NumPlanes => ((ImagePyramidLayer)Layer).NumPlanes;
+        public int NumTimeFrames => ((ImagePyramidLayer)Layer).NumTimeFrames;
     }
 
     public class TileLayerAdapter : VisibleLayerAdapter, ITileLayer
@@ -67,7 +72,7 @@ namespace Maps.Plugins.Data.Layers.Adapters
 
         private TileLayer TileLayer => (TileLayer)Layer;
 
-        public Guid PluginGuid => TileLayer.PluginGuid;
+        public override Guid PluginGuid => TileLayer.PluginGuid;
         public StagePosition Origin => TileLayer.Origin.ToPluginType();
 
         public uint Columns
@@ -92,5 +97,20 @@ namespace Maps.Plugins.Data.Layers.Adapters
         public Length HorizontalOverlap => TileLayer.OverlapHorizontal.ToPluginType();
         public Length VerticalOverlap => TileLayer.OverlapVertical.ToPluginType();
         public Angle ScanRotation => TileLayer.LayerRotation.ToPluginType();
+    }
+
+    /// <summary>A tile of a host tile layer; destroyed once its layer is.</summary>
+    public class TileAdapter : ITile
+    {
+        internal TileAdapter(TileData tileData)
+        {
+            TileData = tileData;
+        }
+
+        public TileData TileData { get; }
+
+        public int Row => TileData.Row;
+        public int Column => TileData.Column;
+        public bool IsDestroyed => TileData.TileLayer == null || TileData.TileLayer.IsDestroyed;
     }
 }
