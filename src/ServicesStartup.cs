@@ -7,6 +7,7 @@ using Maps.Common.Services.Logging;
 using Maps.Licensing;
 using Maps.Licensing.Interfaces;
 using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Interfaces.Services.AnalyticsService;
 using Maps.Plugins.Interfaces.Services.AutoUpdateService;
 using Maps.Plugins.Interfaces.Services.BugreportService;
 using Maps.Plugins.Interfaces.Services.DialogService;
@@ -81,11 +82,18 @@ namespace Maps.Plugins.Services
             locator.RegisterService<IJobTaskServiceHandler>(jobTasks);
             locator.RegisterService<IInfoService>(Once(() => new InfoService(locator.GetService<IProjectService>(), locator.GetService<ILayersManagerService>())));
 
+            locator.RegisterService<ISelectionServiceHandler>(Once(() => Initialized(new SelectionServiceHandler(), s => s.Initialize(application.ProjectWatcher))));
+            locator.RegisterService<ISelectionService>(Once(() => Initialized(new SelectionService(), s => s.Initialize())));
+            locator.RegisterService<ILayerMergingService>(Once(() => new LayerMergingService()));
+            locator.RegisterService<ILayerExporterFactory>(Once(() => new LayerExporterFactory()));
+            locator.RegisterService<ILayerExportService>(Once(() => new LayerExportService(locator.GetService<ILayerExporterFactory>())));
+            locator.RegisterService<IAnalyticsService>(Once(() => new AnalyticsService.AnalyticsService()));
+
             var imageData = Once(() => Initialized(new ImageDataService(locator.GetService<IImagePyramidManager>()), s => s.Initialize()));
             locator.RegisterService<IImageDataService>(imageData);
             locator.RegisterService<IImageNameGenerator>(imageData);
             locator.RegisterService<IImageProcessingService>(Once(() => new ImageProcessingService(locator.GetService<IImageDataService>(), new OpenCVWrapper())));
-            locator.RegisterService<Maps.Plugins.Interfaces.IHistogramService>(Once(() => new HistogramService()));
+            locator.RegisterService<Maps.Common.Utils.IHistogramService>(Once(() => new HistogramService()));
             locator.RegisterService<IGridDetectionService>(Once(() => new GridDetectionService()));
             locator.RegisterService<IFocusStackProcessingService>(Once(() => new FocusStackProcessingService()));
 

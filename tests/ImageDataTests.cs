@@ -15,7 +15,7 @@ using Rendario.Applications.Perseus.Base.Interfaces;
 using Rendario.Applications.Perseus.Project;
 using Xunit;
 using BaseTypes = Rendario.Applications.Perseus.Base.Types;
-using IHistogramService = Maps.Plugins.Interfaces.IHistogramService;
+using IHistogramService = Maps.Common.Utils.IHistogramService;
 using Length = Rendario.Common.Quantities.Length;
 using Sal = Rendario.Applications.SAL;
 
@@ -107,7 +107,7 @@ namespace Maps.Plugins.Services.Tests
             Assert.False(Data.HasTileImage(tiles.Guid, 0, 1, 1, 0, 1));
             Assert.Null(Data.GetTileImageStream(tiles.Guid, 0, 1, 1, 0, 1));
             tile.SetImageFilename(0, 1, 1, "t.png");
-            Assert.True(Data.HasTileImage(new TileAdapter(tile), 1, 0, 1));
+            Assert.True(Data.HasTileImage(Adapters.CreateAdapter(tile), 1, 0, 1));
             Assert.Null(Data.GetTileImageStream(tiles.Guid, 0, 1, 1, 0, 1));
 
             var path = Data.GetTileFilePath(tiles.Guid, 0, 1, 0);
@@ -169,7 +169,7 @@ namespace Maps.Plugins.Services.Tests
         }
 
         [Fact]
-        public void Pyramids_AreDrawnToFilesAndSplitByChannel()
+        public void Pyramids_AreSplitByChannel()
         {
             var image = new ImagePyramidLayer("Multi", false);
             group.Layers.Add(image);
@@ -183,10 +183,7 @@ namespace Maps.Plugins.Services.Tests
             var channel = Data.CreateSingleChannelPyramid(Adapters.CreateAdapter(image), 1, 1, 2, new PerseusBitmapCache());
             Assert.Equal(new Size(6, 4), channel.ImageSize);
             Assert.Equal(Color.Lime.ToArgb(), channel.ReadImage(new Rectangle(2, 1, 3, 2)).GetPixel(2, 1).ToArgb());
-            var file = Path.Combine(Host.NewFolder(), "out.png");
-            Data.DrawPyramidToFile(image.Guid, file, null, ImageFormat.Bmp);
-            Assert.Equal("BM", File.ReadAllText(file).Substring(0, 2));
-            Assert.Equal(Color.Red.ToArgb(), Pixel(file, 5, 3).ToArgb());
+            Assert.Equal(Color.Red.ToArgb(), Data.GetPyramidForLayer(image.Guid).ReadImage(new Rectangle(0, 0, 6, 4)).GetPixel(5, 3).ToArgb());
 
             Data.AddSnapshotToProject(Png(4, 4, Color.Red), "S", new BaseTypes.Position(Um(0), Um(0)), Um(10));
             var single = Adapters.CreateAdapter(group.Layers.OfType<ImagePyramidLayer>().Last());

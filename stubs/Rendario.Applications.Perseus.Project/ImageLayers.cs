@@ -1,5 +1,5 @@
 // Stand-in for the host application's image-side project pieces (Rendario.Applications.Perseus.Project):
-// the visible layer contract with its transform history, channel groups, the large (navigation) image
+// the visible layer contract with its transform history, the large (navigation) image
 // layer, a tile layer's preview tiles and its detected grid squares. Plain classes that load under Mono.
 using System;
 using System.Collections.Generic;
@@ -30,18 +30,6 @@ namespace Rendario.Applications.Perseus.Project
         public double OffsetY { get; set; }
 
         public System.Windows.Media.Matrix Matrix => new System.Windows.Media.Matrix(M11, M12, M21, M22, OffsetX, OffsetY);
-    }
-
-    public class ChannelGroup : IChannelGroup
-    {
-        public ChannelGroup(string displayName)
-        {
-            Guid = Guid.NewGuid();
-            DisplayName = displayName;
-        }
-
-        public Guid Guid { get; }
-        public string DisplayName { get; set; }
     }
 
     /// <summary>An image file shown as a layer; its content is loaded from the file until unloaded.</summary>

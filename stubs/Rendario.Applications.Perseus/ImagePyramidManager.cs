@@ -4,6 +4,7 @@
 // the full-resolution image; the stand-in makes no lower-resolution levels.
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using Maps.Common.Pyramid;
@@ -11,6 +12,7 @@ using Maps.Common.Utils;
 using Maps.Common.Various;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Project;
+using IHistogramService = Rendario.Applications.Perseus.Interfaces.IHistogramService;
 
 namespace Rendario.Applications.Perseus
 {
@@ -63,6 +65,19 @@ namespace Rendario.Applications.Perseus
 
         public IPyramidDataSizeCalculator EstimatePyramidDataSize(TileLayer tileLayer, int? channelsToProcess) =>
             new PyramidDataSizeCalculator(tileLayer, channelsToProcess);
+
+        public string GetPyramidLocation(ImagePyramidLayer layer) => GetPyramidFolder(layer.Guid);
+
+        /// <summary>The first plane of the first time frame is the channel's folder; other planes and time frames have their own.</summary>
+        public string GetPyramidFolderName(int timeFrame, int plane, int channel) =>
+            timeFrame == 0 && plane == 0 ? ImagePyramid.ChannelFolderName(channel) : string.Format("T{0}Z{1}{2}", timeFrame, plane, ImagePyramid.ChannelFolderName(channel));
+
+        public string GetPyramidFolderForPyramidLayer(ImagePyramidLayer layer, int timeFrame, int plane, int channel) =>
+            Path.Combine(GetPyramidLocation(layer), GetPyramidFolderName(timeFrame, plane, channel));
+
+        public PyramidPreprocessParameters CreatePreprocessParameters(ObservableCollection<ChannelDefinition> channels, ObservableCollection<ChannelGroup> channelGroups,
+            IHistogramService histogramService, Action<double> progress) =>
+            new PyramidPreprocessParameters(channels, channelGroups, histogramService, progress);
 
         /// <summary>Known from the Guid alone, so that a pyramid can be made before its layer joins the project.</summary>
         private string GetPyramidFolder(Guid layerGuid) =>
@@ -131,8 +146,6 @@ namespace Rendario.Applications.Perseus
             return new PerseusTileImageProvider(Path.Combine(folder, ImagePyramid.ChannelFolderName(0)), Get(layerGuid).TileSize,
                 ImagePyramid.DefaultTilePathTemplate, null, true);
         }
-
-        public string GetPyramidLocation(ImagePyramidLayer layer) => GetPyramidFolder(layer.Guid);
 
         /// <summary>Writes the layer's loaded image into the pyramid's first channel as PNG.</summary>
         private class LargeImagePyramidCreator : BackgroundProcess, IImagePyramidCreator

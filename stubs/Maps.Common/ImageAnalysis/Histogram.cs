@@ -22,6 +22,13 @@ namespace Maps.Common.ImageAnalysis
             Bins[Math.Min(Math.Max(value, 0), Bins.Length - 1)]++;
         }
 
+        public Histogram Clone()
+        {
+            var clone = new Histogram(Bins.Length - 1);
+            Bins.CopyTo(clone.Bins, 0);
+            return clone;
+        }
+
         /// <summary>The largest intensity the image's pixels can have.</summary>
         public ushort MaxPixelIntensity { get; set; }
 

@@ -204,12 +204,4 @@ namespace Maps.Plugins.Interfaces
         public int Row { get; }
         public int Column { get; }
     }
-
-    /// <summary>The plug-in SDK's histogram service; CreateHistogram(BitmapSource) is left out (WPF).</summary>
-    public interface IHistogramService
-    {
-        void SetMaxPixelIntensity(Guid channelGuid, ushort maxPixelIntensity);
-        IHistogram CreateEmpty16BitHistogram();
-        IHistogram CreateEmpty8BitHistogram();
-    }
 }
