@@ -129,6 +129,7 @@ namespace Maps.Plugins.Services.Tests
 
             var layers = group.Layers.OfType<ImagePyramidLayer>().ToList();
             Assert.Equal(new[] { "Cam Snapshot (2)", "Tiles", "Cam Snapshot" }, group.Layers.Select(l => l.DisplayName));
+            Assert.Empty(app.DialogService.Shown);
             Assert.False(File.Exists(source));
             Assert.Equal(75e-6, bounds.Height.Meters, 12);
             Assert.Equal(20e-6, bounds.Center.Y.Value.Meters, 12);
@@ -288,7 +289,31 @@ namespace Maps.Plugins.Services.Tests
             Assert.Empty(app.DialogService.Waiting);
             await grids.ApplyGridMaskAsync(tileLayer, null);
             Assert.DoesNotContain(null, tiles.Tiles.Cast<TileData>());
-            Assert.Equal(1, changes);
+
+            var progress = new List<string>();
+            Assert.Equal(3, grids.ClearSquaresDetected(tiles.Guid, (p, m) => progress.Add(p + " " + m), 1));
+            Assert.Equal(new[] { "0 Clearing previous squares detected...", "0.333333333333333 Deleting square detected n°2", "0.666666666666667 Deleting Tiles grid squares" }, progress);
+            Assert.Empty(tiles.Layers);
+            Assert.Equal(2, changes);
+        }
+
+        [Fact]
+        public void SimulatedTiles_AreLookedUpUnderTheirPossibleNames()
+        {
+            Assert.Empty(app.DialogService.Shown);
+            Data.GetTileFilename(0, 0, 0, 0, 0, ".tif");
+            app.ProjectService.OpenProject(Host.NewFolder());
+            Assert.Equal(("SimulatedProjectPath", Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog.DialogIcon.Warning), (app.DialogService.Shown.Single().Title, app.DialogService.Shown.Single().Icon));
+
+            var simulator = new ImageDataSimulator();
+            simulator.Initialize();
+            Assert.Equal(new[] { "Tile_001-002-000003_1-000.tif", "Tile_001-002-000003_1-000.s0001_e00.tif", "Tile_001-002-003_1-000.tif" },
+                simulator.GetPossibleTileFileNames("Tile_001-002-000003_1-000.s0002_e01.tif"));
+            var tileSet = Host.NewFolder();
+            Assert.Null(simulator.DetermineMatchingSimulationImage("Tile_001-002-000003_1-000.tif", tileSet));
+            File.WriteAllText(Path.Combine(tileSet, "Tile_001-002-003_1-000.tif"), "");
+            File.WriteAllText(Path.Combine(tileSet, "Tile_001-002-000003_1-000.s0001_e00.tif"), "");
+            Assert.Equal(Path.Combine(tileSet, "Tile_001-002-000003_1-000.s0001_e00.tif"), simulator.DetermineMatchingSimulationImage("Tile_001-002-000003_1-000.s0003_e02.tif", tileSet));
         }
     }
 }
