@@ -8,6 +8,7 @@ using Maps.Licensing.Interfaces;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Services.AutoUpdateService;
 using Maps.Plugins.Interfaces.Services.BugreportService;
+using Maps.Plugins.Interfaces.Services.DataImportService;
 using Maps.Plugins.Interfaces.Services.DialogService;
 using Maps.Plugins.Interfaces.Services.InternetService;
 using Maps.Plugins.Interfaces.Services.IsSimulationService;
@@ -15,6 +16,7 @@ using Maps.Plugins.Interfaces.Services.JobControl;
 using Maps.Plugins.Interfaces.Services.JobEstimationStatisticsService;
 using Maps.Plugins.Interfaces.Services.NotificationsService;
 using Maps.Plugins.Interfaces.Services.ServiceLocator;
+using Maps.Plugins.Interfaces.Services.ZenvetoDataReaderService;
 using Maps.Plugins.Services.JobControl;
 using Maps.Plugins.Services.Services.AutomationStateService;
 using Maps.Plugins.Services.Services.IsSimulationService;
@@ -103,6 +105,8 @@ namespace Maps.Plugins.Services
             locator.RegisterService<IAutoUpdateService>(Once(() => new AutoUpdateService.AutoUpdateService()));
             locator.RegisterService<IJobEstimationStatisticsService>(Once(() => new JobEstimationStatisticsService()));
             locator.RegisterService<IBusinessAnalyticsService>(Once(() => new BusinessAnalyticsService()));
+            locator.RegisterService<IDataImportService>(Once(() => new DataImportService.DataImportService()));
+            locator.RegisterService<IZenvetoDataReaderService>(Once(() => new Services.ZenvetoDataReaderService.ZenvetoDataReaderService()));
 
             return locator;
         }

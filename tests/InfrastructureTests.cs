@@ -38,13 +38,20 @@ namespace Maps.Plugins.Services.Tests
             Assert.Same(locator.GetService<ILoggingService>(), locator.GetService<IAdapterLoggingService>());
             Assert.Throws<ArgumentException>(() => locator.RegisterService<ILoggingService>(() => null));
 
+            // Under Mono the start's locator cannot create the services that need WPF to be made
+            // (data import, ZENVETO reader): creating every service is shown on a locator of the test's own.
+            var registry = new ServiceLocator.ServiceLocator();
+            var created = 0;
+            registry.RegisterService<IComparable>(() => ++created);
             var raised = false;
-            locator.ServicesIntitialized += (s, e) => raised = true;
-            var waiter = new Thread(locator.WaitForServiceInitialized);
+            registry.ServicesIntitialized += (s, e) => raised = true;
+            var waiter = new Thread(registry.WaitForServiceInitialized);
             waiter.Start();
-            locator.InitializeServices();
+            registry.InitializeServices();
             Assert.True(waiter.Join(TimeSpan.FromSeconds(10)));
-            Assert.True(raised && locator.IsServicesInitialized);
+            Assert.True(raised && registry.IsServicesInitialized);
+            Assert.Equal(1, registry.GetService<IComparable>());
+            Assert.Equal(1, created);
         }
 
         [Fact]

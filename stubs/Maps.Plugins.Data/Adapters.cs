@@ -61,5 +61,13 @@ namespace Maps.Plugins.Data
     public static class AdapterExtensions
     {
         public static TileLayer GetTileLayerForAdapter(this ITileLayer layer) => Adapters.GetTileLayerForAdapter(layer);
+
+        public static HostLayer GetLayerForAdapter(this ILayer layer) => Adapters.GetLayerForAdapter(layer);
+
+        public static ILayer CreateAdapter(this HostLayer layer) => Adapters.CreateAdapter(layer);
+
+        public static ILayerGroup CreateAdapter(this HostLayerGroup group) => Adapters.CreateAdapter(group);
+
+        public static Maps.Plugins.Interfaces.IVisibleLayer CreateAdapter(this Rendario.Applications.Perseus.Project.IVisibleLayer layer) => (Maps.Plugins.Interfaces.IVisibleLayer)Adapters.CreateAdapter((HostLayer)layer);
     }
 }

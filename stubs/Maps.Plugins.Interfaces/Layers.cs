@@ -21,10 +21,15 @@ namespace Maps.Plugins.Interfaces
     public interface IVisibleLayer : ILayer
     {
         bool Visible { get; }
+        StagePosition StagePosition { get; }
+        /// <summary>Moves and turns the layer on the stage by the transform; the description names the change.</summary>
+        void ApplyTransform(System.Windows.Media.Matrix transform, string description);
     }
 
     public interface ILayerGroup : IVisibleLayer
     {
+        /// <summary>The group's layers, in order.</summary>
+        System.Collections.Generic.IEnumerable<ILayer> Layers { get; }
     }
 
     public interface IMultiChannelVisibleLayer : IVisibleLayer
@@ -39,6 +44,11 @@ namespace Maps.Plugins.Interfaces
 
     public interface IAnnotationLayer : IVisibleLayer
     {
+        new bool Visible { get; set; }
+        bool IsEllipse { get; set; }
+        System.Drawing.Color Color { get; set; }
+        string Notes { get; set; }
+        MicroscopeData MicroscopeData { get; }
     }
 
     public interface ITileLayer : IMultiChannelVisibleLayer
@@ -70,6 +80,11 @@ namespace Maps.Plugins.Interfaces
     public interface IChannelDefinition
     {
         Guid Guid { get; }
+        string LookupTableName { get; set; }
+        bool IsAdditive { get; set; }
+        bool IsVisible { get; set; }
+        /// <summary>Hands the changed settings on to the imaging.</summary>
+        void ApplyChanges();
     }
 
     public interface IChannelGroup

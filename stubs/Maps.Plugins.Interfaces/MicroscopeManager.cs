@@ -13,6 +13,7 @@ namespace Maps.Plugins.Interfaces
         Version MicroscopeVersion { get; }
         Length Hfw { get; }
         string CurrentMode { get; }
+        StagePosition CurrentStagePosition { get; }
     }
 
     public class MicroscopeManager : IMicroscopeManager
@@ -23,5 +24,6 @@ namespace Maps.Plugins.Interfaces
         public Version MicroscopeVersion { get; set; }
         public Length Hfw { get; set; }
         public string CurrentMode { get; set; }
+        public StagePosition CurrentStagePosition { get; set; }
     }
 }

@@ -17,6 +17,10 @@ namespace Rendario.Applications.Perseus.Base.Types
 
         public static Length FromMeters(double meters) => new Length(meters, LengthUnit.Meters);
 
+        public static Length FromMicrometers(double micrometers) => new Length(micrometers, LengthUnit.Micrometers);
+
+        public double Micrometers => Meters / 1e-6;
+
         private static double Factor(LengthUnit unit) =>
             unit == LengthUnit.Millimeters ? 1e-3 : unit == LengthUnit.Micrometers ? 1e-6 : unit == LengthUnit.Nanometers ? 1e-9 : 1.0;
 
@@ -24,6 +28,9 @@ namespace Rendario.Applications.Perseus.Base.Types
         public static Length operator -(Length a, Length b) => FromMeters(a.Meters - b.Meters);
         public static Length operator *(Length a, double f) => FromMeters(a.Meters * f);
         public static Length operator /(Length a, double d) => FromMeters(a.Meters / d);
+        public static Length operator *(double f, Length a) => FromMeters(a.Meters * f);
+        public static bool operator <(Length a, Length b) => a.Meters < b.Meters;
+        public static bool operator >(Length a, Length b) => a.Meters > b.Meters;
 
         public override string ToString() => Meters + " m";
     }
@@ -39,25 +46,40 @@ namespace Rendario.Applications.Perseus.Base.Types
 
         public static Angle Empty => new Angle(0);
 
+        public static Angle FromDegrees(double degrees) => new Angle(degrees);
+
         public static Angle operator +(Angle a, Angle b) => new Angle(a.Degrees + b.Degrees);
         public static Angle operator -(Angle a, Angle b) => new Angle(a.Degrees - b.Degrees);
     }
 
-    /// <summary>A stage position; Z and R are optional.</summary>
+    /// <summary>A stage position; every coordinate is optional.</summary>
     public struct Position
     {
-        public Position(Length x, Length y, Length? z = null, Angle? r = null)
+        public Position(Length? x, Length? y, Length? z = null, Angle? r = null, Angle? t = null, Angle? b = null)
         {
             X = x;
             Y = y;
             Z = z;
             R = r;
+            T = t;
+            B = b;
         }
 
-        public Length X { get; }
-        public Length Y { get; }
+        /// <summary>X, Y and Z in meters.</summary>
+        public Position(double x, double y, double z) : this(Length.FromMeters(x), Length.FromMeters(y), Length.FromMeters(z))
+        {
+        }
+
+        public Length? X { get; }
+        public Length? Y { get; }
         public Length? Z { get; }
         public Angle? R { get; }
+        /// <summary>The stage tilts.</summary>
+        public Angle? T { get; }
+        public Angle? B { get; }
+
+        /// <summary>True when no coordinate is set.</summary>
+        public bool IsEmpty => X == null && Y == null && Z == null && R == null && T == null && B == null;
     }
 
     /// <summary>Bytes of acquired data, of all data once complete, and per channel.</summary>

@@ -71,6 +71,9 @@ namespace Rendario.Applications.Perseus
             locator.RegisterService<IImagePyramidManager>(() => ImagePyramidManager);
             locator.RegisterService<IHistogramService>(() => HistogramManager);
             locator.RegisterService<ITileLayerService>(() => TileLayerService);
+            locator.RegisterService<Rendario.Applications.Perseus.Interfaces.Services.ILookupTableService>(() => LookupTableService);
         }
+
+        public Rendario.Applications.Perseus.Interfaces.Services.LookupTableService LookupTableService { get; } = new Rendario.Applications.Perseus.Interfaces.Services.LookupTableService();
     }
 }

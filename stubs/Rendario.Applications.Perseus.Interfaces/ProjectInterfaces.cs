@@ -3,6 +3,7 @@
 // the host services that keep stitching data, image pyramids, histograms and tile layers, with only
 // the members that the services use.
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using Maps.Common.Pyramid;
 using Maps.Common.Utils;
@@ -164,6 +165,11 @@ namespace Rendario.Applications.Perseus.Interfaces
     {
         event EventHandler<BackgroundProcessFinishedEventArgs> Finished;
         void Run();
+        event EventHandler<BackgroundProcessProgressChangedEventArgs> ProgressChanged;
+        void Cancel();
+        bool Cancelled { get; }
+        /// <summary>The pyramid's folder.</summary>
+        string PyramidLocation { get; }
     }
 
     public interface IPyramidDataSizeCalculator
@@ -184,6 +190,12 @@ namespace Rendario.Applications.Perseus.Interfaces
         void ClearPyramid(Guid layerGuid);
         void StopQueuedPyramidUpdates(TileLayer tileLayer);
         IPyramidDataSizeCalculator EstimatePyramidDataSize(TileLayer tileLayer, int? channelsToProcess);
+        /// <summary>
+        /// A pyramid of the helper's open image, of the given series (the current one for null); the
+        /// preprocessing of several channels is given by no caller here.
+        /// </summary>
+        IImagePyramidCreator CreatePyramidFromImage(ImageFileHelper imageFile, ImagePyramidLayer layer, System.Windows.Media.Matrix transform, object multiChannelPreprocessParameters, List<int> seriesIds = null);
+        IImagePyramidCreator CreatePyramidFromLargeImage(LargeImageLayer layer);
     }
 
     /// <summary>The host's histograms, one per channel.</summary>
@@ -192,6 +204,7 @@ namespace Rendario.Applications.Perseus.Interfaces
         IHistogram GetOrCreateHistogram(Guid channelGuid);
         void UnregisterHistogram(Guid channelGuid);
         void UnregisterHistogram(ILayer layer);
+        void RegisterHistogram(Guid channelGuid, IHistogram histogram);
     }
 
     public interface ITileLayerService

@@ -31,6 +31,7 @@ namespace Rendario.Applications.Perseus.Project
         public string FileSystemLocation { get; }
         public ObservableCollection<LayerGroup> LayerGroups { get; } = new ObservableCollection<LayerGroup>();
         public HolderLayer Holder { get; set; }
+        public Rendario.Applications.Perseus.HolderManager.HolderDefinition HolderDefinition { get; set; }
 
         /// <summary>The watcher that is told of changes while this is the host's current project.</summary>
         internal Rendario.Applications.Perseus.ProjectWatcher Watcher { get; set; }
@@ -85,9 +86,14 @@ namespace Rendario.Applications.Perseus.Project
                 LayerGroups.Remove(layer as LayerGroup);
         }
 
-        /// <summary>Numbers the layer's name, "name (2)" and on, while a layer beside it in the target (the root for null) has it.</summary>
-        public void AssignUniqueLayerName(ILayerGroup targetGroup, ILayer layer)
+        /// <summary>
+        /// Numbers the layer's name, "name (2)" and on, while a layer beside it in the target (the root for null) has it;
+        /// with enforceNumbering false the name is left as it is.
+        /// </summary>
+        public void AssignUniqueLayerName(ILayerGroup targetGroup, ILayer layer, bool enforceNumbering = true)
         {
+            if (!enforceNumbering)
+                return;
             var siblings = targetGroup != null ? targetGroup.Layers.ToList() : LayerGroups.Cast<ILayer>().ToList();
             var name = layer.DisplayName;
             for (int n = 2; siblings.Any(s => s != layer && s.DisplayName == name); n++)

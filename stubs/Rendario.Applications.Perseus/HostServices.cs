@@ -83,8 +83,8 @@ namespace Rendario.Applications.Perseus
         public MessageDialog.Result ShowMessage(string title, string message, MessageDialog.ButtonPreset buttons, MessageDialog.DialogIcon icon)
         {
             Shown.Enqueue(new ShownMessage(title, message, buttons, icon));
-            // OK is the default button of every preset used here.
-            return MessageDialog.Result.Ok;
+            // The first button is the default: Yes for Yes/No, OK for the others.
+            return buttons == MessageDialog.ButtonPreset.YesNo ? MessageDialog.Result.Yes : MessageDialog.Result.Ok;
         }
     }
 
@@ -131,6 +131,13 @@ namespace Rendario.Applications.Perseus
             if (layer is IMultiChannelVisibleLayer multiChannelLayer)
                 foreach (var channel in multiChannelLayer.ChannelDefinitions)
                     UnregisterHistogram(channel.Guid);
+        }
+
+        /// <summary>Keeps the histogram as the channel's, in place of one it had.</summary>
+        public void RegisterHistogram(Guid channelGuid, IHistogram histogram)
+        {
+            lock (histograms)
+                histograms[channelGuid] = histogram;
         }
     }
 

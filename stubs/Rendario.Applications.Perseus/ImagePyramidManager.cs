@@ -64,27 +64,60 @@ namespace Rendario.Applications.Perseus
         public IPyramidDataSizeCalculator EstimatePyramidDataSize(TileLayer tileLayer, int? channelsToProcess) =>
             new PyramidDataSizeCalculator(tileLayer, channelsToProcess);
 
+        /// <summary>
+        /// Gives the layer a channel for each channel of the helper's image and copies, for each channel,
+        /// the images of the series (the current one for null) at the current plane and the first time
+        /// frame into the channel's folder, named by series. The transform is the host's to draw with.
+        /// </summary>
+        public IImagePyramidCreator CreatePyramidFromImage(ImageFileHelper imageFile, ImagePyramidLayer layer, System.Windows.Media.Matrix transform,
+            object multiChannelPreprocessParameters, List<int> seriesIds = null)
+        {
+            for (int c = layer.ChannelDefinitions.Count; c < imageFile.NumChannels; c++)
+                layer.ChannelDefinitions.Add(new ChannelDefinition("Channel " + (c + 1)));
+            var files = new List<Tuple<int, int, string>>();
+            foreach (int series in seriesIds ?? new List<int> { imageFile.CurrentSeries })
+                for (int c = 0; c < imageFile.NumChannels; c++)
+                    files.Add(Tuple.Create(c, series, imageFile.GetImageFile(series, imageFile.CurrentZPlane, c, 0)));
+            return new ImagePyramidCreator(files, GetPyramidFolder(layer.Guid));
+        }
+
+        public IImagePyramidCreator CreatePyramidFromLargeImage(LargeImageLayer layer) =>
+            new ImagePyramidCreator(layer.LargeImage.FilePath, GetPyramidFolder(layer.Guid));
+
         /// <summary>Known from the Guid alone, so that a pyramid can be made before its layer joins the project.</summary>
         private string GetPyramidFolder(Guid layerGuid) =>
             Path.Combine(projectService.CurrentProject.FileSystemLocation, PerseusProject.MetadataFolder, layerGuid.ToString(), ImagePyramidLayer.PyramidFolder);
 
-        /// <summary>Copies the image into the pyramid's first channel.</summary>
+        /// <summary>Copies each image into its channel's folder of the pyramid, named by its series.</summary>
         private class ImagePyramidCreator : BackgroundProcess, IImagePyramidCreator
         {
-            private readonly string imagePath;
+            private readonly List<Tuple<int, int, string>> images;
             private readonly string pyramidFolder;
 
+            /// <summary>The image as the first channel's.</summary>
             public ImagePyramidCreator(string imagePath, string pyramidFolder)
+                : this(new List<Tuple<int, int, string>> { Tuple.Create(0, 0, imagePath) }, pyramidFolder)
             {
-                this.imagePath = imagePath;
+            }
+
+            /// <summary>Images by channel and series.</summary>
+            public ImagePyramidCreator(List<Tuple<int, int, string>> images, string pyramidFolder)
+            {
+                this.images = images;
                 this.pyramidFolder = pyramidFolder;
             }
 
+            public string PyramidLocation => pyramidFolder;
+
             protected override void DoWork()
             {
-                var folder = Path.Combine(pyramidFolder, ImagePyramid.ChannelFolderName(0));
-                Directory.CreateDirectory(folder);
-                File.Copy(imagePath, Path.Combine(folder, "0" + Path.GetExtension(imagePath)), true);
+                for (int i = 0; i < images.Count && !CancellationPending; i++)
+                {
+                    var folder = Path.Combine(pyramidFolder, ImagePyramid.ChannelFolderName(images[i].Item1));
+                    Directory.CreateDirectory(folder);
+                    File.Copy(images[i].Item3, Path.Combine(folder, images[i].Item2 + Path.GetExtension(images[i].Item3)), true);
+                    ReportProgress(100f * (i + 1) / images.Count);
+                }
             }
         }
 

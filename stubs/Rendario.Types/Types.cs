@@ -5,6 +5,8 @@ namespace Rendario.Types
 {
     public enum LinearUnit { Meters, Millimeters, Micrometers, Nanometers }
 
+    public enum AngleUnit { Radians, Degrees }
+
     public struct PointD
     {
         public PointD(double x, double y)

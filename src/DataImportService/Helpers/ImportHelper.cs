@@ -1,3 +1,4 @@
+using Rendario.Common.Quantities;
 using Rendario.Types;
 
 namespace Maps.Plugins.Services.DataImportService.Helpers

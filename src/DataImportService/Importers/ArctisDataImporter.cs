@@ -5,7 +5,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
     using System.IO;
     using System.Threading;
 
-    using Maps.Common.EventAggregatorTypes;
+    using static Maps.Common.EventAggregatorTypes;
     using Maps.Common.Services;
     using Maps.Plugins.Interfaces;
     using Maps.Plugins.Interfaces.Services.DataImportService;

@@ -21,10 +21,11 @@ using Maps.Common;
 using Maps.Common.Services;
 using Maps.Common.Utils;
 using Maps.Common.Various;
-using Length = Rendario.Types.Length;
+using Length = Rendario.Common.Quantities.Length;
 using LinearUnit = Rendario.Types.LinearUnit;
 using System.Runtime.ExceptionServices;
 using Maps.Common.ImageAnalysis;
+using ILayer = Rendario.Applications.Perseus.Project.ILayer;
 
 namespace Maps.Plugins.Services.DataImportService.Importers
 {
@@ -44,7 +45,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
 		private Maps.Plugins.Interfaces.Services.IDispatcherService dispatcherService { get { return MapsServices.GetService<Maps.Plugins.Interfaces.Services.IDispatcherService>(); } }
 
 
-		public EventAggregatorTypes.ImporterType ImporterType { get { return EventAggregatorTypes.ImporterType.Basic; } }
+		public EventAggregatorTypes.ImporterType ImporterType { get { return EventAggregatorTypes.ImporterType.BasicImage; } }
 
 		public bool CanImport(List<string> files)
 		{
@@ -541,7 +542,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
 			// vfwUsed at vfw / 2.
 			if (hfw > ImportHelper.MaxImportHfw || vfw > ImportHelper.MaxImportVfw)
 			{
-				if (dialogService.ShowMessage("Image import", "The image you are trying to import is too large to be used correctly in Maps: " + (hfw > vfw ? hfw.ToString("F2") : vfw.ToString("F2")) + Environment.NewLine + $"If you continue the import, the image size will be reduced to {(hfw > vfw ? ImportHelper.MaxImportHfw : ImportHelper.MaxImportVfw)} before the alignment. " + "Do you want to continue?", MessageDialog.ButtonPreset.OKCancel, MessageDialog.DialogIcon.Warning) == MessageDialog.Result.Cancel)
+				if (dialogService.ShowMessage("Image import", "The image you are trying to import is too large to be used correctly in Maps: " + (hfw > vfw ? hfw.ToString("F2") : vfw.ToString("F2")) + Environment.NewLine + $"If you continue the import, the image size will be reduced to {(hfw > vfw ? ImportHelper.MaxImportHfw : ImportHelper.MaxImportVfw)} before the alignment. " + "Do you want to continue?", MessageDialog.ButtonPreset.OkCancel, MessageDialog.DialogIcon.Warning) == MessageDialog.Result.Cancel)
 				{
 					// Cancelling the dialog aborts this file, and the exception is wrapped by
 					// ImportImages.

@@ -12,7 +12,7 @@ using System.Xml.Linq;
 using Rendario.Applications.Common;
 using Maps.Common;
 using Maps.Common.Extensions;
-using Maps.Common.Identity;
+using static Maps.Common.EventAggregatorTypes;
 using Maps.Common.Services;
 using Maps.Common.Utils;
 using Maps.Common.Utils.LeicaImageMatrix;
@@ -23,7 +23,7 @@ using Maps.Plugins.DataTypes;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Services.DataImportService;
-using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
+using static Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 using Maps.Plugins.Interfaces.Services.DialogService;
 using Act = System.Action;
 using AppPosition = Rendario.Applications.SAL.Position;
@@ -317,7 +317,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
 
                     var imagesGroup = layersManagerService.CreateLayerGroup(baseGridName + " Images", gridLayerGroup);
                     markerGroup = layersManagerService.CreateLayerGroup(baseGridName + " Markers", gridLayerGroup);
-                    (imagesGroup.CreateAdapter().GetLayerForAdapter() as Project.ILayerGroup).Layers.Add(importedImageLayer);
+                    (imagesGroup.GetLayerForAdapter() as Project.ILayerGroup).Layers.Add(importedImageLayer);
 
                     var imageLayerAdapter = importedImageLayer.CreateAdapter();
 
@@ -389,7 +389,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
                 // translation.
                 matrix.Translate(gridIndexCenterOnScreenCoOrds.X - imageOriginInStageCoOrds.X,
                                  gridIndexCenterOnScreenCoOrds.Y - imageOriginInStageCoOrds.Y);
-                Rendario.Types.Angle angularOffset = transformToScreen.GetAngle();
+                Rendario.Common.Quantities.Angle angularOffset = transformToScreen.GetAngle();
                 matrix.RotateAt(angularOffset.GetValue(Rendario.Types.AngleUnit.Degrees), 
                     gridIndexCenterOnScreenCoOrds.X, gridIndexCenterOnScreenCoOrds.Y);
 

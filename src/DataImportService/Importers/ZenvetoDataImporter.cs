@@ -4,19 +4,15 @@ using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Windows.Media;
-using Common.Converters;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Interfaces;
 using Maps.Common;
 using Maps.Common.Services;
 using Maps.Common.Types;
 using Maps.Plugins.Interfaces;
-using Maps.Plugins.Interfaces.Contracts.Zenveto;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Services.DataImportService;
 using Maps.Plugins.Interfaces.Services.DialogService;
-using Maps.Plugins.Interfaces.Services.FractionService;
-using Perseus.Base.Types;
 using Maps.Plugins.Interfaces.Services.ZenvetoDataReaderService;
 using Maps.Plugins.Services.DataImportService.Importers.XLEF;
 using System.Linq;
@@ -49,7 +45,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers {
 
         private IZenvetoDataReaderService ZenvetoDataReaderService => MapsServices.GetService<IZenvetoDataReaderService>();
 
-        public EventAggregatorTypes.ImporterType ImporterType => EventAggregatorTypes.ImporterType.ZENVETO;
+        public EventAggregatorTypes.ImporterType ImporterType => EventAggregatorTypes.ImporterType.Zenveto;
 
         public List<string> SupportedFileFilters => new List<string> { "ZENVETO File (*.zenveto.xml) |*.zenveto.xml; *.jpg" };
 

@@ -40,13 +40,19 @@ namespace Maps.Common.Extensions
 
         public static Sal.Position ToSal(this BaseTypes.Position position) => new Sal.Position
         {
-            X = position.X.ToRendarioType(),
-            Y = position.Y.ToRendarioType(),
+            X = position.X.GetValueOrDefault().ToRendarioType(),
+            Y = position.Y.GetValueOrDefault().ToRendarioType(),
             Z = position.Z?.ToRendarioType(),
             R = position.R?.ToRendarioType()
         };
 
         public static PointLength ToPointLength(this BaseTypes.Position position) =>
-            new PointLength(position.X.ToRendarioType(), position.Y.ToRendarioType());
+            new PointLength(position.X.GetValueOrDefault().ToRendarioType(), position.Y.GetValueOrDefault().ToRendarioType());
+
+        public static Length ToQuantity(this BaseTypes.Length length) => length.ToRendarioType();
+
+        public static Angle ToQuantity(this BaseTypes.Angle angle) => angle.ToRendarioType();
+
+        public static Angle ToQuantity(this PluginTypes.Angle angle) => angle.ToRendarioType();
     }
 }

@@ -1,10 +1,12 @@
 // Stand-in for the Maps common library's histograms (Maps.Common.ImageAnalysis): a histogram of pixel
-// intensities, and the calculator that fills one from the first channel image of an image pyramid.
+// intensities, and the calculators that fill one from the first channel image of an image pyramid or
+// from a large image's file.
 using System;
 using System.Drawing;
 using Maps.Common.Pyramid;
 using Maps.Common.Various;
 using Maps.Plugins.Interfaces;
+using Rendario.Applications.Perseus.Project;
 
 namespace Maps.Common.ImageAnalysis
 {
@@ -21,6 +23,10 @@ namespace Maps.Common.ImageAnalysis
         {
             Bins[Math.Min(Math.Max(value, 0), Bins.Length - 1)]++;
         }
+
+        public static Histogram Create8Bit(int maxValue) => new Histogram(maxValue);
+
+        public static Histogram Create16Bit(int maxValue) => new Histogram(maxValue);
     }
 
     public class ImagePyramidHistogramCalculator : BackgroundProcess
@@ -49,6 +55,37 @@ namespace Maps.Common.ImageAnalysis
                         var c = bitmap.GetPixel(x, y);
                         histogram.Add((c.R + c.G + c.B) / 3);
                     }
+                }
+            }
+        }
+    }
+
+    /// <summary>Fills a histogram from the grey values of a large image's file.</summary>
+    public class LargeImageHistogramCalculator : BackgroundProcess
+    {
+        private LargeImage image;
+        private IHistogram histogram;
+
+        public void Initialize(LargeImage image, IHistogram histogram)
+        {
+            this.image = image;
+            this.histogram = histogram;
+        }
+
+        /// <summary>Adds the grey value of every pixel, scaled to the image's bit depth; stops when cancelled.</summary>
+        protected override void DoWork()
+        {
+            int scale = image.BitDepth >= 16 ? 257 : 1;
+            using (var bitmap = new Bitmap(image.FilePath))
+            {
+                for (int y = 0; y < bitmap.Height && !CancellationPending; y++)
+                {
+                    for (int x = 0; x < bitmap.Width; x++)
+                    {
+                        var c = bitmap.GetPixel(x, y);
+                        histogram.Add((c.R + c.G + c.B) / 3 * scale);
+                    }
+                    ReportProgress(100f * (y + 1) / bitmap.Height);
                 }
             }
         }

@@ -5,7 +5,7 @@ using System.Drawing;
 
 namespace Maps.Common.Utils
 {
-    public class ImageFileHelper : IDisposable
+    public partial class ImageFileHelper : IDisposable
     {
         public ImageFileHelper()
         {

@@ -9,6 +9,7 @@ using HostLayer = Rendario.Applications.Perseus.Project.ILayer;
 using ILayer = Maps.Plugins.Interfaces.ILayer;
 using ILayerGroup = Maps.Plugins.Interfaces.ILayerGroup;
 using IMultiChannelVisibleLayer = Maps.Plugins.Interfaces.IMultiChannelVisibleLayer;
+using IVisibleLayer = Maps.Plugins.Interfaces.IVisibleLayer;
 
 namespace Maps.Plugins.Data.Layers.Adapters
 {
@@ -34,6 +35,40 @@ namespace Maps.Plugins.Data.Layers.Adapters
         }
 
         public bool Visible => ((VisibleLayer)Layer).Visible;
+
+        /// <summary>The position of an image or annotation layer; other layers have none.</summary>
+        public StagePosition StagePosition =>
+            Layer is ImageLayerBase image ? image.StagePosition.ToPluginType()
+            : Layer is AnnotationLayer annotation ? annotation.StagePosition.ToPluginType()
+            : default(StagePosition);
+
+        /// <summary>Moves the centre of an image or annotation layer by the transform and turns the layer by its angle.</summary>
+        public void ApplyTransform(System.Windows.Media.Matrix transform, string description)
+        {
+            var turn = transform.GetAngle();
+            switch (Layer)
+            {
+                case ImagePyramidLayer image:
+                    image.StagePosition = Transformed(image.StagePosition, transform);
+                    image.LayerRotation = new Rendario.Common.Quantities.Angle(image.LayerRotation.Radians + turn.Radians);
+                    break;
+                case ImageLayerBase image:
+                    image.StagePosition = Transformed(image.StagePosition, transform);
+                    break;
+                case AnnotationLayer annotation:
+                    annotation.StagePosition = Transformed(annotation.StagePosition, transform);
+                    annotation.LayerRotation = new Rendario.Common.Quantities.Angle(annotation.LayerRotation.Radians + turn.Radians);
+                    break;
+            }
+        }
+
+        private static Rendario.Applications.SAL.Position Transformed(Rendario.Applications.SAL.Position position, System.Windows.Media.Matrix transform)
+        {
+            var point = transform.Transform(new System.Windows.Point(position.X.Meters, position.Y.Meters));
+            position.X = new Rendario.Common.Quantities.Length(point.X);
+            position.Y = new Rendario.Common.Quantities.Length(point.Y);
+            return position;
+        }
     }
 
     public class GroupLayerAdapter : VisibleLayerAdapter, ILayerGroup
@@ -41,6 +76,9 @@ namespace Maps.Plugins.Data.Layers.Adapters
         internal GroupLayerAdapter(LayerGroup layer) : base(layer)
         {
         }
+
+        public System.Collections.Generic.IEnumerable<ILayer> Layers =>
+            System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(((LayerGroup)Layer).Layers, Maps.Plugins.Data.Adapters.CreateAdapter));
     }
 
     public class AnnotationLayerAdapter : VisibleLayerAdapter, IAnnotationLayer
@@ -48,6 +86,34 @@ namespace Maps.Plugins.Data.Layers.Adapters
         internal AnnotationLayerAdapter(AnnotationLayer layer) : base(layer)
         {
         }
+
+        private AnnotationLayer AnnotationLayer => (AnnotationLayer)Layer;
+
+        public new bool Visible
+        {
+            get => AnnotationLayer.Visible;
+            set => AnnotationLayer.Visible = value;
+        }
+
+        public bool IsEllipse
+        {
+            get => AnnotationLayer.IsEllipse;
+            set => AnnotationLayer.IsEllipse = value;
+        }
+
+        public System.Drawing.Color Color
+        {
+            get => AnnotationLayer.Color;
+            set => AnnotationLayer.Color = value;
+        }
+
+        public string Notes
+        {
+            get => AnnotationLayer.Notes;
+            set => AnnotationLayer.Notes = value;
+        }
+
+        public MicroscopeData MicroscopeData => AnnotationLayer.MicroscopeData;
     }
 
     public class ImageLayerAdapter : VisibleLayerAdapter, IImageLayer

@@ -10,7 +10,7 @@ using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Project;
 using Maps.Common;
-using Maps.Common.EventAggregatorTypes;
+using static Maps.Common.EventAggregatorTypes;
 using Maps.Common.Extensions;
 using Maps.Common.Services;
 using Maps.Common.Utils;
@@ -19,6 +19,7 @@ using Maps.Common.Utils.LeicaImageMatrix;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services.DataImportService;
 using Maps.Plugins.Services.LoggingService;
+using ILayerGroup = Maps.Plugins.Interfaces.ILayerGroup;
 using Rendario.Applications.Perseus.Interfaces.Services;
 
 namespace Maps.Plugins.Services.DataImportService.Importers.XLEF
@@ -698,7 +699,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers.XLEF
 					projectService.CurrentProject.AssignUniqueLayerName(targetGroup, imagePyramidLayer, enforceNumbering: true);
 
 					// stage coordinates
-					var zPosition = description.ZOrigin != null ? new Rendario.Common.Quantities.Length(description.ZOrigin.Value) : null;
+					var zPosition = description.ZOrigin != null ? new Rendario.Common.Quantities.Length(description.ZOrigin.Value) : (Rendario.Common.Quantities.Length?)null;
 					var stagePosition = new Rendario.Applications.SAL.Position
 					{
 						X = centerX.ToQuantity(),

@@ -3,10 +3,10 @@ namespace Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs
 {
     public static class MessageDialog
     {
-        public enum ButtonPreset { Ok }
+        public enum ButtonPreset { Ok, OkCancel, YesNo }
 
-        public enum DialogIcon { Info, Error }
+        public enum DialogIcon { Info, Error, Warning, Question }
 
-        public enum Result { Ok }
+        public enum Result { Ok, Cancel, Yes }
     }
 }
