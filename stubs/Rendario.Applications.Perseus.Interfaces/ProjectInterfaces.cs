@@ -109,6 +109,10 @@ namespace Rendario.Applications.Perseus.Interfaces
         void SuspendEventsForLayer(ILayer layer);
         void ReleaseEventsForLayer(ILayer layer);
         void SignalLayerMoved(ILayerGroup oldParent, ILayer layer);
+        /// <summary>Raised before the current project changes.</summary>
+        event EventHandler ProjectChanging;
+        event EventHandler<SelectedItemChangedEventArgs> LayerTreeSelectedItemChanged;
+        event EventHandler<GroupRemovedEventArgs> GroupRemoved;
     }
 
     public interface IProjectService
@@ -116,6 +120,9 @@ namespace Rendario.Applications.Perseus.Interfaces
         PerseusProject CurrentProject { get; }
         event EventHandler<CurrentProjectChangedEventArgs> CurrentProjectChanged;
         void SaveProject(bool autoSave, bool showProgress);
+        /// <summary>Makes a project in a new folder named projectName under projectLocation (a new Guid for an empty one).</summary>
+        PerseusProject NewProject(string projectName, string description, string projectLocation, Guid guid, bool openProject, bool addToProjectHistory);
+        void SaveProject(PerseusProject project, bool saveToFile, bool updateLastSave);
     }
 
     /// <summary>A project the host has opened.</summary>
@@ -190,11 +197,17 @@ namespace Rendario.Applications.Perseus.Interfaces
         void ClearPyramid(Guid layerGuid);
         void StopQueuedPyramidUpdates(TileLayer tileLayer);
         IPyramidDataSizeCalculator EstimatePyramidDataSize(TileLayer tileLayer, int? channelsToProcess);
+        /// <summary>The layer's pyramid folder in the current project.</summary>
+        string GetPyramidLocation(ImagePyramidLayer layer);
+        /// <summary>The folder, relative to a pyramid folder, of a time frame, plane and channel.</summary>
+        string GetPyramidFolderName(int timeFrame, int plane, int channel);
+        string GetPyramidFolderForPyramidLayer(ImagePyramidLayer layer, int timeFrame, int plane, int channel);
+        PyramidPreprocessParameters CreatePreprocessParameters(ObservableCollection<ChannelDefinition> channels, ObservableCollection<ChannelGroup> channelGroups,
+            IHistogramService histogramService, Action<double> progress);
         /// <summary>
-        /// A pyramid of the helper's open image, of the given series (the current one for null); the
-        /// preprocessing of several channels is given by no caller here.
+        /// A pyramid of the helper's open image, of the given series (the current one for null).
         /// </summary>
-        IImagePyramidCreator CreatePyramidFromImage(ImageFileHelper imageFile, ImagePyramidLayer layer, System.Windows.Media.Matrix transform, object multiChannelPreprocessParameters, List<int> seriesIds = null);
+        IImagePyramidCreator CreatePyramidFromImage(ImageFileHelper imageFile, ImagePyramidLayer layer, System.Windows.Media.Matrix transform, PyramidPreprocessParameters multiChannelPreprocessParameters, List<int> seriesIds = null);
         IImagePyramidCreator CreatePyramidFromLargeImage(LargeImageLayer layer);
     }
 
@@ -205,6 +218,8 @@ namespace Rendario.Applications.Perseus.Interfaces
         void UnregisterHistogram(Guid channelGuid);
         void UnregisterHistogram(ILayer layer);
         void RegisterHistogram(Guid channelGuid, IHistogram histogram);
+        /// <summary>Gives the channel of the target project a copy of the channel's histogram.</summary>
+        void ExportHistogramToProject(Guid channelGuid, PerseusProject targetProject, Guid targetChannelGuid);
     }
 
     public interface ITileLayerService

@@ -4,6 +4,7 @@
 // the full-resolution image; the stand-in makes no lower-resolution levels.
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using Maps.Common.Pyramid;
@@ -64,13 +65,27 @@ namespace Rendario.Applications.Perseus
         public IPyramidDataSizeCalculator EstimatePyramidDataSize(TileLayer tileLayer, int? channelsToProcess) =>
             new PyramidDataSizeCalculator(tileLayer, channelsToProcess);
 
+        public string GetPyramidLocation(ImagePyramidLayer layer) => GetPyramidFolder(layer.Guid);
+
+        /// <summary>The first plane of the first time frame is the channel's folder; other planes and time frames have their own.</summary>
+        public string GetPyramidFolderName(int timeFrame, int plane, int channel) =>
+            timeFrame == 0 && plane == 0 ? ImagePyramid.ChannelFolderName(channel) : string.Format("T{0}Z{1}{2}", timeFrame, plane, ImagePyramid.ChannelFolderName(channel));
+
+        public string GetPyramidFolderForPyramidLayer(ImagePyramidLayer layer, int timeFrame, int plane, int channel) =>
+            Path.Combine(GetPyramidLocation(layer), GetPyramidFolderName(timeFrame, plane, channel));
+
+        public PyramidPreprocessParameters CreatePreprocessParameters(ObservableCollection<ChannelDefinition> channels, ObservableCollection<ChannelGroup> channelGroups,
+            IHistogramService histogramService, Action<double> progress) =>
+            new PyramidPreprocessParameters(channels, channelGroups, histogramService, progress);
+
         /// <summary>
         /// Gives the layer a channel for each channel of the helper's image and copies, for each channel,
         /// the images of the series (the current one for null) at the current plane and the first time
-        /// frame into the channel's folder, named by series. The transform is the host's to draw with.
+        /// frame into the channel's folder, named by series. The transform is the host's to draw with, and the
+        /// preprocessing of several channels is given by no caller here.
         /// </summary>
         public IImagePyramidCreator CreatePyramidFromImage(ImageFileHelper imageFile, ImagePyramidLayer layer, System.Windows.Media.Matrix transform,
-            object multiChannelPreprocessParameters, List<int> seriesIds = null)
+            PyramidPreprocessParameters multiChannelPreprocessParameters, List<int> seriesIds = null)
         {
             for (int c = layer.ChannelDefinitions.Count; c < imageFile.NumChannels; c++)
                 layer.ChannelDefinitions.Add(new ChannelDefinition("Channel " + (c + 1)));

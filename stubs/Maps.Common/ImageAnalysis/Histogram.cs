@@ -24,6 +24,13 @@ namespace Maps.Common.ImageAnalysis
             Bins[Math.Min(Math.Max(value, 0), Bins.Length - 1)]++;
         }
 
+        public Histogram Clone()
+        {
+            var clone = new Histogram(Bins.Length - 1);
+            Bins.CopyTo(clone.Bins, 0);
+            return clone;
+        }
+
         public static Histogram Create8Bit(int maxValue) => new Histogram(maxValue);
 
         public static Histogram Create16Bit(int maxValue) => new Histogram(maxValue);

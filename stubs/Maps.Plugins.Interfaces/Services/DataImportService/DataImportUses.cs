@@ -23,10 +23,6 @@ namespace Maps.Plugins.Interfaces.Services
         void CenterOnAllData(bool animate = false);
     }
 
-    public interface ISelectionModeToggle
-    {
-    }
-
     public interface IHolderService
     {
         IHolderInfo CurrentHolder { get; }

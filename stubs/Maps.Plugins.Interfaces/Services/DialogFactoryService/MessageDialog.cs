@@ -5,7 +5,7 @@ namespace Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs
     {
         public enum ButtonPreset { Ok, OkCancel, YesNo }
 
-        public enum DialogIcon { Info, Error, Warning, Question }
+        public enum DialogIcon { Info, Error, Failed, Warning, Question }
 
         public enum Result { Ok, Cancel, Yes }
     }
