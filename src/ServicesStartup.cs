@@ -16,6 +16,7 @@ using Maps.Plugins.Interfaces.Services.JobEstimationStatisticsService;
 using Maps.Plugins.Interfaces.Services.NotificationsService;
 using Maps.Plugins.Interfaces.Services.ServiceLocator;
 using Maps.Plugins.Services.JobControl;
+using Maps.Plugins.Services.Services.ApplicationService;
 using Maps.Plugins.Services.Services.AutomationStateService;
 using Maps.Plugins.Services.Services.IsSimulationService;
 using Maps.Plugins.Services.Services.JobEstimationStatisticsService;
@@ -103,6 +104,22 @@ namespace Maps.Plugins.Services
             locator.RegisterService<IAutoUpdateService>(Once(() => new AutoUpdateService.AutoUpdateService()));
             locator.RegisterService<IJobEstimationStatisticsService>(Once(() => new JobEstimationStatisticsService()));
             locator.RegisterService<IBusinessAnalyticsService>(Once(() => new BusinessAnalyticsService()));
+
+            // Application, layout, menus, UI registry, hot keys, workflows and the layer action panel.
+            // Most of these classes need WPF; they are named only inside their creation functions and
+            // registered under their interfaces, so that the start itself runs where WPF cannot load.
+            var uiPopulation = Once<IUIPopulationService>(() => { var s = new UIPopulationService(); s.Initialize(); return s; });
+            locator.RegisterService<IUIPopulationService>(uiPopulation);
+            locator.RegisterService<IUIPluginContainer>(uiPopulation);
+            locator.RegisterService<ILayoutService>(Once<ILayoutService>(() => { var s = new LayoutService(locator.GetService<IUIPluginContainer>()); s.Initialize(); return s; }));
+            var menuPopulation = Once<IMenuPopulationService>(() => { var s = new MenuPopulationService(); s.Initialize(); return s; });
+            locator.RegisterService<IMenuPopulationService>(menuPopulation);
+            locator.RegisterService<IMenuPluginContainer>(menuPopulation);
+            locator.RegisterService<IApplicationHotKeysService>(Once<IApplicationHotKeysService>(() => new ApplicationHotKeysService()));
+            locator.RegisterService<IApplicationService>(Once(() => Initialized(new ApplicationService(application), s => s.Initialize())));
+            locator.RegisterService<IWorkflowService>(Once(() => new WorkflowService()));
+            locator.RegisterService<ILayerActionPanelService>(Once(() => new LayerActionPanelService(
+                locator.GetService<ILayersManagerService>(), locator.GetService<ISelectionService>(), locator.GetService<IApplicationService>())));
 
             return locator;
         }

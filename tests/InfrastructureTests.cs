@@ -38,13 +38,20 @@ namespace Maps.Plugins.Services.Tests
             Assert.Same(locator.GetService<ILoggingService>(), locator.GetService<IAdapterLoggingService>());
             Assert.Throws<ArgumentException>(() => locator.RegisterService<ILoggingService>(() => null));
 
+            // Some of the start's services need WPF, which Mono lacks, so creating all of them is
+            // shown on a registry of the same kind.
+            var registry = new ServiceLocator.ServiceLocator();
+            var created = 0;
+            registry.RegisterService<IComparable>(() => ++created);
             var raised = false;
-            locator.ServicesIntitialized += (s, e) => raised = true;
-            var waiter = new Thread(locator.WaitForServiceInitialized);
+            registry.ServicesIntitialized += (s, e) => raised = true;
+            var waiter = new Thread(registry.WaitForServiceInitialized);
             waiter.Start();
-            locator.InitializeServices();
+            registry.InitializeServices();
             Assert.True(waiter.Join(TimeSpan.FromSeconds(10)));
-            Assert.True(raised && locator.IsServicesInitialized);
+            Assert.True(raised && registry.IsServicesInitialized);
+            Assert.Equal(1, registry.GetService<IComparable>());
+            Assert.Equal(1, created);
         }
 
         [Fact]

@@ -11,7 +11,7 @@ namespace Maps.Plugins.Services.ServiceLocator
     /// <summary>
     /// This class implements a service locator ala http://msdn.microsoft.com/en-us/library/ff921122.aspx
     /// </summary>
-    public class ServiceLocator : IPluginsServiceLocator, IDisposable
+    public class ServiceLocator : IPluginsServiceLocator, Maps.Plugins.Interfaces.IServiceLocator, IDisposable
     {
         #region Public Interface
 

@@ -17,6 +17,17 @@ namespace Rendario.Applications.Perseus.Interfaces
 
         /// <summary>The microscope plug-in's manager, or null while none is active.</summary>
         Maps.Plugins.Interfaces.IMicroscopeManager ActiveMicroscopeManager { get; }
+
+        /// <summary>The host's service container; it hands out the services by type.</summary>
+        object ServiceContainer { get; }
+
+        IPerseusApplicationInfo PerseusApplicationInfo { get; }
+
+        bool IsOnline { get; }
+
+        event System.EventHandler Closing;
+
+        event System.EventHandler Started;
     }
 
     public interface IDispatcherContainer
@@ -42,6 +53,7 @@ namespace Rendario.Applications.Perseus
             ImagePyramidManager = new ImagePyramidManager(ProjectService);
             TileLayerService = new TileLayerService(ProjectService);
             ConfigurationService.AddSettings(new UserSettings());
+            ConfigurationService.AddSettings(new UserInterfaceSettings());
         }
 
         public Maps.Plugins.Interfaces.IMicroscopeManager ActiveMicroscopeManager { get; set; }
@@ -71,6 +83,26 @@ namespace Rendario.Applications.Perseus
             locator.RegisterService<IImagePyramidManager>(() => ImagePyramidManager);
             locator.RegisterService<IHistogramService>(() => HistogramManager);
             locator.RegisterService<ITileLayerService>(() => TileLayerService);
+            ServiceContainer = locator;
         }
+
+        /// <summary>The locator given to RegisterHostServices.</summary>
+        public object ServiceContainer { get; private set; }
+
+        public PerseusApplicationInfo PerseusApplicationInfo { get; } = new PerseusApplicationInfo { Version = typeof(PerseusApplication).Assembly.GetName().Version };
+
+        IPerseusApplicationInfo IPerseusApplication.PerseusApplicationInfo => PerseusApplicationInfo;
+
+        public bool IsOnline { get; set; }
+
+        public event System.EventHandler Closing;
+
+        public event System.EventHandler Started;
+
+        /// <summary>The host's main window has opened.</summary>
+        public void OnStarted() => Started?.Invoke(this, System.EventArgs.Empty);
+
+        /// <summary>The host's main window is closing.</summary>
+        public void OnClosing() => Closing?.Invoke(this, System.EventArgs.Empty);
     }
 }

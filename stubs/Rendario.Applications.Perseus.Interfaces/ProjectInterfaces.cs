@@ -108,6 +108,7 @@ namespace Rendario.Applications.Perseus.Interfaces
         void SuspendEventsForLayer(ILayer layer);
         void ReleaseEventsForLayer(ILayer layer);
         void SignalLayerMoved(ILayerGroup oldParent, ILayer layer);
+        event EventHandler ProjectChanging;
     }
 
     public interface IProjectService
@@ -115,6 +116,8 @@ namespace Rendario.Applications.Perseus.Interfaces
         PerseusProject CurrentProject { get; }
         event EventHandler<CurrentProjectChangedEventArgs> CurrentProjectChanged;
         void SaveProject(bool autoSave, bool showProgress);
+        event EventHandler<CurrentProjectWillBeSavedEventArgs> CurrentProjectWillBeSaved;
+        event EventHandler<CurrentProjectHasBeenSavedEventArgs> CurrentProjectHasBeenSaved;
     }
 
     /// <summary>A project the host has opened.</summary>

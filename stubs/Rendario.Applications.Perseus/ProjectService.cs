@@ -33,6 +33,7 @@ namespace Rendario.Applications.Perseus
         public PerseusProject OpenProject(string folder)
         {
             var previous = CurrentProject;
+            watcher.OnProjectChanging();
             var project = PerseusProject.Open(folder);
             CurrentProject = project;
             watcher.OnProjectChanged(previous, project);
@@ -49,7 +50,16 @@ namespace Rendario.Applications.Perseus
 
         public void SaveProject(bool autoSave, bool showProgress)
         {
-            CurrentProject?.Save();
+            var project = CurrentProject;
+            if (project == null)
+                return;
+            CurrentProjectWillBeSaved?.Invoke(this, new CurrentProjectWillBeSavedEventArgs(project));
+            project.Save();
+            CurrentProjectHasBeenSaved?.Invoke(this, new CurrentProjectHasBeenSavedEventArgs(project));
         }
+
+        public event EventHandler<CurrentProjectWillBeSavedEventArgs> CurrentProjectWillBeSaved;
+
+        public event EventHandler<CurrentProjectHasBeenSavedEventArgs> CurrentProjectHasBeenSaved;
     }
 }

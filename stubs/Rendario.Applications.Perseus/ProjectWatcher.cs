@@ -99,5 +99,10 @@ namespace Rendario.Applications.Perseus
 
         internal void OnTileChanged(TileData tile, string propertyName) =>
             TileChanged?.Invoke(this, new TileChangedEventArgs(tile, propertyName));
+
+        public event EventHandler ProjectChanging;
+
+        /// <summary>Raised before the current project is replaced.</summary>
+        internal void OnProjectChanging() => ProjectChanging?.Invoke(this, EventArgs.Empty);
     }
 }

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Linq;
 
 using Maps.Plugins.Interfaces;
-using Maps.Plugins.Interfaces.Services.Layers.DataCache;
 
 namespace Maps.Plugins.Services.Layers.DataCache
 {

@@ -59,7 +59,7 @@ namespace Maps.Plugins.Interfaces.Services
         T GetSettings<T>(Guid pluginGuid, DataContractResolver resolver = null, IDataContractSurrogate dataContractSurrogate = null);
         T GetProjectData<T>(Guid pluginGuid, DataContractResolver resolver);
         T GetProjectData<T>(Guid pluginGuid, Guid dataGuid);
-        T GetLayerData<T>(Guid pluginGuid, ILayerPluginInfo layerPluginInfo, DataContractResolver dataContractResolver);
+        T GetLayerData<T>(Guid pluginGuid, ILayerPluginInfo layerPluginInfo, DataContractResolver dataContractResolver = null);
         string GetPluginProjectFolder(Guid pluginGuid);
         string GetPluginProjectFolder(string projectFileSystemLocation, Guid pluginGuid);
         string GetTileLayerDataFolder(ITileLayer layer);
