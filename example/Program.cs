@@ -27,6 +27,7 @@ internal static class Program
         locator.RegisterService<IMicroscopeManager>(() => application.ActiveMicroscopeManager);
         locator.RegisterService<IAcquisitionJobDirector>(() => new AcquisitionJobDirector());
         locator.GetService<IIsSimulationService>().MarkPluginsInitialized();
+        application.OnStarted();
 
         var logging = locator.GetService<ILoggingService>();
         logging.LogInfo("Example host started", Originator.Application);
@@ -56,6 +57,7 @@ internal static class Program
         {
             Console.WriteLine("  " + group.DisplayName + " (" + group.Guid + ")");
         }
+        application.OnClosing();
         return 0;
     }
 
