@@ -71,6 +71,10 @@ namespace Maps.Plugins.Services
             locator.RegisterService<ILayersManagerService>(layersManager);
             locator.RegisterService<ICoreLayersManagerService>(layersManager);
             locator.RegisterService<IViewerSuspendService>(Once(() => new ViewerSuspendService()));
+            locator.RegisterService<IViewerService>(Once(() => Initialized(new ViewerService(), s => s.Initialize())));
+            locator.RegisterService<IViewerObjectsService>(Once(() => Initialized(new ViewerObjectsService(), s => s.Initialize(application.ProjectWatcher))));
+            locator.RegisterService<IViewerInteractionService>(Once(() => new ViewerInteractionService(locator.GetService<IDialogService>())));
+            locator.RegisterService<IZStackBrowserService>(Once(() => Initialized(new ZStackBrowserService(), s => s.Initialize())));
             locator.RegisterService<IProjectManagerService>(Once(() => new ProjectManagerService(application.ProjectWatcher, locator.GetService<IProjectHistory>())));
             locator.RegisterService<IProjectAutoSaveService>(Once(() => new ProjectAutoSaveService()));
             locator.RegisterService<IConfigurationProvider>(Once(() => Initialized(new ConfigurationProvider(null), s => s.Initialize())));

@@ -138,7 +138,7 @@ namespace Maps.Plugins.Services
         {
             ViewerDragData dragData = dragDetails.DragData;
             Rendario.Applications.Perseus.Base.Types.Position requestedTopLeft = new Rendario.Applications.Perseus.Base.Types.Position(new Rendario.Applications.Perseus.Base.Types.Length(dragData.X), new Rendario.Applications.Perseus.Base.Types.Length(dragData.Y));
-            Rendario.Applications.Perseus.Base.Types.SizeLength requestedSize = new Rendario.Applications.Perseus.Base.Types.SizeLength(dragData.Width, dragData.Height);
+            Rendario.Types.SizeLength requestedSize = new Rendario.Types.SizeLength(dragData.Width, dragData.Height);
 
             // When the provided image size is too big just reduce it
             Size idealImageSize = dragDetails.IdealImageSize;

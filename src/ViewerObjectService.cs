@@ -8,6 +8,7 @@ using Rendario.Applications.Perseus.Views.Interfaces;
 using Maps.Common.Services;
 using Maps.Plugins.Interfaces.Services;
 using Rendario.Types;
+using Rendario.Common.Quantities;
 using Maps.Common.Extensions;
 using System;
 

@@ -24,7 +24,7 @@ namespace Maps.Plugins.DataTypes
 
     public struct StagePosition
     {
-        public StagePosition(Length x, Length y, Length? z, Angle? r)
+        public StagePosition(Length? x, Length? y, Length? z, Angle? r)
         {
             X = x;
             Y = y;
@@ -32,8 +32,8 @@ namespace Maps.Plugins.DataTypes
             R = r;
         }
 
-        public Length X { get; }
-        public Length Y { get; }
+        public Length? X { get; }
+        public Length? Y { get; }
         public Length? Z { get; }
         public Angle? R { get; }
     }

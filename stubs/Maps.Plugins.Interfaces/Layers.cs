@@ -16,15 +16,24 @@ namespace Maps.Plugins.Interfaces
         Guid Guid { get; }
         string DisplayName { get; }
         bool IsDestroyed { get; }
+        bool HiddenInTreeview { get; }
     }
 
     public interface IVisibleLayer : ILayer
     {
         bool Visible { get; }
+        /// <summary>The transform of the layer's parents, from the layer's plane to the viewer's (meters).</summary>
+        System.Windows.Media.Matrix AggregatedTransform { get; }
+        Angle LayerRotation { get; }
+        /// <summary>Where the layer's centre lies; no X or Y for a layer that lies nowhere.</summary>
+        StagePosition StagePosition { get; }
+        /// <summary>The layer's area in the viewer's plane, or null for a layer with no area.</summary>
+        FovRectangle GetVisibleBounds();
     }
 
     public interface ILayerGroup : IVisibleLayer
     {
+        System.Collections.Generic.IEnumerable<ILayer> Layers { get; }
     }
 
     public interface IMultiChannelVisibleLayer : IVisibleLayer
@@ -52,6 +61,9 @@ namespace Maps.Plugins.Interfaces
         Length HorizontalOverlap { get; }
         Length VerticalOverlap { get; }
         Angle ScanRotation { get; }
+        int FirstPlaneIndex { get; }
+        int Planes { get; }
+        bool HasAcquiredTiles { get; }
     }
 
     public interface ITile

@@ -26,6 +26,10 @@ namespace Rendario.Applications.Perseus.Base.Types
         public static Length operator /(Length a, double d) => FromMeters(a.Meters / d);
 
         public override string ToString() => Meters + " m";
+
+        public Length(double meters) : this(meters, LengthUnit.Meters)
+        {
+        }
     }
 
     public struct Angle
@@ -41,12 +45,14 @@ namespace Rendario.Applications.Perseus.Base.Types
 
         public static Angle operator +(Angle a, Angle b) => new Angle(a.Degrees + b.Degrees);
         public static Angle operator -(Angle a, Angle b) => new Angle(a.Degrees - b.Degrees);
+
+        public static Angle FromDegrees(double degrees) => new Angle(degrees);
     }
 
-    /// <summary>A stage position; Z and R are optional.</summary>
+    /// <summary>A stage position; every axis is optional.</summary>
     public struct Position
     {
-        public Position(Length x, Length y, Length? z = null, Angle? r = null)
+        public Position(Length? x, Length? y, Length? z = null, Angle? r = null)
         {
             X = x;
             Y = y;
@@ -54,10 +60,15 @@ namespace Rendario.Applications.Perseus.Base.Types
             R = r;
         }
 
-        public Length X { get; }
-        public Length Y { get; }
+        public Length? X { get; }
+        public Length? Y { get; }
         public Length? Z { get; }
         public Angle? R { get; }
+
+        public static bool operator ==(Position a, Position b) => a.Equals(b);
+        public static bool operator !=(Position a, Position b) => !a.Equals(b);
+        public override bool Equals(object obj) => obj is Position p && X.Equals(p.X) && Y.Equals(p.Y) && Z.Equals(p.Z) && R.Equals(p.R);
+        public override int GetHashCode() => (X, Y, Z, R).GetHashCode();
     }
 
     /// <summary>Bytes of acquired data, of all data once complete, and per channel.</summary>

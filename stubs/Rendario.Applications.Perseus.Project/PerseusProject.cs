@@ -146,6 +146,10 @@ namespace Rendario.Applications.Perseus.Project
 
         private void OnGroupLayersChanged(object sender, NotifyCollectionChangedEventArgs e) =>
             OnLayersChanged(AllLayers<LayerGroup>().First(g => g.Layers == sender), e);
+
+        /// <summary>As AllLayers, followed by the holder's layers when includeHolder is set.</summary>
+        public IEnumerable<T> AllLayers<T>(bool includeHolder) =>
+            includeHolder && Holder != null ? AllLayers<T>().Concat(Descendants(Holder).OfType<T>()) : AllLayers<T>();
     }
 
     public class LayerAddedEventArgs : EventArgs

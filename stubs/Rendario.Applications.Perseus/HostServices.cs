@@ -86,6 +86,30 @@ namespace Rendario.Applications.Perseus
             // OK is the default button of every preset used here.
             return MessageDialog.Result.Ok;
         }
+        /// <summary>Every waiting dialog shown, open until the caller disposes it.</summary>
+        public ConcurrentQueue<WaitingDialog> WaitingDialogs { get; } = new ConcurrentQueue<WaitingDialog>();
+
+        public IDisposable ShowWaitingDialog(string message, string title)
+        {
+            var dialog = new WaitingDialog(title, message);
+            WaitingDialogs.Enqueue(dialog);
+            return dialog;
+        }
+    }
+
+    public class WaitingDialog : IDisposable
+    {
+        public WaitingDialog(string title, string message)
+        {
+            Title = title;
+            Message = message;
+        }
+
+        public string Title { get; }
+        public string Message { get; }
+        public bool IsOpen { get; private set; } = true;
+
+        public void Dispose() => IsOpen = false;
     }
 
     /// <summary>Keeps the tile layers under registration and their stitching data under the tiles folder.</summary>

@@ -36,5 +36,9 @@ namespace Rendario.Common.Quantities
         public double Degrees => Radians * 180.0 / Math.PI;
 
         public static Angle FromDegrees(double degrees) => new Angle(degrees * Math.PI / 180.0);
+
+        public double GetValue(AngleUnit unit) => unit == AngleUnit.Degrees ? Degrees : Radians;
     }
+
+    public enum AngleUnit { Radians, Degrees }
 }

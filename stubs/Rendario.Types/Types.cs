@@ -32,6 +32,11 @@ namespace Rendario.Types
 
         public Length X { get; }
         public Length Y { get; }
+
+        /// <summary>x and y in unit.</summary>
+        public PointLength(double x, double y, LinearUnit unit) : this(new Length(x / new Length(1).GetValue(unit)), new Length(y / new Length(1).GetValue(unit)))
+        {
+        }
     }
 
     public struct SizeLength

@@ -27,7 +27,7 @@ namespace Maps.Common.Extensions
         public static BaseTypes.Angle ToBaseType(this Angle angle) => new BaseTypes.Angle(angle.Degrees);
 
         public static BaseTypes.Position ToBaseType(this PluginTypes.StagePosition position) =>
-            new BaseTypes.Position(position.X.ToBaseType(), position.Y.ToBaseType(), position.Z?.ToBaseType(), position.R?.ToBaseType());
+            new BaseTypes.Position(position.X?.ToBaseType(), position.Y?.ToBaseType(), position.Z?.ToBaseType(), position.R?.ToBaseType());
 
         public static PluginTypes.Length ToPluginType(this BaseTypes.Length length) => new PluginTypes.Length(length.Meters);
 
@@ -40,13 +40,15 @@ namespace Maps.Common.Extensions
 
         public static Sal.Position ToSal(this BaseTypes.Position position) => new Sal.Position
         {
-            X = position.X.ToRendarioType(),
-            Y = position.Y.ToRendarioType(),
+            X = position.X.GetValueOrDefault().ToRendarioType(),
+            Y = position.Y.GetValueOrDefault().ToRendarioType(),
             Z = position.Z?.ToRendarioType(),
             R = position.R?.ToRendarioType()
         };
 
         public static PointLength ToPointLength(this BaseTypes.Position position) =>
-            new PointLength(position.X.ToRendarioType(), position.Y.ToRendarioType());
+            new PointLength(position.X.GetValueOrDefault().ToRendarioType(), position.Y.GetValueOrDefault().ToRendarioType());
+
+        public static PluginTypes.Angle ToPluginType(this BaseTypes.Angle angle) => new PluginTypes.Angle(angle.Degrees);
     }
 }

@@ -12,5 +12,8 @@ namespace Maps.Common.Types
                 return a.HasValue == b.HasValue;
             return Math.Abs(a.Value - b.Value) < delta;
         }
+
+        /// <summary>True when a and b differ by less than delta.</summary>
+        public static bool FloatEqualsWithDelta(float a, float b, float delta = 1e-6f) => Math.Abs(a - b) < delta;
     }
 }

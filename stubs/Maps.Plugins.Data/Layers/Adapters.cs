@@ -1,6 +1,7 @@
 // Stand-in for the plug-in SDK's layer adapters (Maps.Plugins.Data.Layers.Adapters): each forwards to
 // the host layer it wraps. Made only by Maps.Plugins.Data.Adapters.
 using System;
+using System.Linq;
 using Maps.Common.Extensions;
 using Maps.Plugins.DataTypes;
 using Maps.Plugins.Interfaces;
@@ -9,6 +10,7 @@ using HostLayer = Rendario.Applications.Perseus.Project.ILayer;
 using ILayer = Maps.Plugins.Interfaces.ILayer;
 using ILayerGroup = Maps.Plugins.Interfaces.ILayerGroup;
 using IMultiChannelVisibleLayer = Maps.Plugins.Interfaces.IMultiChannelVisibleLayer;
+using IVisibleLayer = Maps.Plugins.Interfaces.IVisibleLayer;
 
 namespace Maps.Plugins.Data.Layers.Adapters
 {
@@ -25,6 +27,7 @@ namespace Maps.Plugins.Data.Layers.Adapters
         public string DisplayName => Layer.DisplayName;
         public bool IsDestroyed => Layer.IsDestroyed;
         public string MetaDataLocation => Layer.MetaDataLocation;
+        public bool HiddenInTreeview => Layer.HiddenInTreeview;
     }
 
     public class VisibleLayerAdapter : LayerAdapter, IVisibleLayer
@@ -34,6 +37,29 @@ namespace Maps.Plugins.Data.Layers.Adapters
         }
 
         public bool Visible => ((VisibleLayer)Layer).Visible;
+
+        /// <summary>The host's groups carry no transform of their own.</summary>
+        public System.Windows.Media.Matrix AggregatedTransform => System.Windows.Media.Matrix.Identity;
+
+        public Angle LayerRotation => (LayerPlacement.Of(Layer)?.Rotation ?? default(Rendario.Common.Quantities.Angle)).ToPluginType();
+
+        public StagePosition StagePosition => LayerPlacement.Of(Layer)?.Center.ToPluginType() ?? default(StagePosition);
+
+        /// <summary>The layer's area with the viewer's Y axis, which points opposite to the stage's.</summary>
+        public FovRectangle GetVisibleBounds()
+        {
+            if (!(LayerPlacement.Of(Layer) is LayerPlacement placement))
+                return null;
+            return new FovRectangle
+            {
+                X = placement.Center.X.ToPluginType(),
+                Y = new Length(-placement.Center.Y.Meters),
+                Width = placement.Width.ToPluginType(),
+                Height = placement.Height.ToPluginType(),
+                RotationAngle = placement.Rotation.ToPluginType(),
+                Angle = placement.Center.R?.ToPluginType() ?? default(Angle)
+            };
+        }
     }
 
     public class GroupLayerAdapter : VisibleLayerAdapter, ILayerGroup
@@ -41,6 +67,8 @@ namespace Maps.Plugins.Data.Layers.Adapters
         internal GroupLayerAdapter(LayerGroup layer) : base(layer)
         {
         }
+
+        public System.Collections.Generic.IEnumerable<ILayer> Layers => ((LayerGroup)Layer).Layers.Select(Data.Adapters.CreateAdapter);
     }
 
     public class AnnotationLayerAdapter : VisibleLayerAdapter, IAnnotationLayer
@@ -92,5 +120,8 @@ namespace Maps.Plugins.Data.Layers.Adapters
         public Length HorizontalOverlap => TileLayer.OverlapHorizontal.ToPluginType();
         public Length VerticalOverlap => TileLayer.OverlapVertical.ToPluginType();
         public Angle ScanRotation => TileLayer.LayerRotation.ToPluginType();
+        public int FirstPlaneIndex => TileLayer.FirstPlaneIndex;
+        public int Planes => TileLayer.Planes;
+        public bool HasAcquiredTiles => TileLayer.Tiles.Cast<TileData>().Any(t => t != null && t.Acquired);
     }
 }

@@ -8,5 +8,7 @@ namespace Maps.Plugins.Interfaces.Services.DialogService
     {
         void ShowUnexpectedError(string message, Exception exception);
         MessageDialog.Result ShowMessage(string title, string message, MessageDialog.ButtonPreset buttons, MessageDialog.DialogIcon icon);
+        /// <summary>Shows a dialog that asks the user to wait; disposing the result closes it.</summary>
+        IDisposable ShowWaitingDialog(string message, string title);
     }
 }
