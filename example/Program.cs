@@ -13,6 +13,7 @@ using Maps.Plugins.Interfaces.Services.IsSimulationService;
 using Maps.Plugins.Services;
 using Rendario.Applications.Perseus;
 using Rendario.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.Views;
 
 internal static class Program
 {
@@ -38,6 +39,14 @@ internal static class Program
         {
             Console.WriteLine("  " + line);
         }
+
+        // The host hands its viewer to the services, and its handler of the field of view they ask for.
+        var viewer = new Viewer(application.ProjectService);
+        var viewerService = locator.GetService<IViewerService>();
+        viewerService.SetViewer(viewer);
+        locator.GetService<IViewerSuspendService>().SetViewer(viewer);
+        viewerService.CurrentFovChanged = (sender, e) => viewer.CenterAndZoomOn(e.Value, false);
+        Console.WriteLine("Viewer initialized: " + viewerService.ViewerIsInitialized);
 
         var projectManager = locator.GetService<IProjectManagerService>();
         var layersManager = locator.GetService<ILayersManagerService>();

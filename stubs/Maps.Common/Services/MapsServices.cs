@@ -11,8 +11,8 @@ namespace Maps.Common.Services
 
         public static T GetService<T>() => Locator!.GetService<T>();
 
-        /// <summary>All services registered for T: the one registered, or none.</summary>
+        /// <summary>All services registered for T: the one registered, or none (also when its creation gives none).</summary>
         public static IEnumerable<T> GetServices<T>() =>
-            Locator != null && Locator.IsServiceRegistered<T>() ? new[] { Locator.GetService<T>() } : new T[0];
+            Locator != null && Locator.IsServiceRegistered<T>() && Locator.GetService<T>() is T service ? new[] { service } : new T[0];
     }
 }
