@@ -9,6 +9,8 @@ namespace Maps.Plugins.Interfaces
     {
         /// <summary>The layer's metadata folder, relative to the project folder.</summary>
         string MetaDataLocation { get; }
+        /// <summary>The plug-in that owns the layer; empty for a layer no plug-in owns.</summary>
+        Guid PluginGuid { get; }
     }
 
     public interface ILayer : ILayerPluginInfo
@@ -16,15 +18,24 @@ namespace Maps.Plugins.Interfaces
         Guid Guid { get; }
         string DisplayName { get; }
         bool IsDestroyed { get; }
+        bool HiddenInTreeview { get; }
     }
 
     public interface IVisibleLayer : ILayer
     {
         bool Visible { get; }
+        /// <summary>The transform of the layer's parents, from the layer's plane to the viewer's (meters).</summary>
+        System.Windows.Media.Matrix AggregatedTransform { get; }
+        Angle LayerRotation { get; }
+        /// <summary>Where the layer's centre lies; no X or Y for a layer that lies nowhere.</summary>
+        StagePosition StagePosition { get; }
+        /// <summary>The layer's area in the viewer's plane, or null for a layer with no area.</summary>
+        FovRectangle GetVisibleBounds();
     }
 
     public interface ILayerGroup : IVisibleLayer
     {
+        System.Collections.Generic.IEnumerable<ILayer> Layers { get; }
     }
 
     public interface IMultiChannelVisibleLayer : IVisibleLayer
@@ -35,6 +46,10 @@ namespace Maps.Plugins.Interfaces
     {
         /// <summary>The layer's image data folder, relative to the project folder.</summary>
         string ProjectFileSystemPath { get; }
+        int WidthInPixels { get; }
+        int HeightInPixels { get; }
+        int NumPlanes { get; }
+        int NumTimeFrames { get; }
     }
 
     public interface IAnnotationLayer : IVisibleLayer
@@ -52,12 +67,16 @@ namespace Maps.Plugins.Interfaces
         Length HorizontalOverlap { get; }
         Length VerticalOverlap { get; }
         Angle ScanRotation { get; }
+        int FirstPlaneIndex { get; }
+        int Planes { get; }
+        bool HasAcquiredTiles { get; }
     }
 
     public interface ITile
     {
         int Row { get; }
         int Column { get; }
+        bool IsDestroyed { get; }
     }
 
     public interface IProject
@@ -89,6 +108,10 @@ namespace Maps.Plugins.Interfaces
     public interface ITileLayerManager
     {
         Guid PluginGuid { get; }
+        bool CanServe(ITileLayer tileLayer);
+        bool CanBeExported(ITileLayer tileLayer);
+        /// <summary>Told of a tile layer exported to another project, with its clone there.</summary>
+        void OnExportLayer(ITileLayer sourceLayer, ITileLayer exportedLayer, Services.IConfigurationProvider configurationProvider);
     }
 
     /// <summary>A plug-in told about the image layers made for it.</summary>

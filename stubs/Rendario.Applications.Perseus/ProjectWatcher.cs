@@ -77,6 +77,8 @@ namespace Rendario.Applications.Perseus
         {
             if (!suspended.Contains(layer.Guid))
                 LayerRemoved?.Invoke(this, new LayerRemovedEventArgs(layer));
+            if (layer is ILayerGroup group)
+                GroupRemoved?.Invoke(this, new GroupRemovedEventArgs(group));
         }
 
         internal void OnTileLayerResized(TileLayer tileLayer, uint oldColumns, uint oldRows) =>
@@ -101,8 +103,12 @@ namespace Rendario.Applications.Perseus
             TileChanged?.Invoke(this, new TileChangedEventArgs(tile, propertyName));
 
         public event EventHandler ProjectChanging;
+        public event EventHandler<SelectedItemChangedEventArgs> LayerTreeSelectedItemChanged;
+        public event EventHandler<GroupRemovedEventArgs> GroupRemoved;
 
-        /// <summary>Raised before the current project is replaced.</summary>
         internal void OnProjectChanging() => ProjectChanging?.Invoke(this, EventArgs.Empty);
+
+        internal void OnLayerTreeSelectedItemChanged(ILayer layer, bool selected) =>
+            LayerTreeSelectedItemChanged?.Invoke(this, new SelectedItemChangedEventArgs(layer, selected));
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the plug-in SDK's application-side contracts: the service factory that plug-ins hand to
 // their layer data caches (Maps.Plugins.Interfaces), the plug-in controls, actions and menu items
 // (Maps.Plugins.Interfaces.Controls), and the application, layout, state sequence, UI registry, menu,
-// hot key, selection and layer action panel services (Maps.Plugins.Interfaces.Services). Members whose
+// hot key and layer action panel services (Maps.Plugins.Interfaces.Services). Members whose
 // signature names a WPF type are declared only where the services call them through the interface.
 using System;
 using System.Collections.Generic;
@@ -189,13 +189,6 @@ namespace Maps.Plugins.Interfaces.Services
     public interface IApplicationHotKeysService
     {
         bool IsKeyPressed(Key key);
-    }
-
-    public interface ISelectionService
-    {
-        ILayer CurrentLayer { get; }
-        event EventHandler CurrentLayerChanged;
-        void SelectLayer(ILayer layer);
     }
 
     public interface ILayerActionList
