@@ -38,8 +38,8 @@ namespace Maps.Plugins.Services.Tests
             Assert.Same(locator.GetService<ILoggingService>(), locator.GetService<IAdapterLoggingService>());
             Assert.Throws<ArgumentException>(() => locator.RegisterService<ILoggingService>(() => null));
 
-            // Under Mono the start's locator cannot create the services that need WPF to be made
-            // (data import, ZENVETO reader): creating every service is shown on a locator of the test's own.
+            // Some of the start's services need WPF, which Mono lacks, so creating all of them is
+            // shown on a registry of the same kind.
             var registry = new ServiceLocator.ServiceLocator();
             var created = 0;
             registry.RegisterService<IComparable>(() => ++created);

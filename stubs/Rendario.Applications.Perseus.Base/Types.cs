@@ -33,6 +33,10 @@ namespace Rendario.Applications.Perseus.Base.Types
         public static bool operator >(Length a, Length b) => a.Meters > b.Meters;
 
         public override string ToString() => Meters + " m";
+
+        public Length(double meters) : this(meters, LengthUnit.Meters)
+        {
+        }
     }
 
     public struct Angle
@@ -46,13 +50,13 @@ namespace Rendario.Applications.Perseus.Base.Types
 
         public static Angle Empty => new Angle(0);
 
-        public static Angle FromDegrees(double degrees) => new Angle(degrees);
-
         public static Angle operator +(Angle a, Angle b) => new Angle(a.Degrees + b.Degrees);
         public static Angle operator -(Angle a, Angle b) => new Angle(a.Degrees - b.Degrees);
+
+        public static Angle FromDegrees(double degrees) => new Angle(degrees);
     }
 
-    /// <summary>A stage position; every coordinate is optional.</summary>
+    /// <summary>A stage position; every axis is optional.</summary>
     public struct Position
     {
         public Position(Length? x, Length? y, Length? z = null, Angle? r = null, Angle? t = null, Angle? b = null)
@@ -80,6 +84,11 @@ namespace Rendario.Applications.Perseus.Base.Types
 
         /// <summary>True when no coordinate is set.</summary>
         public bool IsEmpty => X == null && Y == null && Z == null && R == null && T == null && B == null;
+
+        public static bool operator ==(Position a, Position b) => a.Equals(b);
+        public static bool operator !=(Position a, Position b) => !a.Equals(b);
+        public override bool Equals(object obj) => obj is Position p && X.Equals(p.X) && Y.Equals(p.Y) && Z.Equals(p.Z) && R.Equals(p.R) && T.Equals(p.T) && B.Equals(p.B);
+        public override int GetHashCode() => (X, Y, Z, R, T, B).GetHashCode();
     }
 
     /// <summary>Bytes of acquired data, of all data once complete, and per channel.</summary>

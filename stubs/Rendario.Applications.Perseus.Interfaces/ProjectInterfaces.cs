@@ -120,6 +120,8 @@ namespace Rendario.Applications.Perseus.Interfaces
         PerseusProject CurrentProject { get; }
         event EventHandler<CurrentProjectChangedEventArgs> CurrentProjectChanged;
         void SaveProject(bool autoSave, bool showProgress);
+        event EventHandler<CurrentProjectWillBeSavedEventArgs> CurrentProjectWillBeSaved;
+        event EventHandler<CurrentProjectHasBeenSavedEventArgs> CurrentProjectHasBeenSaved;
         /// <summary>Makes a project in a new folder named projectName under projectLocation (a new Guid for an empty one).</summary>
         PerseusProject NewProject(string projectName, string description, string projectLocation, Guid guid, bool openProject, bool addToProjectHistory);
         void SaveProject(PerseusProject project, bool saveToFile, bool updateLastSave);

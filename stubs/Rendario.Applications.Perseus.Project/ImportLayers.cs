@@ -1,6 +1,5 @@
 // Stand-in for the host application's image layers that imports make (Rendario.Applications.Perseus.Project):
-// the visible layer contract, the base of image layers, and a large image layer shown from its image
-// file. No class here keeps a WPF-typed field, so that all of them load under Mono.
+// the base of image layers, and a large image layer shown from its image file. No class here keeps a WPF-typed field, so that all of them load under Mono.
 using System.Drawing;
 using System.Drawing.Imaging;
 using Rendario.Common.Quantities;
@@ -8,11 +7,6 @@ using Sal = Rendario.Applications.SAL;
 
 namespace Rendario.Applications.Perseus.Project
 {
-    public interface IVisibleLayer : ILayer
-    {
-        bool Visible { get; set; }
-    }
-
     /// <summary>An image placed on the stage.</summary>
     public abstract class ImageLayerBase : MultiChannelVisibleLayer
     {

@@ -205,6 +205,10 @@ namespace Rendario.Applications.Perseus.Project
         /// <summary>Makes the layer's data folder in this project. Every layer's folder lies flat in the metadata folder, whatever its parent.</summary>
         public void UpdateProjectFileSystemPath(ILayerGroup parentGroup, ILayer layer) =>
             Directory.CreateDirectory(Path.Combine(FileSystemLocation, layer.MetaDataLocation));
+
+        /// <summary>As AllLayers, followed by the holder's layers when includeHolder is set.</summary>
+        public IEnumerable<T> AllLayers<T>(bool includeHolder) =>
+            includeHolder && Holder != null ? AllLayers<T>().Concat(Descendants(Holder).OfType<T>()) : AllLayers<T>();
     }
 
     public class LayerAddedEventArgs : EventArgs

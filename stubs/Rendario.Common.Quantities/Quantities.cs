@@ -64,4 +64,6 @@ namespace Rendario.Common.Quantities
 
         public double GetValue(AngleUnit unit) => unit == AngleUnit.Degrees ? Degrees : Radians;
     }
+
+    public enum AngleUnit { Radians, Degrees }
 }

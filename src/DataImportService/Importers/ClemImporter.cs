@@ -390,7 +390,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
                 matrix.Translate(gridIndexCenterOnScreenCoOrds.X - imageOriginInStageCoOrds.X,
                                  gridIndexCenterOnScreenCoOrds.Y - imageOriginInStageCoOrds.Y);
                 Rendario.Common.Quantities.Angle angularOffset = transformToScreen.GetAngle();
-                matrix.RotateAt(angularOffset.GetValue(Rendario.Types.AngleUnit.Degrees), 
+                matrix.RotateAt(angularOffset.GetValue(Rendario.Common.Quantities.AngleUnit.Degrees), 
                     gridIndexCenterOnScreenCoOrds.X, gridIndexCenterOnScreenCoOrds.Y);
 
                 foreach (var importedLayer in layersToAlign)

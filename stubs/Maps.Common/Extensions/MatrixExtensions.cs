@@ -1,4 +1,5 @@
-// Stand-in for the Maps common library's matrix extensions (Maps.Common.Extensions).
+// Stand-in for the Maps common library's matrix extensions (Maps.Common.Extensions): the rotation a
+// transform applies.
 using System;
 using System.Windows.Media;
 using Rendario.Common.Quantities;
@@ -7,7 +8,7 @@ namespace Maps.Common.Extensions
 {
     public static class MatrixExtensions
     {
-        /// <summary>The angle the matrix turns the x axis by.</summary>
+        /// <summary>The angle by which the matrix turns the X axis.</summary>
         public static Angle GetAngle(this Matrix matrix) => new Angle(Math.Atan2(matrix.M12, matrix.M11));
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the plug-in SDK's layer adapters (Maps.Plugins.Data.Layers.Adapters): each forwards to
 // the host layer it wraps. Made only by Maps.Plugins.Data.Adapters.
 using System;
+using System.Linq;
 using Maps.Common.Extensions;
 using Maps.Plugins.DataTypes;
 using Maps.Plugins.Interfaces;
@@ -26,6 +27,7 @@ namespace Maps.Plugins.Data.Layers.Adapters
         public string DisplayName => Layer.DisplayName;
         public bool IsDestroyed => Layer.IsDestroyed;
         public string MetaDataLocation => Layer.MetaDataLocation;
+        public bool HiddenInTreeview => Layer.HiddenInTreeview;
         public virtual Guid PluginGuid => Guid.Empty;
     }
 
@@ -37,11 +39,28 @@ namespace Maps.Plugins.Data.Layers.Adapters
 
         public bool Visible => ((VisibleLayer)Layer).Visible;
 
-        /// <summary>The position of an image or annotation layer; other layers have none.</summary>
-        public StagePosition StagePosition =>
-            Layer is ImageLayerBase image ? image.StagePosition.ToPluginType()
-            : Layer is AnnotationLayer annotation ? annotation.StagePosition.ToPluginType()
-            : default(StagePosition);
+        /// <summary>The host's groups carry no transform of their own.</summary>
+        public System.Windows.Media.Matrix AggregatedTransform => System.Windows.Media.Matrix.Identity;
+
+        public Angle LayerRotation => (LayerPlacement.Of(Layer)?.Rotation ?? default(Rendario.Common.Quantities.Angle)).ToPluginType();
+
+        public StagePosition StagePosition => LayerPlacement.Of(Layer)?.Center.ToPluginType() ?? default(StagePosition);
+
+        /// <summary>The layer's area with the viewer's Y axis, which points opposite to the stage's.</summary>
+        public FovRectangle GetVisibleBounds()
+        {
+            if (!(LayerPlacement.Of(Layer) is LayerPlacement placement))
+                return null;
+            return new FovRectangle
+            {
+                X = placement.Center.X.ToPluginType(),
+                Y = new Length(-placement.Center.Y.Meters),
+                Width = placement.Width.ToPluginType(),
+                Height = placement.Height.ToPluginType(),
+                RotationAngle = placement.Rotation.ToPluginType(),
+                Angle = placement.Center.R?.ToPluginType() ?? default(Angle)
+            };
+        }
 
         /// <summary>Moves the centre of an image or annotation layer by the transform and turns the layer by its angle.</summary>
         public void ApplyTransform(System.Windows.Media.Matrix transform, string description)
@@ -78,8 +97,7 @@ namespace Maps.Plugins.Data.Layers.Adapters
         {
         }
 
-        public System.Collections.Generic.IEnumerable<ILayer> Layers =>
-            System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(((LayerGroup)Layer).Layers, Maps.Plugins.Data.Adapters.CreateAdapter));
+        public System.Collections.Generic.IEnumerable<ILayer> Layers => ((LayerGroup)Layer).Layers.Select(Data.Adapters.CreateAdapter);
     }
 
     public class AnnotationLayerAdapter : VisibleLayerAdapter, IAnnotationLayer
@@ -163,6 +181,9 @@ namespace Maps.Plugins.Data.Layers.Adapters
         public Length HorizontalOverlap => TileLayer.OverlapHorizontal.ToPluginType();
         public Length VerticalOverlap => TileLayer.OverlapVertical.ToPluginType();
         public Angle ScanRotation => TileLayer.LayerRotation.ToPluginType();
+        public int FirstPlaneIndex => TileLayer.FirstPlaneIndex;
+        public int Planes => TileLayer.Planes;
+        public bool HasAcquiredTiles => TileLayer.Tiles.Cast<TileData>().Any(t => t != null && t.Acquired);
     }
 
     /// <summary>A tile of a host tile layer; destroyed once its layer is.</summary>
