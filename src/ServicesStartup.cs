@@ -10,6 +10,7 @@ using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Services.AnalyticsService;
 using Maps.Plugins.Interfaces.Services.AutoUpdateService;
 using Maps.Plugins.Interfaces.Services.BugreportService;
+using Maps.Plugins.Interfaces.Services.DataImportService;
 using Maps.Plugins.Interfaces.Services.DialogService;
 using Maps.Plugins.Interfaces.Services.InternetService;
 using Maps.Plugins.Interfaces.Services.IsSimulationService;
@@ -17,7 +18,9 @@ using Maps.Plugins.Interfaces.Services.JobControl;
 using Maps.Plugins.Interfaces.Services.JobEstimationStatisticsService;
 using Maps.Plugins.Interfaces.Services.NotificationsService;
 using Maps.Plugins.Interfaces.Services.ServiceLocator;
+using Maps.Plugins.Interfaces.Services.ZenvetoDataReaderService;
 using Maps.Plugins.Services.JobControl;
+using Maps.Plugins.Services.Services.ApplicationService;
 using Maps.Plugins.Services.Services.AutomationStateService;
 using Maps.Plugins.Services.Services.IsSimulationService;
 using Maps.Plugins.Services.Services.JobEstimationStatisticsService;
@@ -73,6 +76,10 @@ namespace Maps.Plugins.Services
             locator.RegisterService<ILayersManagerService>(layersManager);
             locator.RegisterService<ICoreLayersManagerService>(layersManager);
             locator.RegisterService<IViewerSuspendService>(Once(() => new ViewerSuspendService()));
+            locator.RegisterService<IViewerService>(Once(() => Initialized(new ViewerService(), s => s.Initialize())));
+            locator.RegisterService<IViewerObjectsService>(Once(() => Initialized(new ViewerObjectsService(), s => s.Initialize(application.ProjectWatcher))));
+            locator.RegisterService<IViewerInteractionService>(Once(() => new ViewerInteractionService(locator.GetService<IDialogService>())));
+            locator.RegisterService<IZStackBrowserService>(Once(() => Initialized(new ZStackBrowserService(), s => s.Initialize())));
             locator.RegisterService<IProjectManagerService>(Once(() => new ProjectManagerService(application.ProjectWatcher, locator.GetService<IProjectHistory>())));
             locator.RegisterService<IProjectAutoSaveService>(Once(() => new ProjectAutoSaveService()));
             locator.RegisterService<IConfigurationProvider>(Once(() => Initialized(new ConfigurationProvider(null), s => s.Initialize())));
@@ -120,6 +127,24 @@ namespace Maps.Plugins.Services
             locator.RegisterService<IAutoUpdateService>(Once(() => new AutoUpdateService.AutoUpdateService()));
             locator.RegisterService<IJobEstimationStatisticsService>(Once(() => new JobEstimationStatisticsService()));
             locator.RegisterService<IBusinessAnalyticsService>(Once(() => new BusinessAnalyticsService()));
+            locator.RegisterService<IDataImportService>(Once(() => new DataImportService.DataImportService()));
+            locator.RegisterService<IZenvetoDataReaderService>(Once(() => new Services.ZenvetoDataReaderService.ZenvetoDataReaderService()));
+
+            // Application, layout, menus, UI registry, hot keys, workflows and the layer action panel.
+            // Most of these classes need WPF; they are named only inside their creation functions and
+            // registered under their interfaces, so that the start itself runs where WPF cannot load.
+            var uiPopulation = Once<IUIPopulationService>(() => { var s = new UIPopulationService(); s.Initialize(); return s; });
+            locator.RegisterService<IUIPopulationService>(uiPopulation);
+            locator.RegisterService<IUIPluginContainer>(uiPopulation);
+            locator.RegisterService<ILayoutService>(Once<ILayoutService>(() => { var s = new LayoutService(locator.GetService<IUIPluginContainer>()); s.Initialize(); return s; }));
+            var menuPopulation = Once<IMenuPopulationService>(() => { var s = new MenuPopulationService(); s.Initialize(); return s; });
+            locator.RegisterService<IMenuPopulationService>(menuPopulation);
+            locator.RegisterService<IMenuPluginContainer>(menuPopulation);
+            locator.RegisterService<IApplicationHotKeysService>(Once<IApplicationHotKeysService>(() => new ApplicationHotKeysService()));
+            locator.RegisterService<IApplicationService>(Once(() => Initialized(new ApplicationService(application), s => s.Initialize())));
+            locator.RegisterService<IWorkflowService>(Once(() => new WorkflowService()));
+            locator.RegisterService<ILayerActionPanelService>(Once(() => new LayerActionPanelService(
+                locator.GetService<ILayersManagerService>(), locator.GetService<ISelectionService>(), locator.GetService<IApplicationService>())));
 
             return locator;
         }

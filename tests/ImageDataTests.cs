@@ -132,7 +132,7 @@ namespace Maps.Plugins.Services.Tests
             Assert.Empty(app.DialogService.Shown);
             Assert.False(File.Exists(source));
             Assert.Equal(75e-6, bounds.Height.Meters, 12);
-            Assert.Equal(20e-6, bounds.Center.Y.Value.Meters, 12);
+            Assert.Equal(-20e-6, bounds.Y.Meters, 12);
             var snapshot = layers.Single(l => l.DisplayName == "Cam Snapshot");
             Assert.True(File.Exists(Data.GetImagePath(snapshot.Guid)));
             Assert.Null(Data.GetImagePath(tiles.Guid));
@@ -276,8 +276,7 @@ namespace Maps.Plugins.Services.Tests
             Assert.False(grids.IsLayerWithDetectedSquares(tiles.Guid));
             Assert.Equal(5, grids.ClearSquaresDetected(tiles.Guid, null, 5));
 
-            var square = new FovRectangle(new DataTypes.StagePosition(new DataTypes.Length(-0.5e-3), new DataTypes.Length(0.5e-3), null, null),
-                new DataTypes.Length(0.4e-3), new DataTypes.Length(0.4e-3), new DataTypes.Angle(0));
+            var square = new FovRectangle { X = new DataTypes.Length(-0.5e-3), Y = new DataTypes.Length(-0.5e-3), Width = new DataTypes.Length(0.4e-3), Height = new DataTypes.Length(0.4e-3) };
             grids.AddSquaresDetectedOnLayer(tiles.Guid, new[] { square });
             Assert.True(grids.IsLayerWithDetectedSquares(tiles.Guid));
             Assert.Equal(new[] { tiles.Guid }, grids.GetGridTileLayers().Select(l => l.Guid));
@@ -286,7 +285,7 @@ namespace Maps.Plugins.Services.Tests
             var tileLayer = Adapters.CreateAdapter(tiles);
             await grids.ApplyGridMaskAsync(tileLayer, tileLayer);
             Assert.Equal(new[] { true, false, true, true }, tiles.Tiles.Cast<TileData>().Select(t => t == null));
-            Assert.Empty(app.DialogService.Waiting);
+            Assert.False(app.DialogService.WaitingDialogs.Single().IsOpen);
             await grids.ApplyGridMaskAsync(tileLayer, null);
             Assert.DoesNotContain(null, tiles.Tiles.Cast<TileData>());
 

@@ -72,9 +72,13 @@ namespace Maps.Plugins.Data
         public static IProject CreateAdapter(this PerseusProject project) => Adapters.CreateAdapter(project);
         public static ITileLayer CreateAdapter(this TileLayer tileLayer) => Adapters.CreateAdapter(tileLayer);
 
+        public static ILayer CreateAdapter(this HostLayer layer) => Adapters.CreateAdapter(layer);
 
-        public static IAnnotationLayer CreateAdapter(this AnnotationLayer annotationLayer) => Adapters.CreateAdapter(annotationLayer);
+        public static ILayerGroup CreateAdapter(this HostLayerGroup group) => Adapters.CreateAdapter(group);
 
+        public static Maps.Plugins.Interfaces.IVisibleLayer CreateAdapter(this Rendario.Applications.Perseus.Project.IVisibleLayer layer) => (Maps.Plugins.Interfaces.IVisibleLayer)Adapters.CreateAdapter((HostLayer)layer);
+
+        /// <summary>A group is both a host group and a visible layer: this picks the group's adapter.</summary>
         public static ILayerGroup CreateAdapter(this LayerGroup group) => Adapters.CreateAdapter((HostLayerGroup)group);
 
         /// <summary>The host tile behind a tile adapter.</summary>

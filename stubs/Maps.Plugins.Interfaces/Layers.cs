@@ -18,21 +18,30 @@ namespace Maps.Plugins.Interfaces
         Guid Guid { get; }
         string DisplayName { get; }
         bool IsDestroyed { get; }
+        bool HiddenInTreeview { get; }
     }
 
     public interface IVisibleLayer : ILayer
     {
         bool Visible { get; }
+        /// <summary>The transform of the layer's parents, from the layer's plane to the viewer's (meters).</summary>
+        System.Windows.Media.Matrix AggregatedTransform { get; }
+        Angle LayerRotation { get; }
+        /// <summary>Where the layer's centre lies; no X or Y for a layer that lies nowhere.</summary>
         StagePosition StagePosition { get; }
+        /// <summary>The layer's area in the viewer's plane, or null for a layer with no area.</summary>
+        FovRectangle GetVisibleBounds();
+        /// <summary>Moves and turns the layer on the stage by the transform; the description names the change.</summary>
+        void ApplyTransform(System.Windows.Media.Matrix transform, string description);
+        /// <summary>The layer's width and height on the stage.</summary>
         Length Width { get; }
         Length Height { get; }
-        Angle LayerRotation { get; }
-        /// <summary>The layer's transforms applied in turn.</summary>
-        System.Windows.Media.Matrix AggregatedTransform { get; }
     }
 
     public interface ILayerGroup : IVisibleLayer
     {
+        /// <summary>The group's layers, in order.</summary>
+        System.Collections.Generic.IEnumerable<ILayer> Layers { get; }
     }
 
     public interface IMultiChannelVisibleLayer : IVisibleLayer
@@ -51,6 +60,11 @@ namespace Maps.Plugins.Interfaces
 
     public interface IAnnotationLayer : IVisibleLayer
     {
+        new bool Visible { get; set; }
+        bool IsEllipse { get; set; }
+        System.Drawing.Color Color { get; set; }
+        string Notes { get; set; }
+        MicroscopeData MicroscopeData { get; }
     }
 
     public interface ITileLayer : IMultiChannelVisibleLayer
@@ -64,7 +78,9 @@ namespace Maps.Plugins.Interfaces
         Length HorizontalOverlap { get; }
         Length VerticalOverlap { get; }
         Angle ScanRotation { get; }
+        int FirstPlaneIndex { get; }
         int Planes { get; }
+        bool HasAcquiredTiles { get; }
     }
 
     public interface ITile
@@ -84,6 +100,11 @@ namespace Maps.Plugins.Interfaces
     public interface IChannelDefinition
     {
         Guid Guid { get; }
+        string LookupTableName { get; set; }
+        bool IsAdditive { get; set; }
+        bool IsVisible { get; set; }
+        /// <summary>Hands the changed settings on to the imaging.</summary>
+        void ApplyChanges();
     }
 
     public interface IChannelGroup

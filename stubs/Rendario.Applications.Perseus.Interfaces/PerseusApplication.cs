@@ -17,6 +17,17 @@ namespace Rendario.Applications.Perseus.Interfaces
 
         /// <summary>The microscope plug-in's manager, or null while none is active.</summary>
         Maps.Plugins.Interfaces.IMicroscopeManager ActiveMicroscopeManager { get; }
+
+        /// <summary>The host's service container; it hands out the services by type.</summary>
+        object ServiceContainer { get; }
+
+        IPerseusApplicationInfo PerseusApplicationInfo { get; }
+
+        bool IsOnline { get; }
+
+        event System.EventHandler Closing;
+
+        event System.EventHandler Started;
     }
 
     public interface IDispatcherContainer
@@ -42,6 +53,7 @@ namespace Rendario.Applications.Perseus
             ImagePyramidManager = new ImagePyramidManager(ProjectService);
             TileLayerService = new TileLayerService(ProjectService);
             ConfigurationService.AddSettings(new UserSettings());
+            ConfigurationService.AddSettings(new UserInterfaceSettings());
             ConfigurationService.AddSettings(new Rendario.Applications.Perseus.Base.Interfaces.NavigationSettings());
         }
 
@@ -74,6 +86,29 @@ namespace Rendario.Applications.Perseus
             locator.RegisterService<IHistogramService>(() => HistogramManager);
             locator.RegisterService<ITileLayerService>(() => TileLayerService);
             locator.RegisterService<Maps.Plugins.Interfaces.Services.DialogFactoryService.IDialogFactoryService>(() => DialogFactoryService);
+            locator.RegisterService<Rendario.Applications.Perseus.Interfaces.Services.ILookupTableService>(() => LookupTableService);
+            ServiceContainer = locator;
         }
+
+        /// <summary>The locator given to RegisterHostServices.</summary>
+        public object ServiceContainer { get; private set; }
+
+        public PerseusApplicationInfo PerseusApplicationInfo { get; } = new PerseusApplicationInfo { Version = typeof(PerseusApplication).Assembly.GetName().Version };
+
+        IPerseusApplicationInfo IPerseusApplication.PerseusApplicationInfo => PerseusApplicationInfo;
+
+        public bool IsOnline { get; set; }
+
+        public event System.EventHandler Closing;
+
+        public event System.EventHandler Started;
+
+        /// <summary>The host's main window has opened.</summary>
+        public void OnStarted() => Started?.Invoke(this, System.EventArgs.Empty);
+
+        /// <summary>The host's main window is closing.</summary>
+        public void OnClosing() => Closing?.Invoke(this, System.EventArgs.Empty);
+
+        public Rendario.Applications.Perseus.Interfaces.Services.LookupTableService LookupTableService { get; } = new Rendario.Applications.Perseus.Interfaces.Services.LookupTableService();
     }
 }

@@ -3,6 +3,7 @@
 // the host services that keep stitching data, image pyramids, histograms and tile layers, with only
 // the members that the services use.
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using Maps.Common.Pyramid;
 using Maps.Common.Utils;
@@ -119,6 +120,8 @@ namespace Rendario.Applications.Perseus.Interfaces
         PerseusProject CurrentProject { get; }
         event EventHandler<CurrentProjectChangedEventArgs> CurrentProjectChanged;
         void SaveProject(bool autoSave, bool showProgress);
+        event EventHandler<CurrentProjectWillBeSavedEventArgs> CurrentProjectWillBeSaved;
+        event EventHandler<CurrentProjectHasBeenSavedEventArgs> CurrentProjectHasBeenSaved;
         /// <summary>Makes a project in a new folder named projectName under projectLocation (a new Guid for an empty one).</summary>
         PerseusProject NewProject(string projectName, string description, string projectLocation, Guid guid, bool openProject, bool addToProjectHistory);
         void SaveProject(PerseusProject project, bool saveToFile, bool updateLastSave);
@@ -171,6 +174,11 @@ namespace Rendario.Applications.Perseus.Interfaces
     {
         event EventHandler<BackgroundProcessFinishedEventArgs> Finished;
         void Run();
+        event EventHandler<BackgroundProcessProgressChangedEventArgs> ProgressChanged;
+        void Cancel();
+        bool Cancelled { get; }
+        /// <summary>The pyramid's folder.</summary>
+        string PyramidLocation { get; }
     }
 
     public interface IPyramidDataSizeCalculator
@@ -198,6 +206,10 @@ namespace Rendario.Applications.Perseus.Interfaces
         string GetPyramidFolderForPyramidLayer(ImagePyramidLayer layer, int timeFrame, int plane, int channel);
         PyramidPreprocessParameters CreatePreprocessParameters(ObservableCollection<ChannelDefinition> channels, ObservableCollection<ChannelGroup> channelGroups,
             IHistogramService histogramService, Action<double> progress);
+        /// <summary>
+        /// A pyramid of the helper's open image, of the given series (the current one for null).
+        /// </summary>
+        IImagePyramidCreator CreatePyramidFromImage(ImageFileHelper imageFile, ImagePyramidLayer layer, System.Windows.Media.Matrix transform, PyramidPreprocessParameters multiChannelPreprocessParameters, List<int> seriesIds = null);
         IImagePyramidCreator CreatePyramidFromLargeImage(LargeImageLayer layer);
         ITileImageProvider GetTileImageProvider(Guid layerGuid);
     }

@@ -1,6 +1,6 @@
 // Stand-in for the host application's image-side project pieces (Rendario.Applications.Perseus.Project):
-// the visible layer contract with its transform history, the large (navigation) image
-// layer, a tile layer's preview tiles and its detected grid squares. Plain classes that load under Mono.
+// a transform kept in a layer's history, a tile layer's preview tiles and its detected grid squares.
+// Plain classes that load under Mono.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -13,12 +13,6 @@ using Sal = Rendario.Applications.SAL;
 
 namespace Rendario.Applications.Perseus.Project
 {
-    public interface IVisibleLayer : ILayer
-    {
-        /// <summary>The transforms applied to the layer, oldest first.</summary>
-        ObservableCollection<TransformData> TransformHistory { get; }
-    }
-
     /// <summary>One transform applied to a layer, kept as the six values of an affine matrix.</summary>
     public class TransformData
     {
@@ -28,32 +22,6 @@ namespace Rendario.Applications.Perseus.Project
         public double M22 { get; set; } = 1;
         public double OffsetX { get; set; }
         public double OffsetY { get; set; }
-
-        public System.Windows.Media.Matrix Matrix => new System.Windows.Media.Matrix(M11, M12, M21, M22, OffsetX, OffsetY);
-    }
-
-    /// <summary>An image file shown as a layer; its content is loaded from the file until unloaded.</summary>
-    public class LargeImageLayer : ImagePyramidLayer
-    {
-        public enum ImageSource { CameraSnapshot, Staging }
-
-        private Bitmap imageContent;
-
-        public LargeImageLayer(string imagePath) : base(Path.GetFileNameWithoutExtension(imagePath), false, imagePath)
-        {
-        }
-
-        public ImageSource Source { get; set; }
-
-        /// <summary>The image, read from the file on first use.</summary>
-        public Bitmap ImageContent => imageContent ?? (imageContent = new Bitmap(SourceImagePath));
-
-        /// <summary>Lets go of the image and its file.</summary>
-        public void UnloadImageContent()
-        {
-            imageContent?.Dispose();
-            imageContent = null;
-        }
     }
 
     /// <summary>The preview images of a tile layer's tiles, shown until real tiles are acquired.</summary>
@@ -72,7 +40,10 @@ namespace Rendario.Applications.Perseus.Project
         }
     }
 
-    /// <summary>The squares detected on a tile layer, one annotation layer per square.</summary>
+    /// <summary>
+    /// The squares detected on a tile layer, one annotation layer per square. The squares come as
+    /// rectangles of the viewer's plane, whose Y axis points opposite to the stage's.
+    /// </summary>
     public class GridSquaresLayer : LayerGroup
     {
         public GridSquaresLayer(TileLayer tileLayer, IEnumerable<FovRectangle> detectedGrids)
@@ -82,17 +53,27 @@ namespace Rendario.Applications.Perseus.Project
             int number = 1;
             foreach (var grid in detectedGrids)
             {
-                DetectedGridsPoints.Add(grid.GetCorners().ToList());
+                DetectedGridsPoints.Add(StageCorners(grid));
                 Layers.Add(new AnnotationLayer("Square " + number++, null)
                 {
-                    StagePosition = new Sal.Position { X = new Length(grid.Center.X?.Meters ?? 0), Y = new Length(grid.Center.Y?.Meters ?? 0) },
+                    StagePosition = new Sal.Position { X = new Length(grid.X.Meters), Y = new Length(-grid.Y.Meters) },
                     Size = new Rendario.Types.SizeLength(new Length(grid.Width.Meters), new Length(grid.Height.Meters)),
-                    LayerRotation = Angle.FromDegrees(grid.Rotation.Degrees)
+                    LayerRotation = Angle.FromDegrees(grid.RotationAngle.Degrees)
                 });
             }
         }
 
         /// <summary>The corners of each square on the stage, in metres.</summary>
         public List<List<System.Windows.Point>> DetectedGridsPoints { get; }
+
+        /// <summary>The rectangle's corners turned by its rotation about its centre, then put on the stage (Y flipped).</summary>
+        private static List<System.Windows.Point> StageCorners(FovRectangle grid)
+        {
+            double w = grid.Width.Meters / 2, h = grid.Height.Meters / 2, radians = grid.RotationAngle.Degrees * Math.PI / 180;
+            double cos = Math.Cos(radians), sin = Math.Sin(radians);
+            return new[] { (-w, -h), (w, -h), (w, h), (-w, h) }
+                .Select(c => new System.Windows.Point(grid.X.Meters + c.Item1 * cos - c.Item2 * sin, -(grid.Y.Meters + c.Item1 * sin + c.Item2 * cos)))
+                .ToList();
+        }
     }
 }

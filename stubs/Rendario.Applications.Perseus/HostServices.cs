@@ -83,37 +83,36 @@ namespace Rendario.Applications.Perseus
         public MessageDialog.Result ShowMessage(string title, string message, MessageDialog.ButtonPreset buttons, MessageDialog.DialogIcon icon)
         {
             Shown.Enqueue(new ShownMessage(title, message, buttons, icon));
-            // OK is the default button of every preset used here.
-            return MessageDialog.Result.Ok;
+            // The first button is the default: Yes for Yes/No, OK for the others.
+            return buttons == MessageDialog.ButtonPreset.YesNo ? MessageDialog.Result.Yes : MessageDialog.Result.Ok;
         }
 
         public void ShowUnexpectedError(string message, Exception exception, bool offerBugReport) => ShowUnexpectedError(message, exception);
 
-        /// <summary>The titles of the waiting dialogs now open.</summary>
-        public ConcurrentDictionary<object, string> Waiting { get; } = new ConcurrentDictionary<object, string>();
+        /// <summary>Every waiting dialog shown, open until the caller disposes it.</summary>
+        public ConcurrentQueue<WaitingDialog> WaitingDialogs { get; } = new ConcurrentQueue<WaitingDialog>();
 
-        /// <summary>Every waiting dialog shown, by title.</summary>
-        public ConcurrentQueue<string> WaitingShown { get; } = new ConcurrentQueue<string>();
-
-        public IDisposable ShowWaitingDialog(string title, string message)
+        public IDisposable ShowWaitingDialog(string message, string title)
         {
-            var dialog = new WaitingDialog(this);
-            Waiting[dialog] = title;
-            WaitingShown.Enqueue(title);
+            var dialog = new WaitingDialog(title, message);
+            WaitingDialogs.Enqueue(dialog);
             return dialog;
         }
+    }
 
-        private class WaitingDialog : IDisposable
+    public class WaitingDialog : IDisposable
+    {
+        public WaitingDialog(string title, string message)
         {
-            private readonly DialogService owner;
-
-            public WaitingDialog(DialogService owner)
-            {
-                this.owner = owner;
-            }
-
-            public void Dispose() => owner.Waiting.TryRemove(this, out _);
+            Title = title;
+            Message = message;
         }
+
+        public string Title { get; }
+        public string Message { get; }
+        public bool IsOpen { get; private set; } = true;
+
+        public void Dispose() => IsOpen = false;
     }
 
     /// <summary>Keeps the tile layers under registration and their stitching data under the tiles folder.</summary>

@@ -50,8 +50,17 @@ namespace Rendario.Applications.Perseus
 
         public void SaveProject(bool autoSave, bool showProgress)
         {
-            CurrentProject?.Save();
+            var project = CurrentProject;
+            if (project == null)
+                return;
+            CurrentProjectWillBeSaved?.Invoke(this, new CurrentProjectWillBeSavedEventArgs(project));
+            project.Save();
+            CurrentProjectHasBeenSaved?.Invoke(this, new CurrentProjectHasBeenSavedEventArgs(project));
         }
+
+        public event EventHandler<CurrentProjectWillBeSavedEventArgs> CurrentProjectWillBeSaved;
+
+        public event EventHandler<CurrentProjectHasBeenSavedEventArgs> CurrentProjectHasBeenSaved;
 
         public PerseusProject NewProject(string projectName, string description, string projectLocation, Guid guid, bool openProject, bool addToProjectHistory)
         {

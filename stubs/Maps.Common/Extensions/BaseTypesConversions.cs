@@ -27,7 +27,7 @@ namespace Maps.Common.Extensions
         public static BaseTypes.Angle ToBaseType(this Angle angle) => new BaseTypes.Angle(angle.Degrees);
 
         public static BaseTypes.Position ToBaseType(this PluginTypes.StagePosition position) =>
-            new BaseTypes.Position(position.X?.ToBaseType(), position.Y?.ToBaseType(), position.Z?.ToBaseType(), position.R?.ToBaseType(), null, null);
+            new BaseTypes.Position(position.X?.ToBaseType(), position.Y?.ToBaseType(), position.Z?.ToBaseType(), position.R?.ToBaseType());
 
         public static PluginTypes.Length ToPluginType(this BaseTypes.Length length) => new PluginTypes.Length(length.Meters);
 
@@ -48,5 +48,13 @@ namespace Maps.Common.Extensions
 
         public static PointLength ToPointLength(this BaseTypes.Position position) =>
             new PointLength(position.X.GetValueOrDefault().ToRendarioType(), position.Y.GetValueOrDefault().ToRendarioType());
+
+        public static PluginTypes.Angle ToPluginType(this BaseTypes.Angle angle) => new PluginTypes.Angle(angle.Degrees);
+
+        public static Length ToQuantity(this BaseTypes.Length length) => length.ToRendarioType();
+
+        public static Angle ToQuantity(this BaseTypes.Angle angle) => angle.ToRendarioType();
+
+        public static Angle ToQuantity(this PluginTypes.Angle angle) => angle.ToRendarioType();
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the plug-in SDK's layer adapters (Maps.Plugins.Data.Layers.Adapters): each forwards to
 // the host layer it wraps. Made only by Maps.Plugins.Data.Adapters.
 using System;
+using System.Linq;
 using Maps.Common.Extensions;
 using Maps.Plugins.DataTypes;
 using Maps.Plugins.Interfaces;
@@ -26,6 +27,7 @@ namespace Maps.Plugins.Data.Layers.Adapters
         public string DisplayName => Layer.DisplayName;
         public bool IsDestroyed => Layer.IsDestroyed;
         public string MetaDataLocation => Layer.MetaDataLocation;
+        public bool HiddenInTreeview => Layer.HiddenInTreeview;
         public virtual Guid PluginGuid => Guid.Empty;
     }
 
@@ -37,29 +39,60 @@ namespace Maps.Plugins.Data.Layers.Adapters
 
         public bool Visible => ((VisibleLayer)Layer).Visible;
 
-        /// <summary>An image's or annotation's centre, a tile layer's origin.</summary>
-        public StagePosition StagePosition =>
-            Layer is ImagePyramidLayer image ? image.StagePosition.ToPluginType()
-            : Layer is AnnotationLayer annotation ? annotation.StagePosition.ToPluginType()
-            : Layer is TileLayer tileLayer ? tileLayer.Origin.ToPluginType() : default(StagePosition);
+        /// <summary>The host's groups carry no transform of their own.</summary>
+        public System.Windows.Media.Matrix AggregatedTransform => System.Windows.Media.Matrix.Identity;
 
-        /// <summary>An image's field width, an annotation's width, a tile grid's width.</summary>
-        public Length Width =>
-            Layer is ImagePyramidLayer image ? image.HorizontalFieldWidth.ToPluginType()
-            : Layer is AnnotationLayer annotation ? annotation.Size.Width.ToPluginType()
-            : Layer is TileLayer tileLayer ? ((tileLayer.TileHfw - tileLayer.OverlapHorizontal) * tileLayer.Columns + tileLayer.OverlapHorizontal).ToPluginType() : default(Length);
+        public Angle LayerRotation => (LayerPlacement.Of(Layer)?.Rotation ?? default(Rendario.Common.Quantities.Angle)).ToPluginType();
 
-        public Length Height =>
-            Layer is ImagePyramidLayer image ? image.VerticalFieldWidth.ToPluginType()
-            : Layer is AnnotationLayer annotation ? annotation.Size.Height.ToPluginType()
-            : Layer is TileLayer tileLayer ? ((tileLayer.TileVfw - tileLayer.OverlapVertical) * tileLayer.Rows + tileLayer.OverlapVertical).ToPluginType() : default(Length);
+        public StagePosition StagePosition => LayerPlacement.Of(Layer)?.Center.ToPluginType() ?? default(StagePosition);
 
-        public Angle LayerRotation =>
-            Layer is ImagePyramidLayer image ? image.LayerRotation.ToPluginType()
-            : Layer is AnnotationLayer annotation ? annotation.LayerRotation.ToPluginType()
-            : Layer is TileLayer tileLayer ? tileLayer.LayerRotation.ToPluginType() : default(Angle);
+        /// <summary>The layer's area with the viewer's Y axis, which points opposite to the stage's.</summary>
+        public FovRectangle GetVisibleBounds()
+        {
+            if (!(LayerPlacement.Of(Layer) is LayerPlacement placement))
+                return null;
+            return new FovRectangle
+            {
+                X = placement.Center.X.ToPluginType(),
+                Y = new Length(-placement.Center.Y.Meters),
+                Width = placement.Width.ToPluginType(),
+                Height = placement.Height.ToPluginType(),
+                RotationAngle = placement.Rotation.ToPluginType(),
+                Angle = placement.Center.R?.ToPluginType() ?? default(Angle)
+            };
+        }
 
-        public System.Windows.Media.Matrix AggregatedTransform => ((VisibleLayer)Layer).AggregatedTransform;
+        /// <summary>Moves the centre of an image or annotation layer by the transform and turns the layer by its angle.</summary>
+        public void ApplyTransform(System.Windows.Media.Matrix transform, string description)
+        {
+            var turn = transform.GetAngle();
+            switch (Layer)
+            {
+                case ImagePyramidLayer image:
+                    image.StagePosition = Transformed(image.StagePosition, transform);
+                    image.LayerRotation = new Rendario.Common.Quantities.Angle(image.LayerRotation.Radians + turn.Radians);
+                    break;
+                case ImageLayerBase image:
+                    image.StagePosition = Transformed(image.StagePosition, transform);
+                    break;
+                case AnnotationLayer annotation:
+                    annotation.StagePosition = Transformed(annotation.StagePosition, transform);
+                    annotation.LayerRotation = new Rendario.Common.Quantities.Angle(annotation.LayerRotation.Radians + turn.Radians);
+                    break;
+            }
+        }
+
+        private static Rendario.Applications.SAL.Position Transformed(Rendario.Applications.SAL.Position position, System.Windows.Media.Matrix transform)
+        {
+            var point = transform.Transform(new System.Windows.Point(position.X.Meters, position.Y.Meters));
+            position.X = new Rendario.Common.Quantities.Length(point.X);
+            position.Y = new Rendario.Common.Quantities.Length(point.Y);
+            return position;
+        }
+
+        /// <summary>The layer's width and height on the stage; none for a layer that lies nowhere.</summary>
+        public Length Width => LayerPlacement.Of(Layer)?.Width.ToPluginType() ?? default(Length);
+        public Length Height => LayerPlacement.Of(Layer)?.Height.ToPluginType() ?? default(Length);
     }
 
     public class GroupLayerAdapter : VisibleLayerAdapter, ILayerGroup
@@ -67,6 +100,8 @@ namespace Maps.Plugins.Data.Layers.Adapters
         internal GroupLayerAdapter(LayerGroup layer) : base(layer)
         {
         }
+
+        public System.Collections.Generic.IEnumerable<ILayer> Layers => ((LayerGroup)Layer).Layers.Select(Data.Adapters.CreateAdapter);
     }
 
     public class AnnotationLayerAdapter : VisibleLayerAdapter, IAnnotationLayer
@@ -74,6 +109,34 @@ namespace Maps.Plugins.Data.Layers.Adapters
         internal AnnotationLayerAdapter(AnnotationLayer layer) : base(layer)
         {
         }
+
+        private AnnotationLayer AnnotationLayer => (AnnotationLayer)Layer;
+
+        public new bool Visible
+        {
+            get => AnnotationLayer.Visible;
+            set => AnnotationLayer.Visible = value;
+        }
+
+        public bool IsEllipse
+        {
+            get => AnnotationLayer.IsEllipse;
+            set => AnnotationLayer.IsEllipse = value;
+        }
+
+        public System.Drawing.Color Color
+        {
+            get => AnnotationLayer.Color;
+            set => AnnotationLayer.Color = value;
+        }
+
+        public string Notes
+        {
+            get => AnnotationLayer.Notes;
+            set => AnnotationLayer.Notes = value;
+        }
+
+        public MicroscopeData MicroscopeData => AnnotationLayer.MicroscopeData;
     }
 
     public class ImageLayerAdapter : VisibleLayerAdapter, IImageLayer
@@ -122,8 +185,9 @@ namespace Maps.Plugins.Data.Layers.Adapters
         public Length HorizontalOverlap => TileLayer.OverlapHorizontal.ToPluginType();
         public Length VerticalOverlap => TileLayer.OverlapVertical.ToPluginType();
         public Angle ScanRotation => TileLayer.LayerRotation.ToPluginType();
-
+        public int FirstPlaneIndex => TileLayer.FirstPlaneIndex;
         public int Planes => TileLayer.Planes;
+        public bool HasAcquiredTiles => TileLayer.Tiles.Cast<TileData>().Any(t => t != null && t.Acquired);
 
         /// <summary>A further adapter of a tile layer of the project.</summary>
         public TileLayerAdapter(TileLayer layer, PerseusProject project) : this(layer)

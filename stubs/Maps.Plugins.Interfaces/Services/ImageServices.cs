@@ -162,34 +162,6 @@ namespace Maps.Plugins.Interfaces.Services
 
 namespace Maps.Plugins.Interfaces
 {
-    /// <summary>A field of view on the stage: its centre, size and rotation.</summary>
-    public struct FovRectangle
-    {
-        public FovRectangle(StagePosition center, Length width, Length height, Angle rotation)
-        {
-            Center = center;
-            Width = width;
-            Height = height;
-            Rotation = rotation;
-        }
-
-        public StagePosition Center { get; }
-        public Length Width { get; }
-        public Length Height { get; }
-        public Angle Rotation { get; }
-
-        /// <summary>The corners in metres, clockwise from the top left, turned by the rotation about the centre.</summary>
-        public System.Windows.Point[] GetCorners()
-        {
-            double cx = Center.X?.Meters ?? 0, cy = Center.Y?.Meters ?? 0, w = Width.Meters / 2, h = Height.Meters / 2;
-            double radians = Rotation.Degrees * Math.PI / 180, cos = Math.Cos(radians), sin = Math.Sin(radians);
-            var corners = new[] { new System.Windows.Point(-w, h), new System.Windows.Point(w, h), new System.Windows.Point(w, -h), new System.Windows.Point(-w, -h) };
-            for (int i = 0; i < corners.Length; i++)
-                corners[i] = new System.Windows.Point(cx + corners[i].X * cos - corners[i].Y * sin, cy + corners[i].X * sin + corners[i].Y * cos);
-            return corners;
-        }
-    }
-
     public class TileNotFoundException : Exception
     {
         public TileNotFoundException(Guid tileLayerGuid, int row, int column)
