@@ -1,5 +1,4 @@
 using Rendario.Applications.Perseus.Base.Interfaces.Extensions;
-using Rendario.Applications.Perseus.Base.Interfaces.ImagingSystem.Overview.Services;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.HolderManager;
 using Rendario.Applications.Perseus.Interfaces;
@@ -17,6 +16,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 
+using Angle = Rendario.Applications.Perseus.Base.Types.Angle;
 using IO = System.IO;
 
 namespace Maps.Plugins.Services

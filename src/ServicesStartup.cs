@@ -104,6 +104,20 @@ namespace Maps.Plugins.Services
             locator.RegisterService<IJobEstimationStatisticsService>(Once(() => new JobEstimationStatisticsService()));
             locator.RegisterService<IBusinessAnalyticsService>(Once(() => new BusinessAnalyticsService()));
 
+            // Stitching: its Initialize makes the auto-stitch monitor, which fetches the service itself.
+            locator.RegisterService<IStitchingService>(OnceThenInitialized(() => new Stitching.StitchingService(application), s => s.Initialize()));
+            locator.RegisterService<ITileLayerCollectionSyncService>(Once(() => new TileLayerSyncService.TileLayerCollectionSyncService()));
+            locator.RegisterService<ITileLayerCreationService>(Once(() => new TileLayerCreationService()));
+            locator.RegisterService<ITileLayerValidationService>(Once(() => new TileLayerValidationService(locator.GetService<ITileLayerValidationManager>())));
+            locator.RegisterService<ITileSetTemplatesService>(Once(() => new TileSetTemplatesService(locator.GetService<ITileLayerService>())));
+            var holders = Once(() => Initialized(new HolderService(application.ProjectWatcher), s => s.Initialize(application.PluginContainer)));
+            locator.RegisterService<IHolderService>(holders);
+            locator.RegisterService<IHolderServiceInternal>(holders);
+            locator.RegisterService<IHolderDefinitonManager>(Once(() => Initialized(
+                new HolderDefinitionService(locator.GetService<IConfigurationService>().AppDataDir),
+                s => s.Initialize(application.PluginContainer))));
+            locator.RegisterService<IFocalReferencePlaneService>(Once(() => new FocalReferencePlaneService()));
+
             return locator;
         }
 
@@ -112,6 +126,23 @@ namespace Maps.Plugins.Services
         {
             var instance = new Lazy<T>(create, LazyThreadSafetyMode.ExecutionAndPublication);
             return () => instance.Value;
+        }
+
+        /// <summary>
+        /// Like Once, then initialize runs once; the service is handed out already to requests made
+        /// while it initializes (on the same thread), so an Initialize may fetch the service itself.
+        /// </summary>
+        private static Func<object?> OnceThenInitialized<T>(Func<T> create, Action<T> initialize)
+        {
+            var instance = new Lazy<T>(create, LazyThreadSafetyMode.ExecutionAndPublication);
+            var initialized = 0;
+            return () =>
+            {
+                var service = instance.Value;
+                if (Interlocked.Exchange(ref initialized, 1) == 0)
+                    initialize(service);
+                return service;
+            };
         }
 
         private static T Initialized<T>(T service, Action<T> initialize)

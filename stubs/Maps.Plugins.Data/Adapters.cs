@@ -44,12 +44,26 @@ namespace Maps.Plugins.Data
 
         public static PerseusProject GetProjectFromAdapter(IProject project) => (project as ProjectAdapter)?.Project;
 
+        /// <summary>The adapter of the host template; templates are values here, so each call makes a new one.</summary>
+        public static ITileSetTemplate CreateAdapter(TileSetTemplate template) =>
+            template == null ? null : new Templates.Adapters.TileSetTemplateAdapter(template);
+
+        /// <summary>The host template behind an adapter, or null for anything that is no adapter.</summary>
+        public static TileSetTemplate GetTemplateForAdapter(ITileSetTemplate template) => (template as Templates.Adapters.TileSetTemplateAdapter)?.Template;
+
+        /// <summary>
+        /// Apart, and never inlined, so that Mono loads the tile layer adapter (whose PixelFormat is a
+        /// WPF type) only when one is made, not whenever an adapter is.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static object NewTileLayerAdapter(TileLayer tileLayer) => new TileLayerAdapter(tileLayer);
+
         private static object NewAdapter(object layer)
         {
             switch (layer)
             {
                 case LayerGroup group: return new GroupLayerAdapter(group);
-                case TileLayer tileLayer: return new TileLayerAdapter(tileLayer);
+                case TileLayer tileLayer: return NewTileLayerAdapter(tileLayer);
                 case ImagePyramidLayer imageLayer: return new ImageLayerAdapter(imageLayer);
                 case AnnotationLayer annotationLayer: return new AnnotationLayerAdapter(annotationLayer);
                 case VisibleLayer visibleLayer: return new VisibleLayerAdapter(visibleLayer);

@@ -10,6 +10,9 @@ namespace Maps.Plugins.DataTypes
         }
 
         public double Meters { get; }
+
+        public static bool operator <(Length a, double meters) => a.Meters < meters;
+        public static bool operator >(Length a, double meters) => a.Meters > meters;
     }
 
     public struct Angle

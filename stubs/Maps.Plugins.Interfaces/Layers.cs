@@ -44,14 +44,39 @@ namespace Maps.Plugins.Interfaces
     public interface ITileLayer : IMultiChannelVisibleLayer
     {
         Guid PluginGuid { get; }
-        StagePosition Origin { get; }
+        StagePosition Origin { get; set; }
         uint Columns { get; set; }
         uint Rows { get; set; }
         Length TileHfw { get; set; }
         Length TileVfw { get; }
-        Length HorizontalOverlap { get; }
-        Length VerticalOverlap { get; }
-        Angle ScanRotation { get; }
+        Length HorizontalOverlap { get; set; }
+        Length VerticalOverlap { get; set; }
+        Angle ScanRotation { get; set; }
+        int Planes { get; set; }
+        Length PlaneSpacing { get; set; }
+        Length FirstPlaneDistance { get; set; }
+        int ReferencePlaneIndex { get; set; }
+        int DisplayPlaneIndex { get; set; }
+        int FirstPlaneIndex { get; set; }
+        bool PlanesUnaligned { get; set; }
+        int TimeFrames { get; set; }
+        Length TotalHfw { get; set; }
+        int TilePixelWidth { get; }
+        int TilePixelHeight { get; }
+        void SetScanResolution(int tilePixelWidth, int tilePixelHeight);
+        System.Windows.Media.PixelFormat PixelFormat { get; set; }
+        int ReferenceChannelIndex { get; set; }
+        bool SuspendTileUpdates { get; set; }
+        bool AutoHistogramEqualization { get; set; }
+        double AcquisitionProgress { get; set; }
+        TileAcquisitionOrder TileAcquisitionOrder { get; set; }
+        MaskShape MaskShape { get; set; }
+        LayerPermission Permissions { get; set; }
+        bool HasAcquiredTiles { get; }
+        bool AllTilesAreAcquired { get; }
+        event EventHandler DragStarted;
+        event EventHandler DragFinished;
+        event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
     }
 
     public interface ITile
@@ -89,6 +114,7 @@ namespace Maps.Plugins.Interfaces
     public interface ITileLayerManager
     {
         Guid PluginGuid { get; }
+        bool IsStitchingSupported(ITileLayer tileLayer);
     }
 
     /// <summary>A plug-in told about the image layers made for it.</summary>

@@ -19,7 +19,7 @@ namespace Rendario.Applications.Common.Services.PerformanceLoggingService
 
     public interface IPerformanceLoggingService : IDisposable
     {
-        event EventHandler<EventArgs<PerformanceLogEntry>> PerformanceEntryLogged;
+        event EventHandler<Rendario.Applications.Perseus.Base.Types.EventArgs<PerformanceLogEntry>> PerformanceEntryLogged;
         IPerformanceLog Log(string tag, Originator originator, params string[] param);
         void LogExplicitTime(string tag, string originator, TimeSpan elapsedTimeSpan, bool isWarning, params string[] parameters);
     }

@@ -41,12 +41,21 @@ namespace Rendario.Applications.Perseus.Base.Types
 
         public static Angle operator +(Angle a, Angle b) => new Angle(a.Degrees + b.Degrees);
         public static Angle operator -(Angle a, Angle b) => new Angle(a.Degrees - b.Degrees);
+
+        public double Radians => Degrees * Math.PI / 180.0;
+
+        public static Angle FromRadians(double radians) => new Angle(radians * 180.0 / Math.PI);
+
+        public static Angle FromDegrees(double degrees) => new Angle(degrees);
+
+        public static Angle operator *(Angle a, double f) => new Angle(a.Degrees * f);
+        public static Angle operator /(Angle a, double d) => new Angle(a.Degrees / d);
     }
 
-    /// <summary>A stage position; Z and R are optional.</summary>
+    /// <summary>A stage position; each axis is optional.</summary>
     public struct Position
     {
-        public Position(Length x, Length y, Length? z = null, Angle? r = null)
+        public Position(Length? x, Length? y, Length? z = null, Angle? r = null)
         {
             X = x;
             Y = y;
@@ -54,8 +63,8 @@ namespace Rendario.Applications.Perseus.Base.Types
             R = r;
         }
 
-        public Length X { get; }
-        public Length Y { get; }
+        public Length? X { get; }
+        public Length? Y { get; }
         public Length? Z { get; }
         public Angle? R { get; }
     }

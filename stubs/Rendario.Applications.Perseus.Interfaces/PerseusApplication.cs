@@ -17,6 +17,8 @@ namespace Rendario.Applications.Perseus.Interfaces
 
         /// <summary>The microscope plug-in's manager, or null while none is active.</summary>
         Maps.Plugins.Interfaces.IMicroscopeManager ActiveMicroscopeManager { get; }
+
+        IProcessingJobDirector ProcessingJobDirector { get; }
     }
 
     public interface IDispatcherContainer
@@ -42,6 +44,8 @@ namespace Rendario.Applications.Perseus
             ImagePyramidManager = new ImagePyramidManager(ProjectService);
             TileLayerService = new TileLayerService(ProjectService);
             ConfigurationService.AddSettings(new UserSettings());
+            ConfigurationService.AddSettings(new StitchingSettings());
+            HolderManagerService = new HolderManager.HolderManagerService(appDataDir);
         }
 
         public Maps.Plugins.Interfaces.IMicroscopeManager ActiveMicroscopeManager { get; set; }
@@ -71,6 +75,14 @@ namespace Rendario.Applications.Perseus
             locator.RegisterService<IImagePyramidManager>(() => ImagePyramidManager);
             locator.RegisterService<IHistogramService>(() => HistogramManager);
             locator.RegisterService<ITileLayerService>(() => TileLayerService);
+            locator.RegisterService<Rendario.Applications.Perseus.HolderManager.IHolderManagerService>(() => HolderManagerService);
+            locator.RegisterService<Maps.Plugins.Interfaces.Services.ITileLayerValidationManager>(() => TileLayerValidationManager);
         }
+
+        public ProcessingJobDirector ProcessingJobDirector { get; } = new ProcessingJobDirector();
+        public HolderManager.HolderManagerService HolderManagerService { get; }
+        public TileLayerValidationManager TileLayerValidationManager { get; } = new TileLayerValidationManager();
+
+        IProcessingJobDirector IPerseusApplication.ProcessingJobDirector => ProcessingJobDirector;
     }
 }

@@ -3,6 +3,7 @@
 // the host services that keep stitching data, image pyramids, histograms and tile layers, with only
 // the members that the services use.
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using Maps.Common.Pyramid;
 using Maps.Common.Utils;
@@ -108,6 +109,7 @@ namespace Rendario.Applications.Perseus.Interfaces
         void SuspendEventsForLayer(ILayer layer);
         void ReleaseEventsForLayer(ILayer layer);
         void SignalLayerMoved(ILayerGroup oldParent, ILayer layer);
+        event EventHandler<HolderChangedEventArgs> HolderChanged;
     }
 
     public interface IProjectService
@@ -158,6 +160,15 @@ namespace Rendario.Applications.Perseus.Interfaces
     {
         void ClearStitchingDataStore(TileLayer tileLayer, string projectPath);
         void StopRegistration(TileLayer tileLayer);
+        event EventHandler<StateChangedEventArgs> StateChanged;
+        /// <summary>Raised with the plug-in SDK's arguments, which the stitching service hands on.</summary>
+        event EventHandler<Maps.Plugins.Interfaces.Services.StitchingCompletedEventArgs> StitchingCompleted;
+        /// <summary>The layer's stitching data, or null when it has none.</summary>
+        StitchingDataStore GetStitchingDataStore(TileLayer tileLayer, string projectPath);
+        /// <summary>The layer's stitching data; with create, made (empty) when it has none.</summary>
+        StitchingDataStore GetStitchingDataStore(TileLayer tileLayer, string projectPath, bool create);
+        System.Drawing.Size GetStitchedSize(TileLayer tileLayer);
+        bool CanStitchToTiff(int width, int height, int bitsPerPixel);
     }
 
     public interface IImagePyramidCreator
@@ -201,6 +212,18 @@ namespace Rendario.Applications.Perseus.Interfaces
         AnnotationLayer CreateNewAnnotationLayer(IAnnotationManager annotationManager, ILayerGroup targetGroup, string name,
             Sal.Position position, SizeLength size, Angle rotation, bool hiddenInTreeview, bool expandParent, bool withCenterCrosshairs, bool checkDisplayName);
         void DeleteChannelInTileLayer(TileLayer tileLayer, ChannelDefinition channelDefinition);
+        event EventHandler TemplatesChanged;
+        event EventHandler<Rendario.EventArgs<TileSetTemplate>> TemplateAdded;
+        event EventHandler<Rendario.EventArgs<TileSetTemplate>> TemplateRemoved;
+        /// <summary>A template of the layer's settings, named after it; null when it has none to keep.</summary>
+        TileSetTemplate CreateTemplateFromTileLayer(TileLayer tileLayer);
+        TileSetTemplate CreateTemplateFromTileLayer(string templateName, TileLayer tileLayer);
+        void CopyTileLayerToTemplate(TileLayer tileLayer, TileSetTemplate template);
+        IEnumerable<TileSetTemplate> GetTemplatesForLayer(TileLayer tileLayer);
+        void AddTemplate(TileSetTemplate template);
+        void RemoveTemplate(TileSetTemplate template);
+        IEnumerable<TileSetTemplate> Templates { get; }
+        TileSetTemplate ActiveTemplate { get; set; }
     }
 
     /// <summary>The plug-ins the host has loaded.</summary>
@@ -209,6 +232,10 @@ namespace Rendario.Applications.Perseus.Interfaces
         ITileLayerManager GetTileLayerManager(ITileLayer tileLayer);
         /// <summary>The loaded plug-in with this id, or null.</summary>
         IPluginFactory GetPlugin(Guid pluginGuid);
+        /// <summary>The loaded plug-in services of type T.</summary>
+        System.Collections.Generic.IEnumerable<T> GetServices<T>();
+        /// <summary>The plug-in service of type T in use: the first loaded, or null.</summary>
+        T GetCurrentService<T>() where T : class;
     }
 
     public interface IPluginFactory

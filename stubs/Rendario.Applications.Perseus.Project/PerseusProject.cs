@@ -30,7 +30,21 @@ namespace Rendario.Applications.Perseus.Project
         public string DisplayName { get; }
         public string FileSystemLocation { get; }
         public ObservableCollection<LayerGroup> LayerGroups { get; } = new ObservableCollection<LayerGroup>();
-        public HolderLayer Holder { get; set; }
+        private HolderLayer holder;
+
+        /// <summary>The holder the sample sits in; the watcher hears of a change.</summary>
+        public HolderLayer Holder
+        {
+            get => holder;
+            set
+            {
+                if (holder == value)
+                    return;
+                var oldHolder = holder;
+                holder = value;
+                Watcher?.OnHolderChanged(oldHolder, value);
+            }
+        }
 
         /// <summary>The watcher that is told of changes while this is the host's current project.</summary>
         internal Rendario.Applications.Perseus.ProjectWatcher Watcher { get; set; }
@@ -146,6 +160,28 @@ namespace Rendario.Applications.Perseus.Project
 
         private void OnGroupLayersChanged(object sender, NotifyCollectionChangedEventArgs e) =>
             OnLayersChanged(AllLayers<LayerGroup>().First(g => g.Layers == sender), e);
+
+        /// <summary>The group that holds the layer, or null for a layer at the root or not in the tree.</summary>
+        public ILayerGroup FindOwnerGroup(ILayer layer) => FindParentLayer(layer);
+
+        /// <summary>
+        /// Numbers name, "name (2)" and on, while a layer in the group (the root for null) has it; with
+        /// checkFileSystem also while a file or folder of that name lies in the group's folder in the project.
+        /// </summary>
+        public string GetUniqueLayerName(ILayerGroup ownerGroup, string name, bool checkFileSystem)
+        {
+            var siblings = ownerGroup != null ? ownerGroup.Layers.ToList() : LayerGroups.Cast<ILayer>().ToList();
+            var folder = Path.Combine(FileSystemLocation, GetProjectFileSystemPath(ownerGroup, ""));
+            var unique = name;
+            for (int n = 2; siblings.Any(s => s.DisplayName == unique) ||
+                 checkFileSystem && Directory.Exists(folder) && Directory.EnumerateFileSystemEntries(folder, unique + "*").Any(); n++)
+                unique = string.Format("{0} ({1})", name, n);
+            return unique;
+        }
+
+        /// <summary>The path of an item named name in the group, relative to the project folder: the group's folder, then the name.</summary>
+        public static string GetProjectFileSystemPath(ILayerGroup ownerGroup, string name) =>
+            ownerGroup == null ? name : Path.Combine(ownerGroup.DisplayName, name);
     }
 
     public class LayerAddedEventArgs : EventArgs

@@ -97,12 +97,61 @@ namespace Rendario.Applications.Perseus
 
         public void ClearStitchingDataStore(TileLayer tileLayer, string projectPath)
         {
+            lock (dataStores)
+                dataStores.Remove(tileLayer.Guid);
             var folder = Path.Combine(tileLayer.GetTilesLocation(projectPath), StitchingDataFolder);
             if (Directory.Exists(folder))
                 Directory.Delete(folder, true);
         }
 
         public void StopRegistration(TileLayer tileLayer) => Registering.Remove(tileLayer.Guid);
+
+        private readonly Dictionary<Guid, StitchingDataStore> dataStores = new Dictionary<Guid, StitchingDataStore>();
+
+        public event EventHandler<StateChangedEventArgs> StateChanged;
+        public event EventHandler<Maps.Plugins.Interfaces.Services.StitchingCompletedEventArgs> StitchingCompleted;
+
+        public StitchingDataStore GetStitchingDataStore(TileLayer tileLayer, string projectPath) => GetStitchingDataStore(tileLayer, projectPath, false);
+
+        /// <summary>A new store has the layer's grid, tile size in pixels and overlaps (as shares of a tile); registration fills it.</summary>
+        public StitchingDataStore GetStitchingDataStore(TileLayer tileLayer, string projectPath, bool create)
+        {
+            lock (dataStores)
+            {
+                if (!dataStores.TryGetValue(tileLayer.Guid, out var dataStore) && create)
+                {
+                    var overlapX = tileLayer.TileHfw.Meters > 0 ? tileLayer.OverlapHorizontal.Meters / tileLayer.TileHfw.Meters : 0;
+                    var overlapY = tileLayer.TileVfw.Meters > 0 ? tileLayer.OverlapVertical.Meters / tileLayer.TileVfw.Meters : 0;
+                    dataStore = new StitchingDataStore(new Rendario.Stitching.Types.TileSet((int)tileLayer.Columns, (int)tileLayer.Rows, tileLayer.ScanResolution, overlapX, overlapY));
+                    dataStores.Add(tileLayer.Guid, dataStore);
+                }
+                return dataStore;
+            }
+        }
+
+        /// <summary>The stitched image's size: the area of the stitched tiles once they have positions, else the nominal grid.</summary>
+        public System.Drawing.Size GetStitchedSize(TileLayer tileLayer)
+        {
+            var dataStore = GetStitchingDataStore(tileLayer, null, true);
+            var area = new Rendario.Stitching.Algorithms.Common.CanvasAnalyzer(dataStore.TileSet).GetFullStitchingArea();
+            if (!area.IsEmpty)
+                return area.Size;
+            var tileSize = dataStore.TileSet.TileSize;
+            return new System.Drawing.Size(
+                (int)Math.Round(tileSize.Width * (1 + (tileLayer.Columns - 1) * (1 - dataStore.TileSet.OverlapX))),
+                (int)Math.Round(tileSize.Height * (1 + (tileLayer.Rows - 1) * (1 - dataStore.TileSet.OverlapY))));
+        }
+
+        /// <summary>A TIFF file holds at most 4 GB of image data.</summary>
+        public bool CanStitchToTiff(int width, int height, int bitsPerPixel) => (long)width * height * bitsPerPixel / 8 < uint.MaxValue;
+
+        /// <summary>The stitching engine's state changed.</summary>
+        public void OnStateChanged(Maps.Plugins.Interfaces.Services.StitchingState state) =>
+            StateChanged?.Invoke(this, new StateChangedEventArgs(state));
+
+        /// <summary>The stitching engine finished a job: the tile layer was stitched into the image layer and file.</summary>
+        public void OnStitchingCompleted(TileLayer sourceTileLayer, IMultiChannelVisibleLayer outputImageLayer, string outputFileName) =>
+            StitchingCompleted?.Invoke(this, new Maps.Plugins.Interfaces.Services.StitchingCompletedEventArgs(sourceTileLayer, outputImageLayer, outputFileName));
     }
 
     public class HistogramManager : Rendario.Applications.Perseus.Interfaces.IHistogramService
@@ -238,6 +287,58 @@ namespace Rendario.Applications.Perseus
             group.Layers.Add(layer);
             project.LayerGroups.Add(group);
         }
+
+        private readonly List<TileSetTemplate> templates = new List<TileSetTemplate>();
+
+        public event EventHandler TemplatesChanged;
+        public event EventHandler<Rendario.EventArgs<TileSetTemplate>> TemplateAdded;
+        public event EventHandler<Rendario.EventArgs<TileSetTemplate>> TemplateRemoved;
+
+        public TileSetTemplate CreateTemplateFromTileLayer(TileLayer tileLayer) => CreateTemplateFromTileLayer(tileLayer.DisplayName, tileLayer);
+
+        public TileSetTemplate CreateTemplateFromTileLayer(string templateName, TileLayer tileLayer)
+        {
+            var template = new TileSetTemplate { Name = templateName };
+            CopyTileLayerToTemplate(tileLayer, template);
+            return template;
+        }
+
+        public void CopyTileLayerToTemplate(TileLayer tileLayer, TileSetTemplate template)
+        {
+            template.PluginGuid = tileLayer.PluginGuid;
+            template.Columns = tileLayer.Columns;
+            template.Rows = tileLayer.Rows;
+            template.TileHfw = tileLayer.TileHfw;
+            template.TileVfw = tileLayer.TileVfw;
+            template.OverlapHorizontal = tileLayer.OverlapHorizontal;
+            template.OverlapVertical = tileLayer.OverlapVertical;
+            template.ScanResolution = tileLayer.ScanResolution;
+            template.BitsPerPixel = tileLayer.BitsPerPixel;
+        }
+
+        /// <summary>The templates of the plug-in that owns the layer.</summary>
+        public IEnumerable<TileSetTemplate> GetTemplatesForLayer(TileLayer tileLayer) => templates.Where(t => t.PluginGuid == tileLayer.PluginGuid).ToList();
+
+        public void AddTemplate(TileSetTemplate template)
+        {
+            templates.Add(template);
+            TemplateAdded?.Invoke(this, new Rendario.EventArgs<TileSetTemplate>(template));
+            TemplatesChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        public void RemoveTemplate(TileSetTemplate template)
+        {
+            if (!templates.Remove(template))
+                return;
+            if (ActiveTemplate == template)
+                ActiveTemplate = null;
+            TemplateRemoved?.Invoke(this, new Rendario.EventArgs<TileSetTemplate>(template));
+            TemplatesChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        public IEnumerable<TileSetTemplate> Templates => templates;
+
+        public TileSetTemplate ActiveTemplate { get; set; }
     }
 
     /// <summary>The plug-in services the host has loaded.</summary>
@@ -252,5 +353,9 @@ namespace Rendario.Applications.Perseus
         /// <summary>The loaded plug-in with this id, or null.</summary>
         public IPluginFactory GetPlugin(Guid pluginGuid) =>
             Plugins.OfType<IPluginFactory>().FirstOrDefault(p => p.PluginGuid == pluginGuid);
+
+        public IEnumerable<T> GetServices<T>() => Plugins.OfType<T>();
+
+        public T GetCurrentService<T>() where T : class => Plugins.OfType<T>().FirstOrDefault();
     }
 }

@@ -99,5 +99,10 @@ namespace Rendario.Applications.Perseus
 
         internal void OnTileChanged(TileData tile, string propertyName) =>
             TileChanged?.Invoke(this, new TileChangedEventArgs(tile, propertyName));
+
+        public event EventHandler<HolderChangedEventArgs> HolderChanged;
+
+        internal void OnHolderChanged(HolderLayer oldHolder, HolderLayer newHolder) =>
+            HolderChanged?.Invoke(this, new HolderChangedEventArgs(oldHolder, newHolder));
     }
 }

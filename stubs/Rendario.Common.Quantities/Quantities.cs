@@ -22,7 +22,12 @@ namespace Rendario.Common.Quantities
         public static Length operator *(Length a, double f) => new Length(a.Meters * f);
         public static Length operator *(double f, Length a) => new Length(a.Meters * f);
         public static Length operator /(Length a, double d) => new Length(a.Meters / d);
+
+        /// <summary>The number the length holds, in its unit: meters, as every length here is kept.</summary>
+        public double RawValue => Meters;
     }
+
+    public enum AngleUnit { Radians, Degrees }
 
     public struct Angle
     {
@@ -36,5 +41,10 @@ namespace Rendario.Common.Quantities
         public double Degrees => Radians * 180.0 / Math.PI;
 
         public static Angle FromDegrees(double degrees) => new Angle(degrees * Math.PI / 180.0);
+
+        public Angle(double value, AngleUnit unit)
+        {
+            Radians = unit == AngleUnit.Degrees ? value * Math.PI / 180.0 : value;
+        }
     }
 }

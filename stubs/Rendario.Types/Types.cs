@@ -32,6 +32,15 @@ namespace Rendario.Types
 
         public Length X { get; }
         public Length Y { get; }
+
+        public PointLength(double x, double y, LinearUnit unit)
+        {
+            X = new Length(x * MetersPer(unit));
+            Y = new Length(y * MetersPer(unit));
+        }
+
+        internal static double MetersPer(LinearUnit unit) =>
+            unit == LinearUnit.Millimeters ? 1e-3 : unit == LinearUnit.Micrometers ? 1e-6 : unit == LinearUnit.Nanometers ? 1e-9 : 1.0;
     }
 
     public struct SizeLength
@@ -44,6 +53,12 @@ namespace Rendario.Types
 
         public Length Width { get; }
         public Length Height { get; }
+
+        public SizeLength(double width, double height, LinearUnit unit)
+        {
+            Width = new Length(width * PointLength.MetersPer(unit));
+            Height = new Length(height * PointLength.MetersPer(unit));
+        }
     }
 
     /// <summary>An area given by its centre and size.</summary>

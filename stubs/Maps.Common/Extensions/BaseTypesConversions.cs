@@ -40,13 +40,13 @@ namespace Maps.Common.Extensions
 
         public static Sal.Position ToSal(this BaseTypes.Position position) => new Sal.Position
         {
-            X = position.X.ToRendarioType(),
-            Y = position.Y.ToRendarioType(),
+            X = position.X.Value.ToRendarioType(),
+            Y = position.Y.Value.ToRendarioType(),
             Z = position.Z?.ToRendarioType(),
             R = position.R?.ToRendarioType()
         };
 
         public static PointLength ToPointLength(this BaseTypes.Position position) =>
-            new PointLength(position.X.ToRendarioType(), position.Y.ToRendarioType());
+            new PointLength(position.X.Value.ToRendarioType(), position.Y.Value.ToRendarioType());
     }
 }

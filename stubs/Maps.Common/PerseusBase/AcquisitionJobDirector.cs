@@ -8,6 +8,7 @@ namespace Maps.Common.PerseusBase
     {
         JobState State { get; }
         void Stop();
+        event System.EventHandler<JobEventArgs> JobCompleted;
     }
 
     public class AcquisitionJobDirector : IAcquisitionJobDirector
@@ -17,5 +18,14 @@ namespace Maps.Common.PerseusBase
         public void Start() => State = JobState.Running;
 
         public void Stop() => State = JobState.Idle;
+
+        public event System.EventHandler<JobEventArgs> JobCompleted;
+
+        /// <summary>Ends a job that was run: the director is idle again and tells of the completed job.</summary>
+        public void Complete(IJob job)
+        {
+            State = JobState.Idle;
+            JobCompleted?.Invoke(this, new JobEventArgs(job));
+        }
     }
 }

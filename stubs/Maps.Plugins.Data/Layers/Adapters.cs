@@ -68,7 +68,12 @@ namespace Maps.Plugins.Data.Layers.Adapters
         private TileLayer TileLayer => (TileLayer)Layer;
 
         public Guid PluginGuid => TileLayer.PluginGuid;
-        public StagePosition Origin => TileLayer.Origin.ToPluginType();
+
+        public StagePosition Origin
+        {
+            get => TileLayer.Origin.ToPluginType();
+            set => TileLayer.Origin = value.ToBaseType().ToSal();
+        }
 
         public uint Columns
         {
@@ -89,8 +94,70 @@ namespace Maps.Plugins.Data.Layers.Adapters
         }
 
         public Length TileVfw => TileLayer.TileVfw.ToPluginType();
-        public Length HorizontalOverlap => TileLayer.OverlapHorizontal.ToPluginType();
-        public Length VerticalOverlap => TileLayer.OverlapVertical.ToPluginType();
-        public Angle ScanRotation => TileLayer.LayerRotation.ToPluginType();
+
+        public Length HorizontalOverlap
+        {
+            get => TileLayer.OverlapHorizontal.ToPluginType();
+            set => TileLayer.OverlapHorizontal = value.ToRendarioType();
+        }
+
+        public Length VerticalOverlap
+        {
+            get => TileLayer.OverlapVertical.ToPluginType();
+            set => TileLayer.OverlapVertical = value.ToRendarioType();
+        }
+
+        public Angle ScanRotation
+        {
+            get => TileLayer.LayerRotation.ToPluginType();
+            set => TileLayer.LayerRotation = value.ToRendarioType();
+        }
+
+        public int Planes { get => TileLayer.Planes; set => TileLayer.Planes = value; }
+        public Length PlaneSpacing { get => TileLayer.PlaneSpacing.ToPluginType(); set => TileLayer.PlaneSpacing = value.ToRendarioType(); }
+        public Length FirstPlaneDistance { get => TileLayer.FirstPlaneDistance.ToPluginType(); set => TileLayer.FirstPlaneDistance = value.ToRendarioType(); }
+        public int ReferencePlaneIndex { get => TileLayer.ReferencePlane; set => TileLayer.ReferencePlane = value; }
+        public int DisplayPlaneIndex { get => TileLayer.DisplayPlane; set => TileLayer.DisplayPlane = value; }
+        public int FirstPlaneIndex { get => TileLayer.FirstPlaneIndex; set => TileLayer.FirstPlaneIndex = value; }
+        public bool PlanesUnaligned { get => TileLayer.PlanesUnaligned; set => TileLayer.PlanesUnaligned = value; }
+        public int TimeFrames { get => TileLayer.TimeFrames; set => TileLayer.TimeFrames = value; }
+        public Length TotalHfw { get => TileLayer.TotalHfw.ToPluginType(); set => TileLayer.TotalHfw = value.ToRendarioType(); }
+        public int TilePixelWidth => TileLayer.ScanResolution.Width;
+        public int TilePixelHeight => TileLayer.ScanResolution.Height;
+        public void SetScanResolution(int tilePixelWidth, int tilePixelHeight) => TileLayer.ScanResolution = new System.Drawing.Size(tilePixelWidth, tilePixelHeight);
+
+        public System.Windows.Media.PixelFormat PixelFormat
+        {
+            get => TileLayer.PixelFormat;
+            set => TileLayer.BitsPerPixel = value.BitsPerPixel;
+        }
+
+        public int ReferenceChannelIndex { get => TileLayer.ReferenceChannelIndex; set => TileLayer.ReferenceChannelIndex = value; }
+        public bool SuspendTileUpdates { get => TileLayer.SuspendTileUpdates; set => TileLayer.SuspendTileUpdates = value; }
+        public bool AutoHistogramEqualization { get => TileLayer.AutoHistogramEqualization; set => TileLayer.AutoHistogramEqualization = value; }
+        public double AcquisitionProgress { get => TileLayer.AcquisitionProgress; set => TileLayer.AcquisitionProgress = value; }
+        public TileAcquisitionOrder TileAcquisitionOrder { get => TileLayer.TileAcquisitionOrder; set => TileLayer.TileAcquisitionOrder = value; }
+        public MaskShape MaskShape { get => TileLayer.MaskShape; set => TileLayer.MaskShape = value; }
+        public LayerPermission Permissions { get => TileLayer.Permissions; set => TileLayer.Permissions = value; }
+        public bool HasAcquiredTiles => TileLayer.HasAcquiredTiles;
+        public bool AllTilesAreAcquired => TileLayer.AllTilesAreAcquired;
+
+        public event EventHandler DragStarted
+        {
+            add => TileLayer.DragStarted += value;
+            remove => TileLayer.DragStarted -= value;
+        }
+
+        public event EventHandler DragFinished
+        {
+            add => TileLayer.DragFinished += value;
+            remove => TileLayer.DragFinished -= value;
+        }
+
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged
+        {
+            add => TileLayer.PropertyChanged += value;
+            remove => TileLayer.PropertyChanged -= value;
+        }
     }
 }

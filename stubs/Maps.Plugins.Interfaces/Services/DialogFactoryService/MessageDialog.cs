@@ -5,7 +5,7 @@ namespace Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs
     {
         public enum ButtonPreset { Ok }
 
-        public enum DialogIcon { Info, Error }
+        public enum DialogIcon { Info, Error, Warning }
 
         public enum Result { Ok }
     }
