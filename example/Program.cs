@@ -13,6 +13,7 @@ using Maps.Plugins.Interfaces.Services.IsSimulationService;
 using Maps.Plugins.Services;
 using Rendario.Applications.Perseus;
 using Rendario.Applications.Perseus.Project;
+using Rendario.Applications.Perseus.Views;
 
 internal static class Program
 {
@@ -27,6 +28,7 @@ internal static class Program
         locator.RegisterService<IMicroscopeManager>(() => application.ActiveMicroscopeManager);
         locator.RegisterService<IAcquisitionJobDirector>(() => new AcquisitionJobDirector());
         locator.GetService<IIsSimulationService>().MarkPluginsInitialized();
+        application.OnStarted();
 
         var logging = locator.GetService<ILoggingService>();
         logging.LogInfo("Example host started", Originator.Application);
@@ -38,6 +40,14 @@ internal static class Program
         {
             Console.WriteLine("  " + line);
         }
+
+        // The host hands its viewer to the services, and its handler of the field of view they ask for.
+        var viewer = new Viewer(application.ProjectService);
+        var viewerService = locator.GetService<IViewerService>();
+        viewerService.SetViewer(viewer);
+        locator.GetService<IViewerSuspendService>().SetViewer(viewer);
+        viewerService.CurrentFovChanged = (sender, e) => viewer.CenterAndZoomOn(e.Value, false);
+        Console.WriteLine("Viewer initialized: " + viewerService.ViewerIsInitialized);
 
         var projectManager = locator.GetService<IProjectManagerService>();
         var layersManager = locator.GetService<ILayersManagerService>();
@@ -56,6 +66,7 @@ internal static class Program
         {
             Console.WriteLine("  " + group.DisplayName + " (" + group.Guid + ")");
         }
+        application.OnClosing();
         return 0;
     }
 

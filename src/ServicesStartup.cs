@@ -6,6 +6,7 @@ using Maps.Common.Services.Logging;
 using Maps.Licensing;
 using Maps.Licensing.Interfaces;
 using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Interfaces.Services.AnalyticsService;
 using Maps.Plugins.Interfaces.Services.AutoUpdateService;
 using Maps.Plugins.Interfaces.Services.BugreportService;
 using Maps.Plugins.Interfaces.Services.DialogService;
@@ -16,6 +17,7 @@ using Maps.Plugins.Interfaces.Services.JobEstimationStatisticsService;
 using Maps.Plugins.Interfaces.Services.NotificationsService;
 using Maps.Plugins.Interfaces.Services.ServiceLocator;
 using Maps.Plugins.Services.JobControl;
+using Maps.Plugins.Services.Services.ApplicationService;
 using Maps.Plugins.Services.Services.AutomationStateService;
 using Maps.Plugins.Services.Services.IsSimulationService;
 using Maps.Plugins.Services.Services.JobEstimationStatisticsService;
@@ -71,6 +73,10 @@ namespace Maps.Plugins.Services
             locator.RegisterService<ILayersManagerService>(layersManager);
             locator.RegisterService<ICoreLayersManagerService>(layersManager);
             locator.RegisterService<IViewerSuspendService>(Once(() => new ViewerSuspendService()));
+            locator.RegisterService<IViewerService>(Once(() => Initialized(new ViewerService(), s => s.Initialize())));
+            locator.RegisterService<IViewerObjectsService>(Once(() => Initialized(new ViewerObjectsService(), s => s.Initialize(application.ProjectWatcher))));
+            locator.RegisterService<IViewerInteractionService>(Once(() => new ViewerInteractionService(locator.GetService<IDialogService>())));
+            locator.RegisterService<IZStackBrowserService>(Once(() => Initialized(new ZStackBrowserService(), s => s.Initialize())));
             locator.RegisterService<IProjectManagerService>(Once(() => new ProjectManagerService(application.ProjectWatcher, locator.GetService<IProjectHistory>())));
             locator.RegisterService<IProjectAutoSaveService>(Once(() => new ProjectAutoSaveService()));
             locator.RegisterService<IConfigurationProvider>(Once(() => Initialized(new ConfigurationProvider(null), s => s.Initialize())));
@@ -79,6 +85,13 @@ namespace Maps.Plugins.Services
             locator.RegisterService<IJobTaskService>(jobTasks);
             locator.RegisterService<IJobTaskServiceHandler>(jobTasks);
             locator.RegisterService<IInfoService>(Once(() => new InfoService(locator.GetService<IProjectService>(), locator.GetService<ILayersManagerService>())));
+
+            locator.RegisterService<ISelectionServiceHandler>(Once(() => Initialized(new SelectionServiceHandler(), s => s.Initialize(application.ProjectWatcher))));
+            locator.RegisterService<ISelectionService>(Once(() => Initialized(new SelectionService(), s => s.Initialize())));
+            locator.RegisterService<ILayerMergingService>(Once(() => new LayerMergingService()));
+            locator.RegisterService<ILayerExporterFactory>(Once(() => new LayerExporterFactory()));
+            locator.RegisterService<ILayerExportService>(Once(() => new LayerExportService(locator.GetService<ILayerExporterFactory>())));
+            locator.RegisterService<IAnalyticsService>(Once(() => new AnalyticsService.AnalyticsService()));
 
             // The project log follows the host's current project.
             application.ProjectWatcher.ProjectChanged += (sender, e) =>
@@ -103,6 +116,22 @@ namespace Maps.Plugins.Services
             locator.RegisterService<IAutoUpdateService>(Once(() => new AutoUpdateService.AutoUpdateService()));
             locator.RegisterService<IJobEstimationStatisticsService>(Once(() => new JobEstimationStatisticsService()));
             locator.RegisterService<IBusinessAnalyticsService>(Once(() => new BusinessAnalyticsService()));
+
+            // Application, layout, menus, UI registry, hot keys, workflows and the layer action panel.
+            // Most of these classes need WPF; they are named only inside their creation functions and
+            // registered under their interfaces, so that the start itself runs where WPF cannot load.
+            var uiPopulation = Once<IUIPopulationService>(() => { var s = new UIPopulationService(); s.Initialize(); return s; });
+            locator.RegisterService<IUIPopulationService>(uiPopulation);
+            locator.RegisterService<IUIPluginContainer>(uiPopulation);
+            locator.RegisterService<ILayoutService>(Once<ILayoutService>(() => { var s = new LayoutService(locator.GetService<IUIPluginContainer>()); s.Initialize(); return s; }));
+            var menuPopulation = Once<IMenuPopulationService>(() => { var s = new MenuPopulationService(); s.Initialize(); return s; });
+            locator.RegisterService<IMenuPopulationService>(menuPopulation);
+            locator.RegisterService<IMenuPluginContainer>(menuPopulation);
+            locator.RegisterService<IApplicationHotKeysService>(Once<IApplicationHotKeysService>(() => new ApplicationHotKeysService()));
+            locator.RegisterService<IApplicationService>(Once(() => Initialized(new ApplicationService(application), s => s.Initialize())));
+            locator.RegisterService<IWorkflowService>(Once(() => new WorkflowService()));
+            locator.RegisterService<ILayerActionPanelService>(Once(() => new LayerActionPanelService(
+                locator.GetService<ILayersManagerService>(), locator.GetService<ISelectionService>(), locator.GetService<IApplicationService>())));
 
             // Stitching: its Initialize makes the auto-stitch monitor, which fetches the service itself.
             locator.RegisterService<IStitchingService>(OnceThenInitialized(() => new Stitching.StitchingService(application), s => s.Initialize()));

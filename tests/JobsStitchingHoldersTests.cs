@@ -201,6 +201,9 @@ namespace Maps.Plugins.Services.Tests
         {
             public Guid PluginGuid { get; } = Guid.NewGuid();
             public bool IsStitchingSupported(ITileLayer tileLayer) => true;
+            public bool CanServe(ITileLayer tileLayer) => true;
+            public bool CanBeExported(ITileLayer tileLayer) => false;
+            public void OnExportLayer(ITileLayer sourceLayer, ITileLayer exportedLayer, IConfigurationProvider configurationProvider) { }
         }
 
         [Fact]

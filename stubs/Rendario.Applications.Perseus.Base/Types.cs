@@ -26,6 +26,10 @@ namespace Rendario.Applications.Perseus.Base.Types
         public static Length operator /(Length a, double d) => FromMeters(a.Meters / d);
 
         public override string ToString() => Meters + " m";
+
+        public Length(double meters) : this(meters, LengthUnit.Meters)
+        {
+        }
     }
 
     public struct Angle
@@ -42,17 +46,17 @@ namespace Rendario.Applications.Perseus.Base.Types
         public static Angle operator +(Angle a, Angle b) => new Angle(a.Degrees + b.Degrees);
         public static Angle operator -(Angle a, Angle b) => new Angle(a.Degrees - b.Degrees);
 
+        public static Angle FromDegrees(double degrees) => new Angle(degrees);
+
         public double Radians => Degrees * Math.PI / 180.0;
 
         public static Angle FromRadians(double radians) => new Angle(radians * 180.0 / Math.PI);
-
-        public static Angle FromDegrees(double degrees) => new Angle(degrees);
 
         public static Angle operator *(Angle a, double f) => new Angle(a.Degrees * f);
         public static Angle operator /(Angle a, double d) => new Angle(a.Degrees / d);
     }
 
-    /// <summary>A stage position; each axis is optional.</summary>
+    /// <summary>A stage position; every axis is optional.</summary>
     public struct Position
     {
         public Position(Length? x, Length? y, Length? z = null, Angle? r = null)
@@ -67,6 +71,11 @@ namespace Rendario.Applications.Perseus.Base.Types
         public Length? Y { get; }
         public Length? Z { get; }
         public Angle? R { get; }
+
+        public static bool operator ==(Position a, Position b) => a.Equals(b);
+        public static bool operator !=(Position a, Position b) => !a.Equals(b);
+        public override bool Equals(object obj) => obj is Position p && X.Equals(p.X) && Y.Equals(p.Y) && Z.Equals(p.Z) && R.Equals(p.R);
+        public override int GetHashCode() => (X, Y, Z, R).GetHashCode();
     }
 
     /// <summary>Bytes of acquired data, of all data once complete, and per channel.</summary>

@@ -18,6 +18,17 @@ namespace Rendario.Applications.Perseus.Interfaces
         /// <summary>The microscope plug-in's manager, or null while none is active.</summary>
         Maps.Plugins.Interfaces.IMicroscopeManager ActiveMicroscopeManager { get; }
 
+        /// <summary>The host's service container; it hands out the services by type.</summary>
+        object ServiceContainer { get; }
+
+        IPerseusApplicationInfo PerseusApplicationInfo { get; }
+
+        bool IsOnline { get; }
+
+        event System.EventHandler Closing;
+
+        event System.EventHandler Started;
+
         IProcessingJobDirector ProcessingJobDirector { get; }
     }
 
@@ -44,6 +55,7 @@ namespace Rendario.Applications.Perseus
             ImagePyramidManager = new ImagePyramidManager(ProjectService);
             TileLayerService = new TileLayerService(ProjectService);
             ConfigurationService.AddSettings(new UserSettings());
+            ConfigurationService.AddSettings(new UserInterfaceSettings());
             ConfigurationService.AddSettings(new StitchingSettings());
             HolderManagerService = new HolderManager.HolderManagerService(appDataDir);
         }
@@ -60,6 +72,7 @@ namespace Rendario.Applications.Perseus
         public ImagePyramidManager ImagePyramidManager { get; }
         public HistogramManager HistogramManager { get; } = new HistogramManager();
         public TileLayerService TileLayerService { get; }
+        public DialogFactoryService DialogFactoryService { get; } = new DialogFactoryService();
 
         IProjectWatcher IPerseusApplication.ProjectWatcher => ProjectWatcher;
         IPluginContainer IPerseusApplication.PluginContainer => PluginContainer;
@@ -75,9 +88,30 @@ namespace Rendario.Applications.Perseus
             locator.RegisterService<IImagePyramidManager>(() => ImagePyramidManager);
             locator.RegisterService<IHistogramService>(() => HistogramManager);
             locator.RegisterService<ITileLayerService>(() => TileLayerService);
+            locator.RegisterService<Maps.Plugins.Interfaces.Services.DialogFactoryService.IDialogFactoryService>(() => DialogFactoryService);
             locator.RegisterService<Rendario.Applications.Perseus.HolderManager.IHolderManagerService>(() => HolderManagerService);
             locator.RegisterService<Maps.Plugins.Interfaces.Services.ITileLayerValidationManager>(() => TileLayerValidationManager);
+            ServiceContainer = locator;
         }
+
+        /// <summary>The locator given to RegisterHostServices.</summary>
+        public object ServiceContainer { get; private set; }
+
+        public PerseusApplicationInfo PerseusApplicationInfo { get; } = new PerseusApplicationInfo { Version = typeof(PerseusApplication).Assembly.GetName().Version };
+
+        IPerseusApplicationInfo IPerseusApplication.PerseusApplicationInfo => PerseusApplicationInfo;
+
+        public bool IsOnline { get; set; }
+
+        public event System.EventHandler Closing;
+
+        public event System.EventHandler Started;
+
+        /// <summary>The host's main window has opened.</summary>
+        public void OnStarted() => Started?.Invoke(this, System.EventArgs.Empty);
+
+        /// <summary>The host's main window is closing.</summary>
+        public void OnClosing() => Closing?.Invoke(this, System.EventArgs.Empty);
 
         public ProcessingJobDirector ProcessingJobDirector { get; } = new ProcessingJobDirector();
         public HolderManager.HolderManagerService HolderManagerService { get; }

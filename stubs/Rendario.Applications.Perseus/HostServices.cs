@@ -86,6 +86,30 @@ namespace Rendario.Applications.Perseus
             // OK is the default button of every preset used here.
             return MessageDialog.Result.Ok;
         }
+        /// <summary>Every waiting dialog shown, open until the caller disposes it.</summary>
+        public ConcurrentQueue<WaitingDialog> WaitingDialogs { get; } = new ConcurrentQueue<WaitingDialog>();
+
+        public IDisposable ShowWaitingDialog(string message, string title)
+        {
+            var dialog = new WaitingDialog(title, message);
+            WaitingDialogs.Enqueue(dialog);
+            return dialog;
+        }
+    }
+
+    public class WaitingDialog : IDisposable
+    {
+        public WaitingDialog(string title, string message)
+        {
+            Title = title;
+            Message = message;
+        }
+
+        public string Title { get; }
+        public string Message { get; }
+        public bool IsOpen { get; private set; } = true;
+
+        public void Dispose() => IsOpen = false;
     }
 
     /// <summary>Keeps the tile layers under registration and their stitching data under the tiles folder.</summary>
@@ -172,6 +196,19 @@ namespace Rendario.Applications.Perseus
         {
             lock (histograms)
                 histograms.Remove(channelGuid);
+        }
+
+        public void RegisterHistogram(Guid channelGuid, IHistogram histogram)
+        {
+            lock (histograms)
+                histograms[channelGuid] = histogram;
+        }
+
+        /// <summary>Histograms are kept by channel Guid for every project, so the copy is registered under the target channel.</summary>
+        public void ExportHistogramToProject(Guid channelGuid, PerseusProject targetProject, Guid targetChannelGuid)
+        {
+            if (GetOrCreateHistogram(channelGuid) is Histogram histogram)
+                RegisterHistogram(targetChannelGuid, histogram.Clone());
         }
 
         /// <summary>Unregisters the histograms of all the layer's channels.</summary>

@@ -27,8 +27,6 @@ namespace Rendario.Common.Quantities
         public double RawValue => Meters;
     }
 
-    public enum AngleUnit { Radians, Degrees }
-
     public struct Angle
     {
         public Angle(double radians)
@@ -42,9 +40,13 @@ namespace Rendario.Common.Quantities
 
         public static Angle FromDegrees(double degrees) => new Angle(degrees * Math.PI / 180.0);
 
+        public double GetValue(AngleUnit unit) => unit == AngleUnit.Degrees ? Degrees : Radians;
+
         public Angle(double value, AngleUnit unit)
         {
             Radians = unit == AngleUnit.Degrees ? value * Math.PI / 180.0 : value;
         }
     }
+
+    public enum AngleUnit { Radians, Degrees }
 }

@@ -33,14 +33,10 @@ namespace Rendario.Types
         public Length X { get; }
         public Length Y { get; }
 
-        public PointLength(double x, double y, LinearUnit unit)
+        /// <summary>x and y in unit.</summary>
+        public PointLength(double x, double y, LinearUnit unit) : this(new Length(x / new Length(1).GetValue(unit)), new Length(y / new Length(1).GetValue(unit)))
         {
-            X = new Length(x * MetersPer(unit));
-            Y = new Length(y * MetersPer(unit));
         }
-
-        internal static double MetersPer(LinearUnit unit) =>
-            unit == LinearUnit.Millimeters ? 1e-3 : unit == LinearUnit.Micrometers ? 1e-6 : unit == LinearUnit.Nanometers ? 1e-9 : 1.0;
     }
 
     public struct SizeLength
@@ -54,10 +50,9 @@ namespace Rendario.Types
         public Length Width { get; }
         public Length Height { get; }
 
-        public SizeLength(double width, double height, LinearUnit unit)
+        /// <summary>width and height in unit.</summary>
+        public SizeLength(double width, double height, LinearUnit unit) : this(new Length(width / new Length(1).GetValue(unit)), new Length(height / new Length(1).GetValue(unit)))
         {
-            Width = new Length(width * PointLength.MetersPer(unit));
-            Height = new Length(height * PointLength.MetersPer(unit));
         }
     }
 

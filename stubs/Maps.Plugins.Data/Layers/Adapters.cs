@@ -1,6 +1,7 @@
 // Stand-in for the plug-in SDK's layer adapters (Maps.Plugins.Data.Layers.Adapters): each forwards to
 // the host layer it wraps. Made only by Maps.Plugins.Data.Adapters.
 using System;
+using System.Linq;
 using Maps.Common.Extensions;
 using Maps.Plugins.DataTypes;
 using Maps.Plugins.Interfaces;
@@ -9,6 +10,7 @@ using HostLayer = Rendario.Applications.Perseus.Project.ILayer;
 using ILayer = Maps.Plugins.Interfaces.ILayer;
 using ILayerGroup = Maps.Plugins.Interfaces.ILayerGroup;
 using IMultiChannelVisibleLayer = Maps.Plugins.Interfaces.IMultiChannelVisibleLayer;
+using IVisibleLayer = Maps.Plugins.Interfaces.IVisibleLayer;
 
 namespace Maps.Plugins.Data.Layers.Adapters
 {
@@ -19,12 +21,14 @@ namespace Maps.Plugins.Data.Layers.Adapters
             Layer = layer;
         }
 
-        internal HostLayer Layer { get; }
+        public HostLayer Layer { get; }
 
         public Guid Guid => Layer.Guid;
         public string DisplayName => Layer.DisplayName;
         public bool IsDestroyed => Layer.IsDestroyed;
         public string MetaDataLocation => Layer.MetaDataLocation;
+        public bool HiddenInTreeview => Layer.HiddenInTreeview;
+        public virtual Guid PluginGuid => Guid.Empty;
     }
 
     public class VisibleLayerAdapter : LayerAdapter, IVisibleLayer
@@ -34,6 +38,29 @@ namespace Maps.Plugins.Data.Layers.Adapters
         }
 
         public bool Visible => ((VisibleLayer)Layer).Visible;
+
+        /// <summary>The host's groups carry no transform of their own.</summary>
+        public System.Windows.Media.Matrix AggregatedTransform => System.Windows.Media.Matrix.Identity;
+
+        public Angle LayerRotation => (LayerPlacement.Of(Layer)?.Rotation ?? default(Rendario.Common.Quantities.Angle)).ToPluginType();
+
+        public StagePosition StagePosition => LayerPlacement.Of(Layer)?.Center.ToPluginType() ?? default(StagePosition);
+
+        /// <summary>The layer's area with the viewer's Y axis, which points opposite to the stage's.</summary>
+        public FovRectangle GetVisibleBounds()
+        {
+            if (!(LayerPlacement.Of(Layer) is LayerPlacement placement))
+                return null;
+            return new FovRectangle
+            {
+                X = placement.Center.X.ToPluginType(),
+                Y = new Length(-placement.Center.Y.Meters),
+                Width = placement.Width.ToPluginType(),
+                Height = placement.Height.ToPluginType(),
+                RotationAngle = placement.Rotation.ToPluginType(),
+                Angle = placement.Center.R?.ToPluginType() ?? default(Angle)
+            };
+        }
     }
 
     public class GroupLayerAdapter : VisibleLayerAdapter, ILayerGroup
@@ -41,6 +68,8 @@ namespace Maps.Plugins.Data.Layers.Adapters
         internal GroupLayerAdapter(LayerGroup layer) : base(layer)
         {
         }
+
+        public System.Collections.Generic.IEnumerable<ILayer> Layers => ((LayerGroup)Layer).Layers.Select(Data.Adapters.CreateAdapter);
     }
 
     public class AnnotationLayerAdapter : VisibleLayerAdapter, IAnnotationLayer
@@ -57,6 +86,10 @@ namespace Maps.Plugins.Data.Layers.Adapters
         }
 
         public string ProjectFileSystemPath => ((ImagePyramidLayer)Layer).ProjectFileSystemPath;
+        public int WidthInPixels => ((ImagePyramidLayer)Layer).WidthInPixels;
+        public int HeightInPixels => ((ImagePyramidLayer)Layer).HeightInPixels;
+        public int NumPlanes => ((ImagePyramidLayer)Layer).NumPlanes;
+        public int NumTimeFrames => ((ImagePyramidLayer)Layer).NumTimeFrames;
     }
 
     public class TileLayerAdapter : VisibleLayerAdapter, ITileLayer
@@ -67,7 +100,7 @@ namespace Maps.Plugins.Data.Layers.Adapters
 
         private TileLayer TileLayer => (TileLayer)Layer;
 
-        public Guid PluginGuid => TileLayer.PluginGuid;
+        public override Guid PluginGuid => TileLayer.PluginGuid;
 
         public StagePosition Origin
         {
@@ -159,5 +192,20 @@ namespace Maps.Plugins.Data.Layers.Adapters
             add => TileLayer.PropertyChanged += value;
             remove => TileLayer.PropertyChanged -= value;
         }
+    }
+
+    /// <summary>A tile of a host tile layer; destroyed once its layer is.</summary>
+    public class TileAdapter : ITile
+    {
+        internal TileAdapter(TileData tileData)
+        {
+            TileData = tileData;
+        }
+
+        public TileData TileData { get; }
+
+        public int Row => TileData.Row;
+        public int Column => TileData.Column;
+        public bool IsDestroyed => TileData.TileLayer == null || TileData.TileLayer.IsDestroyed;
     }
 }
