@@ -311,6 +311,7 @@ namespace Maps.Plugins.Services.Tests
             public BaseTypes.Length Width { get; set; }
             public BaseTypes.Length Height { get; set; }
             public bool IsCircular { get; set; }
+            public BaseTypes.Position Center { get; set; }
         }
 
         [Fact]

@@ -85,5 +85,11 @@ namespace Maps.Plugins.Data
         public static PerseusProject GetProjectFromAdapter(this IProject project) => Adapters.GetProjectFromAdapter(project);
         public static IProject CreateAdapter(this PerseusProject project) => Adapters.CreateAdapter(project);
         public static ITileLayer CreateAdapter(this TileLayer tileLayer) => Adapters.CreateAdapter(tileLayer);
+
+        public static ILayer CreateAdapter(this HostLayer layer) => Adapters.CreateAdapter(layer);
+
+        public static ILayerGroup CreateAdapter(this HostLayerGroup group) => Adapters.CreateAdapter(group);
+
+        public static Maps.Plugins.Interfaces.IVisibleLayer CreateAdapter(this Rendario.Applications.Perseus.Project.IVisibleLayer layer) => (Maps.Plugins.Interfaces.IVisibleLayer)Adapters.CreateAdapter((HostLayer)layer);
     }
 }

@@ -12,6 +12,7 @@ namespace Maps.Plugins.Interfaces
     {
         string Name { get; }
         Guid HolderGuid { get; }
+        IList<ISampleAreaDefinition> SampleAreaDefinitons { get; }
     }
 
     /// <summary>What a holder provider knows of a holder (its geometry, calibration); opaque to the services.</summary>
@@ -43,6 +44,7 @@ namespace Maps.Plugins.Interfaces
         BaseTypes.Length Width { get; }
         BaseTypes.Length Height { get; }
         bool IsCircular { get; }
+        BaseTypes.Position Center { get; }
     }
 }
 

@@ -31,10 +31,13 @@ namespace Maps.Plugins.Interfaces
         StagePosition StagePosition { get; }
         /// <summary>The layer's area in the viewer's plane, or null for a layer with no area.</summary>
         FovRectangle GetVisibleBounds();
+        /// <summary>Moves and turns the layer on the stage by the transform; the description names the change.</summary>
+        void ApplyTransform(System.Windows.Media.Matrix transform, string description);
     }
 
     public interface ILayerGroup : IVisibleLayer
     {
+        /// <summary>The group's layers, in order.</summary>
         System.Collections.Generic.IEnumerable<ILayer> Layers { get; }
     }
 
@@ -54,6 +57,11 @@ namespace Maps.Plugins.Interfaces
 
     public interface IAnnotationLayer : IVisibleLayer
     {
+        new bool Visible { get; set; }
+        bool IsEllipse { get; set; }
+        System.Drawing.Color Color { get; set; }
+        string Notes { get; set; }
+        MicroscopeData MicroscopeData { get; }
     }
 
     public interface ITileLayer : IMultiChannelVisibleLayer
@@ -111,6 +119,11 @@ namespace Maps.Plugins.Interfaces
     public interface IChannelDefinition
     {
         Guid Guid { get; }
+        string LookupTableName { get; set; }
+        bool IsAdditive { get; set; }
+        bool IsVisible { get; set; }
+        /// <summary>Hands the changed settings on to the imaging.</summary>
+        void ApplyChanges();
     }
 
     public interface IChannelGroup

@@ -1,7 +1,9 @@
 // Stand-in for the host application's holder manager (Rendario.Applications.Perseus.HolderManager):
-// where holder data lies (the project's holder folder; the local calibration and offset files of a
-// holder and plug-in under the program's settings folder) and the holder definition files it writes.
+// the holder definitions the host knows, by holder Guid; where holder data lies (the project's holder
+// folder; the local calibration and offset files of a holder and plug-in under the program's settings
+// folder) and the holder definition files it writes.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.IO;
@@ -15,15 +17,30 @@ namespace Rendario.Applications.Perseus.HolderManager
     /// <summary>A holder's definition as the host keeps it: its name, Guid and local offset.</summary>
     public class HolderDefinition : IHolderDefinition
     {
+        public HolderDefinition()
+        {
+        }
+
         public HolderDefinition(string name, Guid holderGuid)
         {
             Name = name;
             HolderGuid = holderGuid;
         }
 
-        public string Name { get; }
-        public Guid HolderGuid { get; }
+        public string Name { get; set; }
+        public Guid HolderGuid { get; set; }
         public Matrix? LocalOffsetMatrix { get; set; }
+    }
+
+    public interface IHolderManager
+    {
+        Dictionary<Guid, HolderDefinition> AvailableHolders { get; }
+    }
+
+    /// <summary>The holders the host knows, by holder Guid; the host fills it.</summary>
+    public class HolderManager : IHolderManager
+    {
+        public Dictionary<Guid, HolderDefinition> AvailableHolders { get; } = new Dictionary<Guid, HolderDefinition>();
     }
 
     /// <summary>A local stage calibration in the form older versions wrote (data contract XML).</summary>
@@ -39,6 +56,7 @@ namespace Rendario.Applications.Perseus.HolderManager
 
     public interface IHolderManagerService
     {
+        IHolderManager GetHolderManager();
         string DetermineProjectHolderPath(string projectPath);
         string DeterminePluginCalibrationFilePath(IHolderInfo holderInfo, IHolderProvider holderProvider);
         string DeterminePluginOffsetFilePath(IHolderInfo holderInfo, IHolderProvider holderProvider);
@@ -57,6 +75,10 @@ namespace Rendario.Applications.Perseus.HolderManager
         {
             this.appDataDir = appDataDir;
         }
+
+        public HolderManager HolderManager { get; } = new HolderManager();
+
+        public IHolderManager GetHolderManager() => HolderManager;
 
         public string DetermineProjectHolderPath(string projectPath) => Path.Combine(projectPath, ProjectHolderFolder);
 

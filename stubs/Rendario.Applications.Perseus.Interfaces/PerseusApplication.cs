@@ -89,6 +89,7 @@ namespace Rendario.Applications.Perseus
             locator.RegisterService<IHistogramService>(() => HistogramManager);
             locator.RegisterService<ITileLayerService>(() => TileLayerService);
             locator.RegisterService<Maps.Plugins.Interfaces.Services.DialogFactoryService.IDialogFactoryService>(() => DialogFactoryService);
+            locator.RegisterService<Rendario.Applications.Perseus.Interfaces.Services.ILookupTableService>(() => LookupTableService);
             locator.RegisterService<Rendario.Applications.Perseus.HolderManager.IHolderManagerService>(() => HolderManagerService);
             locator.RegisterService<Maps.Plugins.Interfaces.Services.ITileLayerValidationManager>(() => TileLayerValidationManager);
             ServiceContainer = locator;
@@ -112,6 +113,8 @@ namespace Rendario.Applications.Perseus
 
         /// <summary>The host's main window is closing.</summary>
         public void OnClosing() => Closing?.Invoke(this, System.EventArgs.Empty);
+
+        public Rendario.Applications.Perseus.Interfaces.Services.LookupTableService LookupTableService { get; } = new Rendario.Applications.Perseus.Interfaces.Services.LookupTableService();
 
         public ProcessingJobDirector ProcessingJobDirector { get; } = new ProcessingJobDirector();
         public HolderManager.HolderManagerService HolderManagerService { get; }

@@ -184,6 +184,11 @@ namespace Rendario.Applications.Perseus.Interfaces
     {
         event EventHandler<BackgroundProcessFinishedEventArgs> Finished;
         void Run();
+        event EventHandler<BackgroundProcessProgressChangedEventArgs> ProgressChanged;
+        void Cancel();
+        bool Cancelled { get; }
+        /// <summary>The pyramid's folder.</summary>
+        string PyramidLocation { get; }
     }
 
     public interface IPyramidDataSizeCalculator
@@ -211,6 +216,11 @@ namespace Rendario.Applications.Perseus.Interfaces
         string GetPyramidFolderForPyramidLayer(ImagePyramidLayer layer, int timeFrame, int plane, int channel);
         PyramidPreprocessParameters CreatePreprocessParameters(ObservableCollection<ChannelDefinition> channels, ObservableCollection<ChannelGroup> channelGroups,
             IHistogramService histogramService, Action<double> progress);
+        /// <summary>
+        /// A pyramid of the helper's open image, of the given series (the current one for null).
+        /// </summary>
+        IImagePyramidCreator CreatePyramidFromImage(ImageFileHelper imageFile, ImagePyramidLayer layer, System.Windows.Media.Matrix transform, PyramidPreprocessParameters multiChannelPreprocessParameters, List<int> seriesIds = null);
+        IImagePyramidCreator CreatePyramidFromLargeImage(LargeImageLayer layer);
     }
 
     /// <summary>The host's histograms, one per channel.</summary>

@@ -83,8 +83,8 @@ namespace Rendario.Applications.Perseus
         public MessageDialog.Result ShowMessage(string title, string message, MessageDialog.ButtonPreset buttons, MessageDialog.DialogIcon icon)
         {
             Shown.Enqueue(new ShownMessage(title, message, buttons, icon));
-            // OK is the default button of every preset used here.
-            return MessageDialog.Result.Ok;
+            // The first button is the default: Yes for Yes/No, OK for the others.
+            return buttons == MessageDialog.ButtonPreset.YesNo ? MessageDialog.Result.Yes : MessageDialog.Result.Ok;
         }
         /// <summary>Every waiting dialog shown, open until the caller disposes it.</summary>
         public ConcurrentQueue<WaitingDialog> WaitingDialogs { get; } = new ConcurrentQueue<WaitingDialog>();

@@ -50,5 +50,11 @@ namespace Maps.Common.Extensions
             new PointLength(position.X.GetValueOrDefault().ToRendarioType(), position.Y.GetValueOrDefault().ToRendarioType());
 
         public static PluginTypes.Angle ToPluginType(this BaseTypes.Angle angle) => new PluginTypes.Angle(angle.Degrees);
+
+        public static Length ToQuantity(this BaseTypes.Length length) => length.ToRendarioType();
+
+        public static Angle ToQuantity(this BaseTypes.Angle angle) => angle.ToRendarioType();
+
+        public static Angle ToQuantity(this PluginTypes.Angle angle) => angle.ToRendarioType();
     }
 }

@@ -61,6 +61,34 @@ namespace Maps.Plugins.Data.Layers.Adapters
                 Angle = placement.Center.R?.ToPluginType() ?? default(Angle)
             };
         }
+
+        /// <summary>Moves the centre of an image or annotation layer by the transform and turns the layer by its angle.</summary>
+        public void ApplyTransform(System.Windows.Media.Matrix transform, string description)
+        {
+            var turn = transform.GetAngle();
+            switch (Layer)
+            {
+                case ImagePyramidLayer image:
+                    image.StagePosition = Transformed(image.StagePosition, transform);
+                    image.LayerRotation = new Rendario.Common.Quantities.Angle(image.LayerRotation.Radians + turn.Radians);
+                    break;
+                case ImageLayerBase image:
+                    image.StagePosition = Transformed(image.StagePosition, transform);
+                    break;
+                case AnnotationLayer annotation:
+                    annotation.StagePosition = Transformed(annotation.StagePosition, transform);
+                    annotation.LayerRotation = new Rendario.Common.Quantities.Angle(annotation.LayerRotation.Radians + turn.Radians);
+                    break;
+            }
+        }
+
+        private static Rendario.Applications.SAL.Position Transformed(Rendario.Applications.SAL.Position position, System.Windows.Media.Matrix transform)
+        {
+            var point = transform.Transform(new System.Windows.Point(position.X.Meters, position.Y.Meters));
+            position.X = new Rendario.Common.Quantities.Length(point.X);
+            position.Y = new Rendario.Common.Quantities.Length(point.Y);
+            return position;
+        }
     }
 
     public class GroupLayerAdapter : VisibleLayerAdapter, ILayerGroup
@@ -77,6 +105,34 @@ namespace Maps.Plugins.Data.Layers.Adapters
         internal AnnotationLayerAdapter(AnnotationLayer layer) : base(layer)
         {
         }
+
+        private AnnotationLayer AnnotationLayer => (AnnotationLayer)Layer;
+
+        public new bool Visible
+        {
+            get => AnnotationLayer.Visible;
+            set => AnnotationLayer.Visible = value;
+        }
+
+        public bool IsEllipse
+        {
+            get => AnnotationLayer.IsEllipse;
+            set => AnnotationLayer.IsEllipse = value;
+        }
+
+        public System.Drawing.Color Color
+        {
+            get => AnnotationLayer.Color;
+            set => AnnotationLayer.Color = value;
+        }
+
+        public string Notes
+        {
+            get => AnnotationLayer.Notes;
+            set => AnnotationLayer.Notes = value;
+        }
+
+        public MicroscopeData MicroscopeData => AnnotationLayer.MicroscopeData;
     }
 
     public class ImageLayerAdapter : VisibleLayerAdapter, IImageLayer
