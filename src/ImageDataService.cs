@@ -30,6 +30,7 @@ using ILayer=Rendario.Applications.Perseus.Project.ILayer;
 using ILayerGroup=Rendario.Applications.Perseus.Project.ILayerGroup;
 using IVisibleLayer=Rendario.Applications.Perseus.Project.IVisibleLayer;
 using IHistogramService=Rendario.Applications.Perseus.Interfaces.IHistogramService;
+using ImageFormat=System.Drawing.Imaging.ImageFormat;
 
 namespace Maps.Plugins.Services {
         /// <summary>

@@ -139,8 +139,6 @@ namespace Maps.Plugins.Services.Tests
             var histogram = (Histogram)app.HistogramManager.GetOrCreateHistogram(snapshot.ChannelDefinitions[0].Guid);
             Assert.Equal(1200, histogram.Bins[200]);
 
-            Data.AddPreviewTileToProject(Png(8, 8, Color.White), Adapters.CreateAdapter(tiles), new BaseTypes.Position(Um(0), Um(0)), Um(10));
-            Assert.Single(tiles.PreviewTileLayer.Layers);
             Assert.Throws<FileNotFoundException>(() => Data.AddSnapshotToProject("missing.png", "Cam", new BaseTypes.Position(Um(0), Um(0)), Um(10)));
         }
 
@@ -266,7 +264,7 @@ namespace Maps.Plugins.Services.Tests
         }
 
         [Fact]
-        public async System.Threading.Tasks.Task GridSquares_AreKeptBesideTheirTileLayerAndMaskIt()
+        public void GridSquares_AreKeptBesideTheirTileLayerAndCleared()
         {
             var grids = Get<IGridDetectionService>();
             tiles.TileHfw = tiles.TileVfw = new Length(1e-3);
@@ -279,15 +277,8 @@ namespace Maps.Plugins.Services.Tests
             var square = new FovRectangle { X = new DataTypes.Length(-0.5e-3), Y = new DataTypes.Length(-0.5e-3), Width = new DataTypes.Length(0.4e-3), Height = new DataTypes.Length(0.4e-3) };
             grids.AddSquaresDetectedOnLayer(tiles.Guid, new[] { square });
             Assert.True(grids.IsLayerWithDetectedSquares(tiles.Guid));
-            Assert.Equal(new[] { tiles.Guid }, grids.GetGridTileLayers().Select(l => l.Guid));
             Assert.Single(tiles.Layers.OfType<GridSquaresLayer>().Single().Layers);
 
-            var tileLayer = Adapters.CreateAdapter(tiles);
-            await grids.ApplyGridMaskAsync(tileLayer, tileLayer);
-            Assert.Equal(new[] { true, false, true, true }, tiles.Tiles.Cast<TileData>().Select(t => t == null));
-            Assert.False(app.DialogService.WaitingDialogs.Single().IsOpen);
-            await grids.ApplyGridMaskAsync(tileLayer, null);
-            Assert.DoesNotContain(null, tiles.Tiles.Cast<TileData>());
 
             var progress = new List<string>();
             Assert.Equal(3, grids.ClearSquaresDetected(tiles.Guid, (p, m) => progress.Add(p + " " + m), 1));

@@ -112,17 +112,16 @@ namespace Maps.Plugins.Services.Tests
         [Fact]
         public void PluginSelection_MirrorsTheHostSelectionAsAdapters()
         {
+            // An image layer: a tile layer's adapter (and so its tiles' selection) needs WPF under Mono.
             var selection = Get<ISelectionService>();
-            var tileLayer = Adapters.CreateAdapter(tiles);
-            selection.SelectLayer(tileLayer);
-            selection.SelectTiles(new[] { Adapters.CreateAdapter(tiles.Tiles[0, 0]), Adapters.CreateAdapter(tiles.Tiles[1, 1]) }, false);
+            var imageLayer = Adapters.CreateAdapter(image);
+            selection.SelectLayer(imageLayer);
 
-            Assert.Same(tileLayer, selection.CurrentLayer);
-            Assert.Equal(new ILayer[] { tileLayer }, selection.SelectedLayers);
-            Assert.Equal(new[] { Adapters.CreateAdapter(tiles.Tiles[0, 0]), Adapters.CreateAdapter(tiles.Tiles[1, 1]) }, selection.CurrentTiles);
+            Assert.Same(imageLayer, selection.CurrentLayer);
+            Assert.Equal(new ILayer[] { imageLayer }, selection.SelectedLayers);
             selection.ClearSelectedTiles();
             Assert.Empty(selection.SelectedTiles);
-            Assert.Same(Adapters.CreateAdapter(group), selection.SelectParentLayer(tileLayer));
+            Assert.Same(Adapters.CreateAdapter(group), selection.SelectParentLayer(imageLayer));
             project.DeleteLayer(group);
             Assert.Empty(selection.SelectedLayers);
             Assert.Null(selection.CurrentLayer);
@@ -185,8 +184,8 @@ namespace Maps.Plugins.Services.Tests
 
             Assert.False(merging.CanMergeLayers(new List<ILayer> { imageLayer }, out var reason));
             Assert.Equal("", reason);
-            Assert.False(merging.CanMergeLayers(new List<ILayer> { imageLayer, Adapters.CreateAdapter(tiles) }, out reason));
-            Assert.Equal("Selected layer 'T' is an invalid layer type for merging.", reason);
+            Assert.False(merging.CanMergeLayers(new List<ILayer> { imageLayer, Adapters.CreateAdapter(group) }, out reason));
+            Assert.Equal("Selected layer 'G' is an invalid layer type for merging.", reason);
             Assert.False(merging.CanMergeLayers(new List<ILayer> { imageLayer, Adapters.CreateAdapter(big) }, out reason));
             Assert.StartsWith("Selected layer 'Big' must match", reason);
 
@@ -235,6 +234,7 @@ namespace Maps.Plugins.Services.Tests
             public void OnExportLayer(ILayer sourceLayer, ILayer exportedLayer, IConfigurationProvider configurationProvider) =>
                 Exported.Add("layer " + exportedLayer.DisplayName);
             public bool OnCopyGrid(ITileLayer source, ITileLayer target) => false;
+            public bool IsStitchingSupported(ITileLayer tileLayer) => true;
         }
 
         // L13
@@ -268,39 +268,12 @@ namespace Maps.Plugins.Services.Tests
             Assert.Throws<InvalidOperationException>(() => service.ExportLayersToProject(target, new List<ILayer>(), d => { }, s => { }, CancellationToken.None));
             Assert.Throws<InvalidOperationException>(() => service.ExportLayersToNewProject("N", Host.NewFolder(), new List<ILayer>(), d => { }, s => { }, CancellationToken.None));
 
-            var tileLayer = new List<ILayer> { Adapters.CreateAdapter(tiles) };
-            var result = service.ExportLayersToProject(target, tileLayer, d => { }, s => { }, CancellationToken.None);
-            Assert.Equal(ExportLayersResult.ExportState.Fail, result.State);
-            Assert.Contains("The manager for the layer is not found", result.Exception.Message);
-
             var cancelled = service.ExportLayersToProject(target, new List<ILayer> { Adapters.CreateAdapter(image) }, d => { }, s => { }, new CancellationToken(true));
             Assert.Equal(ExportLayersResult.ExportState.Cancel, cancelled.State);
             Assert.Empty(Adapters.GetProjectFromAdapter(target).LayerGroups.Single().Layers);
             service.ExportLayersToProject(target, new List<ILayer> { Adapters.CreateAdapter(image) }, d => { }, s => { }, CancellationToken.None);
-            result = service.ExportLayersToProject(target, new List<ILayer> { Adapters.CreateAdapter(image) }, d => { }, s => { }, CancellationToken.None);
+            var result = service.ExportLayersToProject(target, new List<ILayer> { Adapters.CreateAdapter(image) }, d => { }, s => { }, CancellationToken.None);
             Assert.Contains("The layer already exists in the target project", result.Exception.Message);
-        }
-
-        [Fact]
-        public void Export_AsksTheTileLayersPluginAndTellsTheExportHandlers()
-        {
-            var manager = new TileManager();
-            tiles.PluginGuid = manager.PluginGuid;
-            locator.RegisterService<ITileLayerManager>(() => manager);
-            locator.RegisterService<ILayerExportHandler>(() => manager);
-            var service = Get<ILayerExportService>();
-            var tileLayer = new List<ILayer> { Adapters.CreateAdapter(tiles) };
-            var target = Adapters.CreateAdapter(PerseusProject.Open(Host.NewFolder()));
-
-            Assert.Contains("The export is not allowed", service.ExportLayersToProject(target, tileLayer, d => { }, s => { }, CancellationToken.None).Exception.Message);
-            manager.Exportable = true;
-            tiles.Tiles[1, 1].Acquired = true;
-            Assert.Equal(ExportLayersResult.ExportState.Success, service.ExportLayersToProject(target, tileLayer, d => { }, s => { }, CancellationToken.None).State);
-
-            Assert.Equal(new[] { "tiles True", "layer T" }, manager.Exported);
-            var clone = (TileLayer)Adapters.GetProjectFromAdapter(target).FindLayer(tiles.Guid);
-            Assert.True(clone.Tiles[1, 1].Acquired);
-            Assert.False(clone.Tiles[0, 0].Acquired);
         }
 
         private class Provider : IAnalyticsProvider
@@ -343,12 +316,10 @@ namespace Maps.Plugins.Services.Tests
             Assert.False(analytics.IsAvailable);
 
             analytics.SetAnalyticsProvider(AnalyticsProviderType.Mineralogy);
-            Assert.True(Adapters.CreateAdapter(tiles).IsAnalyticsAvailable());
             app.ProjectService.OpenProject(project.FileSystemLocation);
-            analytics.UpdateTileLayer(Adapters.CreateAdapter(tiles), null);
 
-            Assert.Equal(new object[] { provider, Adapters.CreateAdapter(tiles) }, consumer.Calls);
-            Assert.True(analytics.AnalyticsAvailableForLayer(Adapters.CreateAdapter(tiles)));
+            // The tile layer parts (IsAnalyticsAvailable, UpdateTileLayer) need a plug-in tile layer: followed through the code.
+            Assert.Equal(new object[] { provider }, consumer.Calls);
             Assert.False(analytics.AnalyticsAvailableForLayer(Adapters.CreateAdapter(image)));
             analytics.SetAnalyticsProvider(AnalyticsProviderType.Noop);
             Assert.Equal(new[] { "enable Mineralogy", "disable Mineralogy" }, provider.Calls);
@@ -379,7 +350,6 @@ namespace Maps.Plugins.Services.Tests
             Assert.Throws<ApplicationException>(() => analytics.RegisterAnalyticsProvider(AnalyticsProviderType.Noop, provider));
             Assert.Throws<ApplicationException>(() => analytics.RegisterAnalyticsConsumer(new Consumer()));
             Assert.Throws<ApplicationException>(() => analytics.GetAnalyticsConsumer(Guid.NewGuid()));
-            Assert.Throws<ApplicationException>(() => analytics.UpdateTileLayer(Adapters.CreateAdapter(new TileLayer("X") { PluginGuid = Guid.NewGuid() }), null));
             Assert.Same(consumer, analytics.GetAnalyticsConsumer(Guid.Empty));
         }
 

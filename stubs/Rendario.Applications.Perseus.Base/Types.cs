@@ -59,7 +59,13 @@ namespace Rendario.Applications.Perseus.Base.Types
         public static Angle operator -(Angle a, Angle b) => new Angle(a.Degrees - b.Degrees);
 
         public static Angle FromDegrees(double degrees) => new Angle(degrees);
+
+        public double Radians => Degrees * Math.PI / 180.0;
+
         public static Angle FromRadians(double radians) => new Angle(radians * 180.0 / Math.PI);
+
+        public static Angle operator *(Angle a, double f) => new Angle(a.Degrees * f);
+        public static Angle operator /(Angle a, double d) => new Angle(a.Degrees / d);
     }
 
     /// <summary>A stage position; every axis is optional.</summary>

@@ -28,6 +28,8 @@ namespace Rendario.Applications.Perseus.Interfaces
         event System.EventHandler Closing;
 
         event System.EventHandler Started;
+
+        IProcessingJobDirector ProcessingJobDirector { get; }
     }
 
     public interface IDispatcherContainer
@@ -55,6 +57,8 @@ namespace Rendario.Applications.Perseus
             ConfigurationService.AddSettings(new UserSettings());
             ConfigurationService.AddSettings(new UserInterfaceSettings());
             ConfigurationService.AddSettings(new Rendario.Applications.Perseus.Base.Interfaces.NavigationSettings());
+            ConfigurationService.AddSettings(new StitchingSettings());
+            HolderManagerService = new HolderManager.HolderManagerService(appDataDir);
         }
 
         public Maps.Plugins.Interfaces.IMicroscopeManager ActiveMicroscopeManager { get; set; }
@@ -87,6 +91,8 @@ namespace Rendario.Applications.Perseus
             locator.RegisterService<ITileLayerService>(() => TileLayerService);
             locator.RegisterService<Maps.Plugins.Interfaces.Services.DialogFactoryService.IDialogFactoryService>(() => DialogFactoryService);
             locator.RegisterService<Rendario.Applications.Perseus.Interfaces.Services.ILookupTableService>(() => LookupTableService);
+            locator.RegisterService<Rendario.Applications.Perseus.HolderManager.IHolderManagerService>(() => HolderManagerService);
+            locator.RegisterService<Maps.Plugins.Interfaces.Services.ITileLayerValidationManager>(() => TileLayerValidationManager);
             ServiceContainer = locator;
         }
 
@@ -110,5 +116,11 @@ namespace Rendario.Applications.Perseus
         public void OnClosing() => Closing?.Invoke(this, System.EventArgs.Empty);
 
         public Rendario.Applications.Perseus.Interfaces.Services.LookupTableService LookupTableService { get; } = new Rendario.Applications.Perseus.Interfaces.Services.LookupTableService();
+
+        public ProcessingJobDirector ProcessingJobDirector { get; } = new ProcessingJobDirector();
+        public HolderManager.HolderManagerService HolderManagerService { get; }
+        public TileLayerValidationManager TileLayerValidationManager { get; } = new TileLayerValidationManager();
+
+        IProcessingJobDirector IPerseusApplication.ProcessingJobDirector => ProcessingJobDirector;
     }
 }

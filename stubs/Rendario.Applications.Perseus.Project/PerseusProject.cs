@@ -30,7 +30,21 @@ namespace Rendario.Applications.Perseus.Project
         public string DisplayName { get; }
         public string FileSystemLocation { get; }
         public ObservableCollection<LayerGroup> LayerGroups { get; } = new ObservableCollection<LayerGroup>();
-        public HolderLayer Holder { get; set; }
+        private HolderLayer holder;
+
+        /// <summary>The holder the sample sits in; the watcher hears of a change.</summary>
+        public HolderLayer Holder
+        {
+            get => holder;
+            set
+            {
+                if (holder == value)
+                    return;
+                var oldHolder = holder;
+                holder = value;
+                Watcher?.OnHolderChanged(oldHolder, value);
+            }
+        }
         public Rendario.Applications.Perseus.HolderManager.HolderDefinition HolderDefinition { get; set; }
 
         /// <summary>The watcher that is told of changes while this is the host's current project.</summary>
@@ -153,6 +167,9 @@ namespace Rendario.Applications.Perseus.Project
         private void OnGroupLayersChanged(object sender, NotifyCollectionChangedEventArgs e) =>
             OnLayersChanged(AllLayers<ILayerGroup>().First(g => g.Layers == sender), e);
 
+        /// <summary>The group that holds the layer, or null for a layer at the root or not in the tree.</summary>
+        public ILayerGroup FindOwnerGroup(ILayer layer) => FindParentLayer(layer);
+
         private ILayer currentLayer;
 
         /// <summary>The layer the user works on; while the project is the current one, the watcher's.</summary>
@@ -209,6 +226,10 @@ namespace Rendario.Applications.Perseus.Project
         /// <summary>As AllLayers, followed by the holder's layers when includeHolder is set.</summary>
         public IEnumerable<T> AllLayers<T>(bool includeHolder) =>
             includeHolder && Holder != null ? AllLayers<T>().Concat(Descendants(Holder).OfType<T>()) : AllLayers<T>();
+
+        /// <summary>The path of an item named name in the group, relative to the project folder: the group's folder, then the name.</summary>
+        public static string GetProjectFileSystemPath(ILayerGroup ownerGroup, string name) =>
+            ownerGroup == null ? name : Path.Combine(ownerGroup.DisplayName, name);
     }
 
     public class LayerAddedEventArgs : EventArgs

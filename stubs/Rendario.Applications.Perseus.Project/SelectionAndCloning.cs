@@ -28,7 +28,7 @@ namespace Rendario.Applications.Perseus.Project
     /// <summary>A layer that can be copied into another project.</summary>
     public interface ICloneableLayer
     {
-        event EventHandler<EventArgs<double>> CloneProgressChanged;
+        event EventHandler<Rendario.Applications.Perseus.Base.Types.EventArgs<double>> CloneProgressChanged;
         ILayer Clone(PerseusProject sourceProject, PerseusProject targetProject, ILayerGroup parentGroup, CancellationToken cancellation);
     }
 

@@ -110,5 +110,10 @@ namespace Rendario.Applications.Perseus
 
         internal void OnLayerTreeSelectedItemChanged(ILayer layer, bool selected) =>
             LayerTreeSelectedItemChanged?.Invoke(this, new SelectedItemChangedEventArgs(layer, selected));
+
+        public event EventHandler<HolderChangedEventArgs> HolderChanged;
+
+        internal void OnHolderChanged(HolderLayer oldHolder, HolderLayer newHolder) =>
+            HolderChanged?.Invoke(this, new HolderChangedEventArgs(oldHolder, newHolder));
     }
 }

@@ -47,6 +47,9 @@ namespace Rendario.Common.Quantities
 
         private static string Symbol(LinearUnit unit) =>
             unit == LinearUnit.Meters ? "m" : unit == LinearUnit.Millimeters ? "mm" : "\u00b5m";
+
+        /// <summary>The number the length holds, in its unit: meters, as every length here is kept.</summary>
+        public double RawValue => Meters;
     }
 
     public struct Angle
@@ -63,6 +66,11 @@ namespace Rendario.Common.Quantities
         public static Angle FromDegrees(double degrees) => new Angle(degrees * Math.PI / 180.0);
 
         public double GetValue(AngleUnit unit) => unit == AngleUnit.Degrees ? Degrees : Radians;
+
+        public Angle(double value, AngleUnit unit)
+        {
+            Radians = unit == AngleUnit.Degrees ? value * Math.PI / 180.0 : value;
+        }
     }
 
     public enum AngleUnit { Radians, Degrees }

@@ -49,6 +49,11 @@ namespace Rendario.Types
 
         public Length Width { get; }
         public Length Height { get; }
+
+        /// <summary>width and height in unit.</summary>
+        public SizeLength(double width, double height, LinearUnit unit) : this(new Length(width / new Length(1).GetValue(unit)), new Length(height / new Length(1).GetValue(unit)))
+        {
+        }
     }
 
     /// <summary>An area given by its centre and size.</summary>
