@@ -133,11 +133,11 @@ namespace Maps.Plugins.Services
             // Application, layout, menus, UI registry, hot keys, workflows and the layer action panel.
             // Most of these classes need WPF; they are named only inside their creation functions and
             // registered under their interfaces, so that the start itself runs where WPF cannot load.
-            var uiPopulation = Once<IUIPopulationService>(() => { var s = new UIPopulationService(); s.Initialize(); return s; });
+            var uiPopulation = Once<IUIPopulationService>(() => Initialized(new UIPopulationService(), s => s.Initialize()));
             locator.RegisterService<IUIPopulationService>(uiPopulation);
             locator.RegisterService<IUIPluginContainer>(uiPopulation);
-            locator.RegisterService<ILayoutService>(Once<ILayoutService>(() => { var s = new LayoutService(locator.GetService<IUIPluginContainer>()); s.Initialize(); return s; }));
-            var menuPopulation = Once<IMenuPopulationService>(() => { var s = new MenuPopulationService(); s.Initialize(); return s; });
+            locator.RegisterService<ILayoutService>(Once<ILayoutService>(() => Initialized(new LayoutService(locator.GetService<IUIPluginContainer>()), s => s.Initialize())));
+            var menuPopulation = Once<IMenuPopulationService>(() => Initialized(new MenuPopulationService(), s => s.Initialize()));
             locator.RegisterService<IMenuPopulationService>(menuPopulation);
             locator.RegisterService<IMenuPluginContainer>(menuPopulation);
             locator.RegisterService<IApplicationHotKeysService>(Once<IApplicationHotKeysService>(() => new ApplicationHotKeysService()));
