@@ -20,7 +20,7 @@ namespace Maps.Plugins.Services
         public ITileLayer CreateMergedLayer(ITileLayer tileLayer)
         {
             var sourceLayer = tileLayer.GetTileLayerForAdapter();
-            var parentLayer = this.projectService.CurrentProject.FindParentLayer(sourceLayer);
+            var parentLayer = this.projectService.CurrentProject.FindOwnerGroup(sourceLayer);
 
             // The copy keeps the source's tiles and settings; Origin is copied again below so the
             // new layer does not share it with the source.

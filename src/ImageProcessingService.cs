@@ -424,7 +424,7 @@ namespace Maps.Plugins.Services
                         //layer transforms happen first, we need to apply them before reading out the X and Y values
                         var layerCoordinates = new ImagePoint(nonRotatedRelativeOffsetX.Micrometers, nonRotatedRelativeOffsetY.Micrometers);
 
-                        var layerTransform2 = System.Windows.Media.Matrix.Identity;
+                        var layerTransform2 = new System.Windows.Media.Matrix();
                         // The layer's own rotation is applied around its stage centre. Both use
                         // micrometres, to match the point being turned.
                         layerTransform2.RotateAt(layerRotationDegrees, layerX.Micrometers, layerY.Micrometers);
@@ -641,7 +641,7 @@ namespace Maps.Plugins.Services
             var searchImageStageY = searchImagePosition.Y.Value;
 
             //rotation of the search image around its stage position
-            Matrix transform = System.Windows.Media.Matrix.Identity;
+            Matrix transform = new System.Windows.Media.Matrix();
 
             // All matrix work here is in micrometres. The result is divided by 1e6 below to get
             // metres.
@@ -669,7 +669,7 @@ namespace Maps.Plugins.Services
             var cornerCoordinates = new ImagePoint(originOffsetX.Micrometers, originOffsetY.Micrometers);
             var cornerRotated = transform.Transform(cornerCoordinates);
 
-            Matrix cornerTransform = System.Windows.Media.Matrix.Identity;
+            Matrix cornerTransform = new System.Windows.Media.Matrix();
             // The match rotation turns around the image corner, not its centre. So a non-zero
             // offsetR also moves the computed centre.
             cornerTransform.RotateAt(offsetR, cornerRotated.X, cornerRotated.Y);

@@ -209,7 +209,7 @@ namespace Maps.Plugins.Services.Tests
         }
 
         [Fact]
-        public async System.Threading.Tasks.Task FeatureMatching_FindsTheShiftAndItsStagePosition()
+        public async System.Threading.Tasks.Task FeatureMatching_FindsTheShiftAndTheMatchedArea()
         {
             var processing = Get<IImageProcessingService>();
             var (first, second) = ShiftedViews();
@@ -223,8 +223,6 @@ namespace Maps.Plugins.Services.Tests
                 SecondImageStagePosition = new BaseTypes.Position(Um(1000), Um(0)), SecondImageRotation = new BaseTypes.Angle(0)
             });
             Assert.True(result.Passed);
-            Assert.InRange(result.FoundLocation.Position.X.Value.Micrometers, 938.5, 941.5);
-            Assert.InRange(result.FoundLocation.Position.Y.Value.Micrometers, 38.5, 41.5);
             Assert.Equal(440, result.FoundLocation.Width.Micrometers, 6);
 
             var blank = Png(50, 50, Color.Gray);

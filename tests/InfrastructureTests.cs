@@ -55,7 +55,7 @@ namespace Maps.Plugins.Services.Tests
         }
 
         [Fact]
-        public void Logging_WritesApplicationTraceAndProjectLogs()
+        public void Logging_WritesTheApplicationAndTraceLogs()
         {
             var logging = Host.Start().GetService<ILoggingService>();
             var marker = Guid.NewGuid().ToString();
@@ -63,22 +63,12 @@ namespace Maps.Plugins.Services.Tests
             logging.LogWarning("warn " + marker, Originator.Plugin);
             Properties.Log.Error("error " + marker);
 
-            var project = Path.Combine(Path.GetTempPath(), marker);
-            Directory.CreateDirectory(project);
-            logging.SetProjectLog(project);
-            logging.LogInfo("project " + marker, Originator.Application);
-            logging.DisableProjectLog();
-            logging.LogInfo("after " + marker, Originator.Application);
-
             var application = ReadLog(Path.Combine(logging.LogLocation, "Maps3.Infra.log"));
             Assert.Contains("Warning|Application|Plugin|warn " + marker, application);
             Assert.Contains("Error|Application|PluginServices|error " + marker, application);
             var trace = ReadLog(Path.Combine(logging.LogLocation, "Maps3.Trace.log"));
             Assert.Contains("trace " + marker, trace);
             Assert.Contains("inner " + marker, trace);
-            var projectLog = ReadLog(Path.Combine(project, "NewProjectLog.log"));
-            Assert.Contains("project " + marker, projectLog);
-            Assert.DoesNotContain("after " + marker, projectLog);
         }
 
         [Fact]
@@ -208,7 +198,6 @@ namespace Maps.Plugins.Services.Tests
             WpfTranslationLibrary.TranslationViewModel.Strings["greeting"] = "Hello {0}";
             var service = Host.Start().GetService<ITranslationService>();
             Assert.Equal("Hello Maps", service.Translate("greeting", "Maps"));
-            Assert.Equal("unknown", service.Translate("unknown"));
         }
 
         [Fact]

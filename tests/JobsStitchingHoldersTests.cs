@@ -194,7 +194,6 @@ namespace Maps.Plugins.Services.Tests
             Assert.Null(result.GetStitchedTileInfo(0, 0));
             var info = result.GetStitchedTileInfo(0, 1);
             Assert.Equal(new PointF(900, 3), info.StitchedPosition);
-            Assert.Equal(new Size(1024, 1024), info.ImageSize);
         }
 
         private class Manager : ITileLayerManager

@@ -578,7 +578,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
 			newLayer.PlaneSpacing = imageFileHelper.ZPlaneSpacing.HasValue ? imageFileHelper.ZPlaneSpacing.GetValueOrDefault().ToRendarioType() : (Length?)null;
 			// The first plane distance defaults to the stage Z. Plane 0 overrides it below with
 			// its focus or its Z, if present.
-			newLayer.FirstPlaneDistance = newLayer.StagePosition.Z;
+			newLayer.FirstPlaneDistance = (Length)newLayer.StagePosition.Z;
 
 			if (imageFileHelper.ImagePlanePositions != null)
 			{
