@@ -159,10 +159,10 @@ namespace Maps.Plugins.Services.Tests
         public void BugReport_ZipsDescriptionMachineFactsLogsAndProjectFiles()
         {
             var project = TempDir();
-            File.WriteAllText(Path.Combine(project, "ProjectLog.log"), "project log");
-            File.WriteAllText(Path.Combine(project, "Project.maps"), "project data");
             var application = HostWithProject(project);
-            var report = Host.Start(application).GetService<IBugReportService>().GenerateBugReport("stage hangs");
+            var locator = Host.Start(application);
+            application.ProjectService.OpenProject(project); // the project log follows the project opened now
+            var report = locator.GetService<IBugReportService>().GenerateBugReport("stage hangs");
 
             var folder = Path.Combine(application.ConfigurationService.AppDataFullPath, "BugReports");
             Assert.Equal(folder, Path.GetDirectoryName(report));
@@ -170,8 +170,8 @@ namespace Maps.Plugins.Services.Tests
             using (var zip = ZipFile.OpenRead(report))
             {
                 var names = zip.Entries.Select(e => e.Name).ToList();
-                Assert.Contains("ProjectLog.log", names);
-                Assert.Contains("Project.maps", names);
+                Assert.Contains("NewProjectLog.log", names);
+                Assert.Contains("Project.xml", names);
                 Assert.Contains("Maps3.Infra.log", names);
                 using (var reader = new StreamReader(zip.Entries.Single(e => e.Name == "BugReport.txt").Open()))
                 {

@@ -1,7 +1,6 @@
 // Stand-in for the host framework's performance logging contracts.
 using System;
 using Maps.Common.Services.Logging;
-using Rendario.Applications.Perseus.Base.Types;
 
 namespace Rendario.Applications.Common.Services.PerformanceLoggingService
 {

@@ -13,7 +13,7 @@ namespace Rendario.Applications.Perseus.Interfaces
 
     public class UserSettings : IProjectSettings, IAutoUpdateSettings, IBusinessAnalyticsSettings
     {
-        public string ProjectDataFilename { get; set; } = "Project.maps";
+        public string ProjectDataFilename { get; set; } = Rendario.Applications.Perseus.Project.PerseusProject.ProjectFileName;
         public bool IsAutoUpdateEnabledByUser { get; set; }
         public bool IsBusinessAnalyticsDisabled { get; set; }
     }

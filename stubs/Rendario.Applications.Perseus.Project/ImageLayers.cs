@@ -3,7 +3,6 @@
 // Plain classes that load under Mono.
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Drawing;
 using System.IO;
 using System.Linq;

@@ -4,7 +4,6 @@
 using System;
 using System.IO;
 using System.Threading;
-using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.HolderManager.LayerProperties;
 
 namespace Rendario.Applications.Perseus.Project

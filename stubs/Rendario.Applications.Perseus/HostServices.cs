@@ -120,8 +120,6 @@ namespace Rendario.Applications.Perseus
     {
         public const string StitchingDataFolder = "Stitching";
 
-        public HashSet<Guid> Registering { get; } = new HashSet<Guid>();
-
         public void ClearStitchingDataStore(TileLayer tileLayer, string projectPath)
         {
             lock (dataStores)
@@ -131,7 +129,10 @@ namespace Rendario.Applications.Perseus
                 Directory.Delete(folder, true);
         }
 
-        public void StopRegistration(TileLayer tileLayer) => Registering.Remove(tileLayer.Guid);
+        /// <summary>This host runs no registration, so there is nothing to stop.</summary>
+        public void StopRegistration(TileLayer tileLayer)
+        {
+        }
 
         private readonly Dictionary<Guid, StitchingDataStore> dataStores = new Dictionary<Guid, StitchingDataStore>();
 
@@ -165,8 +166,8 @@ namespace Rendario.Applications.Perseus
                 return area.Size;
             var tileSize = dataStore.TileSet.TileSize;
             return new System.Drawing.Size(
-                (int)Math.Round(tileSize.Width * (1 + (tileLayer.Columns - 1) * (1 - dataStore.TileSet.OverlapX))),
-                (int)Math.Round(tileSize.Height * (1 + (tileLayer.Rows - 1) * (1 - dataStore.TileSet.OverlapY))));
+                (int)Math.Round(tileSize.Width * (1 + ((int)tileLayer.Columns - 1) * (1 - dataStore.TileSet.OverlapX))),
+                (int)Math.Round(tileSize.Height * (1 + ((int)tileLayer.Rows - 1) * (1 - dataStore.TileSet.OverlapY))));
         }
 
         /// <summary>A TIFF file holds at most 4 GB of image data.</summary>

@@ -26,9 +26,6 @@ namespace Rendario.Applications.Perseus
             this.projectService = projectService;
         }
 
-        /// <summary>Tile layers whose pyramid updates are queued.</summary>
-        public HashSet<Guid> QueuedUpdates { get; } = new HashSet<Guid>();
-
         public ImagePyramid Get(Guid layerGuid)
         {
             lock (pyramids)
@@ -61,7 +58,10 @@ namespace Rendario.Applications.Perseus
                 pyramids.Remove(layerGuid);
         }
 
-        public void StopQueuedPyramidUpdates(TileLayer tileLayer) => QueuedUpdates.Remove(tileLayer.Guid);
+        /// <summary>This host queues no pyramid updates, so there is nothing to stop.</summary>
+        public void StopQueuedPyramidUpdates(TileLayer tileLayer)
+        {
+        }
 
         public IPyramidDataSizeCalculator EstimatePyramidDataSize(TileLayer tileLayer, int? channelsToProcess) =>
             new PyramidDataSizeCalculator(tileLayer, channelsToProcess);

@@ -1,6 +1,6 @@
 // Stand-in for the host application's project watcher: raises the events of the current project,
 // which the project and its layers report to it, and holds back a layer's added and removed events
-// while they are suspended. The stand-in's layers have no channel groups, so nothing raises
+// while they are suspended. ChannelGroup raises no change events, so nothing raises
 // ChannelGroupPropertyChanged.
 using System;
 using System.Collections.Generic;

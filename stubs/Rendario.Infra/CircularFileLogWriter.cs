@@ -1,5 +1,5 @@
 // Stand-in for the host framework's circular log file writer (Rendario.Infra.LogWriter).
-// The file is kept at a fixed size, zero-filled past the last entry; writing wraps to the start.
+// The file is kept at a fixed size and zero-filled; a zero byte follows the newest entry; writing wraps to the start.
 using System;
 using System.IO;
 using System.Text;
@@ -21,21 +21,20 @@ namespace Rendario.Infra.LogWriter
             this.stream.Position = EndOfData();
         }
 
+        /// <summary>Where the newest entry ends: the first zero byte (each entry is followed by one).</summary>
         private long EndOfData()
         {
             var buffer = new byte[64 * 1024];
-            for (var end = this.stream.Length; end > 0;)
+            this.stream.Position = 0;
+            for (long offset = 0; offset < this.stream.Length;)
             {
-                var count = (int)Math.Min(buffer.Length, end);
-                this.stream.Position = end - count;
-                this.stream.Read(buffer, 0, count);
-                for (var i = count - 1; i >= 0; i--)
-                {
-                    if (buffer[i] != 0) return end - count + i + 1;
-                }
-                end -= count;
+                var count = this.stream.Read(buffer, 0, buffer.Length);
+                if (count <= 0) break;
+                var zero = Array.IndexOf(buffer, (byte)0, 0, count);
+                if (zero >= 0) return offset + zero;
+                offset += count;
             }
-            return 0;
+            return this.stream.Length;
         }
 
         public void Report(Severity severity, Category category, string originator, string message)
@@ -45,6 +44,12 @@ namespace Rendario.Infra.LogWriter
             {
                 if (this.stream.Position + bytes.Length > this.size) this.stream.Position = 0;
                 this.stream.Write(bytes, 0, (int)Math.Min(bytes.Length, this.size));
+                if (this.stream.Position < this.size)
+                {
+                    // Marks the end of the newest entry, so that a reopened log goes on from here.
+                    this.stream.WriteByte(0);
+                    this.stream.Position--;
+                }
                 this.stream.Flush();
             }
         }
