@@ -309,6 +309,7 @@ namespace Rendario.Applications.Perseus
                             File.Delete(Path.Combine(folder, file));
                     }
                 }
+                tile?.RemoveChannel(channel);
             }
             tileLayer.ChannelDefinitions.Remove(channelDefinition);
         }

@@ -70,13 +70,12 @@ namespace Maps.Common.ImageAnalysis
             this.histogram = histogram;
         }
 
-        /// <summary>Adds the grey value of every pixel of the pyramid's first channel.</summary>
+        /// <summary>Adds the grey value of every pixel of the pyramid's image (its first channel).</summary>
         protected override void DoWork()
         {
-            var file = pyramid.GetChannelImage(0);
-            if (file == null)
+            if (pyramid.ImageSize.IsEmpty)
                 return;
-            using (var bitmap = new Bitmap(file))
+            using (var bitmap = pyramid.ReadImage(new Rectangle(pyramid.ImagePos, pyramid.ImageSize)))
             {
                 for (int y = 0; y < bitmap.Height; y++)
                 {

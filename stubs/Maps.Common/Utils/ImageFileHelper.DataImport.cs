@@ -192,7 +192,7 @@ namespace Maps.Common.Utils
                 return image.PixelFormat;
         }
 
-        private static System.Windows.Media.PixelFormat ToMediaFormat(DrawingFormat format)
+        internal static System.Windows.Media.PixelFormat ToMediaFormat(DrawingFormat format)
         {
             switch (format)
             {

@@ -26,17 +26,8 @@ namespace Maps.Common.Utils
             }
         }
 
-        private static System.Windows.Media.PixelFormat ToMediaFormat(DrawingFormat format)
-        {
-            switch (format)
-            {
-                case DrawingFormat.Format16bppGrayScale: return System.Windows.Media.PixelFormats.Gray16;
-                case DrawingFormat.Format8bppIndexed: return System.Windows.Media.PixelFormats.Gray8;
-                case DrawingFormat.Format24bppRgb: return System.Windows.Media.PixelFormats.Bgr24;
-                case DrawingFormat.Format32bppRgb: return System.Windows.Media.PixelFormats.Bgr32;
-                case DrawingFormat.Format48bppRgb: return System.Windows.Media.PixelFormats.Rgb48;
-                default: return System.Windows.Media.PixelFormats.Bgra32;
-            }
-        }
+        /// <summary>As the image file helper reads it, an 8-bit indexed (grey) tile counting as Gray8.</summary>
+        private static System.Windows.Media.PixelFormat ToMediaFormat(DrawingFormat format) =>
+            format == DrawingFormat.Format8bppIndexed ? System.Windows.Media.PixelFormats.Gray8 : ImageFileHelper.ToMediaFormat(format);
     }
 }
