@@ -106,13 +106,8 @@ namespace Rendario.Applications.Perseus.Project
         /// </summary>
         public void AssignUniqueLayerName(ILayerGroup targetGroup, ILayer layer, bool enforceNumbering = true)
         {
-            if (!enforceNumbering)
-                return;
-            var siblings = targetGroup != null ? targetGroup.Layers.ToList() : LayerGroups.Cast<ILayer>().ToList();
-            var name = layer.DisplayName;
-            for (int n = 2; siblings.Any(s => s != layer && s.DisplayName == name); n++)
-                name = string.Format("{0} ({1})", layer.DisplayName, n);
-            layer.DisplayName = name;
+            if (enforceNumbering)
+                layer.DisplayName = GetUniqueLayerName(targetGroup, layer.DisplayName, false, layer);
         }
 
         private static IEnumerable<ILayer> Descendants(ILayer layer)
