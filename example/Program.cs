@@ -28,6 +28,10 @@ internal static class Program
         locator.RegisterService<IMicroscopeManager>(() => application.ActiveMicroscopeManager);
         locator.RegisterService<IAcquisitionJobDirector>(() => new AcquisitionJobDirector());
         locator.GetService<IIsSimulationService>().MarkPluginsInitialized();
+
+        // Creates and sets going every service, before any project opens. This host runs without
+        // WPF, so it does not call ServicesStartup.RegisterWpfServices, which a WPF host calls first.
+        locator.InitializeServices();
         application.OnStarted();
 
         var logging = locator.GetService<ILoggingService>();

@@ -35,7 +35,9 @@ namespace Maps.Plugins.Services
 {
     /// <summary>
     /// Creates the service locator, hands it to <see cref="MapsServices"/> and registers every service
-    /// under each interface it is fetched by. Services are created on first request.
+    /// that WPF is not needed to create under each interface it is fetched by (those that need it in
+    /// <see cref="RegisterWpfServices"/>). The host creates them all with InitializeServices once
+    /// its own services and the plug-ins' pieces are registered; until then a request creates one.
     /// </summary>
     public static class ServicesStartup
     {
@@ -127,24 +129,11 @@ namespace Maps.Plugins.Services
             locator.RegisterService<IAutoUpdateService>(Once(() => new AutoUpdateService.AutoUpdateService()));
             locator.RegisterService<IJobEstimationStatisticsService>(Once(() => new JobEstimationStatisticsService()));
             locator.RegisterService<IBusinessAnalyticsService>(Once(() => new BusinessAnalyticsService()));
-            locator.RegisterService<IDataImportService>(Once(() => new DataImportService.DataImportService()));
-            locator.RegisterService<IZenvetoDataReaderService>(Once(() => new Services.ZenvetoDataReaderService.ZenvetoDataReaderService()));
-
-            // Application, layout, menus, UI registry, hot keys, workflows and the layer action panel.
-            // Most of these classes need WPF; they are named only inside their creation functions and
-            // registered under their interfaces, so that the start itself runs where WPF cannot load.
-            var uiPopulation = Once<IUIPopulationService>(() => Initialized(new UIPopulationService(), s => s.Initialize()));
-            locator.RegisterService<IUIPopulationService>(uiPopulation);
-            locator.RegisterService<IUIPluginContainer>(uiPopulation);
-            locator.RegisterService<ILayoutService>(Once<ILayoutService>(() => Initialized(new LayoutService(locator.GetService<IUIPluginContainer>()), s => s.Initialize())));
+            // Menus and workflows; the services that need WPF are in RegisterWpfServices.
             var menuPopulation = Once<IMenuPopulationService>(() => Initialized(new MenuPopulationService(), s => s.Initialize()));
             locator.RegisterService<IMenuPopulationService>(menuPopulation);
             locator.RegisterService<IMenuPluginContainer>(menuPopulation);
-            locator.RegisterService<IApplicationHotKeysService>(Once<IApplicationHotKeysService>(() => new ApplicationHotKeysService()));
-            locator.RegisterService<IApplicationService>(Once(() => Initialized(new ApplicationService(application), s => s.Initialize())));
             locator.RegisterService<IWorkflowService>(Once(() => new WorkflowService()));
-            locator.RegisterService<ILayerActionPanelService>(Once(() => new LayerActionPanelService(
-                locator.GetService<ILayersManagerService>(), locator.GetService<ISelectionService>(), locator.GetService<IApplicationService>())));
 
             // Stitching: its Initialize makes the auto-stitch monitor, which fetches the service itself.
             locator.RegisterService<IStitchingService>(OnceThenInitialized(() => new Stitching.StitchingService(application), s => s.Initialize()));
@@ -161,6 +150,26 @@ namespace Maps.Plugins.Services
             locator.RegisterService<IFocalReferencePlaneService>(Once(() => new FocalReferencePlaneService()));
 
             return locator;
+        }
+
+        /// <summary>
+        /// The second part of the start: registers the services that need WPF to be created (data
+        /// import, the ZENVETO reader, UI registry, layout, hot keys, application and the layer action
+        /// panel). A host with WPF calls it after <see cref="Start"/> and before
+        /// <see cref="ServiceLocator.ServiceLocator.InitializeServices"/>.
+        /// </summary>
+        public static void RegisterWpfServices(ServiceLocator.ServiceLocator locator, IPerseusApplication application)
+        {
+            locator.RegisterService<IDataImportService>(Once(() => new DataImportService.DataImportService()));
+            locator.RegisterService<IZenvetoDataReaderService>(Once(() => new Services.ZenvetoDataReaderService.ZenvetoDataReaderService()));
+            var uiPopulation = Once<IUIPopulationService>(() => Initialized(new UIPopulationService(), s => s.Initialize()));
+            locator.RegisterService<IUIPopulationService>(uiPopulation);
+            locator.RegisterService<IUIPluginContainer>(uiPopulation);
+            locator.RegisterService<ILayoutService>(Once<ILayoutService>(() => Initialized(new LayoutService(locator.GetService<IUIPluginContainer>()), s => s.Initialize())));
+            locator.RegisterService<IApplicationHotKeysService>(Once<IApplicationHotKeysService>(() => new ApplicationHotKeysService()));
+            locator.RegisterService<IApplicationService>(Once(() => Initialized(new ApplicationService(application), s => s.Initialize())));
+            locator.RegisterService<ILayerActionPanelService>(Once(() => new LayerActionPanelService(
+                locator.GetService<ILayersManagerService>(), locator.GetService<ISelectionService>(), locator.GetService<IApplicationService>())));
         }
 
         /// <summary>One instance for every interface the creation function is registered under.</summary>

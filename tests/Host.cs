@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Maps.Common.PerseusBase;
 using Maps.Plugins.Interfaces;
+using Maps.Plugins.Interfaces.Services.InternetService;
 using Maps.Plugins.Interfaces.Services.IsSimulationService;
 using Maps.Plugins.Services;
 using Rendario.Applications.Perseus;
@@ -16,8 +17,9 @@ namespace Maps.Plugins.Services.Tests
     {
         /// <summary>
         /// Starts the services, registers the host's own services, the pieces that plug-ins provide
-        /// (the application's microscope manager and the given or a new job director), and tells the
-        /// services that plug-in loading has finished.
+        /// (the application's microscope manager and the given or a new job director), tells the
+        /// services that plug-in loading has finished and creates them all (without WPF, so without
+        /// RegisterWpfServices).
         /// </summary>
         public static ServiceLocator.ServiceLocator Start(PerseusApplication application = null, IAcquisitionJobDirector jobDirector = null)
         {
@@ -28,6 +30,13 @@ namespace Maps.Plugins.Services.Tests
             var director = jobDirector ?? new AcquisitionJobDirector();
             locator.RegisterService<IAcquisitionJobDirector>(() => director);
             locator.GetService<IIsSimulationService>().MarkPluginsInitialized();
+
+            // The tests start the services many times in one process. The internet check is made
+            // here first, so the job statistics service's check at creation reads its answer
+            // instead of waiting on the network on the thread pool, which Mono grows by only one
+            // thread each half second.
+            _ = locator.GetService<IInternetService>().IsInternetAvailable;
+            locator.InitializeServices();
             return locator;
         }
 

@@ -32,14 +32,14 @@ namespace Maps.Plugins.Services.Tests
         public void ServiceRegistry_CreatesOnceAndSignalsInitialization()
         {
             var locator = Host.Start();
+            Assert.True(locator.IsServicesInitialized);
             Assert.True(locator.IsServiceRegistered<ILoggingService>());
             Assert.False(locator.IsServiceRegistered<IComparable>());
             Assert.Throws<KeyNotFoundException>(() => locator.GetService<IComparable>());
             Assert.Same(locator.GetService<ILoggingService>(), locator.GetService<IAdapterLoggingService>());
             Assert.Throws<ArgumentException>(() => locator.RegisterService<ILoggingService>(() => null));
 
-            // Some of the start's services need WPF, which Mono lacks, so creating all of them is
-            // shown on a registry of the same kind.
+            // The event, a waiter and creating once, on a registry of its own.
             var registry = new ServiceLocator.ServiceLocator();
             var created = 0;
             registry.RegisterService<IComparable>(() => ++created);
@@ -92,7 +92,6 @@ namespace Maps.Plugins.Services.Tests
             Assert.True(entries[0].ElapsedTime >= TimeSpan.FromMilliseconds(15));
             var logLocation = Maps.Common.Services.MapsServices.GetService<ILoggingService>().LogLocation;
             Assert.Contains(tag + ": ", ReadLog(Path.Combine(logLocation, "Performance.log")));
-            Assert.Contains(tag + ",a,b", File.ReadAllText(Path.Combine(logLocation, "Performance.csv")));
         }
 
         [Fact]

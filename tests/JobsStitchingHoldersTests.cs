@@ -170,8 +170,8 @@ namespace Maps.Plugins.Services.Tests
             // Auto-stitch: each case below stops before queueing (queueing itself needs the plug-in tile layer).
             var project = app.ProjectService.OpenProject(Host.NewFolder());
             var group = new LayerGroup { DisplayName = "G" };
-            project.LayerGroups.Add(group);
             group.Layers.Add(tiles);
+            project.LayerGroups.Add(group);
             var settings = (StitchingSettings)app.ConfigurationService.GetSettings<IStitchingSettings>();
             director.Complete(new SingleJob { TileLayerGuid = tiles.Guid });
             settings.Autostitch = true;

@@ -113,13 +113,15 @@ namespace Maps.Plugins.Services.Tests
         [Fact]
         public void DiskSpaceMonitor_StopsARunningJobWhenATileIsAcquiredOnALowDisk()
         {
+            // The start has made the monitor.
             var application = new PerseusApplication(TempDir());
+            var director = new AcquisitionJobDirector();
+            Host.Start(application, director);
             var group = new LayerGroup();
             var tileLayer = new TileLayer("Tiles") { Columns = 3, Rows = 1 };
             group.Layers.Add(tileLayer);
             application.ProjectService.OpenProject(TempDir()).LayerGroups.Add(group);
-            var director = new AcquisitionJobDirector();
-            Host.Start(application, director).GetService<IDiskSpaceMonitor>();
+            application.DialogService.Shown.TryDequeue(out _); // the simulator's warning (tests/App.config)
 
             tileLayer.Tiles[0, 0].Acquired = true; // no job running
             director.Start();
@@ -188,12 +190,14 @@ namespace Maps.Plugins.Services.Tests
         [Fact]
         public void BugReportUpload_RefusedByTheLicenceAndSentBehindIt()
         {
-            var service = Host.Start(HostWithProject(TempDir())).GetService<IBugReportService>();
-            Assert.False(service.IsOnlineBugReportAvailable);
-
-            // Behind the check: the upload to the crash report server.
+            // The server runs from the start, which checks the internet once.
+            IBugReportService service;
             using (var server = StartServer())
             {
+                service = Host.Start(HostWithProject(TempDir())).GetService<IBugReportService>();
+                Assert.False(service.IsOnlineBugReportAvailable);
+
+                // Behind the check: the upload to the crash report server.
                 var report = service.GenerateBugReport("upload me");
                 var content = File.ReadAllBytes(report);
                 service.SendReport(report);
@@ -216,13 +220,6 @@ namespace Maps.Plugins.Services.Tests
         [Fact]
         public void AutoUpdate_RefusedByTheLicenceAndDownloadsANewerVersionBehindIt()
         {
-            var refusals = CountInLog("Maps3.Trace.log", "Disabled by Internal License not available");
-            var service = Host.Start().GetService<IAutoUpdateService>();
-            Assert.False(service.IsLicenseEnabled);
-            Assert.True(SpinWait.SpinUntil(() => CountInLog("Maps3.Trace.log", "Disabled by Internal License not available") > refusals, 5000));
-            Assert.False(service.IsUpdateAvailable);
-
-            // Behind the check: the update check and download from the update server.
             var updates = TempDir();
             var newer = new Version(9, 0, Environment.TickCount & 0xFFFF);
             var downloaded = Path.Combine(Path.GetTempPath(), "mapsUpdates", newer.ToString());
@@ -232,8 +229,16 @@ namespace Maps.Plugins.Services.Tests
                 {
                     zip.CreateEntry("setup.exe");
                 }
+                // The server runs from the start, which checks the internet once.
                 using (var server = StartServer(updates))
                 {
+                    var refusals = CountInLog("Maps3.Trace.log", "Disabled by Internal License not available");
+                    var service = Host.Start().GetService<IAutoUpdateService>();
+                    Assert.False(service.IsLicenseEnabled);
+                    Assert.True(SpinWait.SpinUntil(() => CountInLog("Maps3.Trace.log", "Disabled by Internal License not available") > refusals, 5000));
+                    Assert.False(service.IsUpdateAvailable);
+
+                    // Behind the check: the update check and download from the update server.
                     Assert.False(service.CheckForUpdate());
                     Assert.False(service.IsUpdateAvailable);
 

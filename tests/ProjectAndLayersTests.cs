@@ -65,7 +65,7 @@ namespace Maps.Plugins.Services.Tests
             image.ChannelDefinitions[0].DisplayName = "Renamed";
             project.DeleteLayer(image);
 
-            Assert.Equal(new[] { "added G", "added I", "current", "DisplayName True", "removing I True", "removed I True" }, seen);
+            Assert.Equal(new[] { "added G", "added I", "current", "DisplayName True", "removing I True", "removed I True", "current" }, seen);
         }
 
         [Fact]

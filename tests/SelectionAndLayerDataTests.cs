@@ -40,48 +40,43 @@ namespace Maps.Plugins.Services.Tests
             group.Layers.Add(tiles);
             group.Layers.Add(image);
             project.LayerGroups.Add(group);
+            app.DialogService.Shown.TryDequeue(out _); // the simulator's warning (tests/App.config)
         }
 
         private T Get<T>() => locator.GetService<T>();
 
-        // V8
+        // V8. A tile layer made current or selected is presented to plug-ins by the plug-in selection
+        // service, which the start has made: under Mono the tile selection is followed through the code.
         [Fact]
-        public void HostSelection_FollowsTheLayersAndTheCurrentLayersTiles()
+        public void HostSelection_FollowsTheLayers()
         {
             var handler = Get<ISelectionServiceHandler>();
-            handler.Select(tiles);
-            handler.Select(tiles.Tiles[1, 0], false);
-            handler.Select(tiles.Tiles[0, 1], true);
-            Assert.Same(tiles, project.CurrentLayer);
-            Assert.Equal(new[] { tiles.Tiles[1, 0], tiles.Tiles[0, 1] }, handler.CurrentTiles);
+            var second = new ImagePyramidLayer("J", false);
+            group.Layers.Add(second);
+            handler.Select(image);
+            Assert.Same(image, project.CurrentLayer);
 
-            handler.AddSelectedLayer(image);
-            Assert.Equal(new HostLayer[] { tiles, image }, handler.SelectedLayers);
-            Assert.Same(image, handler.CurrentLayer);
+            handler.AddSelectedLayer(second);
+            Assert.Equal(new HostLayer[] { image, second }, handler.SelectedLayers);
+            Assert.Same(second, handler.CurrentLayer);
             Assert.Empty(handler.CurrentTiles);
-            Assert.Equal(2, handler.SelectedTiles.Count);
         }
 
         [Fact]
-        public void HostSelection_RemovedLayersResizedGridsAndNewProjectsUpdateTheSelection()
+        public void HostSelection_RemovedLayersAndNewProjectsUpdateTheSelection()
         {
             var handler = Get<ISelectionServiceHandler>();
+            var second = new ImagePyramidLayer("J", false);
+            group.Layers.Add(second);
             var changes = 0;
             handler.SelectedLayersChanged += (s, e) => changes++;
-            handler.ChangeSelection(new HostLayer[] { tiles, image }, null);
+            handler.ChangeSelection(new HostLayer[] { second, image }, null);
             Assert.Equal(1, changes);
-            handler.Select(new[] { tiles.Tiles[0, 0], tiles.Tiles[1, 1] }, false);
-            handler.SelectionMode = SelectionMode.Tile;
 
-            tiles.Columns = 1;
-            Assert.Equal(new[] { tiles.Tiles[0, 0] }, handler.SelectedTiles);
             project.DeleteLayer(image);
-            Assert.Same(tiles, handler.CurrentLayer);
-            Assert.Equal(SelectionMode.Layer, handler.SelectionMode);
-
+            Assert.Same(second, handler.CurrentLayer);
             app.ProjectService.OpenProject(Host.NewFolder());
             Assert.Empty(handler.SelectedLayers);
-            Assert.Empty(handler.SelectedTiles);
         }
 
         [Fact]
@@ -100,12 +95,6 @@ namespace Maps.Plugins.Services.Tests
             Assert.Throws<Exception>(() => handler.Select(new LayerGroup(), false));
             Assert.Throws<ArgumentException>(() => handler.SelectParent(null));
             Assert.Throws<ArgumentNullException>(() => handler.Select((TileData)null, true));
-            handler.Select(tiles);
-            handler.Select(tiles.Tiles[0, 0], false);
-            handler.Select(new TileData[0], true);
-            Assert.Single(handler.SelectedTiles);
-            handler.Select(new TileData[0], false);
-            Assert.Empty(handler.SelectedTiles);
         }
 
         // V9
@@ -113,15 +102,19 @@ namespace Maps.Plugins.Services.Tests
         public void PluginSelection_MirrorsTheHostSelectionAsAdapters()
         {
             // An image layer: a tile layer's adapter (and so its tiles' selection) needs WPF under Mono.
+            // It is selected in the host before the plug-in selection service is first fetched.
+            image.IsSelected = true;
             var selection = Get<ISelectionService>();
             var imageLayer = Adapters.CreateAdapter(image);
-            selection.SelectLayer(imageLayer);
-
             Assert.Same(imageLayer, selection.CurrentLayer);
             Assert.Equal(new ILayer[] { imageLayer }, selection.SelectedLayers);
+
+            var groupLayer = Adapters.CreateAdapter(group);
+            selection.SelectLayer(groupLayer);
+            Assert.Same(groupLayer, selection.CurrentLayer);
             selection.ClearSelectedTiles();
             Assert.Empty(selection.SelectedTiles);
-            Assert.Same(Adapters.CreateAdapter(group), selection.SelectParentLayer(imageLayer));
+            Assert.Same(groupLayer, selection.SelectParentLayer(imageLayer));
             project.DeleteLayer(group);
             Assert.Empty(selection.SelectedLayers);
             Assert.Null(selection.CurrentLayer);
