@@ -49,8 +49,7 @@ namespace Maps.Plugins.Services
             if (!calledFromAutomation)
             {
                 AppDataDir = this.configurationService.AppDataDir;
-                // oldAppDataFullPath gets the same value as AppDataDir.
-                oldAppDataFullPath = this.configurationService.AppDataDir;
+                AppDataFullPath = this.configurationService.AppDataFullPath;
                 appVersion = this.configurationService.Version;
                 CurrentVersionAppDataFullPath = Path.Combine(AppDataDir, string.Format("{0}.{1}", appVersion.Major, appVersion.Minor));
             }

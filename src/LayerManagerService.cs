@@ -565,8 +565,8 @@ namespace Maps.Plugins.Services
     }
 
     /// <summary>
-    /// A null target means the root list of layer groups; newLayerIndex may equal the target's
-    /// count, which appends at the end.
+    /// A null target means the root list of layer groups; for a layer not yet in the target,
+    /// newLayerIndex may equal the target's count, which appends at the end.
     /// </summary>
     private void MoveLayerInternal(ILayer layer, ILayerGroup targetLayerGroup, int? newLayerIndex = null)
     {
@@ -586,7 +586,7 @@ namespace Maps.Plugins.Services
       if (projectTarget == null && newLayerIndex.HasValue && (newLayerIndex < 0 || newLayerIndex > project.LayerGroups.Count))
         throw new InvalidOperationException("You are not allowed to move this item there.");
 
-      if (projectTarget != null && newLayerIndex.HasValue && (newLayerIndex < 0 || newLayerIndex > projectTarget.Layers.Count))
+      if (projectTarget != null && newLayerIndex.HasValue && (newLayerIndex < 0 || newLayerIndex > projectTarget.Layers.Count - (projectTarget.Layers.Contains(projectLayer) ? 1 : 0)))
         throw new InvalidOperationException("You are not allowed to move this item there.");
 
       // Taken before any removal, because SignalLayerMoved below reports the old parent.
@@ -830,9 +830,8 @@ namespace Maps.Plugins.Services
         {
           for (int i = 0; i < channelDefinitionsToDelete.Count; i++)
           {
-            // The indexes were recorded before any deletion; each removal shifts later channels,
-            // so these indexes refer to the original order.
-            this.DeleteChannelInternal(projectImagePyramidLayer, channelDefinitionsToDelete[i], channelIndexesToDelete[i]);
+            // Each removal shifts the later channels, so the index is the channel's current one.
+            this.DeleteChannelInternal(projectImagePyramidLayer, channelDefinitionsToDelete[i], projectImagePyramidLayer.ChannelDefinitions.IndexOf(channelDefinitionsToDelete[i]));
           }
         }
         else
@@ -1388,8 +1387,8 @@ namespace Maps.Plugins.Services
     /// </returns>
     public ILayerGroup FindNearestLayerGroup(ILayer startLayer)
     {
-      var foundParent = startLayer as ILayerGroup;
-      // Stops at the first plain group adapter; a layer that is not a group gives null right away.
+      var foundParent = startLayer as ILayerGroup ?? FindParent(startLayer.Guid);
+      // Stops at the first plain group adapter; a layer that is not a group starts from its parent.
       while (foundParent != null && foundParent.GetType() != typeof(GroupLayerAdapter))
         foundParent = FindParent(foundParent.Guid);
 

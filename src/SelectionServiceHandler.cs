@@ -107,6 +107,7 @@ namespace Maps.Plugins.Services
             {
                 if (!object.ReferenceEquals(currentLayer, value))
                 {
+                    OnCurrentLayerChanging();
                     currentLayer = value;
                     OnCurrentLayerChanged();
                 }

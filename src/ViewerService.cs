@@ -127,15 +127,13 @@ namespace Maps.Plugins.Services
         /// <param name="fovRect">FOV image coordinates of the ROI</param>
         public void CenterOn(FovRectangle fovRect, bool animate = false)
         {
-            // The animate argument is ignored here and the viewer always centers without
-            // animation.
-            Viewer.CenterOn(fovRect, false);
+            Viewer.CenterOn(fovRect, animate);
         }
 
         public void RotateTo(IVisibleLayer visibleLayer, bool animate = false)
         {
             // Stage R is subtracted below so the resulting viewer angle is relative to the current
-            // stage rotation; a stage without R counts as zero.
+            // stage rotation; a stage or a layer without R counts as zero.
             Angle viewerRotatedAngle = Viewer.CurrentStagePosition.HasR ? Viewer.CurrentStagePosition.R.ToBaseType() : new Angle(0);
 
             var layerTransform = visibleLayer.AggregatedTransform;
@@ -146,7 +144,7 @@ namespace Maps.Plugins.Services
 
             // Layer transform angle plus layer stage R minus current stage R. For example 30 + 10
             // - 15 rotates the viewer to 25 degrees.
-            var angle = layerTransform.GetAngle().ToBaseType() + visibleLayer.StagePosition.R.Value.ToBaseType() - viewerRotatedAngle;         
+            var angle = layerTransform.GetAngle().ToBaseType() + visibleLayer.StagePosition.R.GetValueOrDefault().ToBaseType() - viewerRotatedAngle;         
             RotateViewer(Convert.ToSingle(angle.Degrees));
             // Centering happens after the rotation so the encapsulating FOV is computed against
             // the new orientation.

@@ -111,6 +111,9 @@ namespace Maps.Plugins.Services
 
         private int? GetNextPlane(int plane)
         {
+            // A search from below the stack starts at its first plane.
+            if (TileLayer != null && plane < TileLayer.FirstPlaneIndex)
+                return GetNextPlane(TileLayer.FirstPlaneIndex);
             // The valid range is FirstPlaneIndex to FirstPlaneIndex + Planes - 1; with
             // FirstPlaneIndex 2 and Planes 5 the last plane is 6.
             if (TileLayer == null || plane > (TileLayer.FirstPlaneIndex + TileLayer.Planes - 1))
@@ -129,6 +132,9 @@ namespace Maps.Plugins.Services
 
         private int? GetPreviousPlane(int plane)
         {
+            // A search from above the stack starts at its last plane.
+            if (TileLayer != null && plane > TileLayer.FirstPlaneIndex + TileLayer.Planes - 1)
+                return GetPreviousPlane(TileLayer.FirstPlaneIndex + TileLayer.Planes - 1);
             if (TileLayer == null || plane < TileLayer.FirstPlaneIndex)
             {
                 return null;

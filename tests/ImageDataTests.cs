@@ -16,6 +16,8 @@ using Rendario.Applications.Perseus.Project;
 using Xunit;
 using BaseTypes = Rendario.Applications.Perseus.Base.Types;
 using IHistogramService = Maps.Common.Utils.IHistogramService;
+using ILayer = Maps.Plugins.Interfaces.ILayer;
+using IVisibleLayer = Maps.Plugins.Interfaces.IVisibleLayer;
 using Length = Rendario.Common.Quantities.Length;
 using Sal = Rendario.Applications.SAL;
 
@@ -161,6 +163,8 @@ namespace Maps.Plugins.Services.Tests
             Data.AddNavigationImageToProject(Png(20, 10, Color.Blue), "Overview", new BaseTypes.Position(Um(1), Um(2)), Um(200), Um(100));
             var navigation = group.Layers.OfType<LargeImageLayer>().Single();
             Assert.Equal(("Overview", LargeImageLayer.ImageSource.CameraSnapshot, true), (navigation.DisplayName, navigation.Source, navigation.IsAligned));
+            var bounds = ((IVisibleLayer)Adapters.CreateAdapter(navigation)).GetVisibleBounds();
+            Assert.Equal(new[] { 1, -2, 200, 100.0 }, new[] { bounds.X, bounds.Y, bounds.Width, bounds.Height }.Select(l => Math.Round(l.Meters * 1e6, 6)));
             Assert.Equal(5, navigation.TransformHistory.Single().OffsetX);
             Assert.Equal(Color.Blue.ToArgb(), Data.GetPyramidForLayer(navigation.Guid).ReadImage(new Rectangle(0, 0, 20, 10)).GetPixel(19, 9).ToArgb());
 
@@ -170,6 +174,22 @@ namespace Maps.Plugins.Services.Tests
             var unaligned = group.Layers.OfType<LargeImageLayer>().Last();
             Assert.Equal(("Overview (2)", false), (unaligned.DisplayName, unaligned.IsAligned));
             Assert.Empty(unaligned.TransformHistory);
+        }
+
+        // L12 on the image layers the services make: each has its image's pixel size.
+        [Fact]
+        public void Snapshots_MergeOnlyWithLayersOfTheirPixelSize()
+        {
+            var position = new BaseTypes.Position(Um(0), Um(0));
+            foreach (var (width, name) in new[] { (8, "A"), (8, "B"), (16, "C") })
+                Data.AddSnapshotToProject(Png(width, 6, Color.Gray), name, position, Um(100), null, true);
+            Func<string, ILayer> layer = name => Adapters.CreateAdapter(group.Layers.Single(l => l.DisplayName == name + " Snapshot"));
+            var merging = Get<ILayerMergingService>();
+
+            Assert.False(merging.CanMergeLayers(new List<ILayer> { layer("A"), layer("C") }, out var reason));
+            Assert.StartsWith("Selected layer 'C Snapshot' must match", reason);
+            merging.MergeLayers(new List<ILayer> { layer("A"), layer("B") });
+            Assert.True(merging.CanMergeLayers(new List<ILayer> { Adapters.CreateAdapter(group.Layers.Last()), layer("A") }, out _));
         }
 
         [Fact]

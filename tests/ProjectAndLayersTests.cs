@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Timers;
 using Maps.Common.PerseusBase;
@@ -86,11 +87,31 @@ namespace Maps.Plugins.Services.Tests
             Assert.Same(layers.FindLayer(outer.Guid), layers.FindNearestParentOfType<ILayerGroup>(inner.Guid));
             Assert.Null(layers.FindNearestParentOfType<IImageLayer>(image.Guid));
             Assert.True(layers.IsLayerInHiddenGroupLayer(layers.FindLayer(inner.Guid)));
+            Assert.Same(layers.FindLayer(inner.Guid), layers.FindNearestLayerGroup(imageAdapter));
+            Assert.True(layers.IsLayerInHiddenGroupLayer(imageAdapter));
             Assert.False(layers.IsLayerInHiddenGroupLayer(layers.FindLayer(otherInner.Guid)));
             Assert.Equal(new[] { "Outer", "Other" }, layers.GetRootLayerGroups().Select(g => g.DisplayName));
             Assert.Equal(new[] { "Outer", "Inner", "Image", "Other", "Other inner" }, layers.GetAllLayers().Select(l => l.DisplayName));
             Assert.Null(layers.FindLayer(Guid.NewGuid()));
             Assert.Throws<ArgumentException>(() => layers.FindParent(Guid.NewGuid()));
+        }
+
+        // L5 needs WPF (its dispatch names WPF's Application): its private step is run.
+        [Fact]
+        public void MoveLayerForward_MovesWithinTheGroupAndRefusesPastTheEnd()
+        {
+            var layers = Get<ILayersManagerService>();
+            var project = Open();
+            var group = Add(project, null, new LayerGroup { DisplayName = "G" });
+            var first = Add(project, group, new ImagePyramidLayer("A", false));
+            var last = Add(project, group, new ImagePyramidLayer("B", false));
+            var forward = typeof(LayerManagerService).GetMethod("MoveLayerForwardInternal", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            forward.Invoke(layers, new object[] { first });
+            Assert.Equal(new Layer[] { last, first }, group.Layers);
+            var error = Assert.Throws<TargetInvocationException>(() => forward.Invoke(layers, new object[] { first }));
+            Assert.IsType<InvalidOperationException>(error.InnerException);
+            Assert.Equal(new Layer[] { last, first }, group.Layers);
         }
 
         [Fact]
@@ -135,17 +156,19 @@ namespace Maps.Plugins.Services.Tests
             var project = Open();
             var group = Add(project, null, new LayerGroup { DisplayName = "G" });
             var image = Add(project, group, new ImagePyramidLayer("I", false));
-            image.ChannelDefinitions.Add(new ChannelDefinition("Channel 2"));
-            image.ChannelDefinitions.Add(new ChannelDefinition("Channel 3"));
+            for (int c = 2; c <= 4; c++)
+                image.ChannelDefinitions.Add(new ChannelDefinition("Channel " + c));
             var channels = image.ChannelDefinitions.ToList();
             var pyramid = Path.Combine(project.FileSystemLocation, image.ProjectFileSystemPath);
-            for (int c = 0; c < 3; c++)
-                Directory.CreateDirectory(Path.Combine(pyramid, "C" + c));
+            for (int c = 0; c < 4; c++)
+                File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(pyramid, "C" + c)).FullName, "0.png"), "Channel " + (c + 1));
 
             layers.DeleteChannels(image.Guid, new[] { channels[0].Guid, channels[2].Guid });
 
-            Assert.Equal(new[] { channels[1] }, image.ChannelDefinitions);
-            Assert.Equal(new[] { "C1" }, Directory.GetDirectories(pyramid).Select(Path.GetFileName));
+            // Each remaining channel keeps its own image.
+            Assert.Equal(new[] { channels[1], channels[3] }, image.ChannelDefinitions);
+            Assert.Equal(new[] { "Channel 2", "Channel 4" }, new[] { "C0", "C1" }.Select(c => File.ReadAllText(Path.Combine(pyramid, c, "0.png"))));
+            Assert.Equal(2, Directory.GetDirectories(pyramid).Length);
             Assert.False(viewer.IsDrawingSuspended);
         }
 
@@ -289,6 +312,7 @@ namespace Maps.Plugins.Services.Tests
             var provider = Get<IConfigurationProvider>();
             var plugin = Guid.NewGuid();
             Assert.Equal(Path.Combine(app.ConfigurationService.AppDataDir, "1.0"), provider.CurrentVersionAppDataFullPath);
+            Assert.Equal(app.ConfigurationService.AppDataFullPath, provider.AppDataFullPath);
             Assert.True(Directory.Exists(provider.CurrentVersionAppDataFullPath));
             Assert.Null(provider.GetSettings<string[]>(plugin));
             provider.StoreSettings(plugin, new[] { "a", "b" });

@@ -53,6 +53,8 @@ namespace Maps.Plugins.Services.Tests
             var handler = Get<ISelectionServiceHandler>();
             var second = new ImagePyramidLayer("J", false);
             group.Layers.Add(second);
+            var changing = new List<HostLayer>();
+            handler.CurrentLayerChanging += (s, e) => changing.Add(handler.CurrentLayer);
             handler.Select(image);
             Assert.Same(image, project.CurrentLayer);
 
@@ -60,6 +62,7 @@ namespace Maps.Plugins.Services.Tests
             Assert.Equal(new HostLayer[] { image, second }, handler.SelectedLayers);
             Assert.Same(second, handler.CurrentLayer);
             Assert.Empty(handler.CurrentTiles);
+            Assert.Equal(new HostLayer[] { null, image }, changing); // raised before each change
         }
 
         [Fact]
@@ -217,11 +220,10 @@ namespace Maps.Plugins.Services.Tests
 
         private class TileManager : ITileLayerManager, ILayerExportHandler
         {
-            public bool Exportable;
             public List<string> Exported = new List<string>();
             public Guid PluginGuid { get; } = Guid.NewGuid();
             public bool CanServe(ITileLayer tileLayer) => tileLayer.PluginGuid == PluginGuid;
-            public bool CanBeExported(ITileLayer tileLayer) => Exportable;
+            public bool CanBeExported(ITileLayer tileLayer) => false;
             public void OnExportLayer(ITileLayer sourceLayer, ITileLayer exportedLayer, IConfigurationProvider configurationProvider) =>
                 Exported.Add("tiles " + (sourceLayer.Guid == exportedLayer.Guid));
             public void OnExportLayer(ILayer sourceLayer, ILayer exportedLayer, IConfigurationProvider configurationProvider) =>
@@ -235,6 +237,8 @@ namespace Maps.Plugins.Services.Tests
         public void Export_ClonesTheLayersWithTheirGroupsDataAndHistogramsIntoANewProject()
         {
             AddChannelPyramid(image, 1, 0, 7);
+            var handlers = new[] { new TileManager(), new TileManager() };
+            app.PluginContainer.Plugins.AddRange(handlers);
             var progress = new List<double>();
             var description = new List<string>();
             var result = Get<ILayerExportService>().ExportLayersToNewProject("Exported", Host.NewFolder(), new List<ILayer> { Adapters.CreateAdapter(image) },
@@ -251,6 +255,7 @@ namespace Maps.Plugins.Services.Tests
             Assert.Equal(100, progress.Last());
             Assert.Equal(new[] { "Creating new project", "Starting export of 1 layers", "Exporting: I" }, description);
             Assert.Empty(app.ProjectHistory.Projects.Where(p => p.Guid == target.Guid));
+            Assert.All(handlers, h => Assert.Equal(new[] { "layer I" }, h.Exported));
         }
 
         [Fact]

@@ -89,10 +89,15 @@ namespace Maps.Plugins.Services.Tests
             service.CenterAndZoomOn(Fov(0, 0, 1 * Mm, 1 * Mm));
             service.CenterOnAllData();
             AssertFov(viewer.ActualFieldOfView, 1 * Mm, -2 * Mm, 1 * Mm, 1 * Mm);
+            service.CenterOn(Fov(0, 0, 1 * Mm, 1 * Mm), true);
+            Assert.True(viewer.LastCenteringAnimated);
 
+            // A layer without R counts as zero.
             image.LayerRotation = Quantities.Angle.FromDegrees(30);
-            image.StagePosition = new Sal.Position { X = image.StagePosition.X, Y = image.StagePosition.Y, R = Quantities.Angle.FromDegrees(10) };
             viewer.CurrentStagePosition = new ViewerStagePosition(new Quantities.Length(0), new Quantities.Length(0), Quantities.Angle.FromDegrees(15));
+            service.RotateTo(Plugin(image));
+            Assert.Equal(15, viewer.ViewerRotation.Degrees, 4);
+            image.StagePosition = new Sal.Position { X = image.StagePosition.X, Y = image.StagePosition.Y, R = Quantities.Angle.FromDegrees(10) };
             service.RotateTo(Plugin(image));
             Assert.Equal(25, viewer.ViewerRotation.Degrees, 4);
         }

@@ -32,7 +32,7 @@ namespace Rendario.Applications.Perseus.Project
         public Length Height { get; }
 
         /// <summary>
-        /// Image and annotation layers lie at their stage position; a tile layer's grid is centred on its
+        /// Image (a large image unturned) and annotation layers lie at their stage position; a tile layer's grid is centred on its
         /// origin, tiles stepping by their size less the overlap. Groups and other layers lie nowhere (null).
         /// </summary>
         public static LayerPlacement? Of(ILayer layer)
@@ -41,6 +41,8 @@ namespace Rendario.Applications.Perseus.Project
             {
                 case ImagePyramidLayer image:
                     return new LayerPlacement(image.StagePosition, image.LayerRotation, image.HorizontalFieldWidth, image.VerticalFieldWidth);
+                case LargeImageLayer largeImage:
+                    return new LayerPlacement(largeImage.StagePosition, Angle.FromDegrees(0), largeImage.HorizontalFieldWidth, largeImage.VerticalFieldWidth);
                 case AnnotationLayer annotation:
                     return new LayerPlacement(annotation.StagePosition, annotation.LayerRotation, annotation.Size.Width, annotation.Size.Height);
                 case TileLayer tiles:

@@ -130,10 +130,14 @@ namespace Rendario.Applications.Perseus.Views
             height = fov.Height.Meters;
         }
 
+        /// <summary>Whether the last centring was asked to animate (this viewer moves at once).</summary>
+        public bool LastCenteringAnimated { get; private set; }
+
         public void CenterOn(FovRectangle fov, bool animate)
         {
             centerX = fov.X.Meters;
             centerY = fov.Y.Meters;
+            LastCenteringAnimated = animate;
         }
 
         public bool ContainsFully(FovRectangle fov) =>

@@ -1,12 +1,13 @@
 // Stand-in for the host application's image pyramid manager. A layer's pyramid is the folder
 // "Pyramid" in the layer's metadata folder in the current project (an image layer's
-// ProjectFileSystemPath) with one folder per channel ("C" and the channel's index when it was made) holding
+// ProjectFileSystemPath) with one folder per channel ("C" and the channel's index) holding
 // the full-resolution image; the stand-in makes no lower-resolution levels.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Maps.Common.Pyramid;
 using Maps.Common.Utils;
 using Maps.Common.Various;
@@ -39,15 +40,30 @@ namespace Rendario.Applications.Perseus
         public IImagePyramidCreator CreatePyramidFromImage(ImageFileHelper imageFile, ImagePyramidLayer layer) =>
             new ImagePyramidCreator(imageFile.FilePath, GetPyramidFolder(layer.Guid));
 
-        /// <summary>Deletes the channel's folder; false when the pyramid has no such channel.</summary>
+        /// <summary>
+        /// Deletes the channel's folders (every plane and time frame) and moves the later channels'
+        /// folders down one, as channels are read by position; false when the pyramid has no such channel.
+        /// </summary>
         public bool RemoveChannelFromPyramidOnDisc(ImagePyramidLayer layer, int channelIndex)
         {
-            var folder = Path.Combine(GetPyramidFolder(layer.Guid), ImagePyramid.ChannelFolderName(channelIndex));
-            if (!Directory.Exists(folder))
+            var pyramid = GetPyramidFolder(layer.Guid);
+            if (!Directory.Exists(Path.Combine(pyramid, ImagePyramid.ChannelFolderName(channelIndex))))
                 return false;
-            Directory.Delete(folder, true);
+            var channelFolders = Directory.GetDirectories(pyramid).Select(f => ChannelFolder.Match(Path.GetFileName(f)))
+                .Where(m => m.Success).OrderBy(m => int.Parse(m.Groups[2].Value));
+            foreach (var match in channelFolders)
+            {
+                int channel = int.Parse(match.Groups[2].Value);
+                if (channel == channelIndex)
+                    Directory.Delete(Path.Combine(pyramid, match.Value), true);
+                else if (channel > channelIndex)
+                    Directory.Move(Path.Combine(pyramid, match.Value), Path.Combine(pyramid, match.Groups[1].Value + ImagePyramid.ChannelFolderName(channel - 1)));
+            }
             return true;
         }
+
+        /// <summary>A channel's folder: its plane and time frame part (none for the first ones) and its channel.</summary>
+        private static readonly Regex ChannelFolder = new Regex(@"^(T\d+Z\d+)?C(\d+)$");
 
         /// <summary>Drops what is known of the layer's pyramid, so that it is read again from disk.</summary>
         public void RefreshImagePyramidLayer(ImagePyramidLayer layer) => ClearPyramid(layer.Guid);
