@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Maps.Common.PerseusBase;
 using Maps.Plugins.Interfaces;
+using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Services.InternetService;
 using Maps.Plugins.Interfaces.Services.IsSimulationService;
 using Maps.Plugins.Services;
@@ -23,6 +24,9 @@ namespace Maps.Plugins.Services.Tests
         /// </summary>
         public static ServiceLocator.ServiceLocator Start(PerseusApplication application = null, IAcquisitionJobDirector jobDirector = null)
         {
+            // One host runs in a process: the previous start's auto-save, which saves whatever
+            // project is current, stops as it would when that host's process ended.
+            (last?.GetService<IProjectAutoSaveService>())?.Dispose();
             application = application ?? new PerseusApplication(NewFolder());
             var locator = ServicesStartup.Start(application);
             application.RegisterHostServices(locator);
@@ -37,8 +41,10 @@ namespace Maps.Plugins.Services.Tests
             // thread each half second.
             _ = locator.GetService<IInternetService>().IsInternetAvailable;
             locator.InitializeServices();
-            return locator;
+            return last = locator;
         }
+
+        private static ServiceLocator.ServiceLocator last;
 
         /// <summary>A new empty folder under the temporary folder.</summary>
         public static string NewFolder() =>

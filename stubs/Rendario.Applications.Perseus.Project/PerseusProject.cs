@@ -57,7 +57,9 @@ namespace Rendario.Applications.Perseus.Project
             var file = Path.Combine(folder, ProjectFileName);
             if (File.Exists(file))
             {
-                var root = XElement.Load(file);
+                XElement root;
+                lock (ProjectFileLock)
+                    root = XElement.Load(file);
                 return new PerseusProject(Guid.Parse((string)root.Element("Guid")), (string)root.Element("DisplayName"), folder);
             }
 
@@ -67,10 +69,14 @@ namespace Rendario.Applications.Perseus.Project
             return project;
         }
 
+        /// <summary>Project files are written and read one at a time (the auto-save writes them on its own thread).</summary>
+        private static readonly object ProjectFileLock = new object();
+
         public void Save()
         {
-            new XElement("Project", new XElement("Guid", Guid), new XElement("DisplayName", DisplayName))
-                .Save(Path.Combine(FileSystemLocation, ProjectFileName));
+            lock (ProjectFileLock)
+                new XElement("Project", new XElement("Guid", Guid), new XElement("DisplayName", DisplayName))
+                    .Save(Path.Combine(FileSystemLocation, ProjectFileName));
         }
 
         /// <summary>The metadata folder of a layer, or of the project for null, relative to the project folder.</summary>
