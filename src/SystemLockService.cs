@@ -32,9 +32,7 @@ namespace Maps.Plugins.Services
                 if (key is LockKey)
                 {
                     LockKey lockKey = (LockKey)key;
-                    // If nothing is locked, currentLockKey is null and this line throws
-                    // NullReferenceException rather than LockedException.
-                    if (lockKey.Key.Equals(currentLockKey.Key))
+                    if (currentLockKey != null && lockKey.Key.Equals(currentLockKey.Key))
                     {
                         return null;
                     }

@@ -181,6 +181,7 @@ namespace Maps.Plugins.Services.Tests
             Assert.True(service.IsLocked);
             handle.Dispose();
             Assert.False(service.IsLocked);
+            Assert.Throws<LockedException>(() => service.Lock(handle));
             Assert.Equal(2, changes);
         }
 
