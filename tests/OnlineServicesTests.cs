@@ -233,10 +233,17 @@ namespace Maps.Plugins.Services.Tests
                 using (var server = StartServer(updates))
                 {
                     var refusals = CountInLog("Maps3.Trace.log", "Disabled by Internal License not available");
-                    var service = Host.Start().GetService<IAutoUpdateService>();
+                    var application = new PerseusApplication(TempDir());
+                    var service = Host.Start(application).GetService<IAutoUpdateService>();
                     Assert.False(service.IsLicenseEnabled);
                     Assert.True(SpinWait.SpinUntil(() => CountInLog("Maps3.Trace.log", "Disabled by Internal License not available") > refusals, 5000));
                     Assert.False(service.IsUpdateAvailable);
+
+                    // The user turning it on is saved, but the licence still keeps the service from starting.
+                    var starts = CountInLog("Maps3.Trace.log", "Starting AutoUpdateService...");
+                    ((AutoUpdateService.AutoUpdateService)service).IsEnabledByUser = true;
+                    Assert.Contains("<IsAutoUpdateEnabledByUser>true<", File.ReadAllText(Path.Combine(application.ConfigurationService.AppDataFullPath, "UserSettings.xml")));
+                    Assert.Equal(starts, CountInLog("Maps3.Trace.log", "Starting AutoUpdateService..."));
 
                     // Behind the check: the update check and download from the update server.
                     Assert.False(service.CheckForUpdate());
@@ -256,6 +263,59 @@ namespace Maps.Plugins.Services.Tests
                 if (Directory.Exists(downloaded))
                 {
                     Directory.Delete(downloaded, true);
+                }
+            }
+        }
+
+        [Fact]
+        public void AutoUpdate_AFailedCheckFindsNoUpdateAndTheCheckAfterFailedDownloadsWaitsForTheUnzip()
+        {
+            var updates = TempDir();
+            var tick = Environment.TickCount & 0xFFFF;
+            var failing = new Version(9, 1, tick);
+            var newer = new Version(9, 2, tick);
+            var downloads = Path.Combine(Path.GetTempPath(), "mapsUpdates");
+            try
+            {
+                File.WriteAllText(Path.Combine(updates, "nightly.zip"), "");
+                using (StartServer(updates))
+                {
+                    var service = Host.Start().GetService<IAutoUpdateService>();
+                    Assert.False(service.CheckForUpdate()); // the latest release has no version
+
+                    File.WriteAllText(Path.Combine(updates, failing + ".zip"), "");
+                    using (new FileStream(Path.Combine(updates, failing + ".zip"), FileMode.Open, FileAccess.Read, FileShare.None))
+                    {
+                        // The server cannot read the zip: each download fails with 500.
+                        for (var i = 0; i < 3; i++)
+                        {
+                            Assert.True(service.CheckForUpdate());
+                        }
+                        using (var zip = ZipFile.Open(Path.Combine(updates, newer + ".zip"), ZipArchiveMode.Create))
+                        {
+                            zip.CreateEntry("setup.exe");
+                            var data = new byte[1 << 23];
+                            new Random().NextBytes(data);
+                            using (var entry = zip.CreateEntry("data.bin").Open())
+                            {
+                                entry.Write(data, 0, data.Length);
+                            }
+                        }
+                        Assert.True(service.CheckForUpdate());
+                        Assert.True(File.Exists(Path.Combine(downloads, newer.ToString(), "setup.exe")));
+                        Assert.True(service.IsUpdateReady);
+                    }
+                }
+            }
+            finally
+            {
+                foreach (var version in new[] { failing, newer })
+                {
+                    File.Delete(Path.Combine(downloads, version + ".zip"));
+                    if (Directory.Exists(Path.Combine(downloads, version.ToString())))
+                    {
+                        Directory.Delete(Path.Combine(downloads, version.ToString()), true);
+                    }
                 }
             }
         }

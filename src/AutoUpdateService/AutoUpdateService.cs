@@ -144,7 +144,7 @@ namespace Maps.Plugins.Services.AutoUpdateService
                     ConfigurationService.SaveSettings();
                     if (value)
                     {
-                        StartService();
+                        Initialize();
                     }
                     else
                     {
@@ -347,6 +347,7 @@ namespace Maps.Plugins.Services.AutoUpdateService
             catch (Exception ex)
             {
                 Log.Error("Failed to check for update", ex);
+                return false;
             }
             return true;
         }
@@ -430,8 +431,6 @@ namespace Maps.Plugins.Services.AutoUpdateService
                 downloadClient = null;
                 if (e.Cancelled || e.Error != null)
                 {
-
-                    isDownloadingUpdate.Set();
                     if (!e.Cancelled)
                     {
                         Log.Error("Failed to update", e.Error);

@@ -27,7 +27,8 @@ namespace Maps.Server
         private int lastId;
 
         /// <param name="address">Base address to listen on, such as http://127.0.0.1:39573.</param>
-        /// <param name="updatesFolder">Folder of update zips named by version, such as 2.1.0.zip.</param>
+        /// <param name="updatesFolder">Folder of update zips named by version, such as 2.1.0.zip; a zip of
+        /// another name is a release that has no version.</param>
         public MapsServer(string address, string updatesFolder)
         {
             listener.Prefixes.Add(address.TrimEnd('/') + "/");
@@ -91,14 +92,14 @@ namespace Maps.Server
             }
             else if (request.HttpMethod == "GET" && path == "/api/maps/versions/latest")
             {
-                var latest = Updates().OrderByDescending(u => u.Key).Select(u => u.Value).FirstOrDefault();
-                if (latest == null)
+                var latest = Updates().OrderByDescending(u => u.Key).FirstOrDefault();
+                if (latest.Value == null)
                 {
                     Json(response, 404, "{}");
                     return;
                 }
-                var id = Path.GetFileNameWithoutExtension(latest);
-                Json(response, 200, "{\"id\":\"" + id + "\",\"version\":\"" + id + "\"}");
+                var id = Path.GetFileNameWithoutExtension(latest.Value);
+                Json(response, 200, "{\"id\":\"" + id + "\"" + (latest.Key == null ? "" : ",\"version\":\"" + id + "\"") + "}");
             }
             else if (request.HttpMethod == "GET" && segments.Length == 5 && path.StartsWith("/api/maps/versions/") && segments[4] == "installer")
             {
@@ -126,15 +127,13 @@ namespace Maps.Server
             }
         }
 
-        /// <summary>The update zips of the folder whose names are versions.</summary>
+        /// <summary>The update zips of the folder with their versions (null for a name that is not one).</summary>
         private IEnumerable<KeyValuePair<Version, string>> Updates()
         {
             foreach (var file in Directory.GetFiles(updatesFolder, "*.zip"))
             {
-                if (Version.TryParse(Path.GetFileNameWithoutExtension(file), out var version))
-                {
-                    yield return new KeyValuePair<Version, string>(version, file);
-                }
+                Version.TryParse(Path.GetFileNameWithoutExtension(file), out var version);
+                yield return new KeyValuePair<Version, string>(version, file);
             }
         }
 
