@@ -1123,8 +1123,8 @@ namespace Maps.Plugins.Services.DataImportService.Importers
 
             var left = first.StagePosition.X.Value;
             var right = left;
-            // Y bounds are tracked in the sign-flipped stage frame produced by GetStageYOfImage,
-            // so "top" holds the smallest Y and is raised by halfHeight below to reach the outer
+            // Y bounds are tracked in the sign-flipped stage frame produced by GetStageYOfImage;
+            // "top" holds the largest Y and is raised by halfHeight below to reach the outer
             // edge.
             var top = first.StagePosition.Y.Value;
             var bottom = top;
@@ -1142,12 +1142,12 @@ namespace Maps.Plugins.Services.DataImportService.Importers
                 {
                     right = position.X.Value;
                 }
-                if (position.Y.Value < top)
+                if (position.Y.Value > top)
                 {
                     top = position.Y.Value;
                 }
 
-                if (position.Y.Value > bottom)
+                if (position.Y.Value < bottom)
                 {
                     bottom = position.Y.Value;
                 }
