@@ -1,8 +1,16 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
+using Maps.Common;
+using Maps.Plugins.Data;
+using Maps.Plugins.Interfaces.Services.DataImportService;
+using Maps.Plugins.Services.DataImportService.Importers;
 using Maps.Plugins.Services.DataImportService.Importers.XLEF;
+using Rendario.Applications.Perseus;
+using Rendario.Applications.Perseus.Project;
 using Xunit;
 
 namespace Maps.Plugins.Services.Tests
@@ -81,6 +89,29 @@ namespace Maps.Plugins.Services.Tests
 
             // The import counts first, so it stops before it reads a layer group or makes a layer.
             Assert.Throws<XlefFormatImportException>(() => new XlcfImporter().Import(new List<string> { top }, null, null, CancellationToken.None));
+        }
+
+        private class Tracker : IProgressTracker
+        {
+            public void UpdateMessage(string message) { }
+            public void UpdateProgress(double progress) { }
+        }
+
+        [Fact]
+        public void BasicImport_ARawFileOfRawPixelBytesEndsWithTheError()
+        {
+            var application = new PerseusApplication(Host.NewFolder());
+            Host.Start(application);
+            var group = new LayerGroup();
+            application.ProjectService.OpenProject(Host.NewFolder()).LayerGroups.Add(group);
+            var raw = Path.Combine(Host.NewFolder(), "pixels.raw");
+            File.WriteAllBytes(raw, new byte[64 * 64]);
+
+            // The pyramid is made, then its bit depth cannot be read from the file.
+            var import = Task.Run(() => new BasicImageImporter().Import(new List<string> { raw }, Adapters.CreateAdapter(group), new Tracker(), CancellationToken.None));
+            var error = Assert.Throws<AggregateException>(() => { import.Wait(TimeSpan.FromSeconds(10)); }).InnerException;
+            Assert.Equal(raw, Assert.IsType<ImageImportException>(error).FileName);
+            Assert.Empty(group.Layers);
         }
     }
 }

@@ -281,24 +281,31 @@ namespace Maps.Plugins.Services.DataImportService.Importers
 				createException = creator.Cancelled ? new OperationCanceledException() : (Exception)e.Exception;
 				if (createException == null)
 				{
-					using (var histogramCalculator = new LargeImageHistogramCalculator())
+					try
 					{
-						// Images of 16 bits or more get a 16-bit histogram with 65535, and all
-						// others an 8-bit one with 255.
-						var histogram = newLayer.LargeImage.BitDepth >= 16 ? Histogram.Create16Bit(65535) : Histogram.Create8Bit(255);
-						this.histogramService.RegisterHistogram(newLayer.ChannelDefinitions[0].Guid, histogram);
-						histogramCalculator.Initialize(newLayer.LargeImage, histogram);
-
-						var histogramCalculatorFinished = new ManualResetEvent(false);
-						histogramCalculator.Finished += (c, d) =>
+						using (var histogramCalculator = new LargeImageHistogramCalculator())
 						{
-							createException = histogramCalculator.Cancelled ? new OperationCanceledException() : histogramCalculator.Exception;
-							histogramCalculatorFinished.Set();
-						};
-						histogramCalculator.Run();
-						// Waits on this same callback thread until the histogram calculator
-						// reports finished.
-						histogramCalculatorFinished.WaitOne();
+							// Images of 16 bits or more get a 16-bit histogram with 65535, and all
+							// others an 8-bit one with 255.
+							var histogram = newLayer.LargeImage.BitDepth >= 16 ? Histogram.Create16Bit(65535) : Histogram.Create8Bit(255);
+							this.histogramService.RegisterHistogram(newLayer.ChannelDefinitions[0].Guid, histogram);
+							histogramCalculator.Initialize(newLayer.LargeImage, histogram);
+
+							var histogramCalculatorFinished = new ManualResetEvent(false);
+							histogramCalculator.Finished += (c, d) =>
+							{
+								createException = histogramCalculator.Cancelled ? new OperationCanceledException() : histogramCalculator.Exception;
+								histogramCalculatorFinished.Set();
+							};
+							histogramCalculator.Run();
+							// Waits on this same callback thread until the histogram calculator
+							// reports finished.
+							histogramCalculatorFinished.WaitOne();
+						}
+					}
+					catch (Exception ex)
+					{
+						createException = ex;
 					}
 				}
 
