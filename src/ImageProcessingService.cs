@@ -780,7 +780,7 @@ namespace Maps.Plugins.Services
             public int SearchImageHeight { get; set; }
             public int PatternImageWidth { get; set; }
             public int PatternImageHeight { get; set; }
-            public double PatternImageResizeFactor { get; set; }
+            public double PatternImageResizeFactor { get; set; } = 1;
             public double SearchImageResizeFactor { get; set; }
             public SizeLength PixelSize { get; set; }
             public string TempSearchImageFileLocation { get; set; }

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Maps.Common.ImageAnalysis;
 using Maps.Common.Pyramid;
 using Maps.Plugins.Data;
@@ -234,6 +235,33 @@ namespace Maps.Plugins.Services.Tests
             var failed = await processing.MatchImageOffsetAsync(blank, Png(50, 50, Color.Gray));
             Assert.Equal((null, false), (failed.Item1, failed.Item2));
             Assert.False((await processing.MatchImageAsync(new MatchImageParameters { FirstImageFile = blank, SecondImageFile = blank })).Passed);
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task PatternSearch_FindsASectionOfThePatternsSizeWhenThePixelSizesMatch()
+        {
+            var image = new ImagePyramidLayer("Overview", false) { StagePosition = new Sal.Position { X = new Length(0), Y = new Length(0) } };
+            group.Layers.Add(image);
+            var (search, _) = ShiftedViews();
+            var pattern = Path.Combine(Host.NewFolder(), "pattern.png");
+            using (var bitmap = new Bitmap(search))
+                bitmap.Clone(new Rectangle(100, 60, 40, 30), bitmap.PixelFormat).Save(pattern, ImageFormat.Png);
+
+            // The search step as the steps before it leave it when the pixel sizes match: the pattern is not resized.
+            var processing = Get<IImageProcessingService>();
+            var dataType = processing.GetType().GetNestedType("SearchImageData", BindingFlags.NonPublic);
+            var data = Activator.CreateInstance(dataType, Adapters.CreateAdapter(image));
+            foreach (var (name, value) in new (string, object)[] { ("SearchImageWidth", 220), ("SearchImageHeight", 220), ("PatternImageWidth", 40), ("PatternImageHeight", 30),
+                ("SearchImageResizeFactor", 1.0), ("PixelSize", new Rendario.Types.SizeLength(new Length(2e-6), new Length(2e-6))), ("TempSearchImageFileLocation", search), ("TempResizedPatternImageFileLocation", pattern) })
+                dataType.GetProperty(name).SetValue(data, value);
+            var searchImages = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(dataType));
+            searchImages.Add(data);
+            var find = processing.GetType().GetMethod("FindSectionsAsync", BindingFlags.NonPublic | BindingFlags.Instance);
+            var found = await (System.Threading.Tasks.Task<List<FoundLocation>>)find.Invoke(processing, new object[]
+                { new Maps.Common.OpenCV.PatternImageFinderParameters(), searchImages, Um(2), (ProgressUpdateDelegate)((p, m) => { }), System.Threading.CancellationToken.None });
+
+            var section = found.First();
+            Assert.Equal((80.0, 60.0, 0.0), (Math.Round(section.Width.Micrometers, 6), Math.Round(section.Height.Micrometers, 6), section.Rotation.Degrees));
         }
 
         [Fact]
