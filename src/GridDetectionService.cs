@@ -36,11 +36,11 @@ namespace Maps.Plugins.Services
         }
 
         /// <summary>
-        /// Always false, whatever has been passed to Activate.
+        /// Whether Activate has been called with this plugin Guid.
         /// </summary>
         public bool IsActive(Guid pluginGuid)
         {
-            return false;
+            return this.pluginGuids.Contains(pluginGuid);
         }
 
         public void Activate(Guid pluginGuid)

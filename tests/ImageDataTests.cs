@@ -300,6 +300,11 @@ namespace Maps.Plugins.Services.Tests
             var grids = Get<IGridDetectionService>();
             var changes = 0;
             grids.GridTileLayersChanged += (s, e) => changes++;
+            var plugin = Guid.NewGuid();
+            Assert.False(grids.IsActive(plugin));
+            grids.Activate(plugin);
+            Assert.True(grids.IsActive(plugin));
+            Assert.False(grids.IsActive(Guid.NewGuid()));
             Assert.False(grids.IsLayerWithDetectedSquares(tiles.Guid));
             Assert.Equal(5, grids.ClearSquaresDetected(tiles.Guid, null, 5));
 
