@@ -1,5 +1,5 @@
-// Stand-in for the host's lookup table service (Rendario.Applications.Perseus.Interfaces.Services): makes
-// the lookup table of a Leica channel and hands back its name.
+// Stand-in for the host's lookup table service (Rendario.Applications.Perseus.Interfaces.Services): gives
+// the name of a Leica channel's lookup table; it makes and keeps no table.
 namespace Rendario.Applications.Perseus.Interfaces.Services
 {
     public interface ILookupTableService
