@@ -286,7 +286,9 @@ namespace Maps.Plugins.Services.Tests
                     File.WriteAllText(Path.Combine(updates, failing + ".zip"), "");
                     using (new FileStream(Path.Combine(updates, failing + ".zip"), FileMode.Open, FileAccess.Read, FileShare.None))
                     {
-                        // The server cannot read the zip: each download fails with 500.
+                        // The server cannot read the zip: each download fails with 500. A failure that
+                        // signalled twice would let the next check return before its unzip; whether the
+                        // second signal is lost is a race, so it fails three times.
                         for (var i = 0; i < 3; i++)
                         {
                             Assert.True(service.CheckForUpdate());
@@ -294,7 +296,7 @@ namespace Maps.Plugins.Services.Tests
                         using (var zip = ZipFile.Open(Path.Combine(updates, newer + ".zip"), ZipArchiveMode.Create))
                         {
                             zip.CreateEntry("setup.exe");
-                            var data = new byte[1 << 23];
+                            var data = new byte[1 << 23]; // not unzipped at once
                             new Random().NextBytes(data);
                             using (var entry = zip.CreateEntry("data.bin").Open())
                             {
