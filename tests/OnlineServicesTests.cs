@@ -54,7 +54,8 @@ namespace Maps.Plugins.Services.Tests
 
         private static int CountInLog(string file, string text)
         {
-            var path = Path.Combine(MapsServices.GetService<ILoggingService>().LogLocation, file);
+            // The logging service's folder; a test that runs first in the process starts the services for it.
+            var path = Path.Combine((MapsServices.Locator ?? Host.Start()).GetService<ILoggingService>().LogLocation, file);
             using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (var reader = new StreamReader(stream, Encoding.UTF8))
             {
