@@ -583,7 +583,7 @@ namespace Maps.Plugins.Services
 
       // Index range is checked against the root list only when no target group is given, and
       // against the target's layers otherwise.
-      if (projectTarget == null && newLayerIndex.HasValue && (newLayerIndex < 0 || newLayerIndex > project.LayerGroups.Count))
+      if (projectTarget == null && newLayerIndex.HasValue && (newLayerIndex < 0 || newLayerIndex > project.LayerGroups.Count - (project.LayerGroups.Contains(projectLayer as LayerGroup) ? 1 : 0)))
         throw new InvalidOperationException("You are not allowed to move this item there.");
 
       if (projectTarget != null && newLayerIndex.HasValue && (newLayerIndex < 0 || newLayerIndex > projectTarget.Layers.Count - (projectTarget.Layers.Contains(projectLayer) ? 1 : 0)))
@@ -668,9 +668,11 @@ namespace Maps.Plugins.Services
       }
       else
       {
-        // Root groups are moved directly on the collection, without the range checks or the moved
-        // signal of MoveLayerInternal.
+        // Root groups are moved directly on the collection, without the moved signal of
+        // MoveLayerInternal; the last one is refused, as Move would drop it.
         var index = this.projectService.CurrentProject.LayerGroups.IndexOf(layer as LayerGroup);
+        if (index + 1 >= this.projectService.CurrentProject.LayerGroups.Count)
+          throw new InvalidOperationException("You are not allowed to move this item there.");
         this.projectService.CurrentProject.LayerGroups.Move(index, index + 1);
       }
     }
@@ -688,6 +690,8 @@ namespace Maps.Plugins.Services
       else
       {
         var index = this.projectService.CurrentProject.LayerGroups.IndexOf(layer as LayerGroup);
+        if (index < 1)
+          throw new InvalidOperationException("You are not allowed to move this item there.");
         this.projectService.CurrentProject.LayerGroups.Move(index, index - 1);
       }
     }

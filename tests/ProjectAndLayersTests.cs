@@ -115,6 +115,22 @@ namespace Maps.Plugins.Services.Tests
         }
 
         [Fact]
+        public void MoveLayer_RefusesARootGroupPastEitherEndAndKeepsIt()
+        {
+            var layers = Get<ILayersManagerService>();
+            var project = Open();
+            var first = Add(project, null, new LayerGroup { DisplayName = "A" });
+            var last = Add(project, null, new LayerGroup { DisplayName = "B" });
+            Func<string, object[], Exception> move = (name, args) => Assert.Throws<TargetInvocationException>(() =>
+                typeof(LayerManagerService).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(layers, args)).InnerException;
+
+            Assert.IsType<InvalidOperationException>(move("MoveLayerForwardInternal", new object[] { last }));
+            Assert.IsType<InvalidOperationException>(move("MoveLayerBackInternal", new object[] { first }));
+            Assert.IsType<InvalidOperationException>(move("MoveLayerInternal", new object[] { layers.FindLayer(first.Guid), null, 2 }));
+            Assert.Equal(new[] { first, last }, project.LayerGroups);
+        }
+
+        [Fact]
         public void DeleteLayer_RemovesTheGroupWithItsLayersAndTheirHistograms()
         {
             var layers = Get<ILayersManagerService>();
