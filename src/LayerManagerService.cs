@@ -1096,6 +1096,7 @@ namespace Maps.Plugins.Services
       * Use a manual reset event to allow the the task to access the UI component
      */
       ManualResetEvent doneEvent = new ManualResetEvent(false);
+      Exception error = null;
 
       // The pyramid is built on a worker while this thread waits on doneEvent; the layer is added
       // to the project only afterwards on the UI thread.
@@ -1108,36 +1109,52 @@ namespace Maps.Plugins.Services
           var creator = this.imagePyramidManager.CreatePyramidFromImage(imageFileHelper, imageLayer);
           creator.Finished += (object sender, BackgroundProcessFinishedEventArgs args) =>
           {
-            // Pyramid has been successfully built, calculate histograms so that new layer has contrast limits set properly
-            using (var histogramCalculator = new ImagePyramidHistogramCalculator())
+            try
             {
-              // Histograms are computed on the finished pyramid so the new layer starts with
-              // contrast limits; only the first channel is used.
-              var pyramid = this.imagePyramidManager.Get(imageLayer.Guid);
-              var histogram = this.histogramService.GetOrCreateHistogram(imageLayer.ChannelDefinitions[0].Guid);
-              histogramCalculator.Initialize(pyramid, histogram);
-              ManualResetEvent finished = new ManualResetEvent(false);
-              histogramCalculator.Finished += (object c, BackgroundProcessFinishedEventArgs d) =>
+              // A pyramid that failed gets no histogram; its error is thrown to the caller below.
+              error = args.Exception;
+              if (error != null)
+                return;
+              // Pyramid has been successfully built, calculate histograms so that new layer has contrast limits set properly
+              using (var histogramCalculator = new ImagePyramidHistogramCalculator())
               {
-                finished.Set();
-              };
-              histogramCalculator.Run();
-              // Blocks the Finished handler until the histogram is done, so doneEvent is set only
-              // after both steps.
-              finished.WaitOne();
+                // Histograms are computed on the finished pyramid so the new layer starts with
+                // contrast limits; only the first channel is used.
+                var pyramid = this.imagePyramidManager.Get(imageLayer.Guid);
+                var histogram = this.histogramService.GetOrCreateHistogram(imageLayer.ChannelDefinitions[0].Guid);
+                histogramCalculator.Initialize(pyramid, histogram);
+                ManualResetEvent finished = new ManualResetEvent(false);
+                histogramCalculator.Finished += (object c, BackgroundProcessFinishedEventArgs d) =>
+                {
+                  finished.Set();
+                };
+                histogramCalculator.Run();
+                // Blocks the Finished handler until the histogram is done, so doneEvent is set only
+                // after both steps.
+                finished.WaitOne();
+              }
             }
-
-            // If the Finished event never fires, doneEvent is never set and both waits block.
-            doneEvent.Set();
+            catch (Exception ex)
+            {
+              error = ex;
+            }
+            finally
+            {
+              // Set whatever happened above; only if the Finished event never fires is doneEvent
+              // never set and both waits block.
+              doneEvent.Set();
+            }
           };
           creator.Run();
           doneEvent.WaitOne();
           ((BackgroundProcess)(object)creator).Dispose();
         }
-      });
+      }).ContinueWith(task => { error = task.Exception.InnerException; doneEvent.Set(); }, TaskContinuationOptions.OnlyOnFaulted);
 
-      // The caller blocks here until the pyramid and histogram are built.
+      // The caller blocks here until the pyramid and histogram are built, or either step failed.
       doneEvent.WaitOne();
+      if (error != null)
+        throw new InvalidOperationException(string.Format("The image pyramid of layer '{0}' could not be created.", layerName), error);
 
 
       // Added after the pyramid exists so the viewer finds data when the layer appears.
