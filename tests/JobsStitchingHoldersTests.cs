@@ -79,6 +79,29 @@ namespace Maps.Plugins.Services.Tests
             Assert.Equal("Job done", engine.CurrentActivityDescription);
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void JobEngine_AJobStartedOnceTheEngineIsReadyKeepsItsUpdates(bool onStateChanged)
+        {
+            var engine = new TestEngine();
+            var first = new TestJob();
+            var next = new TestJob();
+            var done = new CountdownEvent(2);
+            EventHandler startNext = (s, e) =>
+            {
+                if (engine.CurrentJob != first || engine.State != JobState.Ready) return;
+                engine.Work = en => Thread.Sleep(200);
+                engine.Start(next);
+            };
+            if (onStateChanged) engine.StateChanged += startNext; else engine.Completed += startNext;
+            engine.Completed += (s, e) => done.Signal();
+            engine.Start(first);
+            Assert.True(done.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal((JobState.Completed, 1.0), (first.JobState, first.Progress));
+            Assert.Equal((JobState.Completed, 1.0), (next.JobState, next.Progress));
+        }
+
         private class Mock : IJob
         {
             public Guid Guid => Guid.Empty;

@@ -73,12 +73,12 @@ namespace Maps.Plugins.Services.JobEngine
             {
                 throw new ArgumentException("Wrong job type.");
             }
-            // Progress is reset before currentJob is assigned, so the reset is not written to the
-            // previous job.
-            Progress = 0;
+            // Progress is reset after currentJob is assigned, so the reset is not written to the
+            // previous job, which may still be finishing (e.g. when started from its Completed handler).
             currentJob = job;
+            Progress = 0;
             State = JobState.Running;
-            ThreadPool.QueueUserWorkItem(AcquireCurrentJob);
+            ThreadPool.QueueUserWorkItem(AcquireCurrentJob, job);
         }
 
         /// <summary>
@@ -144,9 +144,15 @@ namespace Maps.Plugins.Services.JobEngine
 
         public event EventHandler Completed;
 
-        private void OnCompleted()
+        /// <summary>
+        /// Marks the finished job, not one that a StateChanged handler has started meanwhile.
+        /// </summary>
+        private void OnCompleted(IJob job)
         {
-            UpdateJobState(JobState.Completed);
+            if (job is JobBase)
+            {
+                ((JobBase)job).JobState = JobState.Completed;
+            }
             Completed?.Invoke(this, EventArgs.Empty);
         }
 
@@ -210,7 +216,7 @@ namespace Maps.Plugins.Services.JobEngine
                 Progress = 1;
                 State = JobState.Ready;
                 CurrentActivityDescription = "Job done";
-                OnCompleted();
+                OnCompleted((IJob)o);
             }
             catch (Exception ex)
             {
@@ -222,8 +228,9 @@ namespace Maps.Plugins.Services.JobEngine
                 OnError(ex);
                 State = JobState.Ready;
             }
-            // Cleared last, because the state and progress updates above write through to the job.
-            currentJob = null;
+            // Cleared last, because the state and progress updates above write through to the job;
+            // a job started meanwhile (e.g. by a Completed handler) is kept.
+            Interlocked.CompareExchange(ref currentJob, null, (IJob)o);
         }
 
         protected abstract void AcquireCurrentJob();
