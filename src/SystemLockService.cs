@@ -88,11 +88,11 @@ namespace Maps.Plugins.Services
         public event EventHandler IsLockedChanged;
 
         /// <summary>
-        /// This compares references and does not take privateLock, unlike Lock, which uses Equals.
+        /// This compares with Equals, as Lock does, but does not take privateLock.
         /// </summary>
         public bool IsLockedBy(object key)
         {
-            return currentLockKey != null && currentLockKey.Key == key;
+            return currentLockKey != null && currentLockKey.Key.Equals(key);
         }
 
         void OnIsLockedChanged()
@@ -112,7 +112,7 @@ namespace Maps.Plugins.Services
             {
                 // A key that does not hold the lock is silently ignored, and no event is raised
                 // for it.
-                if (currentLockKey != null && currentLockKey.Key == key)
+                if (currentLockKey != null && currentLockKey.Key.Equals(key))
                 {
                     currentLockKey = null;
                     eventOccurred = true;

@@ -186,6 +186,16 @@ namespace Maps.Plugins.Services.Tests
         }
 
         [Fact]
+        public void SystemLock_IsReleasedByAKeyEqualToTheOwners()
+        {
+            var service = Host.Start().GetService<ISystemLockService>();
+            service.Lock(7);
+            Assert.True(service.IsLockedBy(7));
+            service.Unlock(7);
+            Assert.False(service.IsLocked);
+        }
+
+        [Fact]
         public void AutomationState_ComesFromTheHost()
         {
             var locator = Host.Start(new PerseusApplication { IsAutomationRun = true });
