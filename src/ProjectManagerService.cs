@@ -45,19 +45,14 @@ namespace Maps.Plugins.Services
 
         /// <summary>
         /// New entries go to the front, so the latest project appears first; Guids already present
-        /// are skipped to avoid duplicates.
+        /// are skipped to avoid duplicates. Old entries are removed first, so a moved or replaced
+        /// project stays; a cleared history (Reset) empties the list.
         /// </summary>
         private void projects_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            if (e.NewItems != null)
+            if (e.Action == NotifyCollectionChangedAction.Reset)
             {
-                foreach (ProjectInfo projectInfo in e.NewItems)
-                {
-                    if (projects.FirstOrDefault(p => p.Guid == projectInfo.Guid) == null)
-                    {
-                        projects.Insert(0, new ProjectInfoAdapter(projectInfo));
-                    }
-                }
+                projects.Clear();
             }
 
             if (e.OldItems != null)
@@ -68,6 +63,17 @@ namespace Maps.Plugins.Services
                     if (foundInfo != null)
                     {
                         projects.Remove(foundInfo);
+                    }
+                }
+            }
+
+            if (e.NewItems != null)
+            {
+                foreach (ProjectInfo projectInfo in e.NewItems)
+                {
+                    if (projects.FirstOrDefault(p => p.Guid == projectInfo.Guid) == null)
+                    {
+                        projects.Insert(0, new ProjectInfoAdapter(projectInfo));
                     }
                 }
             }

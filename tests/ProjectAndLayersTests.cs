@@ -257,6 +257,20 @@ namespace Maps.Plugins.Services.Tests
         }
 
         [Fact]
+        public void ProjectManager_KeepsMovedAndReplacedProjectsAndEmptiesWithTheHistory()
+        {
+            var manager = Get<IProjectManagerService>();
+            var history = app.ProjectHistory.Projects;
+            history.Add(new ProjectInfo(Guid.NewGuid(), "A"));
+            history.Add(new ProjectInfo(Guid.NewGuid(), "B"));
+            history.Move(1, 0);
+            history[1] = new ProjectInfo(history[1].Guid, "A renamed");
+            Assert.Equal(new[] { "A renamed", "B" }, manager.Projects.Select(p => p.DisplayName).OrderBy(n => n));
+            history.Clear();
+            Assert.Empty(manager.Projects);
+        }
+
+        [Fact]
         public void ProjectLog_FollowsTheCurrentProject()
         {
             var logging = Get<ILoggingService>();
