@@ -63,9 +63,14 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         }
         private void UpdateTileLayer(ITileLayer tileLayer)
         {
-            // Throws if no recorded layer has this Guid, for example when a rename arrives before
-            // the layer was added.
-            TileLayerInfo layer = layerToProject.Keys.First(x => x.Guid == tileLayer.Guid);
+            // A layer not recorded yet, for example one loaded before this service was created and
+            // renamed before any add or project change, is recorded now with its new name.
+            TileLayerInfo layer = layerToProject.Keys.FirstOrDefault(x => x.Guid == tileLayer.Guid);
+            if (layer == null)
+            {
+                AddRecordsForCurrentProject();
+                return;
+            }
             // Renames in place the key object shared with projectToLayers, so both maps see the
             // new name; if the key's hash depends on DisplayName, later lookups by that key can
             // miss.
