@@ -40,17 +40,19 @@ namespace Maps.Plugins.Services {
     /// </summary>
     private void ProjectManager_CurrentProjectChanged(object sender, CurrentProjectChangedEventArgs e) {
       if (e.PreviousProject != null) {
-        // Keys are collected first because a dictionary cannot be modified while it is enumerated.
-        List<Guid> removal = new List<Guid>();
-        foreach (var guid in jobTasks.Keys) {
-          var l = e.PreviousProject.FindLayer(guid);
-          if (l != null) {
-            removal.Add(guid);
+        lock (lockObject) {
+          // Keys are collected first because a dictionary cannot be modified while it is enumerated.
+          List<Guid> removal = new List<Guid>();
+          foreach (var guid in jobTasks.Keys) {
+            var l = e.PreviousProject.FindLayer(guid);
+            if (l != null) {
+              removal.Add(guid);
+            }
           }
-        }
 
-        foreach (var key in removal) {
-          jobTasks.Remove(key);
+          foreach (var key in removal) {
+            jobTasks.Remove(key);
+          }
         }
       }
 
