@@ -30,8 +30,8 @@ namespace Maps.Plugins.Services {
             newLayerLock.IsLockedChanged += layerLock_IsLockedChanged;
             locks[key] = newLayerLock;
           }
+          return locks[key];
         }
-        return locks[key];
       }
     }
 

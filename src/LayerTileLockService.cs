@@ -19,7 +19,9 @@ namespace Maps.Plugins.Services {
     #region Implementation of ILayerTileLockService
 
     public void ClearLocks() {
-      locks.Clear();
+      lock (syncObject) {
+        locks.Clear();
+      }
     }
 
     ILock ILayerTileLockService.this[Guid layerId, Point tileXY] {
@@ -33,8 +35,8 @@ namespace Maps.Plugins.Services {
             // same lock instance.
             locks[layerId][tileXY] = new LayerLock(Guid.NewGuid());
           }
+          return locks[layerId][tileXY];
         }
-        return locks[layerId][tileXY];
       }
     }
     #endregion
