@@ -19,8 +19,7 @@ namespace Maps.Plugins.Services
 {
     /// <summary>
     /// Clones layers from one project into another, rebuilding their group path and copying channel
-    /// histograms. Instances keep state between calls, including errorMessage, which is never
-    /// cleared.
+    /// histograms. Instances keep state between calls; errorMessage is cleared by each check.
     /// </summary>
     public class LayerExporter : ILayerExporter
     {   
@@ -51,7 +50,6 @@ namespace Maps.Plugins.Services
             layerPerctentage = 100 / (double)layersToExport.Count();
 
             // The checks run before any layer is cloned, so a refusal leaves the target untouched.
-            // The error text also holds messages from earlier calls.
             if (!CanExportLayers(targetProject, layersToExport))
             {
                 return new ExportLayersResult(targetProject.CreateAdapter(),
@@ -191,6 +189,7 @@ namespace Maps.Plugins.Services
         /// </summary>
         public bool CanExportLayers(PerseusProject targetProject, List<ILayer> layersToExport)
         {
+            errorMessage.Clear();
             foreach (var layer in layersToExport)
             {
                 if (!(layer is ICloneableLayer))
