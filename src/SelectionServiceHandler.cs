@@ -296,13 +296,14 @@ namespace Maps.Plugins.Services
 
         /// <summary>
         /// Detaches every tile handler and empties the selected tiles before the layer list itself
-        /// is cleared. If nothing is selected, it returns without raising any events.
+        /// is cleared. If nothing is selected and there is no current layer, it returns without
+        /// raising any events.
         /// </summary>
         private void ClearSelectedLayersFromProject()
         {
             lock (selectionLock)
             {
-                if (selectedLayers.Count == 0)
+                if (selectedLayers.Count == 0 && CurrentLayer == null)
                 {
                     return;
                 }
