@@ -58,16 +58,18 @@ namespace Maps.Plugins.Services.JobControl
         }
 
         /// <summary>
-        /// Returns null when the plugin never set the flag. Unlike the other members, this read
-        /// takes no lock.
+        /// Returns null when the plugin never set the flag.
         /// </summary>
         public bool? GetIsRemainingTimeEstimationEnabledForPlugin(Guid pluginGuid)
         {
-            if (!remainingTimeEstimationEnabledForPlugins.ContainsKey(pluginGuid))
+            lock (lockObject)
             {
-                return null;
+                if (!remainingTimeEstimationEnabledForPlugins.ContainsKey(pluginGuid))
+                {
+                    return null;
+                }
+                return (bool?)remainingTimeEstimationEnabledForPlugins[pluginGuid];
             }
-            return (bool?)remainingTimeEstimationEnabledForPlugins[pluginGuid];
         }
 
         public void SetTimeEstimation(Guid jobGuid, TimeSpan estimatedTime)
