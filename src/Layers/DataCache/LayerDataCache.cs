@@ -218,17 +218,18 @@ namespace Maps.Plugins.Services.Layers.DataCache
 
         /// <summary>
         /// Queues the changed object for saving. The layer key is found by a reverse lookup in the
-        /// cache; an object not in the cache yields a null key.
+        /// cache, under its lock; an object no longer in the cache is not queued.
         /// </summary>
         protected void acqParams_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             ParametersChanged?.Invoke(this, e);
+            var layer = GetLayerForParameters((T)sender);
             lock (saveQueue)
             {
-                if (saveQueue.Values.Contains((T)sender) == false)
+                if (layer != null && saveQueue.Values.Contains((T)sender) == false)
                 {
                     saveQueue.Add(
-                        cache.FirstOrDefault(x => x.Value == sender).Key,
+                        layer,
                         (T)sender
                     );
                 }
