@@ -583,7 +583,7 @@ namespace Maps.Plugins.Services
 
       // Index range is checked against the root list only when no target group is given, and
       // against the target's layers otherwise.
-      if (projectTarget == null && newLayerIndex.HasValue && (newLayerIndex < 0 || newLayerIndex > project.LayerGroups.Count))
+      if (projectTarget == null && newLayerIndex.HasValue && (newLayerIndex < 0 || newLayerIndex > project.LayerGroups.Count - (project.LayerGroups.Contains(projectLayer as LayerGroup) ? 1 : 0)))
         throw new InvalidOperationException("You are not allowed to move this item there.");
 
       if (projectTarget != null && newLayerIndex.HasValue && (newLayerIndex < 0 || newLayerIndex > projectTarget.Layers.Count - (projectTarget.Layers.Contains(projectLayer) ? 1 : 0)))
@@ -668,9 +668,11 @@ namespace Maps.Plugins.Services
       }
       else
       {
-        // Root groups are moved directly on the collection, without the range checks or the moved
-        // signal of MoveLayerInternal.
+        // Root groups are moved directly on the collection, without the moved signal of
+        // MoveLayerInternal; the last one is refused, as Move would drop it.
         var index = this.projectService.CurrentProject.LayerGroups.IndexOf(layer as LayerGroup);
+        if (index + 1 >= this.projectService.CurrentProject.LayerGroups.Count)
+          throw new InvalidOperationException("You are not allowed to move this item there.");
         this.projectService.CurrentProject.LayerGroups.Move(index, index + 1);
       }
     }
@@ -688,6 +690,8 @@ namespace Maps.Plugins.Services
       else
       {
         var index = this.projectService.CurrentProject.LayerGroups.IndexOf(layer as LayerGroup);
+        if (index < 1)
+          throw new InvalidOperationException("You are not allowed to move this item there.");
         this.projectService.CurrentProject.LayerGroups.Move(index, index - 1);
       }
     }
@@ -1092,6 +1096,7 @@ namespace Maps.Plugins.Services
       * Use a manual reset event to allow the the task to access the UI component
      */
       ManualResetEvent doneEvent = new ManualResetEvent(false);
+      Exception error = null;
 
       // The pyramid is built on a worker while this thread waits on doneEvent; the layer is added
       // to the project only afterwards on the UI thread.
@@ -1104,36 +1109,52 @@ namespace Maps.Plugins.Services
           var creator = this.imagePyramidManager.CreatePyramidFromImage(imageFileHelper, imageLayer);
           creator.Finished += (object sender, BackgroundProcessFinishedEventArgs args) =>
           {
-            // Pyramid has been successfully built, calculate histograms so that new layer has contrast limits set properly
-            using (var histogramCalculator = new ImagePyramidHistogramCalculator())
+            try
             {
-              // Histograms are computed on the finished pyramid so the new layer starts with
-              // contrast limits; only the first channel is used.
-              var pyramid = this.imagePyramidManager.Get(imageLayer.Guid);
-              var histogram = this.histogramService.GetOrCreateHistogram(imageLayer.ChannelDefinitions[0].Guid);
-              histogramCalculator.Initialize(pyramid, histogram);
-              ManualResetEvent finished = new ManualResetEvent(false);
-              histogramCalculator.Finished += (object c, BackgroundProcessFinishedEventArgs d) =>
+              // A pyramid that failed gets no histogram; its error is thrown to the caller below.
+              error = args.Exception;
+              if (error != null)
+                return;
+              // Pyramid has been successfully built, calculate histograms so that new layer has contrast limits set properly
+              using (var histogramCalculator = new ImagePyramidHistogramCalculator())
               {
-                finished.Set();
-              };
-              histogramCalculator.Run();
-              // Blocks the Finished handler until the histogram is done, so doneEvent is set only
-              // after both steps.
-              finished.WaitOne();
+                // Histograms are computed on the finished pyramid so the new layer starts with
+                // contrast limits; only the first channel is used.
+                var pyramid = this.imagePyramidManager.Get(imageLayer.Guid);
+                var histogram = this.histogramService.GetOrCreateHistogram(imageLayer.ChannelDefinitions[0].Guid);
+                histogramCalculator.Initialize(pyramid, histogram);
+                ManualResetEvent finished = new ManualResetEvent(false);
+                histogramCalculator.Finished += (object c, BackgroundProcessFinishedEventArgs d) =>
+                {
+                  finished.Set();
+                };
+                histogramCalculator.Run();
+                // Blocks the Finished handler until the histogram is done, so doneEvent is set only
+                // after both steps.
+                finished.WaitOne();
+              }
             }
-
-            // If the Finished event never fires, doneEvent is never set and both waits block.
-            doneEvent.Set();
+            catch (Exception ex)
+            {
+              error = ex;
+            }
+            finally
+            {
+              // Set whatever happened above; only if the Finished event never fires is doneEvent
+              // never set and both waits block.
+              doneEvent.Set();
+            }
           };
           creator.Run();
           doneEvent.WaitOne();
           ((BackgroundProcess)(object)creator).Dispose();
         }
-      });
+      }).ContinueWith(task => { error = task.Exception.InnerException; doneEvent.Set(); }, TaskContinuationOptions.OnlyOnFaulted);
 
-      // The caller blocks here until the pyramid and histogram are built.
+      // The caller blocks here until the pyramid and histogram are built, or either step failed.
       doneEvent.WaitOne();
+      if (error != null)
+        throw new InvalidOperationException(string.Format("The image pyramid of layer '{0}' could not be created.", layerName), error);
 
 
       // Added after the pyramid exists so the viewer finds data when the layer appears.

@@ -115,6 +115,22 @@ namespace Maps.Plugins.Services.Tests
         }
 
         [Fact]
+        public void MoveLayer_RefusesARootGroupPastEitherEndAndKeepsIt()
+        {
+            var layers = Get<ILayersManagerService>();
+            var project = Open();
+            var first = Add(project, null, new LayerGroup { DisplayName = "A" });
+            var last = Add(project, null, new LayerGroup { DisplayName = "B" });
+            Func<string, object[], Exception> move = (name, args) => Assert.Throws<TargetInvocationException>(() =>
+                typeof(LayerManagerService).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(layers, args)).InnerException;
+
+            Assert.IsType<InvalidOperationException>(move("MoveLayerForwardInternal", new object[] { last }));
+            Assert.IsType<InvalidOperationException>(move("MoveLayerBackInternal", new object[] { first }));
+            Assert.IsType<InvalidOperationException>(move("MoveLayerInternal", new object[] { layers.FindLayer(first.Guid), null, 2 }));
+            Assert.Equal(new[] { first, last }, project.LayerGroups);
+        }
+
+        [Fact]
         public void DeleteLayer_RemovesTheGroupWithItsLayersAndTheirHistograms()
         {
             var layers = Get<ILayersManagerService>();
@@ -237,6 +253,20 @@ namespace Maps.Plugins.Services.Tests
             var manager = Get<IProjectManagerService>();
             Assert.Equal(new[] { "Known" }, manager.Projects.Select(p => p.DisplayName));
             app.ProjectHistory.Projects.Remove(info);
+            Assert.Empty(manager.Projects);
+        }
+
+        [Fact]
+        public void ProjectManager_KeepsMovedAndReplacedProjectsAndEmptiesWithTheHistory()
+        {
+            var manager = Get<IProjectManagerService>();
+            var history = app.ProjectHistory.Projects;
+            history.Add(new ProjectInfo(Guid.NewGuid(), "A"));
+            history.Add(new ProjectInfo(Guid.NewGuid(), "B"));
+            history.Move(1, 0);
+            history[1] = new ProjectInfo(history[1].Guid, "A renamed");
+            Assert.Equal(new[] { "A renamed", "B" }, manager.Projects.Select(p => p.DisplayName).OrderBy(n => n));
+            history.Clear();
             Assert.Empty(manager.Projects);
         }
 
