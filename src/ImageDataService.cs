@@ -334,21 +334,33 @@ namespace Maps.Plugins.Services {
             }
 
             // The same event is waited on twice, once inside the task and once by the caller. Both
-            // waits end together when Finished sets it after CreateHistogram returns.
+            // waits end together when Finished sets it after CreateHistogram returns, or when the
+            // task fails; the failure is kept in error and thrown to the caller.
             var done = new ManualResetEvent(false);
+            Exception error = null;
             Task.Factory.StartNew(() =>
                                       {
+                                          try
+                                          {
                                           using (var imageHelper = new ImageFileHelper(fullPath))
                                           {
                                               var pyramidCreator = imagePyramidManager.CreatePyramidFromImage(imageHelper, imageLayer);
                                               
                                               pyramidCreator.Finished += (sender, args) =>
                                                   {
+                                                      try
+                                                      {
                                                       // The histogram is computed inside the Finished
                                                       // handler because it reads the finished pyramid from
                                                       // imagePyramidManager. Before that the pyramid for
                                                       // this layer is not complete.
+                                                      error = args.Exception;
                                                       CreateHistogram(imageLayer);
+                                                      }
+                                                      catch (Exception exception)
+                                                      {
+                                                          error = exception;
+                                                      }
                                                       done.Set();
                                               };
                                               pyramidCreator.Run();
@@ -359,12 +371,22 @@ namespace Maps.Plugins.Services {
                                               done.WaitOne(); // Wait for pyramid to have the correct size before finishing.
                                               pyramidCreator.Dispose();
                                           }
+                                          }
+                                          catch (Exception exception)
+                                          {
+                                              error = error ?? exception;
+                                              done.Set();
+                                          }
                                       });
             
             // The calling thread blocks here until the background task has built the pyramid and
             // the histogram, so the layer is added to the project only once its pyramid has its
             // final size.
             done.WaitOne(); // Wait for pyramid to have the correct size before finishing.
+            if (error != null)
+            {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+            }
             InvokeAddLayerToProject(targetGroup, imageLayer, addAsBackground);
             return imageLayer;
         }
