@@ -38,8 +38,8 @@ namespace Maps.Plugins.Services
         }
 
         /// <summary>
-        /// Cancels the pending request on all four handlers, so starting one kind of interaction
-        /// also ends any other kind that is waiting.
+        /// Cancels the pending request on all four handlers and a waiting image request, so
+        /// starting one kind of interaction also ends any other kind that is waiting.
         /// </summary>
         public void NotifyCurrentViewerInteractionCancelled()
         {
@@ -47,6 +47,7 @@ namespace Maps.Plugins.Services
             freeHandLineHandler.NotifyCoreActionCancelled();
             lineHandler.NotifyCoreActionCancelled();
             stagePointHandler.NotifyCoreActionCancelled();
+            ImageCreationCancelled?.Invoke(this, EventArgs.Empty);
         }
 
         public event EventHandler ResetToDefaultControlRequested;
@@ -74,6 +75,7 @@ namespace Maps.Plugins.Services
 
         #region image from selected area
         private event EventHandler<Bitmap> ImageCreationComplete;
+        private event EventHandler ImageCreationCancelled;
         public event EventHandler<ViewerImageCreationEventArgs> CreateImageFromViewerRegionRequested;
 
         /// <summary>
@@ -109,15 +111,23 @@ namespace Maps.Plugins.Services
                         result = new ImageFromViewerRegionDetails(dragDetails.DragData, newImage);
                         waitHandle.Set();
                     };
+                    EventHandler cancelledCallback = (o, e) =>
+                    {
+                        result = ImageFromViewerRegionDetails.CanceledResults;
+                        waitHandle.Set();
+                    };
                     // The callback is subscribed before the request event is raised, so a reply
                     // that arrives synchronously during that event is still caught.
                     try
                     {
                         // Add Handler
                         ImageCreationComplete += gotImageCallback;
+                        ImageCreationCancelled += cancelledCallback;
 
-                        // Notify external system
+                        // Notify external system; with no one to make the image the request ends
+                        // cancelled, as it does when it is cancelled while waiting.
                         ViewerImageCreationEventArgs args = CreateImageCreationArgsFromDragDetails(maxImageSize, dragDetails);
+                        if (CreateImageFromViewerRegionRequested == null) cancelledCallback(this, EventArgs.Empty);
                         CreateImageFromViewerRegionRequested?.Invoke(this, args);
 
                         // Wait for response
@@ -128,6 +138,8 @@ namespace Maps.Plugins.Services
                         // Unsubscribing here stops a later image from overwriting the result of a
                         // finished request.
                         ImageCreationComplete -= gotImageCallback;
+                        ImageCreationCancelled -= cancelledCallback;
+                        waitHandle.Dispose();
                     }
                 });
             }

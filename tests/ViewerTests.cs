@@ -398,5 +398,20 @@ namespace Maps.Plugins.Services.Tests
             Assert.Equal(new Size(300, 200), (await small).Image.Size);
             Assert.Equal(new[] { new Size(300, 200) }, sizes);
         }
+
+        [Fact]
+        public async Task ImageFromArea_EndsCancelledWhenNoViewerMakesItOrTheWaitIsCancelled()
+        {
+            var interactions = Get<IViewerInteractionService>();
+            var drag = new ViewerDragData(0, 0, new Quantities.Length(Mm), new Quantities.Length(Mm), default(DataTypes.Angle));
+            interactions.AreaSelectionRequested += (s, e) => interactions.NotifyAreaSelectionComplete(new AreaSelectionDetails(drag, new Size(10, 10)));
+            Func<Task<ImageFromViewerRegionDetails>, Task<bool>> endsCancelled = async request =>
+                await Task.WhenAny(request, Task.Delay(10000)) == request && request.Result.Canceled;
+
+            Assert.True(await endsCancelled(interactions.RequestImageFromAreaSelection(1000)));
+            interactions.CreateImageFromViewerRegionRequested += (s, e) => interactions.NotifyCurrentViewerInteractionCancelled();
+            Assert.True(await endsCancelled(interactions.RequestImageFromAreaSelection(1000)));
+            Assert.All(app.DialogService.WaitingDialogs, d => Assert.False(d.IsOpen));
+        }
     }
 }
