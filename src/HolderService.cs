@@ -66,7 +66,7 @@ namespace Maps.Plugins.Services
 		/// </summary>
 		private void ProjectManager_CurrentProjectChanged(object sender, CurrentProjectChangedEventArgs e)
 		{
-			CurrentHolderLayer = projectService.CurrentProject.Holder;
+			CurrentHolderLayer = projectService.CurrentProject?.Holder;
 		}
 
 		private void ProjectWatcher_HolderChanged(object sender, HolderChangedEventArgs e)
