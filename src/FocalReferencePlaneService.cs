@@ -99,11 +99,8 @@ namespace Maps.Plugins.Services
 				tuple2.Item2.ToRendarioType(),
 				tuple3.Item1.ToPointLength(),
 				tuple3.Item2.ToRendarioType());
-			// If the new first point has no R, any R from an earlier plane is kept.
-			if(tuple1.Item1.R != null)
-			{
-				this.referencePlaneR = tuple1.Item1.R.Value;
-			}
+			// If the new first point has no R, the plane has none and no rotation is applied.
+			this.referencePlaneR = tuple1.Item1.R;
 			// Raised on every set, even when a plane was already set.
 			this.IsReferencePlaneSetChanged?.Invoke(this, EventArgs.Empty);
 		}

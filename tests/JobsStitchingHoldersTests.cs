@@ -431,5 +431,14 @@ namespace Maps.Plugins.Services.Tests
             Assert.False(focus.IsReferencePlaneSet);
             Assert.Equal(2, changes);
         }
+
+        [Fact]
+        public void FocalPlane_ANewPlaneWithoutRIsNotTurnedByTheEarlierPlanesR()
+        {
+            var focus = Get<IFocalReferencePlaneService>();
+            focus.SetReferencePlane(Tuple.Create(At(0, 0, 10), M(1)), Tuple.Create(At(1, 0), M(3)), Tuple.Create(At(0, 1), M(4)));
+            focus.SetReferencePlane(Tuple.Create(At(0, 0), M(1)), Tuple.Create(At(1, 0), M(3)), Tuple.Create(At(0, 1), M(4)));
+            Assert.Equal(1 + 2, focus.GetFocus(At(1, 0, 100)).Meters, 9);
+        }
     }
 }
