@@ -25,9 +25,9 @@ namespace Maps.Plugins.Services
         {
             // A null image gives a null histogram, not an empty one.
             if (sourceImage == null) return null;
-            // Any format with 16 or more bits per pixel, including multi-channel color, gets the
-            // 16-bit histogram with range up to 65535; others get 8-bit up to 255.
-            var histogram = sourceImage.Format.BitsPerPixel >= 16 ? Histogram.Create16Bit(ushort.MaxValue) : Histogram.Create8Bit(255);
+            // A format with 16 or more bits per channel gets the 16-bit histogram with range up to
+            // 65535; others, such as 24- or 32-bit color of 8 bits per channel, get 8-bit up to 255.
+            var histogram = sourceImage.Format.BitsPerPixel / sourceImage.Format.Masks.Count >= 16 ? Histogram.Create16Bit(ushort.MaxValue) : Histogram.Create8Bit(255);
             var histogramCalculator = new ImageHistogramCalculator();
             histogramCalculator.Initialize(histogram);
             var img = ImageBuffer.FromBitmapSource(sourceImage);
