@@ -44,7 +44,7 @@ namespace Maps.Plugins.Services
                 var lockId = Guid.NewGuid();
                 var disposableLock = new DisposableLock(lockId, ResumeDrawing);
                 suspendRequests.Add(lockId, actionRequestingLock);
-                loggingService.LogTrace($"Request to suspend viewer drawing during '{actionRequestingLock}'");
+                loggingService?.LogTrace($"Request to suspend viewer drawing during '{actionRequestingLock}'");
                 // The viewer is told to suspend on every request, including nested ones; resuming
                 // happens only once, when the last lock is released.
                 viewer.SuspendDrawing();
