@@ -75,8 +75,8 @@ namespace Maps.Plugins.Services
                     return;
                 }
                 // The map is keyed by tile-set folder name, taken from
-                // LayersData/<folder>/<tileset>. Add throws if two parent folders hold a tile set
-                // of the same name.
+                // LayersData/<folder>/<tileset>. If two parent folders hold a tile set of the same
+                // name, the later one is kept.
                 simulatedTileSets = new Dictionary<string, string>();
                 foreach (var folder in directory.GetDirectories(layersPath))
                 {
@@ -84,7 +84,7 @@ namespace Maps.Plugins.Services
                     {
                         // The trailing separator is trimmed, or GetFileName would return an empty
                         // name.
-                        simulatedTileSets.Add(path.GetFileName(subfolder.TrimEnd(path.DirectorySeparatorChar)), subfolder);
+                        simulatedTileSets[path.GetFileName(subfolder.TrimEnd(path.DirectorySeparatorChar))] = subfolder;
                     }
                 }
             }
