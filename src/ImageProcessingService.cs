@@ -416,10 +416,10 @@ namespace Maps.Plugins.Services
                         // integer hit position. The shift for the height is subtracted because the
                         // Y axis is flipped.
                         if (searchImageData.PatternImageWidth % 2 == 1)
-                            nonRotatedRelativeOffsetX += searchImageData.PixelSize.Width.ToBaseType() / 2; //adjust the center for odd image sizes
+                            nonRotatedRelativeOffsetX += searchImageData.PixelSize.Width.ToBaseType() / searchImageData.SearchImageResizeFactor / 2; //adjust the center for odd image sizes
 
                         if (searchImageData.PatternImageHeight % 2 == 1)
-                            nonRotatedRelativeOffsetY -= searchImageData.PixelSize.Width.ToBaseType() / 2; //adjust the center for odd image sizes
+                            nonRotatedRelativeOffsetY -= searchImageData.PixelSize.Width.ToBaseType() / searchImageData.SearchImageResizeFactor / 2; //adjust the center for odd image sizes
 
                         //layer transforms happen first, we need to apply them before reading out the X and Y values
                         var layerCoordinates = new ImagePoint(nonRotatedRelativeOffsetX.Micrometers, nonRotatedRelativeOffsetY.Micrometers);
