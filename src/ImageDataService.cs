@@ -850,14 +850,16 @@ namespace Maps.Plugins.Services {
                 }
                 else
                 {
-                    var image = pyramid.ReadImage(new Rectangle(pyramid.ImagePos, pyramid.ImageSize));
-                    if (desiredFormat != null)
+                    using (var image = pyramid.ReadImage(new Rectangle(pyramid.ImagePos, pyramid.ImageSize)))
                     {
-                        image.Save(fileName, desiredFormat);
-                    }
-                    else
-                    {
-                        image.Save(fileName);
+                        if (desiredFormat != null)
+                        {
+                            image.Save(fileName, desiredFormat);
+                        }
+                        else
+                        {
+                            image.Save(fileName);
+                        }
                     }
                 }
 
