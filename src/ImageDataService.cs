@@ -894,9 +894,11 @@ namespace Maps.Plugins.Services {
             var layer = projectService.CurrentProject.FindLayer(tileLayerGuid) as TileLayer;
             if (layer != null)
             {
-                // No bounds or null check on the tile here, unlike the other tile methods.
-                var filename = layer.Tiles[col, row].GetImageFilename(channel, plane, timeFrame);
-                return Path.Combine(layer.GetTilesLocation(projectService.CurrentProject.FileSystemLocation), filename);
+                // No bounds check on the tile here, unlike the other tile methods. A tile with no
+                // image recorded has no path.
+                var tile = layer.Tiles[col, row] ?? throw new TileNotFoundException(tileLayerGuid, row, col);
+                var filename = tile.GetImageFilename(channel, plane, timeFrame);
+                return filename == null ? null : Path.Combine(layer.GetTilesLocation(projectService.CurrentProject.FileSystemLocation), filename);
             }
             throw new LayerNotFoundException(tileLayerGuid);
         }
