@@ -109,8 +109,8 @@ namespace Maps.Plugins.Services
             {
                 layersManagerService.DeleteLayer(annotation.CreateAdapter());
                 currentProgress++;
-                // The message number runs one ahead of the count of squares deleted.
-                if (updateProgress is not null) updateProgress(currentProgress / initMaxProgress, $"Deleting square detected n°{currentProgress + 1}");
+                // The message names the square just deleted.
+                if (updateProgress is not null) updateProgress(currentProgress / initMaxProgress, $"Deleting square detected n°{currentProgress}");
             }
 
             layersManagerService.DeleteLayer(gridSquaresLayer.CreateAdapter());
