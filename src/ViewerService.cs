@@ -76,21 +76,28 @@ namespace Maps.Plugins.Services
         /// </summary>
         public void SetViewer(IViewer viewer)
         {
-            // Assigning through the property raises ViewerIsInitializedChanged before the handlers
-            // below are attached. A null argument throws on the next line after the event has
-            // already reported false.
-            Viewer = viewer;
+            // The handlers leave the previous viewer, so a replaced viewer forwards nothing and
+            // calling SetViewer twice with the same viewer forwards every event once.
+            if (Viewer != null)
+            {
+                Viewer.AreaSelectionMade -= Viewer_AreaSelectionMade;
+                Viewer.ViewerRotationChanged -= ViewerRotation_Changed;
+            }
 
-            // Each call adds new handlers to the given viewer, so calling SetViewer twice with the
-            // same viewer forwards every event twice.
-            Viewer.AreaSelectionMade += 
-                (sender, args) => AreaSelectionMade?.Invoke(this, args);
+            // Assigning through the property raises ViewerIsInitializedChanged before the handlers
+            // below are attached. A null argument only detaches the viewer.
+            Viewer = viewer;
+            if (Viewer == null) return;
+
+            Viewer.AreaSelectionMade += Viewer_AreaSelectionMade;
 
             Viewer.ViewerRotationChanged += ViewerRotation_Changed;
             // Reapplies the rotation cached before the viewer existed, or from the previous
             // viewer, so the new viewer starts at the same angle.
             RotateViewer(RotationAngle);
         }
+
+        private void Viewer_AreaSelectionMade(object sender, AreaSelectionMadeEventArgs args) => AreaSelectionMade?.Invoke(this, args);
 
         private void ViewerRotation_Changed(object sender, System.EventArgs e)
         {
