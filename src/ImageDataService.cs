@@ -207,15 +207,21 @@ namespace Maps.Plugins.Services {
                         projectService.CurrentProject.AssignUniqueLayerName(targetGroup, imageLayer, true);
                         var pyramidCreator = imagePyramidManager.CreatePyramidFromLargeImage(imageLayer);
                         var finishedEvent = new ManualResetEvent(false);
+                        Exception pyramidError = null;
                         pyramidCreator.Finished += (sender, args) =>
                                                        {
+                                                           pyramidError = args.Exception;
                                                            finishedEvent.Set();
                                                        };
                         pyramidCreator.Run();
                         // Blocks until the pyramid creator raises Finished. The image content is
                         // unloaded only after that, and the layer is handed to the dispatcher
-                        // last.
+                        // last; a pyramid that failed is thrown instead.
                         finishedEvent.WaitOne();
+                        if (pyramidError != null)
+                        {
+                            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(pyramidError).Throw();
+                        }
                         // The full image content is released once the pyramid exists. Drawing
                         // later is expected to go through the pyramid.
                         imageLayer.UnloadImageContent();

@@ -175,6 +175,8 @@ namespace Maps.Plugins.Services.Tests
             var unaligned = group.Layers.OfType<LargeImageLayer>().Last();
             Assert.Equal(("Overview (2)", false), (unaligned.DisplayName, unaligned.IsAligned));
             Assert.Empty(unaligned.TransformHistory);
+            Assert.Throws<FileNotFoundException>(() => Data.AddNavigationImageToProject(Path.Combine(Host.NewFolder(), "missing.png"), "Overview"));
+            Assert.Equal(2, group.Layers.OfType<LargeImageLayer>().Count());
         }
 
         // L12 on the image layers the services make: each has its image's pixel size.
