@@ -904,7 +904,7 @@ namespace Maps.Plugins.Services {
                 // image recorded has no path.
                 var tile = layer.Tiles[col, row] ?? throw new TileNotFoundException(tileLayerGuid, row, col);
                 var filename = tile.GetImageFilename(channel, plane, timeFrame);
-                return filename == null ? null : Path.Combine(layer.GetTilesLocation(projectService.CurrentProject.FileSystemLocation), filename);
+                return string.IsNullOrEmpty(filename) ? null : Path.Combine(layer.GetTilesLocation(projectService.CurrentProject.FileSystemLocation), filename);
             }
             throw new LayerNotFoundException(tileLayerGuid);
         }
