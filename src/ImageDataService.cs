@@ -207,15 +207,21 @@ namespace Maps.Plugins.Services {
                         projectService.CurrentProject.AssignUniqueLayerName(targetGroup, imageLayer, true);
                         var pyramidCreator = imagePyramidManager.CreatePyramidFromLargeImage(imageLayer);
                         var finishedEvent = new ManualResetEvent(false);
+                        Exception pyramidError = null;
                         pyramidCreator.Finished += (sender, args) =>
                                                        {
+                                                           pyramidError = args.Exception;
                                                            finishedEvent.Set();
                                                        };
                         pyramidCreator.Run();
                         // Blocks until the pyramid creator raises Finished. The image content is
                         // unloaded only after that, and the layer is handed to the dispatcher
-                        // last.
+                        // last; a pyramid that failed is thrown instead.
                         finishedEvent.WaitOne();
+                        if (pyramidError != null)
+                        {
+                            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(pyramidError).Throw();
+                        }
                         // The full image content is released once the pyramid exists. Drawing
                         // later is expected to go through the pyramid.
                         imageLayer.UnloadImageContent();
@@ -334,21 +340,33 @@ namespace Maps.Plugins.Services {
             }
 
             // The same event is waited on twice, once inside the task and once by the caller. Both
-            // waits end together when Finished sets it after CreateHistogram returns.
+            // waits end together when Finished sets it after CreateHistogram returns, or when the
+            // task fails; the failure is kept in error and thrown to the caller.
             var done = new ManualResetEvent(false);
+            Exception error = null;
             Task.Factory.StartNew(() =>
                                       {
+                                          try
+                                          {
                                           using (var imageHelper = new ImageFileHelper(fullPath))
                                           {
                                               var pyramidCreator = imagePyramidManager.CreatePyramidFromImage(imageHelper, imageLayer);
                                               
                                               pyramidCreator.Finished += (sender, args) =>
                                                   {
+                                                      try
+                                                      {
                                                       // The histogram is computed inside the Finished
                                                       // handler because it reads the finished pyramid from
                                                       // imagePyramidManager. Before that the pyramid for
                                                       // this layer is not complete.
+                                                      error = args.Exception;
                                                       CreateHistogram(imageLayer);
+                                                      }
+                                                      catch (Exception exception)
+                                                      {
+                                                          error = exception;
+                                                      }
                                                       done.Set();
                                               };
                                               pyramidCreator.Run();
@@ -359,12 +377,22 @@ namespace Maps.Plugins.Services {
                                               done.WaitOne(); // Wait for pyramid to have the correct size before finishing.
                                               pyramidCreator.Dispose();
                                           }
+                                          }
+                                          catch (Exception exception)
+                                          {
+                                              error = error ?? exception;
+                                              done.Set();
+                                          }
                                       });
             
             // The calling thread blocks here until the background task has built the pyramid and
             // the histogram, so the layer is added to the project only once its pyramid has its
             // final size.
             done.WaitOne(); // Wait for pyramid to have the correct size before finishing.
+            if (error != null)
+            {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+            }
             InvokeAddLayerToProject(targetGroup, imageLayer, addAsBackground);
             return imageLayer;
         }
@@ -828,14 +856,16 @@ namespace Maps.Plugins.Services {
                 }
                 else
                 {
-                    var image = pyramid.ReadImage(new Rectangle(pyramid.ImagePos, pyramid.ImageSize));
-                    if (desiredFormat != null)
+                    using (var image = pyramid.ReadImage(new Rectangle(pyramid.ImagePos, pyramid.ImageSize)))
                     {
-                        image.Save(fileName, desiredFormat);
-                    }
-                    else
-                    {
-                        image.Save(fileName);
+                        if (desiredFormat != null)
+                        {
+                            image.Save(fileName, desiredFormat);
+                        }
+                        else
+                        {
+                            image.Save(fileName);
+                        }
                     }
                 }
 
@@ -870,9 +900,11 @@ namespace Maps.Plugins.Services {
             var layer = projectService.CurrentProject.FindLayer(tileLayerGuid) as TileLayer;
             if (layer != null)
             {
-                // No bounds or null check on the tile here, unlike the other tile methods.
-                var filename = layer.Tiles[col, row].GetImageFilename(channel, plane, timeFrame);
-                return Path.Combine(layer.GetTilesLocation(projectService.CurrentProject.FileSystemLocation), filename);
+                // No bounds check on the tile here, unlike the other tile methods. A tile with no
+                // image recorded has no path.
+                var tile = layer.Tiles[col, row] ?? throw new TileNotFoundException(tileLayerGuid, row, col);
+                var filename = tile.GetImageFilename(channel, plane, timeFrame);
+                return string.IsNullOrEmpty(filename) ? null : Path.Combine(layer.GetTilesLocation(projectService.CurrentProject.FileSystemLocation), filename);
             }
             throw new LayerNotFoundException(tileLayerGuid);
         }
