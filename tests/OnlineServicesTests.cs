@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -319,6 +320,47 @@ namespace Maps.Plugins.Services.Tests
                     {
                         Directory.Delete(Path.Combine(downloads, version.ToString()), true);
                     }
+                }
+            }
+        }
+
+        /// <summary>A UI thread's context: what is posted to it runs only when that thread is free.</summary>
+        private class UiContext : SynchronizationContext
+        {
+            public readonly ConcurrentQueue<Action> Posted = new ConcurrentQueue<Action>();
+            public override void Post(SendOrPostCallback d, object state) => Posted.Enqueue(() => d(state));
+        }
+
+        [Fact]
+        public void AutoUpdate_ADownloadStartedOnTheUiThreadEndsWhileThatThreadWaits()
+        {
+            var updates = TempDir();
+            var newer = new Version(9, 3, Environment.TickCount & 0xFFFF);
+            var downloaded = Path.Combine(Path.GetTempPath(), "mapsUpdates", newer.ToString());
+            try
+            {
+                using (var zip = ZipFile.Open(Path.Combine(updates, newer + ".zip"), ZipArchiveMode.Create))
+                {
+                    zip.CreateEntry("setup.exe");
+                }
+                using (StartServer(updates))
+                {
+                    var service = Host.Start().GetService<IAutoUpdateService>();
+                    var ui = new UiContext();
+                    var check = new Thread(() => { SynchronizationContext.SetSynchronizationContext(ui); service.CheckForUpdate(); });
+                    check.Start();
+                    var ended = check.Join(10000);
+                    while (ui.Posted.TryDequeue(out var posted)) posted(); // frees a thread left waiting
+                    check.Join();
+                    Assert.True(ended);
+                    Assert.True(service.IsUpdateReady);
+                }
+            }
+            finally
+            {
+                if (Directory.Exists(downloaded))
+                {
+                    Directory.Delete(downloaded, true);
                 }
             }
         }

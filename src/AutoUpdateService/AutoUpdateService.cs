@@ -365,7 +365,9 @@ namespace Maps.Plugins.Services.AutoUpdateService
         private void DownloadUpdate()
         {
             Log.Info("Downloading latest version");
-            StartDownload(Path.Combine(tempFolder, $"{NewVersion}.zip"));
+            // Started on a pool thread, so that its completion is not posted to the calling (UI)
+            // thread, which waits for it below.
+            Task.Run(() => StartDownload(Path.Combine(tempFolder, $"{NewVersion}.zip"))).GetAwaiter().GetResult();
             isDownloadingUpdate.WaitOne();
             Log.Info($"Download finished. Update to version {NewVersion} is ready");
         }
