@@ -147,6 +147,13 @@ namespace Maps.Plugins.Services.Tests
                 Assert.True(internet.IsInternetAvailable);
                 Assert.False(internet.UseProxy);
                 Assert.Contains("GET /api", server.Requests);
+
+                // A handler of the change event that reads the answer gets it from the one check.
+                var fresh = new InternetService.InternetService();
+                var changes = 0;
+                fresh.IsInternetAvailableChanged += (s, e) => { if (++changes == 1) Assert.True(fresh.IsInternetAvailable); };
+                Assert.True(fresh.IsInternetAvailable);
+                Assert.Equal(1, changes);
             }
 
             var offline = Host.Start().GetService<IInternetService>();
@@ -157,6 +164,23 @@ namespace Maps.Plugins.Services.Tests
             var credentials = proxy.Credentials.GetCredential(proxy.Address, "Basic");
             Assert.Equal("user", credentials.UserName);
             Assert.Equal("secret", credentials.Password);
+        }
+
+        [Fact]
+        public void Internet_NotAvailableWithoutProxySettings()
+        {
+            // A process whose app settings lack the proxy's; no server runs.
+            var config = Path.Combine(TempDir(), "NoProxy.config");
+            File.WriteAllLines(config, File.ReadAllLines(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile).Where(l => !l.Contains("Proxy")));
+            var domain = AppDomain.CreateDomain("NoProxy", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+            try
+            {
+                domain.DoCallBack(() => Assert.False(ServicesStartup.Start(new PerseusApplication(Host.NewFolder())).GetService<IInternetService>().IsInternetAvailable));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
         }
 
         [Fact]

@@ -18,6 +18,8 @@ namespace Maps.Plugins.Services.InternetService
 
         private bool isInitialized;
 
+        private readonly object checkLock = new object();
+
         /// <inheritdoc/>
         public bool IsInternetAvailable
         {
@@ -25,12 +27,15 @@ namespace Maps.Plugins.Services.InternetService
             {
                 // The first read runs the blocking network check, up to two 3000 ms requests;
                 // later reads return the cached result without checking again.
-                if (!this.isInitialized)
+                lock (this.checkLock)
                 {
-                    this.CheckInternetAccess();
-                    // Set after the check because the check assigns through the public setter,
-                    // which does not itself read the getter.
-                    this.isInitialized = true;
+                    if (!this.isInitialized)
+                    {
+                        // Set before the check, so that a handler of the change event that reads
+                        // this during the check gets the value just set; other threads wait here.
+                        this.isInitialized = true;
+                        this.CheckInternetAccess();
+                    }
                 }
 
                 return this.isInternetAvailable;
@@ -96,7 +101,16 @@ namespace Maps.Plugins.Services.InternetService
                 Log.Trace("Failed direct internet access. Checking internet access with proxy...");
                 // The proxy is only tried after the direct request fails; UseProxy stays unchanged
                 // if both attempts fail.
-                this.client.Proxy = this.GetProxy();
+                try
+                {
+                    this.client.Proxy = this.GetProxy();
+                }
+                catch (Exception)
+                {
+                    // Without valid proxy settings there is no proxy to try.
+                    this.IsInternetAvailable = false;
+                    return;
+                }
                 response = this.client.Get<Response>(request);
 
                 if (response.IsSuccessful)
