@@ -414,6 +414,18 @@ namespace Maps.Plugins.Services.Tests
             Assert.False(ran.WaitOne(200));
             job.Execute(new DateTime(2024, 1, 15, 9, 5, 0));
             Assert.True(ran.WaitOne(5000));
+
+            // A run still waiting when the schedule matches again is not joined by a second one.
+            var runs = 0;
+            var release = new ManualResetEvent(false);
+            var waiting = new CronJob("* * * * *", () => { Interlocked.Increment(ref runs); release.WaitOne(); });
+            waiting.Execute(monday);
+            Assert.True(SpinWait.SpinUntil(() => runs == 1, 5000));
+            Thread.Sleep(200);
+            waiting.Execute(monday.AddMinutes(1));
+            release.Set();
+            Thread.Sleep(200);
+            Assert.Equal(1, runs);
         }
 
         [Fact]

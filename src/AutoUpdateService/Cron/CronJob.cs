@@ -23,7 +23,7 @@ namespace Maps.Plugins.Services.AutoUpdateService.Cron
             lock (this.executeLock)
             {
                 if (cronSchedule.IsTime(dateTime) == false) { return; }
-                if (thread.ThreadState == ThreadState.Running) { return; }
+                if (thread.IsAlive) { return; }
 
                 thread = new Thread(threadStart);
                 thread.Start();
