@@ -81,6 +81,12 @@ namespace Maps.Plugins.Services
 
                     FileCreated?.Invoke(this, new EventArgs<string>(filePath));
                 }
+                else if (!File.Exists(filePath))
+                {
+                    // Deleted before it could be opened, or a directory: nothing to wait for.
+                    checkTimer?.Dispose();
+                    checkTimer = null;
+                }
                 else
                 {
                     if (checkTimer != null)

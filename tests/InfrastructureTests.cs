@@ -152,6 +152,17 @@ namespace Maps.Plugins.Services.Tests
                 Assert.True(created.Wait(TimeSpan.FromSeconds(10)));
                 File.Delete(Path.Combine(folder, "a.txt"));
                 Assert.True(deleted.Wait(TimeSpan.FromSeconds(10)));
+
+                // A folder is no file to wait for: a file made later under its name is reported once.
+                var b = Path.Combine(folder, "b");
+                var createdB = 0;
+                watcher.FileCreated += (s, e) => { if (e.Value == b) Interlocked.Increment(ref createdB); };
+                Directory.CreateDirectory(b);
+                Thread.Sleep(1500);
+                Directory.Delete(b);
+                File.WriteAllText(b, "b");
+                Thread.Sleep(2500);
+                Assert.Equal(1, createdB);
             }
         }
 
