@@ -34,7 +34,13 @@ namespace Maps.Plugins.Services
             initializeTimer.AutoReset = false;
             initializeTimer.Elapsed += (obj, args) =>
             {
-                if (Directory.Exists(DirectoryPath))
+                if (disposed)
+                {
+                    // Disposed while waiting for the directory: no watcher is made.
+                    initializeTimer?.Dispose();
+                    initializeTimer = null;
+                }
+                else if (Directory.Exists(DirectoryPath))
                 {
                     // The timer disposes itself from its own Elapsed handler. Setting the captured
                     // variable to null stops any later restart.
