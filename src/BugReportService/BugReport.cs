@@ -59,7 +59,7 @@ namespace Maps.Plugins.Services.BugReportService
         /// <summary>
         /// Gets the path to the bug report folder. Creates a new bug report folder if necessary
         /// The folder name is of form $"Maps_{currentDate}", where currentDate is of form yyyymmdd-hhmmss
-        /// if a folder exists with the same name, the name is of form $"Maps_{currentDate} ({number_of_folder})" 
+        /// if a folder or report exists with the same name, the name is of form $"Maps_{currentDate} ({number_of_folder})" 
         /// </summary>
         private void CreatePaths()
         {
@@ -89,7 +89,7 @@ namespace Maps.Plugins.Services.BugReportService
             CurrentBugReportsFullDir = Path.Combine(userBugReportsFullPath, CurrentBugFolder);
 
             int k = 2;
-            while (Directory.Exists(CurrentBugReportsFullDir))
+            while (Directory.Exists(CurrentBugReportsFullDir) || File.Exists(CurrentBugReportsFullDir + ".zip"))
             {
                 CurrentBugFolder = string.Format("{0} ({1})", reportName, k++);
                 CurrentBugReportsFullDir = Path.Combine(userBugReportsFullPath, CurrentBugFolder);
@@ -332,7 +332,7 @@ namespace Maps.Plugins.Services.BugReportService
 
             try
             {
-                WindowsIdentity id = WindowsIdentity.GetCurrent();
+                using WindowsIdentity id = WindowsIdentity.GetCurrent();
                 WindowsPrincipal princ = new WindowsPrincipal(id);
 
                 sb.AppendLine("\tUserName: " + Environment.UserName);
@@ -367,7 +367,7 @@ namespace Maps.Plugins.Services.BugReportService
 
             //Process memory information
             sb.AppendLine();
-            var proc = Process.GetCurrentProcess();
+            using var proc = Process.GetCurrentProcess();
             sb.AppendLine($"\tPhysical memory usage: {proc.WorkingSet64}"); // The amount of physical memory mapped to the process context.
             sb.AppendLine($"\tVirtualMemorySize64: {proc.VirtualMemorySize64}"); // The size of the process's virtual memory, in bytes.
             sb.AppendLine($"\tPrivateMemorySize64: {proc.PrivateMemorySize64}"); // The number of bytes allocated by the associated process that cannot be shared with other processes.
