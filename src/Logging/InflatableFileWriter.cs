@@ -29,7 +29,8 @@ namespace Maps.Plugins.Services.Logging
                     {
                         InflateIfNeeded(DEFAULT_INFLATION_SIZE, DEFAULT_INFLATION_SIZE);
                     }
-                    Writer.Report(severity, category, originator, message);
+                    // The base splits an overlong message, after a warning, as for the other logs.
+                    base.Write(message, originator, severity, category);
                     messageCounter++;
                 }
             }
