@@ -208,6 +208,7 @@ namespace Maps.Common.Services.LoggingService
                 return;
             applicationLog?.Dispose();
             projectLog?.Dispose();
+            uiLog?.Dispose();
         }
     }
 }
