@@ -71,17 +71,22 @@ namespace Maps.Plugins.Services.ServiceLocator
             // the event have finished.
             this.serviceInitializationMutex.WaitOne();
 
-            lock (this.servicesLock)
+            try
             {
-                foreach (var service in this.services.Values)
+                lock (this.servicesLock)
                 {
-                    service.CreateServiceIfNeeded();
+                    foreach (var service in this.services.Values)
+                    {
+                        service.CreateServiceIfNeeded();
+                    }
                 }
+
+                this.OnServicesIntitialized();
             }
-
-            this.OnServicesIntitialized();
-
-            this.serviceInitializationMutex.ReleaseMutex();
+            finally
+            {
+                this.serviceInitializationMutex.ReleaseMutex();
+            }
         }
 
         /// <summary>
