@@ -73,6 +73,10 @@ namespace Maps.Plugins.Services.Services.IsSimulationService
 
         protected virtual void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                pluginsInitialized.Dispose();
+            }
         }
     }
 }
