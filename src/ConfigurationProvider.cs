@@ -18,7 +18,7 @@ namespace Maps.Plugins.Services
 {
     /// <summary>
     /// Resolves where plugin settings, project data and layer data live on disk, and serializes
-    /// them. Store, get and most delete calls are serialized on one lock.
+    /// them. Store, get and delete calls are serialized on one lock.
     /// </summary>
     public class ConfigurationProvider : IConfigurationProvider
     {
@@ -163,6 +163,7 @@ namespace Maps.Plugins.Services
                 Log.Error("Cannot upgrade settings for " + directoryPath, exc);
                 return false;
             }
+            using var identity = windowsIdentity; // disposed when the check returns
 
             var res = false;
             foreach (FileSystemAccessRule rule in accessControlList)
@@ -628,15 +629,15 @@ namespace Maps.Plugins.Services
             }
         }
 
-        /// <summary>
-        /// Unlike the other deletes, this does not take the disk lock.
-        /// </summary>
         public void DeleteSettings(Guid pluginGuid)
         {
-            string path = this.DetermineSettingsPath(pluginGuid);
-            if (File.Exists(path))
+            lock (diskAccessLock)
             {
-                File.Delete(path);
+                string path = this.DetermineSettingsPath(pluginGuid);
+                if (File.Exists(path))
+                {
+                    File.Delete(path);
+                }
             }
         }
     }
