@@ -95,7 +95,8 @@ namespace Maps.Plugins.Services.BugReportService
         {
             var request = new RestRequest("maps/crashes", Method.POST);
             request.AddParameter("hostname", Environment.MachineName);
-            request.AddParameter("username", WindowsIdentity.GetCurrent().Name);
+            using var identity = WindowsIdentity.GetCurrent();
+            request.AddParameter("username", identity.Name);
             request.AddFile("crash", reportPath);
             CreateClient();
 
