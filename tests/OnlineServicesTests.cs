@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -146,6 +147,13 @@ namespace Maps.Plugins.Services.Tests
                 Assert.True(internet.IsInternetAvailable);
                 Assert.False(internet.UseProxy);
                 Assert.Contains("GET /api", server.Requests);
+
+                // A handler of the change event that reads the answer gets it from the one check.
+                var fresh = new InternetService.InternetService();
+                var changes = 0;
+                fresh.IsInternetAvailableChanged += (s, e) => { if (++changes == 1) Assert.True(fresh.IsInternetAvailable); };
+                Assert.True(fresh.IsInternetAvailable);
+                Assert.Equal(1, changes);
             }
 
             var offline = Host.Start().GetService<IInternetService>();
@@ -156,6 +164,23 @@ namespace Maps.Plugins.Services.Tests
             var credentials = proxy.Credentials.GetCredential(proxy.Address, "Basic");
             Assert.Equal("user", credentials.UserName);
             Assert.Equal("secret", credentials.Password);
+        }
+
+        [Fact]
+        public void Internet_NotAvailableWithoutProxySettings()
+        {
+            // A process whose app settings lack the proxy's; no server runs.
+            var config = Path.Combine(TempDir(), "NoProxy.config");
+            File.WriteAllLines(config, File.ReadAllLines(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile).Where(l => !l.Contains("Proxy")));
+            var domain = AppDomain.CreateDomain("NoProxy", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+            try
+            {
+                domain.DoCallBack(() => Assert.False(ServicesStartup.Start(new PerseusApplication(Host.NewFolder())).GetService<IInternetService>().IsInternetAvailable));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
         }
 
         [Fact]
@@ -323,6 +348,47 @@ namespace Maps.Plugins.Services.Tests
             }
         }
 
+        /// <summary>A UI thread's context: what is posted to it runs only when that thread is free.</summary>
+        private class UiContext : SynchronizationContext
+        {
+            public readonly ConcurrentQueue<Action> Posted = new ConcurrentQueue<Action>();
+            public override void Post(SendOrPostCallback d, object state) => Posted.Enqueue(() => d(state));
+        }
+
+        [Fact]
+        public void AutoUpdate_ADownloadStartedOnTheUiThreadEndsWhileThatThreadWaits()
+        {
+            var updates = TempDir();
+            var newer = new Version(9, 3, Environment.TickCount & 0xFFFF);
+            var downloaded = Path.Combine(Path.GetTempPath(), "mapsUpdates", newer.ToString());
+            try
+            {
+                using (var zip = ZipFile.Open(Path.Combine(updates, newer + ".zip"), ZipArchiveMode.Create))
+                {
+                    zip.CreateEntry("setup.exe");
+                }
+                using (StartServer(updates))
+                {
+                    var service = Host.Start().GetService<IAutoUpdateService>();
+                    var ui = new UiContext();
+                    var check = new Thread(() => { SynchronizationContext.SetSynchronizationContext(ui); service.CheckForUpdate(); });
+                    check.Start();
+                    var ended = check.Join(10000);
+                    while (ui.Posted.TryDequeue(out var posted)) posted(); // frees a thread left waiting
+                    check.Join();
+                    Assert.True(ended);
+                    Assert.True(service.IsUpdateReady);
+                }
+            }
+            finally
+            {
+                if (Directory.Exists(downloaded))
+                {
+                    Directory.Delete(downloaded, true);
+                }
+            }
+        }
+
         [Fact]
         public void Cron_SchedulesMatchFiveFieldsAndJobsRunOnlyAtTheirTime()
         {
@@ -348,6 +414,18 @@ namespace Maps.Plugins.Services.Tests
             Assert.False(ran.WaitOne(200));
             job.Execute(new DateTime(2024, 1, 15, 9, 5, 0));
             Assert.True(ran.WaitOne(5000));
+
+            // A run still waiting when the schedule matches again is not joined by a second one.
+            var runs = 0;
+            var release = new ManualResetEvent(false);
+            var waiting = new CronJob("* * * * *", () => { Interlocked.Increment(ref runs); release.WaitOne(); });
+            waiting.Execute(monday);
+            Assert.True(SpinWait.SpinUntil(() => runs == 1, 5000));
+            Thread.Sleep(200);
+            waiting.Execute(monday.AddMinutes(1));
+            release.Set();
+            Thread.Sleep(200);
+            Assert.Equal(1, runs);
         }
 
         [Fact]
