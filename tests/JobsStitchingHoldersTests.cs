@@ -176,6 +176,7 @@ namespace Maps.Plugins.Services.Tests
             director.Complete(new SingleJob { TileLayerGuid = tiles.Guid });
             settings.Autostitch = true;
             director.Complete(new PreviewJob { TileLayerGuid = tiles.Guid });
+            director.Complete(new SingleJob { TileLayerGuid = Guid.NewGuid() }); // a deleted layer
             settings.StitchingPreset = StitchingPreset.Custom;
             director.Complete(new SingleJob { TileLayerGuid = tiles.Guid });
             settings.StitchingPreset = StitchingPreset.Default;

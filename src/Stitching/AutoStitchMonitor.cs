@@ -56,12 +56,12 @@ namespace Maps.Plugins.Services.Stitching
             bool autoStitch = stitchingSettings.Autostitch;
             bool customStitching = stitchingSettings.StitchingPreset == StitchingPreset.Custom;
             // The layer must exist in the current project and be a TileLayer; otherwise layer is
-            // null and the check below throws.
-            var layer = projectService.CurrentProject.FindLayer(tileLayerGuid) as TileLayer;
+            // null (deleted, its project closed, or not a tile layer) and nothing is queued.
+            var layer = projectService.CurrentProject?.FindLayer(tileLayerGuid) as TileLayer;
 
-            // Stitches only when autostitch is on, both overlaps are non-negative, the preset is
-            // not Custom, and the layer allows it.
-            if (autoStitch && layer.OverlapHorizontal.RawValue >= 0 && layer.OverlapVertical.RawValue >= 0 && !customStitching && !layer.DisableAutoStitching)
+            // Stitches only when autostitch is on, the layer is found, both overlaps are
+            // non-negative, the preset is not Custom, and the layer allows it.
+            if (autoStitch && layer != null && layer.OverlapHorizontal.RawValue >= 0 && layer.OverlapVertical.RawValue >= 0 && !customStitching && !layer.DisableAutoStitching)
             {
                 stitchingService.QueueStitchJob(Adapters.CreateAdapter(layer));
             }
