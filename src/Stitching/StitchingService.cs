@@ -316,17 +316,24 @@ public class StitchingService : IStitchingService
     {
         TileLayer tileLayerForStitching = this.projectService.CurrentProject.FindLayer(tileLayer.Guid) as TileLayer;
         StitchingDataStore datastore = this.application.StitchManager.GetStitchingDataStore(tileLayerForStitching, this.projectService.CurrentProject.FileSystemLocation, true);
-        // Neither count method holds SyncObject while enumerating Registrations.
-        IEnumerable<TileRegistration> invalidRegistrations = datastore.Registrations.Where(x => !x.IsValid);
-        return invalidRegistrations.Count();
+        // Both count methods hold SyncObject while enumerating Registrations, which registration
+        // changes while it runs.
+        lock (datastore.SyncObject)
+        {
+            IEnumerable<TileRegistration> invalidRegistrations = datastore.Registrations.Where(x => !x.IsValid);
+            return invalidRegistrations.Count();
+        }
     }
 
     public int GetValidRegistrationCount(Interfaces.ITileLayer tileLayer)
     {
         TileLayer tileLayerForStitching = this.projectService.CurrentProject.FindLayer(tileLayer.Guid) as TileLayer;
         StitchingDataStore datastore = this.application.StitchManager.GetStitchingDataStore(tileLayerForStitching, this.projectService.CurrentProject.FileSystemLocation, true);
-        IEnumerable<TileRegistration> validRegistrations = datastore.Registrations.Where(x => x.IsValid);
-        return validRegistrations.Count();
+        lock (datastore.SyncObject)
+        {
+            IEnumerable<TileRegistration> validRegistrations = datastore.Registrations.Where(x => x.IsValid);
+            return validRegistrations.Count();
+        }
     }
 
     private PointF RotatePoint(PointF point, Angle angle)
@@ -697,45 +704,51 @@ public class StitchingService : IStitchingService
     public TileRegistrationCollection GetTileRegistrationCollection(Interfaces.ITileLayer tileLayer)
     {
         TileLayer serviceTileLayer = tileLayer.GetTileLayerForAdapter();
-        StitchingDataStore dataStore = this.application.StitchManager.GetStitchingDataStore(serviceTileLayer, this.projectService.CurrentProject.FileSystemLocation);
+        StitchingDataStore dataStore = this.application.StitchManager.GetStitchingDataStore(serviceTileLayer, this.projectService.CurrentProject.FileSystemLocation, true);
         return dataStore.Registrations;
     }
 
     public (Length Horizontal, Length Vertical) GetAverageShift(Interfaces.ITileLayer tileLayer)
     {
         TileLayer serviceTileLayer = tileLayer.GetTileLayerForAdapter();
-        StitchingDataStore dataStore = this.application.StitchManager.GetStitchingDataStore(serviceTileLayer, this.projectService.CurrentProject.FileSystemLocation);
+        StitchingDataStore dataStore = this.application.StitchManager.GetStitchingDataStore(serviceTileLayer, this.projectService.CurrentProject.FileSystemLocation, true);
 
         var shiftX = 0d;
         var shiftY = 0d;
         var totalScore = 0d;
 
-        // Unlike the other statistics, this runs without SyncObject and without a null check on
-        // dataStore.
-        var tileSizeX = dataStore.TileSet.TileSize.Width * (1d - dataStore.TileSet.OverlapX);
-        var tileSizeY = dataStore.TileSet.TileSize.Height * (1d - dataStore.TileSet.OverlapY);
-
-        foreach (var registration in dataStore.Registrations)
+        lock (dataStore.SyncObject)
         {
-            if (registration.IsValid)
+            var tileSizeX = dataStore.TileSet.TileSize.Width * (1d - dataStore.TileSet.OverlapX);
+            var tileSizeY = dataStore.TileSet.TileSize.Height * (1d - dataStore.TileSet.OverlapY);
+
+            foreach (var registration in dataStore.Registrations)
             {
-                var offsetX = tileSizeX * (registration.Tile.Column - registration.ReferenceTile.Column);
-                var offsetY = tileSizeY * (registration.Tile.Row - registration.ReferenceTile.Row);
+                if (registration.IsValid)
+                {
+                    var offsetX = tileSizeX * (registration.Tile.Column - registration.ReferenceTile.Column);
+                    var offsetY = tileSizeY * (registration.Tile.Row - registration.ReferenceTile.Row);
 
-                var differenceX = registration.RelativePosition.X - offsetX;
-                var differenceY = registration.RelativePosition.Y - offsetY;
+                    var differenceX = registration.RelativePosition.X - offsetX;
+                    var differenceY = registration.RelativePosition.Y - offsetY;
 
-                shiftX += differenceX * registration.Score;
-                shiftY += differenceY * registration.Score;
+                    shiftX += differenceX * registration.Score;
+                    shiftY += differenceY * registration.Score;
 
-                totalScore += registration.Score;
+                    totalScore += registration.Score;
+                }
+
+                LoggingService.Log.Trace(this, $"Tile Registration: {registration}");
             }
-
-            LoggingService.Log.Trace(this, $"Tile Registration: {registration}");
         }
 
-        // With no valid registrations totalScore is 0 and the result is NaN or infinity instead of
-        // a fallback.
+        // With no valid registrations, or scores summing to zero, there is no shift to average, so
+        // no shift is returned instead of dividing by zero.
+        if (Math.Abs(totalScore) <= Double.Epsilon)
+        {
+            return (Length.FromMeters(0), Length.FromMeters(0));
+        }
+
         LoggingService.Log.Trace(this, $"Tile Registration: Shift X in pixels = {shiftX / totalScore}");
         LoggingService.Log.Trace(this, $"Tile Registration: Shift Y in pixels = {shiftY / totalScore}");
 
