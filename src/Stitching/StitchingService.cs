@@ -467,10 +467,18 @@ public class StitchingService : IStitchingService
         // applies to all; an empty list throws here.
         var fileExtension = this.application.StitchManager.CanStitchToTiff(size.Width, size.Height, tileLayers[0].PixelFormat.BitsPerPixel) ? "tif" : "raw";
 
-        // stitch to bigger tilesets
+        // stitch to bigger tilesets; a layer whose name was taken by an earlier one (e.g. in another
+        // group) gets "(2)", "(3)", … so that no job overwrites another's file
+        var filenamePrefixes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var tileSet in tileLayers)
         {
-            var targetPath = Path.Combine(targetDirectory, tileSet.DisplayName + " (stitched)." + fileExtension);
+            string filenamePrefix = tileSet.DisplayName + " (stitched)";
+            for (int duplicateNumber = 2; !filenamePrefixes.Add(filenamePrefix); duplicateNumber++)
+            {
+                filenamePrefix = tileSet.DisplayName + " (stitched) (" + duplicateNumber + ")";
+            }
+
+            var targetPath = Path.Combine(targetDirectory, filenamePrefix + "." + fileExtension);
             var parameters = new QueueStitchJobParameters(
                 tileSet,
                 null,
