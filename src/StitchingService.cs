@@ -75,10 +75,11 @@ namespace Maps.Plugins.Services
             lock (dataStore.SyncObject)
             {
                 TileSet tileSet = dataStore.TileSet;
-                // Row 0 and column Columns-1 are the top-right tile of the grid.
+                // Row 0 and column Columns-1 are the top-right tile of the grid; with a single
+                // column that is the origin tile at X 0, which shows no skew.
                 PointF position = tileSet.Tiles[0, (int)tileLayer.Columns - 1].Position;
 
-                Angle offset = Angle.FromRadians(-Math.Atan(position.Y / position.X));
+                Angle offset = position.X == 0 ? Angle.Empty : Angle.FromRadians(-Math.Atan(position.Y / position.X));
 
                 return offset;
             }
@@ -168,7 +169,7 @@ namespace Maps.Plugins.Services
             foreach (ITileLayer tsAdapter in tileLayers)
             {
                 TileLayer tileLayer = Adapters.Adapters.GetTileLayerForAdapter(tsAdapter);
-                var stitchingDataStore = stitchManager.GetStitchingDataStore(tileLayer, projectService.CurrentProject.FileSystemLocation, false);
+                var stitchingDataStore = stitchManager.GetStitchingDataStore(tileLayer, projectService.CurrentProject.FileSystemLocation, true);
                 var tileSetSize = GetFullRegistrationSize(stitchingDataStore.TileSet);
 
                 if (tileSetSize.Width > finalRegistrationSize.Width)
@@ -184,11 +185,18 @@ namespace Maps.Plugins.Services
 
             Log.Info($"Stitch all adjusting all {tileLayers.Count} tile layers to {finalRegistrationSize.Width}x{finalRegistrationSize.Height}");
 
+            var filenamePrefixes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (ITileLayer tileLayer in tileLayers)
             {
-                // Output is named after the layer's display name, so two layers with the same name
-                // write to the same file.
-                string targetFilename = Path.Combine(targetDirectory, $"{tileLayer.DisplayName} (stitched).tif");
+                // Output is named after the layer's display name; a name taken by an earlier layer
+                // (e.g. in another group) gets "(2)", "(3)", ... so that no job overwrites another's file.
+                string filenamePrefix = $"{tileLayer.DisplayName} (stitched)";
+                for (int duplicateNumber = 2; !filenamePrefixes.Add(filenamePrefix); duplicateNumber++)
+                {
+                    filenamePrefix = $"{tileLayer.DisplayName} (stitched) ({duplicateNumber})";
+                }
+
+                string targetFilename = Path.Combine(targetDirectory, $"{filenamePrefix}.tif");
 
                 var queueStitchJobParameters = new QueueStitchJobParameters(tileLayer, 
                                                                             null,
