@@ -420,9 +420,9 @@ namespace Maps.Plugins.Services.DataImportService.Importers.XLEF
 				else
 				{
 					hardwareSettingsNode = elementNode.SelectSingleNode("Data/Image/Attachment/ATLCameraSettingDefinition");
-					// For camera data without an ATLCameraSettingDefinition attachment, this
-					// lookup dereferences null and the file read throws.
-					if (hardwareSettingsNode.SelectSingleNode("SEE_SEQUENTIAL_BLOCK") != null)
+					// Camera data without an ATLCameraSettingDefinition attachment keeps no settings
+					// node, so the defaults below apply.
+					if (hardwareSettingsNode?.SelectSingleNode("SEE_SEQUENTIAL_BLOCK") != null)
 					{
 						// sequential imaging currently not properly supported
 						hardwareSettingsNode = hardwareNode.SelectSingleNode("LDM_Block_Widefield_Sequential/LDM_Block_Sequential_Master/ATLCameraSettingDefinition");						
