@@ -267,7 +267,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
 
 			creator.ProgressChanged += (sender, args) =>
 			{
-				this.progressTracker.UpdateProgress(Convert.ToDouble(args.ProgressPercentage));
+				this.progressTracker?.UpdateProgress(Convert.ToDouble(args.ProgressPercentage));
 
 				if (this.cancellationToken.IsCancellationRequested)
 					creator.Cancel();
