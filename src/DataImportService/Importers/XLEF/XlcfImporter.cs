@@ -30,14 +30,14 @@ namespace Maps.Plugins.Services.DataImportService.Importers.XLEF
 
         public void UpdateMessage(string message)
         {
-            reportProgressTracker.UpdateMessage(message);
+            reportProgressTracker?.UpdateMessage(message);
         }
 
         public void UpdateProgress(double progress)
         {
             double stepProgress = progress / stepsCount;
             //When progress of current step is rapported
-            reportProgressTracker.UpdateProgress(totalProgress + stepProgress);
+            reportProgressTracker?.UpdateProgress(totalProgress + stepProgress);
             // A step counts as finished only when it reports exactly 100 (within a delta); a step
             // that ends below 100 leaves later steps offset downward.
             if (Common.Types.Decimal.DoubleEqualsWithDelta(progress, 100))
