@@ -386,6 +386,19 @@ namespace Maps.Plugins.Services.Tests
         }
 
         [Fact]
+        public void AnalyticsLayerData_IsBinarySerializedWithoutItsSubscribers()
+        {
+            var data = new AnalyticsLayerData { SampleName = "Sample" };
+            var changes = new List<string>();
+            data.MiningTagsAreValidChanged += (s, e) => changes.Add("valid");
+
+            var stream = new MemoryStream();
+            new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(stream, data);
+            stream.Position = 0;
+            Assert.Equal("Sample", Serializer.DeserializeWithBinaryFallback<AnalyticsLayerData>(stream).SampleName);
+        }
+
+        [Fact]
         public void AnalyticsLayerData_CopiesTheDescriptionAndAClonedVisibleProperties()
         {
             var properties = new AnalyticsVisibleLayerProperties { SelectedChannelGroupGuid = Guid.NewGuid() };

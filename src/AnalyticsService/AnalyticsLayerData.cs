@@ -142,6 +142,7 @@ namespace Maps.Plugins.Services.AnalyticsService
             }
         }
 
+        [field: NonSerialized]
         public event EventHandler MiningTagsAreValidChanged;
 
 
