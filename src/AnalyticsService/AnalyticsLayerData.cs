@@ -122,8 +122,8 @@ namespace Maps.Plugins.Services.AnalyticsService
         }
 
         /// <summary>
-        /// True when the list is empty; MiningTagsAreValidChanged is raised from the collection,
-        /// not from this getter.
+        /// True when the list is empty; MiningTagsAreValidChanged is raised when the collection
+        /// changes or is replaced, not from this getter.
         /// </summary>
         public bool MiningTagsAreValid => this.ValidationErrors.Count == 0;
 
@@ -133,12 +133,15 @@ namespace Maps.Plugins.Services.AnalyticsService
         public ObservableCollection<string> ValidationErrors
         {
             get => this.validationErrors;
-            // Assigning a new collection does not move the CollectionChanged subscription, so
-            // changes to the new list do not raise MiningTagsAreValidChanged.
+            // Assigning a new collection moves the CollectionChanged subscription to it, and the
+            // swap itself may flip MiningTagsAreValid, so listeners are told.
             set
             {
+                if (this.validationErrors != null) { this.validationErrors.CollectionChanged -= this.ValidationErrors_CollectionChanged; }
                 this.validationErrors = value;
+                if (this.validationErrors != null) { this.validationErrors.CollectionChanged += this.ValidationErrors_CollectionChanged; }
                 this.OnPropertyChanged(nameof(this.ValidationErrors));
+                this.MiningTagsAreValidChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 
