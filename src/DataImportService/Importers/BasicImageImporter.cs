@@ -604,10 +604,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
 						newLayer.SetPlaneInfo(plane, null, pos, focus);
 						if (plane == 0)
 						{
-							if (pos.Z.HasValue)
-							{
-								newLayer.FirstPlaneDistance = focus.Value.ToRendarioType();
-							}
+							newLayer.FirstPlaneDistance = focus.Value.ToRendarioType();
 						}
 					}
 					else
