@@ -228,6 +228,11 @@ namespace Maps.Plugins.Services.DataImportService.Importers
 
                 result = CreateImageLayersForGrids(grids, rootElement);
             }
+            catch (OperationCanceledException)
+            {
+                Log.Info("Leica data import canceled");
+                throw;
+            }
             catch (Exception ex)
             {
                 Log.Error("Error importing Leica data: " + ex);
