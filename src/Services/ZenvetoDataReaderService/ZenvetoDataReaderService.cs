@@ -168,9 +168,10 @@ namespace Maps.Plugins.Services.Services.ZenvetoDataReaderService
                 // ImageImportException.
                 foreach (XmlNode node in doc["ZenvetoData"].ChildNodes)
                 {
-                    // Cancellation is checked between top-level nodes only, so a node already
-                    // being read runs to completion. The OperationCanceledException is caught
-                    // below and rethrown wrapped in ImageImportException.
+                    // Cancellation is checked here between top-level nodes, and inside a node by
+                    // the image matrix and channel postprocessing readers. The
+                    // OperationCanceledException is caught below and rethrown wrapped in
+                    // ImageImportException.
                     CheckCancel(cancelToken);
                     ReadNode(node, context);
                 }

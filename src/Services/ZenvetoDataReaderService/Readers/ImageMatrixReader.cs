@@ -100,6 +100,10 @@ namespace Maps.Plugins.Services.Services.ZenvetoDataReaderService.Readers
                 // Create image layer for matrix
                 CreateImageLayerForMatrix(zenvetoImageMatrix, context);
             }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
             catch (Exception e)
             {
                 Log.Error("Failed to import image matrix " + 

@@ -71,9 +71,13 @@ namespace Maps.Plugins.Services.Services.ZenvetoDataReaderService.Readers
                 var additive = false;
                 channelPostprocess.AdditiveOverride = TryRead(@"AdditiveOverride", xmlNode, context, ref additive) ? additive : (bool?)null;
                 
-                // Any exception from here on is caught below, so a bad entry is logged and
-                // reported as not read instead of aborting the import.
+                // Any exception from here on but a cancel is caught below, so a bad entry is logged
+                // and reported as not read instead of aborting the import.
                 PostprocessChannel(channelPostprocess, context);
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
             }
             catch (Exception ex)
             {
