@@ -75,6 +75,10 @@ namespace Maps.Plugins.Services.Services.ZenvetoDataReaderService.Readers
                     isEllipse = Read("IsEllipse", xmlNode, context, false);
                 }
 
+                // A GUID repeated in the file fails the annotation before its layer is created.
+                if (context.GuidTranslationTable.ContainsKey(guid))
+                    throw new XmlException($"Guid {guid} of annotation {name} is already imported");
+
                 var layer = layersManagerService.CreateAnnotationLayer(name, context.TargetGroup,
                     position, angle, width, height, null, false);
                 layer.Visible = visible;
@@ -84,8 +88,6 @@ namespace Maps.Plugins.Services.Services.ZenvetoDataReaderService.Readers
                 layer.Color = Color.FromArgb(color.A, color.R, color.G, color.B);
                 layer.Notes = notes;
 
-                // Dictionary.Add throws on a GUID repeated in the file; the catch then logs the
-                // annotation as failed, but its layer has already been created.
                 context.GuidTranslationTable.Add(guid, layer.Guid);
                 context.CreatedLayersGuids.Add(layer.Guid);
             }
