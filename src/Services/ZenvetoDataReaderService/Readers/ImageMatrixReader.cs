@@ -247,10 +247,9 @@ namespace Maps.Plugins.Services.Services.ZenvetoDataReaderService.Readers
                             resultLayer.SetPlaneInfo(plane, null, position, focus);
                             if (plane == 0)
                             {
-                                // FirstPlaneDistance is taken from the focus, but only when plane
-                                // 0 also has a Z position.
-                                if (position.Z != null)
-                                    resultLayer.FirstPlaneDistance = focus.Value.ToRendarioType();
+                                // FirstPlaneDistance is taken from the focus, also when plane 0
+                                // has no Z position.
+                                resultLayer.FirstPlaneDistance = focus.Value.ToRendarioType();
                             }
                         }
                         else if (!position.IsEmpty)
