@@ -267,7 +267,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
 
 			creator.ProgressChanged += (sender, args) =>
 			{
-				this.progressTracker.UpdateProgress(Convert.ToDouble(args.ProgressPercentage));
+				this.progressTracker?.UpdateProgress(Convert.ToDouble(args.ProgressPercentage));
 
 				if (this.cancellationToken.IsCancellationRequested)
 					creator.Cancel();
@@ -604,10 +604,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
 						newLayer.SetPlaneInfo(plane, null, pos, focus);
 						if (plane == 0)
 						{
-							if (pos.Z.HasValue)
-							{
-								newLayer.FirstPlaneDistance = focus.Value.ToRendarioType();
-							}
+							newLayer.FirstPlaneDistance = focus.Value.ToRendarioType();
 						}
 					}
 					else

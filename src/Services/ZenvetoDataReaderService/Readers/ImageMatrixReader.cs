@@ -100,6 +100,10 @@ namespace Maps.Plugins.Services.Services.ZenvetoDataReaderService.Readers
                 // Create image layer for matrix
                 CreateImageLayerForMatrix(zenvetoImageMatrix, context);
             }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
             catch (Exception e)
             {
                 Log.Error("Failed to import image matrix " + 
@@ -243,10 +247,9 @@ namespace Maps.Plugins.Services.Services.ZenvetoDataReaderService.Readers
                             resultLayer.SetPlaneInfo(plane, null, position, focus);
                             if (plane == 0)
                             {
-                                // FirstPlaneDistance is taken from the focus, but only when plane
-                                // 0 also has a Z position.
-                                if (position.Z != null)
-                                    resultLayer.FirstPlaneDistance = focus.Value.ToRendarioType();
+                                // FirstPlaneDistance is taken from the focus, also when plane 0
+                                // has no Z position.
+                                resultLayer.FirstPlaneDistance = focus.Value.ToRendarioType();
                             }
                         }
                         else if (!position.IsEmpty)
