@@ -348,35 +348,35 @@ namespace Maps.Plugins.Services {
                                       {
                                           try
                                           {
-                                          using (var imageHelper = new ImageFileHelper(fullPath))
-                                          {
-                                              var pyramidCreator = imagePyramidManager.CreatePyramidFromImage(imageHelper, imageLayer);
+                                              using (var imageHelper = new ImageFileHelper(fullPath))
+                                              {
+                                                  var pyramidCreator = imagePyramidManager.CreatePyramidFromImage(imageHelper, imageLayer);
                                               
-                                              pyramidCreator.Finished += (sender, args) =>
-                                                  {
-                                                      try
+                                                  pyramidCreator.Finished += (sender, args) =>
                                                       {
-                                                      // The histogram is computed inside the Finished
-                                                      // handler because it reads the finished pyramid from
-                                                      // imagePyramidManager. Before that the pyramid for
-                                                      // this layer is not complete.
-                                                      error = args.Exception;
-                                                      CreateHistogram(imageLayer);
-                                                      }
-                                                      catch (Exception exception)
-                                                      {
-                                                          error = exception;
-                                                      }
-                                                      done.Set();
-                                              };
-                                              pyramidCreator.Run();
-                                              // Run may return before the work is done, so the
-                                              // task waits on the Finished signal before disposing
-                                              // the creator. Disposing earlier could cut the
-                                              // pyramid build or the histogram short.
-                                              done.WaitOne(); // Wait for pyramid to have the correct size before finishing.
-                                              pyramidCreator.Dispose();
-                                          }
+                                                          try
+                                                          {
+                                                              // The histogram is computed inside the Finished
+                                                              // handler because it reads the finished pyramid from
+                                                              // imagePyramidManager. Before that the pyramid for
+                                                              // this layer is not complete.
+                                                              error = args.Exception;
+                                                              CreateHistogram(imageLayer);
+                                                          }
+                                                          catch (Exception exception)
+                                                          {
+                                                              error = exception;
+                                                          }
+                                                          done.Set();
+                                                  };
+                                                  pyramidCreator.Run();
+                                                  // Run may return before the work is done, so the
+                                                  // task waits on the Finished signal before disposing
+                                                  // the creator. Disposing earlier could cut the
+                                                  // pyramid build or the histogram short.
+                                                  done.WaitOne(); // Wait for pyramid to have the correct size before finishing.
+                                                  pyramidCreator.Dispose();
+                                              }
                                           }
                                           catch (Exception exception)
                                           {

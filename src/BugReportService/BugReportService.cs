@@ -114,7 +114,7 @@ namespace Maps.Plugins.Services.BugReportService
 
         private void CreateClient()
         {
-            var baseUrl = (ConfigurationManager.AppSettings["CrashReportServerAddress"] ?? "http://crashreports.example:3003") + "/api";
+            var baseUrl = (ConfigurationManager.AppSettings["CrashReportServerAddress"] ?? "https://crashreports.example:3003") + "/api";
             client = new RestClient(baseUrl);
 
             if (InternetService.UseProxy)
