@@ -415,9 +415,9 @@ namespace Maps.Plugins.Services
             MapsServices.GetService<IDispatcherService>().Invoke(new Action(() =>
             {
                 var viewerFov = GetEncapsulatingFov(layersList);
-                // Uses the viewer's own CenterOn without zoom; the 20% margin comes from
+                // Centers and zooms, as for a single layer; the 20% margin comes from
                 // GetEncapsulatingFov.
-                Viewer.CenterOn(viewerFov, animate);
+                Viewer.CenterAndZoomOn(viewerFov, animate);
             }));
         }
 

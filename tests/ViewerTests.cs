@@ -88,7 +88,7 @@ namespace Maps.Plugins.Services.Tests
 
             service.CenterAndZoomOn(Fov(0, 0, 1 * Mm, 1 * Mm));
             service.CenterOnAllData();
-            AssertFov(viewer.ActualFieldOfView, 1 * Mm, -2 * Mm, 1 * Mm, 1 * Mm);
+            AssertFov(viewer.ActualFieldOfView, 1 * Mm, -2 * Mm, 4.8 * Mm, 2.4 * Mm);
             service.CenterOn(Fov(0, 0, 1 * Mm, 1 * Mm), true);
             Assert.True(viewer.LastCenteringAnimated);
 
@@ -114,7 +114,7 @@ namespace Maps.Plugins.Services.Tests
 
             Get<IViewerService>().CenterOnAllData();
 
-            AssertFov(viewer.ActualFieldOfView, 5.5 * Mm, -2 * Mm, 1 * Mm, 1 * Mm);
+            AssertFov(viewer.ActualFieldOfView, 5.5 * Mm, -2 * Mm, 15.6 * Mm, 2.4 * Mm);
         }
 
         private class LimitedMicroscope : MicroscopeManager, IStageLimitsGeometry
