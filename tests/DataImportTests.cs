@@ -98,7 +98,7 @@ namespace Maps.Plugins.Services.Tests
         }
 
         [Fact]
-        public void BasicImport_ARawFileOfRawPixelBytesEndsWithTheError()
+        public void BasicImport_ARawFileOfRawPixelBytesEndsWithTheErrorAndAnImageImportsWithoutAProgressTracker()
         {
             var application = new PerseusApplication(Host.NewFolder());
             Host.Start(application);
@@ -112,20 +112,11 @@ namespace Maps.Plugins.Services.Tests
             var error = Assert.Throws<AggregateException>(() => { import.Wait(TimeSpan.FromSeconds(10)); }).InnerException;
             Assert.Equal(raw, Assert.IsType<ImageImportException>(error).FileName);
             Assert.Empty(group.Layers);
-        }
 
-        [Fact]
-        public void BasicImport_ARawImageImportsWithoutAProgressTracker()
-        {
-            var application = new PerseusApplication(Host.NewFolder());
-            Host.Start(application);
-            var group = new LayerGroup();
-            application.ProjectService.OpenProject(Host.NewFolder()).LayerGroups.Add(group);
-            var raw = Path.Combine(Host.NewFolder(), "image.raw");
+            var image = Path.Combine(Host.NewFolder(), "image.raw");
             using (var bitmap = new System.Drawing.Bitmap(64, 64))
-                bitmap.Save(raw, System.Drawing.Imaging.ImageFormat.Png);
-
-            var import = Task.Run(() => new BasicImageImporter().Import(new List<string> { raw }, Adapters.CreateAdapter(group), null, CancellationToken.None));
+                bitmap.Save(image, System.Drawing.Imaging.ImageFormat.Png);
+            import = Task.Run(() => new BasicImageImporter().Import(new List<string> { image }, Adapters.CreateAdapter(group), null, CancellationToken.None));
             Assert.True(import.Wait(TimeSpan.FromSeconds(10)));
             Assert.Equal(import.Result, group.Layers.Select(l => l.Guid));
         }
