@@ -83,10 +83,10 @@ namespace Maps.Plugins.Services
 
                         // A group clone whose name already exists in the target is skipped, with
                         // no progress step or histogram copy. Groups are matched by DisplayName.
-                        var lg = clone as LayerGroup;
-                        if (lg != null)
+                        var clonedGroup = clone as LayerGroup;
+                        if (clonedGroup != null)
                         {
-                            var existingGroup = targetProject.FindLayer(lg.DisplayName);
+                            var existingGroup = targetProject.FindLayer(clonedGroup.DisplayName);
                             if (existingGroup == null)
                             {
                                 if (parentGroup != null)
@@ -97,7 +97,7 @@ namespace Maps.Plugins.Services
                                 }
                                 else
                                 {
-                                    targetProject.LayerGroups.Insert(0, lg);
+                                    targetProject.LayerGroups.Insert(0, clonedGroup);
                                 }
                             }
                             else
@@ -116,13 +116,13 @@ namespace Maps.Plugins.Services
 
                         if (cloneableLayer is TileLayer)
                         {
-                            var clonedTileLayer = Adapters.CreateAdapter(cloneableLayer as TileLayer);
-                            var actualClone = Adapters.CreateAdapter(clone as TileLayer);
+                            var sourceTileLayer = Adapters.CreateAdapter(cloneableLayer as TileLayer);
+                            var clonedTileLayer = Adapters.CreateAdapter(clone as TileLayer);
 
                             // The manager is looked up again because foundManagerForLayer only
                             // holds the last layer checked in CanExportLayers.
-                            var managerForLayer = tileLayerManagerList.FirstOrDefault(manager => manager.CanServe(clonedTileLayer));
-                            managerForLayer?.OnExportLayer(clonedTileLayer, actualClone, layerConfigurationProvider);
+                            var managerForLayer = tileLayerManagerList.FirstOrDefault(manager => manager.CanServe(sourceTileLayer));
+                            managerForLayer?.OnExportLayer(sourceTileLayer, clonedTileLayer, layerConfigurationProvider);
                         }
 
                         // Lets allow even non TileLayers to do some work on export
