@@ -25,7 +25,7 @@ namespace Maps.Plugins.Services
     {   
         private readonly IEnumerable<ITileLayerManager> tileLayerManagerList;
         private double percentage;
-        private double layerPerctentage;
+        private double layerPercentage;
         private ITileLayerManager foundManagerForLayer;
 
         private IConfigurationProvider configurationProvider => MapsServices.GetService<IConfigurationProvider>();
@@ -47,7 +47,7 @@ namespace Maps.Plugins.Services
             percentage = 0;
             // Each layer's share of 100 percent, for example 25 when there are four layers. An
             // empty list divides to infinity.
-            layerPerctentage = 100 / (double)layersToExport.Count();
+            layerPercentage = 100 / (double)layersToExport.Count();
 
             // The checks run before any layer is cloned, so a refusal leaves the target untouched.
             if (!CanExportLayers(targetProject, layersToExport))
@@ -133,7 +133,7 @@ namespace Maps.Plugins.Services
                             handler.OnExportLayer(Adapters.CreateAdapter(layer), Adapters.CreateAdapter(clone), layerConfigurationProvider);
                         }
 
-                        percentage += layerPerctentage;
+                        percentage += layerPercentage;
                         OnProgressChanged(percentage);
                     }
                     finally
@@ -305,7 +305,7 @@ namespace Maps.Plugins.Services
         {
             // Progress within a layer is scaled into that layer's share. For example, with a share
             // of 25, a base of 50 and 40% done, this reports 60.
-            OnProgressChanged(percentage + (e.Data / 100) * layerPerctentage);
+            OnProgressChanged(percentage + (e.Data / 100) * layerPercentage);
         }
 
         #endregion
