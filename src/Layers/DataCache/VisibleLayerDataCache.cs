@@ -15,18 +15,18 @@ namespace Maps.Plugins.Services.Layers.DataCache
 
         protected override T GetParameters(ILayer layer, bool createIfNotExist)
         {
-            IVisibleLayer baseCameraLayer = layer as IVisibleLayer;
-            if (baseCameraLayer == null)
+            IVisibleLayer visibleLayer = layer as IVisibleLayer;
+            if (visibleLayer == null)
             {
                 return null;
             }
             lock (cache)
             {
-                if (!cache.Keys.Contains(baseCameraLayer))
+                if (!cache.Keys.Contains(visibleLayer))
                 {
                     // The cast to ILayerPluginInfo throws if a visible layer does not implement
                     // it.
-                    T parameters = configProvider.GetLayerData<T>(pluginGuid, (ILayerPluginInfo) baseCameraLayer, null);
+                    T parameters = configProvider.GetLayerData<T>(pluginGuid, (ILayerPluginInfo) visibleLayer, null);
                     if (parameters == null)
                     {
                         if (createIfNotExist)
@@ -37,9 +37,9 @@ namespace Maps.Plugins.Services.Layers.DataCache
 
                             lock (saveQueue)
                             {
-                                if (saveQueue.Keys.Contains(baseCameraLayer) == false)
+                                if (saveQueue.Keys.Contains(visibleLayer) == false)
                                 {
-                                    saveQueue.Add(baseCameraLayer, parameters);
+                                    saveQueue.Add(visibleLayer, parameters);
                                 }
                             }
                         }
@@ -48,10 +48,10 @@ namespace Maps.Plugins.Services.Layers.DataCache
                             return null;
                         }
                     }
-                    cache.Add(baseCameraLayer, parameters);
-                    HandleCreatedParameters(baseCameraLayer);
+                    cache.Add(visibleLayer, parameters);
+                    HandleCreatedParameters(visibleLayer);
                 }
-                return cache[baseCameraLayer];
+                return cache[visibleLayer];
             }
         }
     }
