@@ -24,7 +24,7 @@ namespace Maps.Plugins.Services
                 throw new ArgumentNullException(nameof(key));
             }
 
-            LockKey oldValue;
+            LockKey newLockKey;
             lock (privateLock)
             {
                 // A LockKey passed back in is treated as proof of ownership: it returns null when
@@ -47,7 +47,7 @@ namespace Maps.Plugins.Services
                 if (currentLockKey == null)
                 {
                     currentLockKey = new LockKey(this, key);
-                    oldValue = currentLockKey;
+                    newLockKey = currentLockKey;
                 }
                 else
                 {
@@ -66,7 +66,7 @@ namespace Maps.Plugins.Services
 
             // The event is raised outside privateLock, so handlers that read IsLocked do not run
             // while the lock is held.
-            return oldValue;
+            return newLockKey;
         }
 
         public bool IsLocked
@@ -107,7 +107,7 @@ namespace Maps.Plugins.Services
                 throw new ArgumentNullException(nameof(key));
             }
 
-            bool eventOccurred = false;
+            bool unlocked = false;
             lock (privateLock)
             {
                 // A key that does not hold the lock is silently ignored, and no event is raised
@@ -115,13 +115,13 @@ namespace Maps.Plugins.Services
                 if (currentLockKey != null && currentLockKey.Key.Equals(key))
                 {
                     currentLockKey = null;
-                    eventOccurred = true;
+                    unlocked = true;
                 }
             }
 
             // only notify changed if we actually changed it. Prevents wierd
             // infinite loops caused by DataBinding and IsLocked.
-            if (eventOccurred)
+            if (unlocked)
             {
                 OnIsLockedChanged();
             }
