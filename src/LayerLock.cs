@@ -136,10 +136,10 @@ namespace Maps.Plugins.Services {
       var timePassed = TimeSpan.Zero;
 
       while (true) {
-        var key = LockForInternal(permissions);
+        var lockKey = LockForInternal(permissions);
 
-        if (key != null) {
-          return key;
+        if (lockKey != null) {
+          return lockKey;
         }
 
         // A zero timeout still makes one attempt before throwing.
@@ -161,10 +161,10 @@ namespace Maps.Plugins.Services {
       var timePassed = TimeSpan.Zero;
 
       while (true) {
-        var key = ExclusiveLockInternal();
+        var lockKey = ExclusiveLockInternal();
 
-        if (key != null) {
-          return key;
+        if (lockKey != null) {
+          return lockKey;
         }
 
         if (timePassed >= timeout) {
