@@ -62,10 +62,10 @@ namespace Maps.Plugins.Services
         /// </summary>
         private Maps.Plugins.DataTypes.LayerPermission Permissions { get; set; }
 
-        public LayerLockKey(IUnlock myLock, Maps.Plugins.DataTypes.LayerPermission persmissions, object key)
+        public LayerLockKey(IUnlock myLock, Maps.Plugins.DataTypes.LayerPermission permissions, object key)
             : base(myLock, key)
         {
-            Permissions = persmissions;
+            Permissions = permissions;
         }
 
         /// <summary>
