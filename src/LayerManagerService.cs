@@ -1124,7 +1124,7 @@ namespace Maps.Plugins.Services
                 var histogram = this.histogramService.GetOrCreateHistogram(imageLayer.ChannelDefinitions[0].Guid);
                 histogramCalculator.Initialize(pyramid, histogram);
                 ManualResetEvent finished = new ManualResetEvent(false);
-                histogramCalculator.Finished += (object c, BackgroundProcessFinishedEventArgs d) =>
+                histogramCalculator.Finished += (object calculatorSender, BackgroundProcessFinishedEventArgs calculatorArgs) =>
                 {
                   finished.Set();
                 };
@@ -1290,8 +1290,8 @@ namespace Maps.Plugins.Services
     /// </returns>
     public string GetTilesLocation(ITileLayer layer)
     {
-      var projectTileLayerToCopy = Adapters.GetTileLayerForAdapter(layer);
-      return projectTileLayerToCopy.GetTilesLocation(this.CurrentProject.FileSystemLocation);
+      var projectTileLayer = Adapters.GetTileLayerForAdapter(layer);
+      return projectTileLayer.GetTilesLocation(this.CurrentProject.FileSystemLocation);
     }
 
     private void OpenPyramidImageFile(ImageFileHelper imageFileHelper, string file, bool useBioFormats)
@@ -1502,7 +1502,7 @@ namespace Maps.Plugins.Services
         currentTileLayer.ScanRotation.ToRendarioType());
 
       // The area of the selected tile, which the subtiles divide into numberSubtiles per side.
-      var group = staging.GetTileArea((uint)selectedTile.Row, (uint)selectedTile.Column);
+      var tileArea = staging.GetTileArea((uint)selectedTile.Row, (uint)selectedTile.Column);
 
       // The new layer is centred on the selected tile.
       var tileCenter = staging.GetCenterPositionOfTile((uint)selectedTile.Row, (uint)selectedTile.Column);
@@ -1510,7 +1510,7 @@ namespace Maps.Plugins.Services
       // calculate (subtile) tile width and tile height
       var newTileSize = StagePositioning.GetTileSize(
           (uint)numberSubtiles,
-          group.Width,
+          tileArea.Width,
           currentTileLayer.HorizontalOverlap.ToRendarioType()).ToBaseType(); // derived tile width/height are expected in mm
 
       // Origin X and Y come from the tile centre; Z and R are kept from the source layer.
@@ -1563,9 +1563,9 @@ namespace Maps.Plugins.Services
       {
         for (int row = 0; row < projectTileLayer.Rows; row++)
         {
-          TileData td = projectTileLayer.Tiles[col, row];
+          TileData tileData = projectTileLayer.Tiles[col, row];
           // Null tile slots are not part of the grid and add nothing.
-          if (td != null)
+          if (tileData != null)
           {
             for (int t = 0; t < projectTileLayer.TimeFrames; t++)
             {
@@ -1583,14 +1583,14 @@ namespace Maps.Plugins.Services
                   {
                     // Acquired images count toward both totals; queued ones only toward the queued
                     // total, so queued is never below acquired.
-                    if (td.TileLayer != null && !string.IsNullOrEmpty(td.GetImageFilename(c, plane, t)))
+                    if (tileData.TileLayer != null && !string.IsNullOrEmpty(tileData.GetImageFilename(c, plane, t)))
                     {
                       dataAcquired += bytesPerImage;
                       dataQueued += bytesPerImage;
                     }
                     else
                     {
-                      if (td.Queued)
+                      if (tileData.Queued)
                         dataQueued += bytesPerImage;
                     }
                   }
