@@ -1485,7 +1485,7 @@ namespace Maps.Plugins.Services
     public ITileLayer CreateSubTiles(ITileLayer currentTileLayer, ITile selectedTile, uint numberSubtiles, ILayerGroup targetGroup, ITileLayerManager tileLayerManager)
     {
       // create new tile layer with subtiles
-      string layerName = string.Format("{0} ({1},{2})", ((ILayer)currentTileLayer).DisplayName, (selectedTile.Column + 1), (selectedTile.Row + 1));
+      string layerName = string.Format("{0} ({1},{2})", currentTileLayer.DisplayName, (selectedTile.Column + 1), (selectedTile.Row + 1));
 
       // initialize staging positioning to get tile center position (of given tile)
       StagePositioning staging = new StagePositioning(
@@ -1509,7 +1509,7 @@ namespace Maps.Plugins.Services
 
       // calculate (subtile) tile width and tile height
       var newTileSize = StagePositioning.GetTileSize(
-          (uint)numberSubtiles,
+          numberSubtiles,
           tileArea.Width,
           currentTileLayer.HorizontalOverlap.ToRendarioType()).ToBaseType(); // derived tile width/height are expected in mm
 
@@ -1606,7 +1606,7 @@ namespace Maps.Plugins.Services
       }
 
       // Both totals get a 1% margin, e.g. 8467108 bytes becomes 8551779.
-      var dataSize = new Rendario.Applications.Perseus.Base.Types.DataSize((long)((double)dataAcquired * 1.01), (long)((double)dataQueued * 1.01), 0);
+      var dataSize = new Rendario.Applications.Perseus.Base.Types.DataSize((long)(dataAcquired * 1.01), (long)(dataQueued * 1.01), 0);
       return Task.FromResult(dataSize);
     }
 
