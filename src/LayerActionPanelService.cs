@@ -150,7 +150,7 @@ namespace Maps.Plugins.Services {
           // ancestors until it finds a match or reaches the top.
           var group = layersManangerService.FindParent(layer.Guid);
           while (group != null) {
-            if (group.Guid == ((ILayer)layerGroup).Guid) {
+            if (group.Guid == layerGroup.Guid) {
               okayToFilter = true;
               break;
             }
@@ -170,9 +170,9 @@ namespace Maps.Plugins.Services {
         return false;
       };
 
-      // With both listName and layerGroup null, the cast of layerGroup throws
+      // With both listName and layerGroup null, reading layerGroup's name throws
       // NullReferenceException.
-      var newList = new SynchronizedLayerActionList(listName ?? ((ILayer)layerGroup).DisplayName, actionFilter, layersManangerService, applicationService);
+      var newList = new SynchronizedLayerActionList(listName ?? layerGroup.DisplayName, actionFilter, layersManangerService, applicationService);
       lists.Add(newList);
 
       // Each added list may now match the current layer, so the selection is recomputed; the first
