@@ -24,9 +24,7 @@ namespace Maps.Plugins.Services.Layers.DataCache
             {
                 if (!cache.Keys.Contains(visibleLayer))
                 {
-                    // The cast to ILayerPluginInfo throws if a visible layer does not implement
-                    // it.
-                    T parameters = configProvider.GetLayerData<T>(pluginGuid, (ILayerPluginInfo) visibleLayer, null);
+                    T parameters = configProvider.GetLayerData<T>(pluginGuid, visibleLayer, null);
                     if (parameters == null)
                     {
                         if (createIfNotExist)
