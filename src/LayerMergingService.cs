@@ -68,9 +68,9 @@ namespace Maps.Plugins.Services
 
                 // The first layer provides stage position, field widths, rotation and plane/time
                 // settings. Validation requires at least two layers, so index 0 always exists.
-                var layer = layers[0];
+                var firstLayer = layers[0];
                 var totalSize = layers.Count;
-                var mergedLayer = InitializeMergedLayer(layer);
+                var mergedLayer = InitializeMergedLayer(firstLayer);
                 var rootPyramidPath = imagePyramidManager.GetPyramidLocation(mergedLayer);
                 // Shared across all layers and passed by ref, so each copied channel gets the next
                 // free slot in the merged layer. For example, layers with 2 and 3 channels fill
