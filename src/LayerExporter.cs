@@ -173,10 +173,10 @@ namespace Maps.Plugins.Services
                 {
                     for (int i = 0; i < multiChannelSrc.ChannelDefinitions.Count; i++)
                     {
-                        var channelDefinitonSrc = multiChannelSrc.ChannelDefinitions[i];
-                        var channelDefinitonDest = multiChannelDest.ChannelDefinitions[i];
+                        var channelDefinitionSrc = multiChannelSrc.ChannelDefinitions[i];
+                        var channelDefinitionDest = multiChannelDest.ChannelDefinitions[i];
 
-                        histogramService.ExportHistogramToProject(channelDefinitonSrc.Guid, targetProject, channelDefinitonDest.Guid);
+                        histogramService.ExportHistogramToProject(channelDefinitionSrc.Guid, targetProject, channelDefinitionDest.Guid);
                     }
                 }
             }
