@@ -25,7 +25,7 @@ namespace Maps.Plugins.Services
     {   
         private readonly IEnumerable<ITileLayerManager> tileLayerManagerList;
         private double percentage;
-        private double layerPerctentage;
+        private double layerPercentage;
         private ITileLayerManager foundManagerForLayer;
 
         private IConfigurationProvider configurationProvider => MapsServices.GetService<IConfigurationProvider>();
@@ -47,7 +47,7 @@ namespace Maps.Plugins.Services
             percentage = 0;
             // Each layer's share of 100 percent, for example 25 when there are four layers. An
             // empty list divides to infinity.
-            layerPerctentage = 100 / (double)layersToExport.Count();
+            layerPercentage = 100 / (double)layersToExport.Count();
 
             // The checks run before any layer is cloned, so a refusal leaves the target untouched.
             if (!CanExportLayers(targetProject, layersToExport))
@@ -83,10 +83,10 @@ namespace Maps.Plugins.Services
 
                         // A group clone whose name already exists in the target is skipped, with
                         // no progress step or histogram copy. Groups are matched by DisplayName.
-                        var lg = clone as LayerGroup;
-                        if (lg != null)
+                        var clonedGroup = clone as LayerGroup;
+                        if (clonedGroup != null)
                         {
-                            var existingGroup = targetProject.FindLayer(lg.DisplayName);
+                            var existingGroup = targetProject.FindLayer(clonedGroup.DisplayName);
                             if (existingGroup == null)
                             {
                                 if (parentGroup != null)
@@ -97,7 +97,7 @@ namespace Maps.Plugins.Services
                                 }
                                 else
                                 {
-                                    targetProject.LayerGroups.Insert(0, lg);
+                                    targetProject.LayerGroups.Insert(0, clonedGroup);
                                 }
                             }
                             else
@@ -116,13 +116,13 @@ namespace Maps.Plugins.Services
 
                         if (cloneableLayer is TileLayer)
                         {
-                            var clonedTileLayer = Adapters.CreateAdapter(cloneableLayer as TileLayer);
-                            var actualClone = Adapters.CreateAdapter(clone as TileLayer);
+                            var sourceTileLayer = Adapters.CreateAdapter(cloneableLayer as TileLayer);
+                            var clonedTileLayer = Adapters.CreateAdapter(clone as TileLayer);
 
                             // The manager is looked up again because foundManagerForLayer only
                             // holds the last layer checked in CanExportLayers.
-                            var managerForLayer = tileLayerManagerList.FirstOrDefault(manager => manager.CanServe(clonedTileLayer));
-                            managerForLayer?.OnExportLayer(clonedTileLayer, actualClone, layerConfigurationProvider);
+                            var managerForLayer = tileLayerManagerList.FirstOrDefault(manager => manager.CanServe(sourceTileLayer));
+                            managerForLayer?.OnExportLayer(sourceTileLayer, clonedTileLayer, layerConfigurationProvider);
                         }
 
                         // Lets allow even non TileLayers to do some work on export
@@ -133,7 +133,7 @@ namespace Maps.Plugins.Services
                             handler.OnExportLayer(Adapters.CreateAdapter(layer), Adapters.CreateAdapter(clone), layerConfigurationProvider);
                         }
 
-                        percentage += layerPerctentage;
+                        percentage += layerPercentage;
                         OnProgressChanged(percentage);
                     }
                     finally
@@ -173,10 +173,10 @@ namespace Maps.Plugins.Services
                 {
                     for (int i = 0; i < multiChannelSrc.ChannelDefinitions.Count; i++)
                     {
-                        var channelDefinitonSrc = multiChannelSrc.ChannelDefinitions[i];
-                        var channelDefinitonDest = multiChannelDest.ChannelDefinitions[i];
+                        var channelDefinitionSrc = multiChannelSrc.ChannelDefinitions[i];
+                        var channelDefinitionDest = multiChannelDest.ChannelDefinitions[i];
 
-                        histogramService.ExportHistogramToProject(channelDefinitonSrc.Guid, targetProject, channelDefinitonDest.Guid);
+                        histogramService.ExportHistogramToProject(channelDefinitionSrc.Guid, targetProject, channelDefinitionDest.Guid);
                     }
                 }
             }
@@ -305,7 +305,7 @@ namespace Maps.Plugins.Services
         {
             // Progress within a layer is scaled into that layer's share. For example, with a share
             // of 25, a base of 50 and 40% done, this reports 60.
-            OnProgressChanged(percentage + (e.Data / 100) * layerPerctentage);
+            OnProgressChanged(percentage + (e.Data / 100) * layerPercentage);
         }
 
         #endregion
