@@ -73,16 +73,16 @@ namespace Maps.Plugins.Services
                 int idx = 1;
                 var targetName = System.IO.Path.GetFileNameWithoutExtension(filePathInFileSystem);
                 var extension = System.IO.Path.GetExtension(filePathInFileSystem);
-                var regex = System.IO.Path.Combine(folderLocationInFileSystem, $"{targetName}({idx}){extension}");
+                var candidateFilePath = System.IO.Path.Combine(folderLocationInFileSystem, $"{targetName}({idx}){extension}");
 
                 // keep renaming until we have a unique name for the target
-                while (System.IO.File.Exists(regex))
+                while (System.IO.File.Exists(candidateFilePath))
                 {
                     idx++;
-                    regex = System.IO.Path.Combine(folderLocationInFileSystem, $"{targetName}({idx}){extension}");
+                    candidateFilePath = System.IO.Path.Combine(folderLocationInFileSystem, $"{targetName}({idx}){extension}");
                 }
 
-                filePathInFileSystem = regex;
+                filePathInFileSystem = candidateFilePath;
                 // The project-relative path has to get the same suffix, or PathInProject would
                 // name the file that was already there.
                 filePathInProject = System.IO.Path.Combine(folderLocation, $"{targetName}({idx}){extension}");
