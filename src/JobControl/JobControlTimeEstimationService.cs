@@ -68,7 +68,7 @@ namespace Maps.Plugins.Services.JobControl
                 {
                     return null;
                 }
-                return (bool?)remainingTimeEstimationEnabledForPlugins[pluginGuid];
+                return remainingTimeEstimationEnabledForPlugins[pluginGuid];
             }
         }
 
