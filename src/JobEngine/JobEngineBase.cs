@@ -208,7 +208,7 @@ namespace Maps.Plugins.Services.JobEngine
         /// Both success and failure end with Progress 1 and State Ready, so the engine can start
         /// again. On success the job is then marked Completed; on error it is left as Ready.
         /// </summary>
-        private void AcquireCurrentJob(object o)
+        private void AcquireCurrentJob(object startedJob)
         {
             try
             {
@@ -216,7 +216,7 @@ namespace Maps.Plugins.Services.JobEngine
                 Progress = 1;
                 State = JobState.Ready;
                 CurrentActivityDescription = "Job done";
-                OnCompleted((IJob)o);
+                OnCompleted((IJob)startedJob);
             }
             catch (Exception ex)
             {
@@ -230,7 +230,7 @@ namespace Maps.Plugins.Services.JobEngine
             }
             // Cleared last, because the state and progress updates above write through to the job;
             // a job started meanwhile (e.g. by a Completed handler) is kept.
-            Interlocked.CompareExchange(ref currentJob, null, (IJob)o);
+            Interlocked.CompareExchange(ref currentJob, null, (IJob)startedJob);
         }
 
         protected abstract void AcquireCurrentJob();
