@@ -44,8 +44,8 @@ namespace Maps.Plugins.Services {
           // Keys are collected first because a dictionary cannot be modified while it is enumerated.
           List<Guid> removal = new List<Guid>();
           foreach (var guid in jobTasks.Keys) {
-            var l = e.PreviousProject.FindLayer(guid);
-            if (l != null) {
+            var layer = e.PreviousProject.FindLayer(guid);
+            if (layer != null) {
               removal.Add(guid);
             }
           }
@@ -80,9 +80,9 @@ namespace Maps.Plugins.Services {
         // The handler is never detached, so it stays for the task's lifetime even after the task
         // is removed.
         task.StateChanged += (sender, args) => {
-          IList<IJobTask> t = GetBackgroundLayerTasks(guid);
-          bool state = BackgroundTasksRunning(t);
-          OnJobTaskStateChanged(guid, state);
+          IList<IJobTask> layerTasks = GetBackgroundLayerTasks(guid);
+          bool tasksRunning = BackgroundTasksRunning(layerTasks);
+          OnJobTaskStateChanged(guid, tasksRunning);
         };
 
         tasks.Add(task);
