@@ -16,13 +16,13 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         /// </summary>
         private static readonly Dictionary<TileLayerInfo, ProjectInfo> layerToProject = new Dictionary<TileLayerInfo, ProjectInfo>();
         private static readonly Dictionary<ProjectInfo, HashSet<TileLayerInfo>> projectToLayers = new Dictionary<ProjectInfo, HashSet<TileLayerInfo>>();
-        private readonly IProjectService applicationService;
+        private readonly IProjectService projectService;
         private readonly ILayersManagerService layersManagerService;
-        public InfoService(IProjectService applicationService, ILayersManagerService layersManagerService)
+        public InfoService(IProjectService projectService, ILayersManagerService layersManagerService)
         {
-            this.applicationService = applicationService;
+            this.projectService = projectService;
             this.layersManagerService = layersManagerService;
-            applicationService.CurrentProjectChanged += ProjectOrLayerChanged;
+            projectService.CurrentProjectChanged += ProjectOrLayerChanged;
             layersManagerService.LayerAdded += this.LayersManagerService_LayerAdded;
             layersManagerService.TileLayerPropertyChanged += this.LayersManagerService_TileLayerPropertyChanged;
         }
@@ -37,7 +37,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             {
                 tileLayersInfo.Add(new TileLayerInfo(tileLayer.Guid, tileLayer.DisplayName));
             }
-            ProjectInfo projectInfo = new ProjectInfo(applicationService.CurrentProject.Guid, applicationService.CurrentProject.DisplayName);
+            ProjectInfo projectInfo = new ProjectInfo(projectService.CurrentProject.Guid, projectService.CurrentProject.DisplayName);
             // Lookup depends on how ProjectInfo defines equality; a new instance with the same
             // data only finds the existing set if equality is value-based.
             if (!projectToLayers.ContainsKey(projectInfo))
