@@ -65,8 +65,8 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         {
             // A layer not recorded yet, for example one loaded before this service was created and
             // renamed before any add or project change, is recorded now with its new name.
-            TileLayerInfo layer = layerToProject.Keys.FirstOrDefault(x => x.Guid == tileLayer.Guid);
-            if (layer == null)
+            TileLayerInfo layerInfo = layerToProject.Keys.FirstOrDefault(x => x.Guid == tileLayer.Guid);
+            if (layerInfo == null)
             {
                 AddRecordsForCurrentProject();
                 return;
@@ -74,7 +74,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             // Renames in place the key object shared with projectToLayers, so both maps see the
             // new name; if the key's hash depends on DisplayName, later lookups by that key can
             // miss.
-            layer.DisplayName = tileLayer.DisplayName;
+            layerInfo.DisplayName = tileLayer.DisplayName;
         }
         private void LayersManagerService_TileLayerPropertyChanged(object sender, TileLayerChangeEventArgs e)
         {
