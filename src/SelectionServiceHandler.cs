@@ -65,8 +65,7 @@ namespace Maps.Plugins.Services
         {
             get
             {
-                var pService = projectService;
-                return pService?.CurrentProject;
+                return projectService?.CurrentProject;
             }
         }
 
