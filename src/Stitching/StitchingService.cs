@@ -434,11 +434,11 @@ public class StitchingService : IStitchingService
         }
 
         // re-check conditions
-        foreach (var tile in tileLayers)
+        foreach (var tileLayer in tileLayers)
         {
-            if (!this.CanBeStitched(tile, out var reasonWhyNot))
+            if (!this.CanBeStitched(tileLayer, out var reasonWhyNot))
             {
-                throw new InvalidOperationException("Tile set " + tile.DisplayName + " is not able to be stitched: " + reasonWhyNot + ". All passed tile sets must be valid to stitch all.");
+                throw new InvalidOperationException("Tile set " + tileLayer.DisplayName + " is not able to be stitched: " + reasonWhyNot + ". All passed tile sets must be valid to stitch all.");
             }
         }
 
