@@ -253,7 +253,7 @@ public class StitchingService : IStitchingService
                     var deltaPosition = new PointF(correctedPosition.X - calibratedPosition.X, correctedPosition.Y - calibratedPosition.Y);
                     // Chebyshev distance: the larger of the X and Y deviations, not the Euclidean
                     // length.
-                    var max = (float)Math.Max(Math.Abs(deltaPosition.X), Math.Abs(deltaPosition.Y));
+                    var max = Math.Max(Math.Abs(deltaPosition.X), Math.Abs(deltaPosition.Y));
 
                     if (maximum < max)
                     {
@@ -449,7 +449,7 @@ public class StitchingService : IStitchingService
         var size = new Size(0, 0);
         foreach (var tileSet in tileLayers)
         {
-            var stitchedSize = stitchManager.GetStitchedSize(tileSet.GetTileLayerForAdapter() as TileLayer);
+            var stitchedSize = stitchManager.GetStitchedSize(tileSet.GetTileLayerForAdapter());
             if (stitchedSize.Width > size.Width)
             {
                 size.Width = stitchedSize.Width;
