@@ -399,7 +399,7 @@ namespace Maps.Plugins.Services.TileLayerSyncService
                                         // acquired.
                                         if (!layer.HasAcquiredTiles)
                                         {
-                                            actionforModifiedProperty.Invoke(property, (ITileLayer)changedLayer, layer);
+                                            actionforModifiedProperty.Invoke(property, changedLayer, layer);
                                             if (PhysicalDimensionWhiteList.Contains(property))
                                             {
                                                 PhysicalDimensionChanged(layer);
@@ -418,7 +418,7 @@ namespace Maps.Plugins.Services.TileLayerSyncService
                                     {
                                         if (!layer.HasAcquiredTiles)
                                         {
-                                            EnsurePhysicalDimensionsMatch((ITileLayer)changedLayer, layer);
+                                            EnsurePhysicalDimensionsMatch(changedLayer, layer);
                                         }
                                     }
                                 }
