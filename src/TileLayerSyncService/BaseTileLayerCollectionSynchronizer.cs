@@ -495,9 +495,9 @@ namespace Maps.Plugins.Services.TileLayerSyncService
             return cleanList;
         }
 
-        private void RemoveLayerFromCollections(ILayer Layer)
+        private void RemoveLayerFromCollections(ILayer layer)
         {
-            if (Layer is ITileLayer toRemove)
+            if (layer is ITileLayer toRemove)
             {
                 foreach (KeyValuePair<Guid, List<ITileLayer>> keyValuePair in LayerSyncCollections)
                 {
