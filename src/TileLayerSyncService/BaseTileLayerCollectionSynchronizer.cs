@@ -383,7 +383,7 @@ namespace Maps.Plugins.Services.TileLayerSyncService
                             List<string> properties = keyValuePair.Value;
 
                             Action<string, ITileLayer, ITileLayer> actionforModifiedProperty = UpdateActionForTypeDictionary[type];
-                            List<ITileLayer> layersToUpdate = GetOtherLayersFromSynGroup(changedLayer, collectionId);
+                            List<ITileLayer> layersToUpdate = GetOtherLayersFromSyncGroup(changedLayer, collectionId);
                             bool physicalDimensionChanged = false;
                             double percentPerLayer = percentPerAction / properties.Count;
                             // Once the source layer holds acquired tiles it is never synced;
@@ -437,7 +437,7 @@ namespace Maps.Plugins.Services.TileLayerSyncService
                             {
                                 ITileLayer changedLayer = key.TileLayerChanged;
                                 Guid collectionId = key.CollectionIdToUpdate;
-                                List<ITileLayer> layersToUpdate = GetOtherLayersFromSynGroup(changedLayer, collectionId);
+                                List<ITileLayer> layersToUpdate = GetOtherLayersFromSyncGroup(changedLayer, collectionId);
                                 double percentPerLayer = percentPerAction / layersToUpdate.Count;
                                 if (!changedLayer.HasAcquiredTiles)
                                 {
@@ -521,7 +521,7 @@ namespace Maps.Plugins.Services.TileLayerSyncService
         /// Throws KeyNotFoundException if the collection was cleared by a project change after the
         /// request was queued; the catch in ExecuteUpdateQueues handles it.
         /// </summary>
-        private List<ITileLayer> GetOtherLayersFromSynGroup(ITileLayer layerChanged, Guid collectionId)
+        private List<ITileLayer> GetOtherLayersFromSyncGroup(ITileLayer layerChanged, Guid collectionId)
         {
             List<ITileLayer> layersToUpdate = LayerSyncCollections[collectionId].ToList();
             layersToUpdate.Remove(layerChanged);
