@@ -253,7 +253,7 @@ public class StitchingService : IStitchingService
                     var deltaPosition = new PointF(correctedPosition.X - calibratedPosition.X, correctedPosition.Y - calibratedPosition.Y);
                     // Chebyshev distance: the larger of the X and Y deviations, not the Euclidean
                     // length.
-                    var max = (float)Math.Max(Math.Abs(deltaPosition.X), Math.Abs(deltaPosition.Y));
+                    var max = Math.Max(Math.Abs(deltaPosition.X), Math.Abs(deltaPosition.Y));
 
                     if (maximum < max)
                     {
@@ -434,11 +434,11 @@ public class StitchingService : IStitchingService
         }
 
         // re-check conditions
-        foreach (var tile in tileLayers)
+        foreach (var tileLayer in tileLayers)
         {
-            if (!this.CanBeStitched(tile, out var reasonWhyNot))
+            if (!this.CanBeStitched(tileLayer, out var reasonWhyNot))
             {
-                throw new InvalidOperationException("Tile set " + tile.DisplayName + " is not able to be stitched: " + reasonWhyNot + ". All passed tile sets must be valid to stitch all.");
+                throw new InvalidOperationException("Tile set " + tileLayer.DisplayName + " is not able to be stitched: " + reasonWhyNot + ". All passed tile sets must be valid to stitch all.");
             }
         }
 
@@ -449,7 +449,7 @@ public class StitchingService : IStitchingService
         var size = new Size(0, 0);
         foreach (var tileSet in tileLayers)
         {
-            var stitchedSize = stitchManager.GetStitchedSize(tileSet.GetTileLayerForAdapter() as TileLayer);
+            var stitchedSize = stitchManager.GetStitchedSize(tileSet.GetTileLayerForAdapter());
             if (stitchedSize.Width > size.Width)
             {
                 size.Width = stitchedSize.Width;
