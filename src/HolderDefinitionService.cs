@@ -104,13 +104,13 @@ namespace Maps.Plugins.Services
 			IHolderDefinition result = null;
 			try
 			{
-				string steramsPath = this.DetermineProjectHolderPluginStoragePath(projectPath, pluginGuid);
+				string pluginStoragePath = this.DetermineProjectHolderPluginStoragePath(projectPath, pluginGuid);
 				// The provider is looked up by guid among all registered providers, not only the
 				// current one. An unknown guid returns null without any error.
 				var provider = pluginContainer.GetServices<IHolderProvider>().FirstOrDefault(it => it.PluginGuid == pluginGuid);
 				if (provider != null)
 				{
-					result = provider.GetHolderDefinition(holderInfo, steramsPath);
+					result = provider.GetHolderDefinition(holderInfo, pluginStoragePath);
 				}
 			}
 			catch (Exception ex)
@@ -146,10 +146,10 @@ namespace Maps.Plugins.Services
 			// returns null is skipped.
 			foreach (var provider in pluginContainer.GetServices<IHolderProvider>())
 			{
-				string steramsPath = this.DetermineProjectHolderPluginStoragePath(projectPath, provider.PluginGuid);
+				string pluginStoragePath = this.DetermineProjectHolderPluginStoragePath(projectPath, provider.PluginGuid);
 				try
 				{
-					var holderDefinitionMaster = provider.GetHolderDefinition(holderInfo, steramsPath);
+					var holderDefinitionMaster = provider.GetHolderDefinition(holderInfo, pluginStoragePath);
 
 					if (holderDefinitionMaster != null)
 					{
@@ -187,11 +187,11 @@ namespace Maps.Plugins.Services
 		/// <param name="pluginHolderDefinition">holder definition</param>
 		public void SavePluginHolderDefinition(string projectPath, IHolderInfo holderInfo, IHolderProvider pluginHolderProvider, IHolderDefinition pluginHolderDefinition)
 		{
-			string steramsPath = this.DetermineProjectHolderPluginStoragePath(projectPath, pluginHolderProvider.PluginGuid);
+			string pluginStoragePath = this.DetermineProjectHolderPluginStoragePath(projectPath, pluginHolderProvider.PluginGuid);
 			// The provider folder is created first because providers write into it and may expect
 			// it to exist.
-			EnsureDirectoryExists(steramsPath);
-			pluginHolderProvider.SaveHolderDefinition(holderInfo, pluginHolderDefinition, steramsPath);
+			EnsureDirectoryExists(pluginStoragePath);
+			pluginHolderProvider.SaveHolderDefinition(holderInfo, pluginHolderDefinition, pluginStoragePath);
 		}
 
 		/// <summary>
