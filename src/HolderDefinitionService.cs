@@ -374,8 +374,7 @@ namespace Maps.Plugins.Services
 
 		private string DetermineProjectHolderStoragePath(string projectPath)
 		{
-			string holder = IO.Path.Combine(holderManagerService.DetermineProjectHolderPath(projectPath), HolderDefinitionService.ProjectHolderStorageDirectoryName);
-			return holder;
+			return IO.Path.Combine(holderManagerService.DetermineProjectHolderPath(projectPath), HolderDefinitionService.ProjectHolderStorageDirectoryName);
 		}
 
 		/// <summary>

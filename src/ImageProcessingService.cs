@@ -279,8 +279,7 @@ namespace Maps.Plugins.Services
             var camWidth = visibleLayer.Width.ToRendarioType() * scaleFactorX / pyramidWidth;
             var camHeight = visibleLayer.Height.ToRendarioType() * scaleFactorY / pyramidHeight;
 
-            var size = new SizeLength(camWidth, camHeight);
-            return size;
+            return new SizeLength(camWidth, camHeight);
         }
 
         /// <summary>
