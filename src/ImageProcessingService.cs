@@ -150,7 +150,7 @@ namespace Maps.Plugins.Services
         /// </summary>
         public async Task<Tuple<ImageOffset, bool>> MatchImageOffsetAsync(string firstImageFile, string secondImageFile)
         {
-            ImageOffset calcualtedOffset = null;
+            ImageOffset calculatedOffset = null;
             var passed = true;
             await Task.Run(() =>
             {
@@ -158,7 +158,7 @@ namespace Maps.Plugins.Services
                 {
                     const int maxTrackablePoints = 1000;
                     const int minGoodMatches = 35;
-                    calcualtedOffset = openCv.MatchFeatureAndOverwrite(firstImageFile, secondImageFile, maxTrackablePoints, minGoodMatches);
+                    calculatedOffset = openCv.MatchFeatureAndOverwrite(firstImageFile, secondImageFile, maxTrackablePoints, minGoodMatches);
                 }
                 catch (Exception e)
                 {
@@ -166,7 +166,7 @@ namespace Maps.Plugins.Services
                 }
             });
 
-            return new Tuple<ImageOffset, bool>(calcualtedOffset, passed);
+            return new Tuple<ImageOffset, bool>(calculatedOffset, passed);
         }
 
         public void RotateImage(string imageFile, Angle rotationAngle)
