@@ -396,20 +396,20 @@ namespace Maps.Plugins.Services
                         // This is the physical size of the whole search image. It is centred on
                         // the layer's stage position, so half of it is the offset from the centre
                         // to the image's top-left corner.
-                        var patternWidth = searchImageData.SearchImageWidth * searchImageData.PixelSize.Width.ToBaseType() / searchImageData.SearchImageResizeFactor;
-                        var patternHeight = searchImageData.SearchImageHeight * searchImageData.PixelSize.Width.ToBaseType() / searchImageData.SearchImageResizeFactor;
+                        var searchImagePhysicalWidth = searchImageData.SearchImageWidth * searchImageData.PixelSize.Width.ToBaseType() / searchImageData.SearchImageResizeFactor;
+                        var searchImagePhysicalHeight = searchImageData.SearchImageHeight * searchImageData.PixelSize.Width.ToBaseType() / searchImageData.SearchImageResizeFactor;
                         // This is the pattern's physical size. Dividing by the resize factor
                         // undoes the rescaling and gives back the pattern's own pixel count at its
                         // own pixel size.
-                        var searchImageWidthLength = searchImageData.PatternImageWidth * patternImagePixelSize / searchImageData.PatternImageResizeFactor;
-                        var searchImageHeightLength = searchImageData.PatternImageHeight * patternImagePixelSize / searchImageData.PatternImageResizeFactor;
+                        var patternPhysicalWidth = searchImageData.PatternImageWidth * patternImagePixelSize / searchImageData.PatternImageResizeFactor;
+                        var patternPhysicalHeight = searchImageData.PatternImageHeight * patternImagePixelSize / searchImageData.PatternImageResizeFactor;
                         var relativeOffsetX = result.X * searchImageData.PixelSize.Width.ToBaseType() / searchImageData.SearchImageResizeFactor;
                         var relativeOffsetY = result.Y * searchImageData.PixelSize.Width.ToBaseType() / searchImageData.SearchImageResizeFactor;
                         // Image pixels count from the top-left with Y growing downward, and stage
                         // Y grows upward. That is why X starts at the left edge and adds the
                         // offset, while Y starts at the top edge and subtracts it.
-                        var nonRotatedRelativeOffsetX = layerX - patternWidth / 2 + relativeOffsetX;
-                        var nonRotatedRelativeOffsetY = layerY + patternHeight / 2 - relativeOffsetY;
+                        var nonRotatedRelativeOffsetX = layerX - searchImagePhysicalWidth / 2 + relativeOffsetX;
+                        var nonRotatedRelativeOffsetY = layerY + searchImagePhysicalHeight / 2 - relativeOffsetY;
 
                         // With an odd pixel count the true centre falls half a pixel from the
                         // integer hit position. The shift for the height is subtracted because the
@@ -454,8 +454,8 @@ namespace Maps.Plugins.Services
                         var position = new Position(x, y, null, stageR, null, null);
 
                         //compute the found image angle
-                        var imageWidth = searchImageWidthLength.Meters / 2; //each point has to be half "back" from the center
-                        var imageHeight = searchImageHeightLength.Meters / 2;
+                        var imageWidth = patternPhysicalWidth.Meters / 2; //each point has to be half "back" from the center
+                        var imageHeight = patternPhysicalHeight.Meters / 2;
                         // Three corners of the found pattern: top-left, top-right and
                         // bottom-right. After the transform, the edge lengths give its size and
                         // the top edge gives its tilt.
