@@ -423,11 +423,11 @@ namespace Maps.Plugins.Services
                         //layer transforms happen first, we need to apply them before reading out the X and Y values
                         var layerCoordinates = new ImagePoint(nonRotatedRelativeOffsetX.Micrometers, nonRotatedRelativeOffsetY.Micrometers);
 
-                        var layerTransform2 = new System.Windows.Media.Matrix();
+                        var layerRotation = new System.Windows.Media.Matrix();
                         // The layer's own rotation is applied around its stage centre. Both use
                         // micrometres, to match the point being turned.
-                        layerTransform2.RotateAt(layerRotationDegrees, layerX.Micrometers, layerY.Micrometers);
-                        layerCoordinates = layerTransform2.Transform(layerCoordinates);
+                        layerRotation.RotateAt(layerRotationDegrees, layerX.Micrometers, layerY.Micrometers);
+                        layerCoordinates = layerRotation.Transform(layerCoordinates);
 
                         // Micrometres to metres, the unit the layer's aggregated transform works
                         // in.
