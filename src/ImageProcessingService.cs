@@ -535,7 +535,7 @@ namespace Maps.Plugins.Services
             var numPasses = 1 + searchImages.Count;
             var completed = 0;
 
-            progressUpdateCallback(100.0 * ((double)completed / (double)numPasses), "Cleaning up pattern image data...");
+            progressUpdateCallback(100.0 * ((double)completed / numPasses), "Cleaning up pattern image data...");
             //clean up our needle image
             if (File.Exists(tempPatternImageFileLocation))
                 File.Delete(tempPatternImageFileLocation);
@@ -544,7 +544,7 @@ namespace Maps.Plugins.Services
 
             foreach (var searchImageData in searchImages)
             {
-                progressUpdateCallback(100.0 * ((double)completed / (double)numPasses), $"Cleaning up data for {searchImageData.Layer.DisplayName}...");
+                progressUpdateCallback(100.0 * ((double)completed / numPasses), $"Cleaning up data for {searchImageData.Layer.DisplayName}...");
                 //clean up our temp images
                 if (File.Exists(searchImageData.TempResizedPatternImageFileLocation))
                     File.Delete(searchImageData.TempResizedPatternImageFileLocation);
