@@ -411,7 +411,7 @@ namespace Maps.Plugins.Services {
 
         public ImagePyramid CreateSingleChannelPyramid(IImageLayer sourceLayer, int channel, int zPlane, int timeFrame, PerseusBitmapCache tileImageProviderCache)
         {
-            var layer = imagePyramidManager.Get(sourceLayer.Guid);
+            var sourcePyramid = imagePyramidManager.Get(sourceLayer.Guid);
             var provider = imagePyramidManager.GetTileImageProvider(sourceLayer.Guid) as MultiChannelTileImageProvider;
             if (provider != null)
             {
@@ -421,11 +421,11 @@ namespace Maps.Plugins.Services {
                 // source's tile size, position and size, and its disk pixel format.
                 var tileImageProvider = new PerseusTileImageProvider(
                     Path.Combine(Path.Combine(dataLocationPath, string.Format("T{0:D3}-Z{1:D3}-CH{2:D1}", timeFrame, zPlane, channel)), "data"),
-                    layer.TileSize, ImagePyramid.DefaultTilePathTemplate, tileImageProviderCache, false)
+                    sourcePyramid.TileSize, ImagePyramid.DefaultTilePathTemplate, tileImageProviderCache, false)
                 {
                     Format = provider.DiskPixelFormat
                 };
-                return new ImagePyramid(layer.TileSize, layer.ImagePos, layer.ImageSize, tileImageProvider);
+                return new ImagePyramid(sourcePyramid.TileSize, sourcePyramid.ImagePos, sourcePyramid.ImageSize, tileImageProvider);
             }
             throw new ArgumentException("Image provider for layer named " + sourceLayer.DisplayName
                                         + " is not handled for channel image generation.");
