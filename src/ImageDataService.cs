@@ -277,8 +277,8 @@ namespace Maps.Plugins.Services {
                 // layer can't be found, the image is left where it is.
                 var layerName = Guid.NewGuid().ToString();
                 var imageDataName = layerName + ".tiff";
-                var guidLayer = projectService.CurrentProject.FindLayer(tileLayer.Guid) as TileLayer;
-	            var previewTileLayer = guidLayer?.PreviewTileLayer;
+                var projectTileLayer = projectService.CurrentProject.FindLayer(tileLayer.Guid) as TileLayer;
+	            var previewTileLayer = projectTileLayer?.PreviewTileLayer;
 	            if (previewTileLayer != null)
                 {
                     CreateImagePyramidLayer(previewTileLayer, layerName, imageDataName, fullImagePath, stagePosition, hfw, rotation, false) ;
