@@ -60,7 +60,7 @@ namespace Maps.Plugins.Services
         public void ProcessFocusStack(ITileLayer tileLayer, int channel, ITile tile, string outputPath)
         {
             var layer = tileLayer.GetTileLayerForAdapter();
-            var ImageOutput = tile.CreateAdapter();
+            var tileData = tile.CreateAdapter();
 
             List<string> sourceImageFilenames = new List<string>();
 
@@ -70,7 +70,7 @@ namespace Maps.Plugins.Services
                 int movieFrame = layer.TimeFrames - 1;
 
                 string imagePath = layer.GetFullTileName(this.projectService.CurrentProject.FileSystemLocation,
-                    ImageOutput.GetImageFilename(channel, plane, movieFrame));
+                    tileData.GetImageFilename(channel, plane, movieFrame));
 
                 sourceImageFilenames.Add(imagePath);
             }
