@@ -411,9 +411,9 @@ namespace Maps.Plugins.Services
                     // Free objects skip rotation and StickWithParent and map stage micrometres
                     // straight to the view.
                     PointLength point = new PointLength(Position.X.GetValueOrDefault().ToRendarioType(), Position.Y.GetValueOrDefault().ToRendarioType());
-                    var temp = viewportTransform.StageToView(point);
-                    gfx.DrawEllipse(Pen, Convert.ToSingle(temp.X) - ScreenWidth / 2f + ScreenDisplacement.X,
-                                Convert.ToSingle(temp.Y) - ScreenHeight / 2f + ScreenDisplacement.Y,
+                    var viewPoint = viewportTransform.StageToView(point);
+                    gfx.DrawEllipse(Pen, Convert.ToSingle(viewPoint.X) - ScreenWidth / 2f + ScreenDisplacement.X,
+                                Convert.ToSingle(viewPoint.Y) - ScreenHeight / 2f + ScreenDisplacement.Y,
                                 this.ScreenWidth, this.ScreenHeight);
                 }
             }
@@ -507,10 +507,10 @@ namespace Maps.Plugins.Services
                 {
                     // Free labels map stage micrometres straight to the view, as free ellipses do.
                     PointLength point = new PointLength(Position.X.GetValueOrDefault().ToRendarioType(), Position.Y.GetValueOrDefault().ToRendarioType());
-                    var temp = viewportTransform.StageToView(point);
+                    var viewPoint = viewportTransform.StageToView(point);
                     SizeF s = gfx.MeasureString(Text, Font);
-                    gfx.DrawString(Text, Font, Brush, Convert.ToSingle(temp.X) - s.Width / 2f + ScreenDisplacement.X,
-                                Convert.ToSingle(temp.Y) + ScreenDisplacement.Y);
+                    gfx.DrawString(Text, Font, Brush, Convert.ToSingle(viewPoint.X) - s.Width / 2f + ScreenDisplacement.X,
+                                Convert.ToSingle(viewPoint.Y) + ScreenDisplacement.Y);
                 }
             }
         }
