@@ -499,8 +499,8 @@ namespace Maps.Plugins.Services
 
                     // The text is centred horizontally on the point, and its top edge sits at the
                     // point. For example, text 40 pixels wide at view x 200 starts at x 180.
-                    SizeF s = gfx.MeasureString(Text, Font);
-                    gfx.DrawString(Text, Font, Brush, (float)(position.X - s.Width / 2f + ScreenDisplacement.X),
+                    SizeF textSize = gfx.MeasureString(Text, Font);
+                    gfx.DrawString(Text, Font, Brush, (float)(position.X - textSize.Width / 2f + ScreenDisplacement.X),
                                 (float)(position.Y + ScreenDisplacement.Y));
                 }
                 else if ( PluginParentLayer == null)
@@ -508,8 +508,8 @@ namespace Maps.Plugins.Services
                     // Free labels map stage micrometres straight to the view, as free ellipses do.
                     PointLength point = new PointLength(Position.X.GetValueOrDefault().ToRendarioType(), Position.Y.GetValueOrDefault().ToRendarioType());
                     var viewPoint = viewportTransform.StageToView(point);
-                    SizeF s = gfx.MeasureString(Text, Font);
-                    gfx.DrawString(Text, Font, Brush, Convert.ToSingle(viewPoint.X) - s.Width / 2f + ScreenDisplacement.X,
+                    SizeF textSize = gfx.MeasureString(Text, Font);
+                    gfx.DrawString(Text, Font, Brush, Convert.ToSingle(viewPoint.X) - textSize.Width / 2f + ScreenDisplacement.X,
                                 Convert.ToSingle(viewPoint.Y) + ScreenDisplacement.Y);
                 }
             }
