@@ -42,9 +42,9 @@ namespace Maps.Plugins.Services
                     {
                         lock (viewerObjectRefs)
                         {
-                            foreach (var viewerObject in viewerObjectRefs)
+                            foreach (var viewerObjectRef in viewerObjectRefs)
                             {
-                                var realViewerObject = viewerObject.Target as ViewerObject;
+                                var realViewerObject = viewerObjectRef.Target as ViewerObject;
                                 if (realViewerObject != null)
                                 {
                                     if (realViewerObject.PluginParentLayer != null)
@@ -64,9 +64,9 @@ namespace Maps.Plugins.Services
                     {
                         lock (viewerObjectRefs)
                         {
-                            foreach (var viewerObject in viewerObjectRefs)
+                            foreach (var viewerObjectRef in viewerObjectRefs)
                             {
-                                var realViewerObject = viewerObject.Target as ViewerObject;
+                                var realViewerObject = viewerObjectRef.Target as ViewerObject;
                                 if (realViewerObject != null)
                                 {
                                     if (realViewerObject.PluginParentLayer != null)
