@@ -290,16 +290,16 @@ namespace Maps.Plugins.Services
             List<IVisibleLayer> layersList = new List<IVisibleLayer>();
             // Top-level visible layers are added and groups are walked recursively. A group that
             // is itself visible is added and its children are added too.
-            foreach (ILayer l in layers)
+            foreach (ILayer layer in layers)
             {
-                var visLayer = l as IVisibleLayer;
-                if (visLayer != null && !l.HiddenInTreeview)
+                var visLayer = layer as IVisibleLayer;
+                if (visLayer != null && !layer.HiddenInTreeview)
                 {
-                    layersList.Add(l as IVisibleLayer);
+                    layersList.Add(layer as IVisibleLayer);
                 }
-                if (l is ILayerGroup)
+                if (layer is ILayerGroup)
                 {
-                    FillVisibleLayersList((ILayerGroup)l, layersList);
+                    FillVisibleLayersList((ILayerGroup)layer, layersList);
                 }
             }
 
