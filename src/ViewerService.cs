@@ -295,7 +295,7 @@ namespace Maps.Plugins.Services
                 var visLayer = layer as IVisibleLayer;
                 if (visLayer != null && !layer.HiddenInTreeview)
                 {
-                    layersList.Add(layer as IVisibleLayer);
+                    layersList.Add(visLayer);
                 }
                 if (layer is ILayerGroup)
                 {
