@@ -470,11 +470,11 @@ namespace Maps.Plugins.Services
             // The operations below change this local transform; whether that also changes the
             // layer depends on whether AggregatedTransform returns a copy.
             var layerTransform = layer.AggregatedTransform;
-            var layerX = fov.X.Meters;
-            var layerY = fov.Y.Meters;
+            var fovCenterX = fov.X.Meters;
+            var fovCenterY = fov.Y.Meters;
             // The FOV's own rotation about its center is prepended, so it applies in layer space
             // before the aggregated transform.
-            layerTransform.RotateAtPrepend(fov.RotationAngle.ToBaseType().Degrees, layerX, layerY);
+            layerTransform.RotateAtPrepend(fov.RotationAngle.ToBaseType().Degrees, fovCenterX, fovCenterY);
             double viewerRotatedAngle;
             var layerRotatedAngle = fov.Angle.ToBaseType().Degrees;
             if (viewer.CurrentStagePosition.HasR)
