@@ -30,8 +30,8 @@ namespace Maps.Plugins.Services
             var histogram = sourceImage.Format.BitsPerPixel / sourceImage.Format.Masks.Count >= 16 ? Histogram.Create16Bit(ushort.MaxValue) : Histogram.Create8Bit(255);
             var histogramCalculator = new ImageHistogramCalculator();
             histogramCalculator.Initialize(histogram);
-            var img = ImageBuffer.FromBitmapSource(sourceImage);
-            histogramCalculator.AddBitmapBuffer(img);
+            var imageBuffer = ImageBuffer.FromBitmapSource(sourceImage);
+            histogramCalculator.AddBitmapBuffer(imageBuffer);
             return histogram;
         }
 
