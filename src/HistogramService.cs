@@ -27,7 +27,7 @@ namespace Maps.Plugins.Services
             if (sourceImage == null) return null;
             // A format with 16 or more bits per channel gets the 16-bit histogram with range up to
             // 65535; others, such as 24- or 32-bit color of 8 bits per channel, get 8-bit up to 255.
-            var histogram = sourceImage.Format.BitsPerPixel / sourceImage.Format.Masks.Count >= 16 ? Histogram.Create16Bit(ushort.MaxValue) : Histogram.Create8Bit(255);
+            var histogram = sourceImage.Format.BitsPerPixel / sourceImage.Format.Masks.Count >= 16 ? Histogram.Create16Bit(ushort.MaxValue) : Histogram.Create8Bit(byte.MaxValue);
             var histogramCalculator = new ImageHistogramCalculator();
             histogramCalculator.Initialize(histogram);
             var imageBuffer = ImageBuffer.FromBitmapSource(sourceImage);
@@ -42,7 +42,7 @@ namespace Maps.Plugins.Services
         
         public IHistogram CreateEmpty8BitHistogram()
         {
-            return Histogram.Create8Bit(255);
+            return Histogram.Create8Bit(byte.MaxValue);
         }
     }
 }
