@@ -399,8 +399,8 @@ namespace Maps.Plugins.Services
             {
                 // Joined highest priority first; texts with priorities 1 and 5 give the priority-5
                 // text then the other, separated by a space.
-                var list = planeTextAndPriority.ToList().OrderByDescending(et => et.Item2).Select(et => et.Item1);
-                PlaneText = string.Join(" ", list);
+                var planeTexts = planeTextAndPriority.ToList().OrderByDescending(et => et.Item2).Select(et => et.Item1);
+                PlaneText = string.Join(" ", planeTexts);
             }
             else
             {
