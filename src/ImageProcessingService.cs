@@ -150,7 +150,7 @@ namespace Maps.Plugins.Services
         /// </summary>
         public async Task<Tuple<ImageOffset, bool>> MatchImageOffsetAsync(string firstImageFile, string secondImageFile)
         {
-            ImageOffset calcualtedOffset = null;
+            ImageOffset calculatedOffset = null;
             var passed = true;
             await Task.Run(() =>
             {
@@ -158,7 +158,7 @@ namespace Maps.Plugins.Services
                 {
                     const int maxTrackablePoints = 1000;
                     const int minGoodMatches = 35;
-                    calcualtedOffset = openCv.MatchFeatureAndOverwrite(firstImageFile, secondImageFile, maxTrackablePoints, minGoodMatches);
+                    calculatedOffset = openCv.MatchFeatureAndOverwrite(firstImageFile, secondImageFile, maxTrackablePoints, minGoodMatches);
                 }
                 catch (Exception e)
                 {
@@ -166,7 +166,7 @@ namespace Maps.Plugins.Services
                 }
             });
 
-            return new Tuple<ImageOffset, bool>(calcualtedOffset, passed);
+            return new Tuple<ImageOffset, bool>(calculatedOffset, passed);
         }
 
         public void RotateImage(string imageFile, Angle rotationAngle)
@@ -279,8 +279,7 @@ namespace Maps.Plugins.Services
             var camWidth = visibleLayer.Width.ToRendarioType() * scaleFactorX / pyramidWidth;
             var camHeight = visibleLayer.Height.ToRendarioType() * scaleFactorY / pyramidHeight;
 
-            var size = new SizeLength(camWidth, camHeight);
-            return size;
+            return new SizeLength(camWidth, camHeight);
         }
 
         /// <summary>
@@ -397,20 +396,20 @@ namespace Maps.Plugins.Services
                         // This is the physical size of the whole search image. It is centred on
                         // the layer's stage position, so half of it is the offset from the centre
                         // to the image's top-left corner.
-                        var patternWidth = searchImageData.SearchImageWidth * searchImageData.PixelSize.Width.ToBaseType() / searchImageData.SearchImageResizeFactor;
-                        var patternHeight = searchImageData.SearchImageHeight * searchImageData.PixelSize.Width.ToBaseType() / searchImageData.SearchImageResizeFactor;
+                        var searchImagePhysicalWidth = searchImageData.SearchImageWidth * searchImageData.PixelSize.Width.ToBaseType() / searchImageData.SearchImageResizeFactor;
+                        var searchImagePhysicalHeight = searchImageData.SearchImageHeight * searchImageData.PixelSize.Width.ToBaseType() / searchImageData.SearchImageResizeFactor;
                         // This is the pattern's physical size. Dividing by the resize factor
                         // undoes the rescaling and gives back the pattern's own pixel count at its
                         // own pixel size.
-                        var searchImageWidthLength = searchImageData.PatternImageWidth * patternImagePixelSize / searchImageData.PatternImageResizeFactor;
-                        var searchImageHeightLength = searchImageData.PatternImageHeight * patternImagePixelSize / searchImageData.PatternImageResizeFactor;
+                        var patternPhysicalWidth = searchImageData.PatternImageWidth * patternImagePixelSize / searchImageData.PatternImageResizeFactor;
+                        var patternPhysicalHeight = searchImageData.PatternImageHeight * patternImagePixelSize / searchImageData.PatternImageResizeFactor;
                         var relativeOffsetX = result.X * searchImageData.PixelSize.Width.ToBaseType() / searchImageData.SearchImageResizeFactor;
                         var relativeOffsetY = result.Y * searchImageData.PixelSize.Width.ToBaseType() / searchImageData.SearchImageResizeFactor;
                         // Image pixels count from the top-left with Y growing downward, and stage
                         // Y grows upward. That is why X starts at the left edge and adds the
                         // offset, while Y starts at the top edge and subtracts it.
-                        var nonRotatedRelativeOffsetX = layerX - patternWidth / 2 + relativeOffsetX;
-                        var nonRotatedRelativeOffsetY = layerY + patternHeight / 2 - relativeOffsetY;
+                        var nonRotatedRelativeOffsetX = layerX - searchImagePhysicalWidth / 2 + relativeOffsetX;
+                        var nonRotatedRelativeOffsetY = layerY + searchImagePhysicalHeight / 2 - relativeOffsetY;
 
                         // With an odd pixel count the true centre falls half a pixel from the
                         // integer hit position. The shift for the height is subtracted because the
@@ -424,11 +423,11 @@ namespace Maps.Plugins.Services
                         //layer transforms happen first, we need to apply them before reading out the X and Y values
                         var layerCoordinates = new ImagePoint(nonRotatedRelativeOffsetX.Micrometers, nonRotatedRelativeOffsetY.Micrometers);
 
-                        var layerTransform2 = new System.Windows.Media.Matrix();
+                        var layerRotation = new System.Windows.Media.Matrix();
                         // The layer's own rotation is applied around its stage centre. Both use
                         // micrometres, to match the point being turned.
-                        layerTransform2.RotateAt(layerRotationDegrees, layerX.Micrometers, layerY.Micrometers);
-                        layerCoordinates = layerTransform2.Transform(layerCoordinates);
+                        layerRotation.RotateAt(layerRotationDegrees, layerX.Micrometers, layerY.Micrometers);
+                        layerCoordinates = layerRotation.Transform(layerCoordinates);
 
                         // Micrometres to metres, the unit the layer's aggregated transform works
                         // in.
@@ -455,8 +454,8 @@ namespace Maps.Plugins.Services
                         var position = new Position(x, y, null, stageR, null, null);
 
                         //compute the found image angle
-                        var imageWidth = searchImageWidthLength.Meters / 2; //each point has to be half "back" from the center
-                        var imageHeight = searchImageHeightLength.Meters / 2;
+                        var imageWidth = patternPhysicalWidth.Meters / 2; //each point has to be half "back" from the center
+                        var imageHeight = patternPhysicalHeight.Meters / 2;
                         // Three corners of the found pattern: top-left, top-right and
                         // bottom-right. After the transform, the edge lengths give its size and
                         // the top edge gives its tilt.
@@ -536,7 +535,7 @@ namespace Maps.Plugins.Services
             var numPasses = 1 + searchImages.Count;
             var completed = 0;
 
-            progressUpdateCallback(100.0 * ((double)completed / (double)numPasses), "Cleaning up pattern image data...");
+            progressUpdateCallback(100.0 * ((double)completed / numPasses), "Cleaning up pattern image data...");
             //clean up our needle image
             if (File.Exists(tempPatternImageFileLocation))
                 File.Delete(tempPatternImageFileLocation);
@@ -545,7 +544,7 @@ namespace Maps.Plugins.Services
 
             foreach (var searchImageData in searchImages)
             {
-                progressUpdateCallback(100.0 * ((double)completed / (double)numPasses), $"Cleaning up data for {searchImageData.Layer.DisplayName}...");
+                progressUpdateCallback(100.0 * ((double)completed / numPasses), $"Cleaning up data for {searchImageData.Layer.DisplayName}...");
                 //clean up our temp images
                 if (File.Exists(searchImageData.TempResizedPatternImageFileLocation))
                     File.Delete(searchImageData.TempResizedPatternImageFileLocation);

@@ -42,9 +42,9 @@ namespace Maps.Plugins.Services
                     {
                         lock (viewerObjectRefs)
                         {
-                            foreach (var viewerObject in viewerObjectRefs)
+                            foreach (var viewerObjectRef in viewerObjectRefs)
                             {
-                                var realViewerObject = viewerObject.Target as ViewerObject;
+                                var realViewerObject = viewerObjectRef.Target as ViewerObject;
                                 if (realViewerObject != null)
                                 {
                                     if (realViewerObject.PluginParentLayer != null)
@@ -64,9 +64,9 @@ namespace Maps.Plugins.Services
                     {
                         lock (viewerObjectRefs)
                         {
-                            foreach (var viewerObject in viewerObjectRefs)
+                            foreach (var viewerObjectRef in viewerObjectRefs)
                             {
-                                var realViewerObject = viewerObject.Target as ViewerObject;
+                                var realViewerObject = viewerObjectRef.Target as ViewerObject;
                                 if (realViewerObject != null)
                                 {
                                     if (realViewerObject.PluginParentLayer != null)
@@ -411,9 +411,9 @@ namespace Maps.Plugins.Services
                     // Free objects skip rotation and StickWithParent and map stage micrometres
                     // straight to the view.
                     PointLength point = new PointLength(Position.X.GetValueOrDefault().ToRendarioType(), Position.Y.GetValueOrDefault().ToRendarioType());
-                    var temp = viewportTransform.StageToView(point);
-                    gfx.DrawEllipse(Pen, Convert.ToSingle(temp.X) - ScreenWidth / 2f + ScreenDisplacement.X,
-                                Convert.ToSingle(temp.Y) - ScreenHeight / 2f + ScreenDisplacement.Y,
+                    var viewPoint = viewportTransform.StageToView(point);
+                    gfx.DrawEllipse(Pen, Convert.ToSingle(viewPoint.X) - ScreenWidth / 2f + ScreenDisplacement.X,
+                                Convert.ToSingle(viewPoint.Y) - ScreenHeight / 2f + ScreenDisplacement.Y,
                                 this.ScreenWidth, this.ScreenHeight);
                 }
             }
@@ -499,18 +499,18 @@ namespace Maps.Plugins.Services
 
                     // The text is centred horizontally on the point, and its top edge sits at the
                     // point. For example, text 40 pixels wide at view x 200 starts at x 180.
-                    SizeF s = gfx.MeasureString(Text, Font);
-                    gfx.DrawString(Text, Font, Brush, (float)(position.X - s.Width / 2f + ScreenDisplacement.X),
+                    SizeF textSize = gfx.MeasureString(Text, Font);
+                    gfx.DrawString(Text, Font, Brush, (float)(position.X - textSize.Width / 2f + ScreenDisplacement.X),
                                 (float)(position.Y + ScreenDisplacement.Y));
                 }
                 else if ( PluginParentLayer == null)
                 {
                     // Free labels map stage micrometres straight to the view, as free ellipses do.
                     PointLength point = new PointLength(Position.X.GetValueOrDefault().ToRendarioType(), Position.Y.GetValueOrDefault().ToRendarioType());
-                    var temp = viewportTransform.StageToView(point);
-                    SizeF s = gfx.MeasureString(Text, Font);
-                    gfx.DrawString(Text, Font, Brush, Convert.ToSingle(temp.X) - s.Width / 2f + ScreenDisplacement.X,
-                                Convert.ToSingle(temp.Y) + ScreenDisplacement.Y);
+                    var viewPoint = viewportTransform.StageToView(point);
+                    SizeF textSize = gfx.MeasureString(Text, Font);
+                    gfx.DrawString(Text, Font, Brush, Convert.ToSingle(viewPoint.X) - textSize.Width / 2f + ScreenDisplacement.X,
+                                Convert.ToSingle(viewPoint.Y) + ScreenDisplacement.Y);
                 }
             }
         }

@@ -290,16 +290,16 @@ namespace Maps.Plugins.Services
             List<IVisibleLayer> layersList = new List<IVisibleLayer>();
             // Top-level visible layers are added and groups are walked recursively. A group that
             // is itself visible is added and its children are added too.
-            foreach (ILayer l in layers)
+            foreach (ILayer layer in layers)
             {
-                var visLayer = l as IVisibleLayer;
-                if (visLayer != null && !l.HiddenInTreeview)
+                var visLayer = layer as IVisibleLayer;
+                if (visLayer != null && !layer.HiddenInTreeview)
                 {
-                    layersList.Add(l as IVisibleLayer);
+                    layersList.Add(visLayer);
                 }
-                if (l is ILayerGroup)
+                if (layer is ILayerGroup)
                 {
-                    FillVisibleLayersList((ILayerGroup)l, layersList);
+                    FillVisibleLayersList((ILayerGroup)layer, layersList);
                 }
             }
 
@@ -470,11 +470,11 @@ namespace Maps.Plugins.Services
             // The operations below change this local transform; whether that also changes the
             // layer depends on whether AggregatedTransform returns a copy.
             var layerTransform = layer.AggregatedTransform;
-            var layerX = fov.X.Meters;
-            var layerY = fov.Y.Meters;
+            var fovCenterX = fov.X.Meters;
+            var fovCenterY = fov.Y.Meters;
             // The FOV's own rotation about its center is prepended, so it applies in layer space
             // before the aggregated transform.
-            layerTransform.RotateAtPrepend(fov.RotationAngle.ToBaseType().Degrees, layerX, layerY);
+            layerTransform.RotateAtPrepend(fov.RotationAngle.ToBaseType().Degrees, fovCenterX, fovCenterY);
             double viewerRotatedAngle;
             var layerRotatedAngle = fov.Angle.ToBaseType().Degrees;
             if (viewer.CurrentStagePosition.HasR)
