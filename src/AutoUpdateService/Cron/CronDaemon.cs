@@ -26,7 +26,7 @@ namespace Maps.Plugins.Services.AutoUpdateService.Cron {
 		public void Stop() {
 			timer.Stop();
 			foreach (ICronJob job in cronJobs) {
-				((CronJob)job).Abort();
+				job.Abort();
 			}
 		}
 
