@@ -119,7 +119,7 @@ namespace Maps.Plugins.Services.BugReportService
 
             if (InternetService.UseProxy)
             {
-                client.Proxy = (IWebProxy)InternetService.GetProxy();
+                client.Proxy = InternetService.GetProxy();
             }
 
             client.Timeout = 3000; //maximum time in ms that is allowed to send bug report. (But the user can continue to use maps).
