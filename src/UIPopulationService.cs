@@ -75,11 +75,11 @@ namespace Maps.Plugins.Services
         IList<T> IUIPluginContainer.GetActions<T>()
         {
             List<T> rc = new List<T>();
-            foreach (var control in actions)
+            foreach (var action in actions)
             {
-                if (control is T)
+                if (action is T)
                 {
-                    rc.Add((T)control);
+                    rc.Add((T)action);
                 }
             }
             return rc;
