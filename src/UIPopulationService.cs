@@ -44,15 +44,15 @@ namespace Maps.Plugins.Services
 
         IList<T> IUIPluginContainer.GetControlInterfaces<T>()
         {
-            List<T> rc = new List<T>();
+            List<T> result = new List<T>();
             foreach (var control in controls)
             {
                 if (control is T)
                 {
-                    rc.Add((T)control);
+                    result.Add((T)control);
                 }
             }
-            return rc;
+            return result;
         }
 
         /// <summary>
@@ -61,28 +61,28 @@ namespace Maps.Plugins.Services
         /// </summary>
         IList<Control> IUIPluginContainer.GetControls<T>()
         {
-            List<Control> rc = new List<Control>();
+            List<Control> result = new List<Control>();
             foreach (var control in controls)
             {
                 if (control is T)
                 {
-                    rc.Add(control.Control);
+                    result.Add(control.Control);
                 }
             }
-            return rc;
+            return result;
         }
 
         IList<T> IUIPluginContainer.GetActions<T>()
         {
-            List<T> rc = new List<T>();
+            List<T> result = new List<T>();
             foreach (var action in actions)
             {
                 if (action is T)
                 {
-                    rc.Add((T)action);
+                    result.Add((T)action);
                 }
             }
-            return rc;
+            return result;
         }
 
         /// <summary>
