@@ -290,10 +290,10 @@ namespace Maps.Plugins.Services
                 return;
             }
 
-            var currentWorkflow = CurrentWorkflow as IWorkflowArrowed;
+            var arrowedWorkflow = CurrentWorkflow as IWorkflowArrowed;
             // Toggles the expanded state and asks for the matching stepper size.
-            currentWorkflow.StepsExpanded = !currentWorkflow.StepsExpanded;
-            ChangeSteppersSize(currentWorkflow.StepsExpanded ? RequestedWorkflowStepperSize.Expand : RequestedWorkflowStepperSize.Compress);
+            arrowedWorkflow.StepsExpanded = !arrowedWorkflow.StepsExpanded;
+            ChangeSteppersSize(arrowedWorkflow.StepsExpanded ? RequestedWorkflowStepperSize.Expand : RequestedWorkflowStepperSize.Compress);
         }
     }
 }
