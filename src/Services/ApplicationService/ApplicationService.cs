@@ -323,10 +323,10 @@ namespace Maps.Plugins.Services.Services.ApplicationService
         {
             long diskSpace = 0;
 
-            PerseusProject CurrentProject = projectService.CurrentProject;
-            if (CurrentProject != null)
+            PerseusProject project = projectService.CurrentProject;
+            if (project != null)
             {
-                diskSpace = CurrentProject.GetAvailableDiskSpace();
+                diskSpace = project.GetAvailableDiskSpace();
             }
 
             return diskSpace;
