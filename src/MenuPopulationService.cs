@@ -71,11 +71,11 @@ namespace Maps.Plugins.Services
             List<IMenuItem> items = new List<IMenuItem>();
 
             // A menu name separated by "_" denotes a path to a submenu of a registered menu.
-            string[] items_split = menuName.Split(new string[] { "_" },
+            string[] pathSegments = menuName.Split(new string[] { "_" },
                 StringSplitOptions.RemoveEmptyEntries);
-            if (items_split.Length > 1)
+            if (pathSegments.Length > 1)
             {
-                items = this.GetItemsFromSubMenu(items_split.ToList(), menuGuid);
+                items = this.GetItemsFromSubMenu(pathSegments.ToList(), menuGuid);
             }
             else
             {
