@@ -88,10 +88,10 @@ namespace Maps.Plugins.Services.BugReportService
             CurrentBugFolder = reportName;
             CurrentBugReportsFullDir = Path.Combine(userBugReportsFullPath, CurrentBugFolder);
 
-            int k = 2;
+            int folderNumber = 2;
             while (Directory.Exists(CurrentBugReportsFullDir) || File.Exists(CurrentBugReportsFullDir + ".zip"))
             {
-                CurrentBugFolder = string.Format("{0} ({1})", reportName, k++);
+                CurrentBugFolder = string.Format("{0} ({1})", reportName, folderNumber++);
                 CurrentBugReportsFullDir = Path.Combine(userBugReportsFullPath, CurrentBugFolder);
             }
 
@@ -332,12 +332,12 @@ namespace Maps.Plugins.Services.BugReportService
 
             try
             {
-                using WindowsIdentity id = WindowsIdentity.GetCurrent();
-                WindowsPrincipal princ = new WindowsPrincipal(id);
+                using WindowsIdentity identity = WindowsIdentity.GetCurrent();
+                WindowsPrincipal principal = new WindowsPrincipal(identity);
 
                 sb.AppendLine("\tUserName: " + Environment.UserName);
                 sb.AppendLine("\tDomain: " + (Environment.UserDomainName));
-                sb.AppendLine("\tAdministrator: " + (princ.IsInRole(WindowsBuiltInRole.Administrator) ? "Yes" : "No"));
+                sb.AppendLine("\tAdministrator: " + (principal.IsInRole(WindowsBuiltInRole.Administrator) ? "Yes" : "No"));
             }
             catch (Exception ex)
             {
