@@ -165,7 +165,7 @@ namespace Maps.Plugins.Services
             }
             using var identity = windowsIdentity; // disposed when the check returns
 
-            var res = false;
+            var isReadable = false;
             foreach (FileSystemAccessRule rule in accessControlList)
             {
                 // A rule applies if it names the current user's SID or one of the user's groups.
@@ -185,11 +185,11 @@ namespace Maps.Plugins.Services
                         rule.FileSystemRights.HasFlag(FileSystemRights.ReadData) &&
                         rule.AccessControlType == AccessControlType.Allow)
                     {
-                        res = true;
+                        isReadable = true;
                     }
                 }
             }
-            return res;
+            return isReadable;
         }
 
         /// <summary>
