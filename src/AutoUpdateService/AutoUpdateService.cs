@@ -203,7 +203,7 @@ namespace Maps.Plugins.Services.AutoUpdateService
         private string downloadZipPath;
         private double progress;
 
-        private readonly AutoResetEvent isDownloadingUpdate = new AutoResetEvent(false);
+        private readonly AutoResetEvent downloadFinished = new AutoResetEvent(false);
 
         public AutoUpdateService()
         {
@@ -368,7 +368,7 @@ namespace Maps.Plugins.Services.AutoUpdateService
             // Started on a pool thread, so that its completion is not posted to the calling (UI)
             // thread, which waits for it below.
             Task.Run(() => StartDownload(Path.Combine(tempFolder, $"{NewVersion}.zip"))).GetAwaiter().GetResult();
-            isDownloadingUpdate.WaitOne();
+            downloadFinished.WaitOne();
             Log.Info($"Download finished. Update to version {NewVersion} is ready");
         }
 
@@ -379,7 +379,7 @@ namespace Maps.Plugins.Services.AutoUpdateService
             {
                 Log.Trace($"Version {NewVersion} already downloaded");
                 IsUpdateReady = true;
-                isDownloadingUpdate.Set();
+                downloadFinished.Set();
                 return;
             }
             Log.Trace("Downloading...");
@@ -467,7 +467,7 @@ namespace Maps.Plugins.Services.AutoUpdateService
             }
             finally
             {
-                isDownloadingUpdate.Set();
+                downloadFinished.Set();
             }
         }
 
