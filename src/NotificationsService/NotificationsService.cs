@@ -67,10 +67,10 @@ namespace Maps.Plugins.Services.NotificationsService
         {
             // Matches by Guid, so a pipeline object not in the list (for example after Clear) is
             // silently not stamped, yet listeners are still notified.
-            var wooh = this.Pipelines.FirstOrDefault(x => x.Guid == pipeline.Guid);
-            if (wooh != null)
+            var storedPipeline = this.Pipelines.FirstOrDefault(x => x.Guid == pipeline.Guid);
+            if (storedPipeline != null)
             {
-                wooh.ClosedAt = DateTime.Now;
+                storedPipeline.ClosedAt = DateTime.Now;
             }
 
             this.PipelinesChanged?.Invoke(this, EventArgs.Empty);
