@@ -78,11 +78,11 @@ namespace Maps.Common.Services.BusinessAnalyticsService
                 CreateTracker();
             }
             // Every finished performance log entry is forwarded as a timing hit.
-            PerformanceLoggingService.PerformanceEntryLogged += PerformanceLoggingService_LogEnded;
+            PerformanceLoggingService.PerformanceEntryLogged += PerformanceLoggingService_PerformanceEntryLogged;
             Log.Info("[Business Analytics] Started");
         }
 
-        private void PerformanceLoggingService_LogEnded(object sender, Rendario.Applications.Perseus.Base.Types.EventArgs<PerformanceLogEntry> e)
+        private void PerformanceLoggingService_PerformanceEntryLogged(object sender, Rendario.Applications.Perseus.Base.Types.EventArgs<PerformanceLogEntry> e)
         {
             TrackPerformance(e.Data.Tag, e.Data.ElapsedTime);
         }
