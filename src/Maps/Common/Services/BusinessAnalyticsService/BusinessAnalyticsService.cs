@@ -114,9 +114,9 @@ namespace Maps.Common.Services.BusinessAnalyticsService
             {
                 if (IsEnabled)
                 {
-                    var result = tracker.TrackPageViewAsync(screenName, $"/{screenName}",
+                    var track = tracker.TrackPageViewAsync(screenName, $"/{screenName}",
                         new Dictionary<int, string>());
-                    AwaitTrack(result);
+                    AwaitTrack(track);
                 }
             }
             catch (Exception e)
@@ -156,9 +156,9 @@ namespace Maps.Common.Services.BusinessAnalyticsService
                         {customDimensionIndex++, PerseusApplication.ActiveMicroscopeManager?.MicroscopeModel},
                         {customDimensionIndex++, window},
                     };
-                    var event1 = tracker.TrackEventAsync(category.ToString(), name,
+                    var track = tracker.TrackEventAsync(category.ToString(), name,
                         label, customDimensions, value);
-                    AwaitTrack(event1);
+                    AwaitTrack(track);
                 }
             }
             catch (Exception e)
