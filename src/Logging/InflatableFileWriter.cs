@@ -71,26 +71,26 @@ namespace Maps.Plugins.Services.Logging
             long zeroBytesCount = 0;
 
             var fileSize = logFile.Length;
-            using (var br = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var fileStream = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 long processedBytes = 0;
                 // Start checking from the back
-                br.Seek(0, SeekOrigin.End);
+                fileStream.Seek(0, SeekOrigin.End);
                 while (processedBytes < fileSize)
                 {
                     var bytesToRead = fileSize > processedBytes + bufferSize ? bufferSize : (int)(fileSize - processedBytes);
                     // Each step moves back by the block size, reads forward, then moves back
                     // again, leaving the position at the start of the block just read. With 100 KB
                     // and 64 KB blocks, reads cover 36-100 KB, then 0-36 KB.
-                    br.Seek(-bytesToRead, SeekOrigin.Current);
+                    fileStream.Seek(-bytesToRead, SeekOrigin.Current);
 
-                    var bytesActuallyRead = br.Read(buffer, 0, bytesToRead);
+                    var bytesActuallyRead = fileStream.Read(buffer, 0, bytesToRead);
                     if (bytesActuallyRead == 0)
                     {
                         break;
                     }
 
-                    br.Seek(-bytesActuallyRead, SeekOrigin.Current);
+                    fileStream.Seek(-bytesActuallyRead, SeekOrigin.Current);
                     processedBytes += bytesActuallyRead;
 
                     bool breakOnNext = false;
