@@ -178,13 +178,13 @@ namespace Maps.Common.Services.LoggingService
         /// </summary>
         public void SetProjectLog(string projectPath)
         {
-            var domainLogFileName = Path.Combine(projectPath, "NewProjectLog.log");
-            LogInfo($"Opening project log {domainLogFileName}", Originator.ProjectService);
+            var fileName = Path.Combine(projectPath, "NewProjectLog.log");
+            LogInfo($"Opening project log {fileName}", Originator.ProjectService);
 
             projectLog?.Dispose();
-            projectLog = new InflatableFileWriter(domainLogFileName);
+            projectLog = new InflatableFileWriter(fileName);
 
-            LogInfo($"Opened project log {domainLogFileName}", Originator.ProjectService);
+            LogInfo($"Opened project log {fileName}", Originator.ProjectService);
         }
 
         public void DisableProjectLog()
