@@ -176,9 +176,9 @@ namespace Maps.Plugins.Services.DataImportService
                 result = AddSupporterFileFilters(result, importer);
 
                 // get rest of the filters 
-                foreach(var importer2 in this.importers.Where(i => i.ImporterType != priorityImporter))
+                foreach(var otherImporter in this.importers.Where(i => i.ImporterType != priorityImporter))
                 {
-                    result = AddSupporterFileFilters(result, importer2);
+                    result = AddSupporterFileFilters(result, otherImporter);
                 }
             }
             else
