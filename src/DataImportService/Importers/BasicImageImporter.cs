@@ -267,7 +267,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
 
 			creator.ProgressChanged += (sender, args) =>
 			{
-				this.progressTracker?.UpdateProgress(Convert.ToDouble(args.ProgressPercentage));
+				this.progressTracker?.UpdateProgress(args.ProgressPercentage);
 
 				if (this.cancellationToken.IsCancellationRequested)
 					creator.Cancel();
@@ -278,7 +278,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
 				// Cancellation takes precedence over any error the creator reports. On success the
 				// histogram is computed inside this handler, before finish is set, so the
 				// importing thread stays blocked until the histogram is done too.
-				createException = creator.Cancelled ? new OperationCanceledException() : (Exception)e.Exception;
+				createException = creator.Cancelled ? new OperationCanceledException() : e.Exception;
 				if (createException == null)
 				{
 					try
