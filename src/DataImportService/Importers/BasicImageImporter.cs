@@ -702,15 +702,15 @@ namespace Maps.Plugins.Services.DataImportService.Importers
 				}
 			}
 
-			foreach (KeyValuePair<string, List<string>> layerNames in nameToPath)
+			foreach (KeyValuePair<string, List<string>> nameAndPaths in nameToPath)
 			{
-				if (layerNames.Value.Count > 1)
+				if (nameAndPaths.Value.Count > 1)
 				{
-					foreach (string file in layerNames.Value)
+					foreach (string file in nameAndPaths.Value)
 					{
 						string path = Path.GetDirectoryName(file);
 						var extension = Path.GetExtension(file);
-						string newName = layerNames.Key + " (" + extension.TrimStart('.') + ")" + extension;
+						string newName = nameAndPaths.Key + " (" + extension.TrimStart('.') + ")" + extension;
 
 						string combined = Path.Combine(path, newName);
 						results[file] = combined;
