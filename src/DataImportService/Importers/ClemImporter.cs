@@ -177,7 +177,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
             Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
             try
             {
-                OnProgressMessageChangedChanged("Parsing ome tif...");
+                OnProgressMessageChanged("Parsing ome tif...");
                 var leicaDataFile = files[0];
                 var rootElement = XElement.Load(leicaDataFile);
                 var channels = ParseChannels(rootElement);
@@ -261,7 +261,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
             {
                 foreach (var grid in grids)
                 {
-                    OnProgressMessageChangedChanged($"Importing images for Grid {grid.GridIndex}...");
+                    OnProgressMessageChanged($"Importing images for Grid {grid.GridIndex}...");
                     ImportGrid(grid, rootElement, out var imageLayer, out var gridLayerGroup);
                     result.Add(imageLayer.Guid);
                     successLayers.Add(gridLayerGroup);
@@ -720,7 +720,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
             var createdLayers = new List<IVisibleLayer>();
             if (markerCollection.Count > 0)
             {
-                OnProgressMessageChangedChanged("Importing Markers...");
+                OnProgressMessageChanged("Importing Markers...");
                 var systemName = $"{GetSystemName(rootElement)} (ID:{GetSystemId(rootElement)})";
 
                 List<Position> importedMarkerPositions = new List<Position>();
@@ -1081,7 +1081,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
                     GC.Collect();
                     finish.Set();
                 };
-                OnProgressMessageChangedChanged("Building image pyramid. Please wait...");
+                OnProgressMessageChanged("Building image pyramid. Please wait...");
                 pyramidCreator.Run();
                 finish.WaitOne();
                 
@@ -1188,7 +1188,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
         public List<string> SupportedFileFilters =>
             new List<string> { "Leica CLEM File (" + FileNameTag + "*.xml) |" + FileNameTag + "*.xml" };
         
-        private void OnProgressMessageChangedChanged(string message)
+        private void OnProgressMessageChanged(string message)
         {
             progressTracker?.UpdateMessage(message);
         }
