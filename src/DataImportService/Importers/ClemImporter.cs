@@ -379,9 +379,9 @@ namespace Maps.Plugins.Services.DataImportService.Importers
 
                 // GridIndex indexes the holder's sample areas directly. A G value at or beyond the
                 // number of sample areas throws, and that failure rolls back this grid.
-                ISampleAreaDefinition grid1 = holderInfo.SampleAreaDefinitons[grid.GridIndex];
+                ISampleAreaDefinition sampleArea = holderInfo.SampleAreaDefinitons[grid.GridIndex];
 
-                Point gridCenterTrans = new Point(grid1.Center.X.Value.Meters, grid1.Center.Y.Value.Meters);
+                Point gridCenterTrans = new Point(sampleArea.Center.X.Value.Meters, sampleArea.Center.Y.Value.Meters);
                 Point[] gridPoints = new Point[] { gridCenterTrans };
                 transformToScreen.Transform(gridPoints);
                 Point gridIndexCenterOnScreenCoOrds = gridPoints[0];
