@@ -715,7 +715,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
             }
         }
 
-        private List<IVisibleLayer> CreateMarkerLayers(List<ImageMarker> markerCollection, ILayerGroup markerGroup , XElement rootElement, int gridIndex)
+        private List<IVisibleLayer> CreateMarkerLayers(List<ImageMarker> markerCollection, ILayerGroup markerGroup , XElement rootElement, int gridNumber)
         {
             var createdLayers = new List<IVisibleLayer>();
             if (markerCollection.Count > 0)
@@ -735,7 +735,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
                     {
                         importedMarkerPositions.Add(marker.StagePosition);
 
-                        var leicaMarker = (IAnnotationLayer)layersManagerService.CreateAnnotationLayer($"Grid {gridIndex} {marker.Name}",
+                        var leicaMarker = (IAnnotationLayer)layersManagerService.CreateAnnotationLayer($"Grid {gridNumber} {marker.Name}",
                             markerGroup,
                             marker.StagePosition,
                             Base.Angle.FromDegrees(0),
