@@ -735,7 +735,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
                     {
                         importedMarkerPositions.Add(marker.StagePosition);
 
-                        var leicaMarker = (IAnnotationLayer)layersManagerService.CreateAnnotationLayer($"Grid {gridNumber} {marker.Name}",
+                        var leicaMarker = layersManagerService.CreateAnnotationLayer($"Grid {gridNumber} {marker.Name}",
                             markerGroup,
                             marker.StagePosition,
                             Base.Angle.FromDegrees(0),
