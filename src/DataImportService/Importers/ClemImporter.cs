@@ -25,7 +25,6 @@ using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Services.DataImportService;
 using static Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 using Maps.Plugins.Interfaces.Services.DialogService;
-using Act = System.Action;
 using AppPosition = Rendario.Applications.SAL.Position;
 using Base = Rendario.Applications.Perseus.Base.Types;
 using Color = System.Windows.Media.Color;
@@ -297,7 +296,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
             ILayerGroup gridLayerGroup = null;
             // Layer creation is marshalled through the dispatcher. Exceptions thrown inside are
             // expected to come back out of Invoke, so the catch in ImportGrid can record them.
-            dispatcherService.Invoke((Act)(() =>
+            dispatcherService.Invoke((Action)(() =>
             {
                 // The LM group is created lazily on the first grid and reused for later ones. It
                 // is re-created if the layer was deleted from the project in the meantime.
