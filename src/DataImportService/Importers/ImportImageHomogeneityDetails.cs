@@ -37,9 +37,9 @@ namespace Maps.Plugins.Services.DataImportService.Importers
                 return false;
             }
 
-            ImportImageHomogeneityDetails c = (ImportImageHomogeneityDetails)obj;
+            ImportImageHomogeneityDetails other = (ImportImageHomogeneityDetails)obj;
 
-            return (pixelSize.Equals(c.pixelSize) && numChannels.Equals(c.numChannels) && numPlanes.Equals(c.numPlanes) && pixelFormat.Equals(c.pixelFormat) && numTimeFrames.Equals(c.numTimeFrames));
+            return (pixelSize.Equals(other.pixelSize) && numChannels.Equals(other.numChannels) && numPlanes.Equals(other.numPlanes) && pixelFormat.Equals(other.pixelFormat) && numTimeFrames.Equals(other.numTimeFrames));
         }
 
         /// <summary>
