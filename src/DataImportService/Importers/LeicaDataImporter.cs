@@ -12,10 +12,10 @@ namespace Maps.Plugins.Services.DataImportService.Importers
 {
     public class LeicaDataImporter : BaseImporter, IDataImporter
     {
-        readonly List<IDataImporter> leicaImpoters;
+        readonly List<IDataImporter> leicaImporters;
 
         public LeicaDataImporter() : base() {
-            leicaImpoters = new List<IDataImporter>
+            leicaImporters = new List<IDataImporter>
             {
                 new XlefImporter(),
                 new XlcfImporter(),
@@ -25,7 +25,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
             // Captures the extension list inside each filter's parentheses, e.g. "XLEF Files
             // (*.xlef) |*.xlef" yields "*.xlef"; the text after the bar is not matched.
             Regex regex = new Regex(@"\(([^)]*\.[^.]+(?:;[^)]*\.[^.]+)*)\)", RegexOptions.IgnoreCase);
-            MatchCollection matches = regex.Matches(string.Join("|", leicaImpoters.SelectMany(x => x.SupportedFileFilters).ToList()));
+            MatchCollection matches = regex.Matches(string.Join("|", leicaImporters.SelectMany(x => x.SupportedFileFilters).ToList()));
             StringBuilder allExtensions = new StringBuilder();
             foreach (Match match in matches)
             {
@@ -47,7 +47,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
 
         public bool CanImport(List<string> files)
         {
-            return leicaImpoters.Any(x => x.CanImport(files));
+            return leicaImporters.Any(x => x.CanImport(files));
         }
 
         /// <summary>
@@ -57,7 +57,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
         /// </summary>
         public IList<System.Guid> Import(List<string> files, ILayerGroup targetGroup, IProgressTracker progressTracker, CancellationToken cancelToken)
         {
-            foreach (var item in leicaImpoters)
+            foreach (var item in leicaImporters)
             {
                 if (item.CanImport(files))
                 {
