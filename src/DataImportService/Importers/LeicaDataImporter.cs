@@ -57,11 +57,11 @@ namespace Maps.Plugins.Services.DataImportService.Importers
         /// </summary>
         public IList<System.Guid> Import(List<string> files, ILayerGroup targetGroup, IProgressTracker progressTracker, CancellationToken cancelToken)
         {
-            foreach (var item in leicaImporters)
+            foreach (var importer in leicaImporters)
             {
-                if (item.CanImport(files))
+                if (importer.CanImport(files))
                 {
-                    return item.Import(files, targetGroup, progressTracker, cancelToken);
+                    return importer.Import(files, targetGroup, progressTracker, cancelToken);
                 }
             }
             return new List<System.Guid>();
