@@ -212,9 +212,9 @@ namespace Maps.Plugins.Services.DataImportService.Importers.XLEF
                                  select layer;
             // Reuses a child group of the same display name, so importing the same collection
             // twice adds layers to the existing groups.
-            if(existingGroups.FirstOrDefault() as ILayerGroup is ILayerGroup ilg)
+            if(existingGroups.FirstOrDefault() is ILayerGroup existingGroup)
             {
-                return ilg;
+                return existingGroup;
             }
             return layersManagerService.CreateLayerGroup(name, targetGroup);
         }
