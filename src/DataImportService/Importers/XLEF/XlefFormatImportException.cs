@@ -12,9 +12,9 @@ namespace Maps.Plugins.Services.DataImportService.Importers.XLEF
         public List<string> UnsupportedImportedFiles { get; }
         public List<string> UnsupportedXlifFiles { get; }
 
-        public XlefFormatImportException(List<string> improtedFiles, List<string> unsupportedXlifFiles)
+        public XlefFormatImportException(List<string> importedFiles, List<string> unsupportedXlifFiles)
         {
-            this.UnsupportedImportedFiles = improtedFiles;
+            this.UnsupportedImportedFiles = importedFiles;
             this.UnsupportedXlifFiles = unsupportedXlifFiles;
         }
     }
