@@ -203,7 +203,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers.XLEF
 			public int Resolution;
 			public string LUTName;
 			public System.Windows.Media.Color Color;
-			public long Ofsset;
+			public long Offset;
 		}
 
 		private class XlifDescription
@@ -306,7 +306,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers.XLEF
 						}
 					}
 
-					channels.Add(new ChannelDescription { Color = color, LUTName = lutName, Ofsset = bytesInc, Resolution = resolution, Name = lutName });
+					channels.Add(new ChannelDescription { Color = color, LUTName = lutName, Offset = bytesInc, Resolution = resolution, Name = lutName });
 				}
 
 				// dimension description
@@ -514,7 +514,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers.XLEF
 									xlifFileBodyOffset +
 									zPlane * zFrameSize +
 									tsFrame * tsFrameSize +
-									channels[actChannel].Ofsset;
+									channels[actChannel].Offset;
 
 								// get file path
 								string filename = Path.Combine(Path.GetDirectoryName(xlifPath), imageFiles[frameOffset]);
