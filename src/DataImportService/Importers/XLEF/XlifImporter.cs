@@ -121,10 +121,10 @@ namespace Maps.Plugins.Services.DataImportService.Importers.XLEF
                         if (attachNode.Attributes["Name"]?.Value == "TileScanInfo"
                             && attachNode.Attributes["Application"]?.Value == "LAS AF")
                         {
-                            int tmpCount = attachNode.SelectNodes("Tile").Count;
-                            if (tmpCount > 0)
+                            int tileNodeCount = attachNode.SelectNodes("Tile").Count;
+                            if (tileNodeCount > 0)
                             {
-                                tileCount = tmpCount;
+                                tileCount = tileNodeCount;
                             }
 
                             break;
