@@ -166,8 +166,8 @@ namespace Maps.Plugins.Services.DataImportService.Importers.XLEF
         {
             // Any Memory/Block node marks the file as using memory blocks. Frames are only
             // resolved through Memory/Frame entries.
-            XmlNodeList memoryblockNode = elementNode.SelectNodes("Memory/Block");
-            return memoryblockNode.Count > 0;
+            XmlNodeList memoryBlockNodes = elementNode.SelectNodes("Memory/Block");
+            return memoryBlockNodes.Count > 0;
         }
 
 
