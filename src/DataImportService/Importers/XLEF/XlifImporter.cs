@@ -918,11 +918,11 @@ namespace Maps.Plugins.Services.DataImportService.Importers.XLEF
 
 			// adjust for field size
 			var halfWidth = firstImage.Width / 2.0;
-			var halfHeigth = firstImage.Height / 2.0;
+			var halfHeight = firstImage.Height / 2.0;
 			Length imageLeft = minX - halfWidth;
 			Length imageRight = maxX + halfWidth;
-			Length imageTop = maxY + halfHeigth;
-			Length imageBottom = minY - halfHeigth;
+			Length imageTop = maxY + halfHeight;
+			Length imageBottom = minY - halfHeight;
 
 			totalWidth = imageRight - imageLeft;
 			totalHeight = imageTop - imageBottom;
