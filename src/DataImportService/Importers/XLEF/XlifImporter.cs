@@ -507,19 +507,19 @@ namespace Maps.Plugins.Services.DataImportService.Importers.XLEF
 					{
 						for (int tsFrame = 0; tsFrame < tsCount; tsFrame++)
 						{
-							for (int actChannel = 0; actChannel < channels.Count; actChannel++)
+							for (int channelIndex = 0; channelIndex < channels.Count; channelIndex++)
 							{
 								// find offset in memory of image frame
 								long frameOffset =
 									xlifFileBodyOffset +
 									zPlane * zFrameSize +
 									tsFrame * tsFrameSize +
-									channels[actChannel].Offset;
+									channels[channelIndex].Offset;
 
 								// get file path
 								string filename = Path.Combine(Path.GetDirectoryName(xlifPath), imageFiles[frameOffset]);
 
-								imageFilesInMemory[actChannel, zPlane, tsFrame] = filename;
+								imageFilesInMemory[channelIndex, zPlane, tsFrame] = filename;
 							}
 						}
 					}
