@@ -816,9 +816,8 @@ namespace Maps.Plugins.Services.DataImportService.Importers.XLEF
 				// if import fails, we remove any pyramid information from disk
 				if (pyramidLocation != null)
 				{
-					string pyramidPath = pyramidLocation;
-					if (Directory.Exists(pyramidPath))
-						Directory.Delete(pyramidPath, true);
+					if (Directory.Exists(pyramidLocation))
+						Directory.Delete(pyramidLocation, true);
 				}
 
 				// throw an exception of the expected type, so we can display an error message
