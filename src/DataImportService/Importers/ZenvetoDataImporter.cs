@@ -114,15 +114,14 @@ namespace Maps.Plugins.Services.DataImportService.Importers {
             CultureInfo cultureBackup = Thread.CurrentThread.CurrentCulture;
             Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
             try {
-                string pathStr = file;
                 // Only reached when the caller passes no group; an existing root group named
                 // "Imported" is reused before a new one is created.
                 if (destGroup == null) {
                     destGroup = CreateProjectLayerGroupIfMissing("Imported", destGroup);
                 }
 
-                using (var stream = new FileStream(pathStr, FileMode.Open, FileAccess.Read)) {
-                    resultGuids = ZenvetoDataReaderService.Read(stream, destGroup, Path.GetDirectoryName(pathStr), progressTracker, cancellationToken);
+                using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read)) {
+                    resultGuids = ZenvetoDataReaderService.Read(stream, destGroup, Path.GetDirectoryName(file), progressTracker, cancellationToken);
                 }
             } catch (Exception ex) {
                 Log.Error("Error importing ZENVETO data: " + ex);
