@@ -14,14 +14,14 @@ namespace Maps.Plugins.Services.Services.ZenvetoDataReaderService.Readers
             ResetValue();
 
             int row = Read<int>("Row", xmlNode, context, 0);
-            int col = Read<int>("Column", xmlNode, context, 0);
-            int ch = Read<int>("Channel", xmlNode, context, 0);
-            int pl = Read("Plane", xmlNode, context, 0);
-            int tf = Read<int>("TimeFrame", xmlNode, context, 0);
+            int column = Read<int>("Column", xmlNode, context, 0);
+            int channel = Read<int>("Channel", xmlNode, context, 0);
+            int plane = Read("Plane", xmlNode, context, 0);
+            int timeFrame = Read<int>("TimeFrame", xmlNode, context, 0);
 
             // The constructor takes the plane before the channel, unlike the order of the XML
             // children.
-            SetValue(new ZenvetoMatrixIndex(row, col, pl, ch, tf));
+            SetValue(new ZenvetoMatrixIndex(row, column, plane, channel, timeFrame));
 
             return true;
         }
