@@ -53,17 +53,17 @@ namespace Maps.Plugins.Services.Services.ZenvetoDataReaderService.Readers
 
                 // Each setting is optional; a missing element becomes null and leaves the
                 // channel's current value untouched.
-                var d = 0.0;
-                channelPostprocess.Gamma = TryRead(@"Gamma", xmlNode, context, ref d) ? d : (double?)null;
+                var settingValue = 0.0;
+                channelPostprocess.Gamma = TryRead(@"Gamma", xmlNode, context, ref settingValue) ? settingValue : (double?)null;
 
-                d = 0.0;
-                channelPostprocess.Opacity = TryRead(@"Opacity", xmlNode, context, ref d) ? d : (double?)null;
+                settingValue = 0.0;
+                channelPostprocess.Opacity = TryRead(@"Opacity", xmlNode, context, ref settingValue) ? settingValue : (double?)null;
 
-                d = 0;
-                channelPostprocess.HistogramMin = TryRead(@"HistogramMin", xmlNode, context, ref d) ? d : (double?)null;
+                settingValue = 0;
+                channelPostprocess.HistogramMin = TryRead(@"HistogramMin", xmlNode, context, ref settingValue) ? settingValue : (double?)null;
 
-                d = 0.0;
-                channelPostprocess.HistogramMax = TryRead(@"HistogramMax", xmlNode, context, ref d) ? d : (double?)null;
+                settingValue = 0.0;
+                channelPostprocess.HistogramMax = TryRead(@"HistogramMax", xmlNode, context, ref settingValue) ? settingValue : (double?)null;
 
                 var color = new Color();
                 channelPostprocess.ColorOverride = TryRead(@"ColorOverride", xmlNode, context, ref color) ? color : (Color?)null;
