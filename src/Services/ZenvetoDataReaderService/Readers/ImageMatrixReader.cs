@@ -365,21 +365,21 @@ namespace Maps.Plugins.Services.Services.ZenvetoDataReaderService.Readers
             // The matrix must hold at least one image, and every image needs stage X and Y values.
             // The caller rejects an empty image list before getting here.
             ZenvetoMatrixImage firstImage = imageMatrix.Images.First();
-            var startPosition = firstImage.Position.StagePosition.X.Value;
-            var maxPositionX = startPosition;
-            var startPositionY = firstImage.Position.StagePosition.Y.Value;
-            var maxPositionY = startPositionY;
+            var minPositionX = firstImage.Position.StagePosition.X.Value;
+            var maxPositionX = minPositionX;
+            var minPositionY = firstImage.Position.StagePosition.Y.Value;
+            var maxPositionY = minPositionY;
             seriesIds = new List<int>();
             int nextId = 0;
             foreach (ZenvetoMatrixImage image in imageMatrix.Images)
             {
                 Position position = image.Position.StagePosition;
-                if (position.X.Value < startPosition)
-                    startPosition = position.X.Value;
+                if (position.X.Value < minPositionX)
+                    minPositionX = position.X.Value;
                 if (position.X.Value > maxPositionX)
                     maxPositionX = position.X.Value;
-                if (position.Y.Value < startPositionY)
-                    startPositionY = position.Y.Value;
+                if (position.Y.Value < minPositionY)
+                    minPositionY = position.Y.Value;
                 if (position.Y.Value > maxPositionY)
                     maxPositionY = position.Y.Value;
                 // A series id is issued only for images at plane 0, channel 0 and time frame 0.
@@ -397,12 +397,12 @@ namespace Maps.Plugins.Services.Services.ZenvetoDataReaderService.Readers
             // left edge of -50, a right edge of 350, a width of 400 and a centre of 150.
             Length imagePhysicalWidth = imageMatrix.TileWidth / 2;
             Length imagePhysicalHeight = imageMatrix.TileHeight / 2;
-            Length leftMost = startPosition - imagePhysicalWidth;
+            Length leftMost = minPositionX - imagePhysicalWidth;
             Length rightMost = maxPositionX + imagePhysicalWidth;
             // Y grows upwards here: the top edge comes from the largest Y centre and the bottom
             // edge from the smallest.
             Length topMost = maxPositionY + imagePhysicalHeight;
-            Length bottomMost = startPositionY - imagePhysicalHeight;
+            Length bottomMost = minPositionY - imagePhysicalHeight;
             totalWidth = rightMost - leftMost;
             totalHeight = topMost - bottomMost;
             centerX = leftMost + (rightMost - leftMost) / 2;
