@@ -395,14 +395,14 @@ namespace Maps.Plugins.Services.Services.ZenvetoDataReaderService.Readers
             // Tiles are placed by their centre positions, so half a tile is added on each side of
             // the extreme centres. Example: TileWidth 100 µm with X centres at 0 and 300 gives a
             // left edge of -50, a right edge of 350, a width of 400 and a centre of 150.
-            Length imagePhysicalWidth = imageMatrix.TileWidth / 2;
-            Length imagePhysicalHeight = imageMatrix.TileHeight / 2;
-            Length leftMost = minPositionX - imagePhysicalWidth;
-            Length rightMost = maxPositionX + imagePhysicalWidth;
+            Length halfTileWidth = imageMatrix.TileWidth / 2;
+            Length halfTileHeight = imageMatrix.TileHeight / 2;
+            Length leftMost = minPositionX - halfTileWidth;
+            Length rightMost = maxPositionX + halfTileWidth;
             // Y grows upwards here: the top edge comes from the largest Y centre and the bottom
             // edge from the smallest.
-            Length topMost = maxPositionY + imagePhysicalHeight;
-            Length bottomMost = minPositionY - imagePhysicalHeight;
+            Length topMost = maxPositionY + halfTileHeight;
+            Length bottomMost = minPositionY - halfTileHeight;
             totalWidth = rightMost - leftMost;
             totalHeight = topMost - bottomMost;
             centerX = leftMost + (rightMost - leftMost) / 2;
