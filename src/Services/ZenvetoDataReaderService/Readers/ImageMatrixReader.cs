@@ -312,11 +312,11 @@ namespace Maps.Plugins.Services.Services.ZenvetoDataReaderService.Readers
                             // its name was made unique against the same parent group.
                             parent.Layers.Add(resultLayer);
                         }
-                        catch (Exception e2)
+                        catch (Exception attachException)
                         {
                             // An error while attaching the layer is handled like a build failure:
                             // the pyramid folder is deleted and an import exception follows.
-                            exception = e2;
+                            exception = attachException;
                         }
                     }
                     // A full collection is forced after each build.
