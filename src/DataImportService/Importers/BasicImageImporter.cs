@@ -267,7 +267,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
 
 			creator.ProgressChanged += (sender, args) =>
 			{
-				this.progressTracker?.UpdateProgress(Convert.ToDouble(args.ProgressPercentage));
+				this.progressTracker?.UpdateProgress(args.ProgressPercentage);
 
 				if (this.cancellationToken.IsCancellationRequested)
 					creator.Cancel();
@@ -278,7 +278,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
 				// Cancellation takes precedence over any error the creator reports. On success the
 				// histogram is computed inside this handler, before finish is set, so the
 				// importing thread stays blocked until the histogram is done too.
-				createException = creator.Cancelled ? new OperationCanceledException() : (Exception)e.Exception;
+				createException = creator.Cancelled ? new OperationCanceledException() : e.Exception;
 				if (createException == null)
 				{
 					try
@@ -702,15 +702,15 @@ namespace Maps.Plugins.Services.DataImportService.Importers
 				}
 			}
 
-			foreach (KeyValuePair<string, List<string>> layerNames in nameToPath)
+			foreach (KeyValuePair<string, List<string>> nameAndPaths in nameToPath)
 			{
-				if (layerNames.Value.Count > 1)
+				if (nameAndPaths.Value.Count > 1)
 				{
-					foreach (string file in layerNames.Value)
+					foreach (string file in nameAndPaths.Value)
 					{
 						string path = Path.GetDirectoryName(file);
 						var extension = Path.GetExtension(file);
-						string newName = layerNames.Key + " (" + extension.TrimStart('.') + ")" + extension;
+						string newName = nameAndPaths.Key + " (" + extension.TrimStart('.') + ")" + extension;
 
 						string combined = Path.Combine(path, newName);
 						results[file] = combined;

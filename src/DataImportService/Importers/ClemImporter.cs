@@ -25,7 +25,6 @@ using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Services.DataImportService;
 using static Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
 using Maps.Plugins.Interfaces.Services.DialogService;
-using Act = System.Action;
 using AppPosition = Rendario.Applications.SAL.Position;
 using Base = Rendario.Applications.Perseus.Base.Types;
 using Color = System.Windows.Media.Color;
@@ -177,7 +176,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
             Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
             try
             {
-                OnProgressMessageChangedChanged("Parsing ome tif...");
+                OnProgressMessageChanged("Parsing ome tif...");
                 var leicaDataFile = files[0];
                 var rootElement = XElement.Load(leicaDataFile);
                 var channels = ParseChannels(rootElement);
@@ -261,7 +260,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
             {
                 foreach (var grid in grids)
                 {
-                    OnProgressMessageChangedChanged($"Importing images for Grid {grid.GridIndex}...");
+                    OnProgressMessageChanged($"Importing images for Grid {grid.GridIndex}...");
                     ImportGrid(grid, rootElement, out var imageLayer, out var gridLayerGroup);
                     result.Add(imageLayer.Guid);
                     successLayers.Add(gridLayerGroup);
@@ -297,7 +296,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
             ILayerGroup gridLayerGroup = null;
             // Layer creation is marshalled through the dispatcher. Exceptions thrown inside are
             // expected to come back out of Invoke, so the catch in ImportGrid can record them.
-            dispatcherService.Invoke((Act)(() =>
+            dispatcherService.Invoke((Action)(() =>
             {
                 // The LM group is created lazily on the first grid and reused for later ones. It
                 // is re-created if the layer was deleted from the project in the meantime.
@@ -379,9 +378,9 @@ namespace Maps.Plugins.Services.DataImportService.Importers
 
                 // GridIndex indexes the holder's sample areas directly. A G value at or beyond the
                 // number of sample areas throws, and that failure rolls back this grid.
-                ISampleAreaDefinition grid1 = holderInfo.SampleAreaDefinitons[grid.GridIndex];
+                ISampleAreaDefinition sampleArea = holderInfo.SampleAreaDefinitons[grid.GridIndex];
 
-                Point gridCenterTrans = new Point(grid1.Center.X.Value.Meters, grid1.Center.Y.Value.Meters);
+                Point gridCenterTrans = new Point(sampleArea.Center.X.Value.Meters, sampleArea.Center.Y.Value.Meters);
                 Point[] gridPoints = new Point[] { gridCenterTrans };
                 transformToScreen.Transform(gridPoints);
                 Point gridIndexCenterOnScreenCoOrds = gridPoints[0];
@@ -715,12 +714,12 @@ namespace Maps.Plugins.Services.DataImportService.Importers
             }
         }
 
-        private List<IVisibleLayer> CreateMarkerLayers(List<ImageMarker> markerCollection, ILayerGroup markerGroup , XElement rootElement, int gridIndex)
+        private List<IVisibleLayer> CreateMarkerLayers(List<ImageMarker> markerCollection, ILayerGroup markerGroup , XElement rootElement, int gridNumber)
         {
             var createdLayers = new List<IVisibleLayer>();
             if (markerCollection.Count > 0)
             {
-                OnProgressMessageChangedChanged("Importing Markers...");
+                OnProgressMessageChanged("Importing Markers...");
                 var systemName = $"{GetSystemName(rootElement)} (ID:{GetSystemId(rootElement)})";
 
                 List<Position> importedMarkerPositions = new List<Position>();
@@ -735,7 +734,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
                     {
                         importedMarkerPositions.Add(marker.StagePosition);
 
-                        var leicaMarker = (IAnnotationLayer)layersManagerService.CreateAnnotationLayer($"Grid {gridIndex} {marker.Name}",
+                        var leicaMarker = layersManagerService.CreateAnnotationLayer($"Grid {gridNumber} {marker.Name}",
                             markerGroup,
                             marker.StagePosition,
                             Base.Angle.FromDegrees(0),
@@ -1081,7 +1080,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
                     GC.Collect();
                     finish.Set();
                 };
-                OnProgressMessageChangedChanged("Building image pyramid. Please wait...");
+                OnProgressMessageChanged("Building image pyramid. Please wait...");
                 pyramidCreator.Run();
                 finish.WaitOne();
                 
@@ -1188,7 +1187,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers
         public List<string> SupportedFileFilters =>
             new List<string> { "Leica CLEM File (" + FileNameTag + "*.xml) |" + FileNameTag + "*.xml" };
         
-        private void OnProgressMessageChangedChanged(string message)
+        private void OnProgressMessageChanged(string message)
         {
             progressTracker?.UpdateMessage(message);
         }

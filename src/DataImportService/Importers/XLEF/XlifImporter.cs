@@ -121,10 +121,10 @@ namespace Maps.Plugins.Services.DataImportService.Importers.XLEF
                         if (attachNode.Attributes["Name"]?.Value == "TileScanInfo"
                             && attachNode.Attributes["Application"]?.Value == "LAS AF")
                         {
-                            int tmpCount = attachNode.SelectNodes("Tile").Count;
-                            if (tmpCount > 0)
+                            int tileNodeCount = attachNode.SelectNodes("Tile").Count;
+                            if (tileNodeCount > 0)
                             {
-                                tileCount = tmpCount;
+                                tileCount = tileNodeCount;
                             }
 
                             break;
@@ -166,8 +166,8 @@ namespace Maps.Plugins.Services.DataImportService.Importers.XLEF
         {
             // Any Memory/Block node marks the file as using memory blocks. Frames are only
             // resolved through Memory/Frame entries.
-            XmlNodeList memoryblockNode = elementNode.SelectNodes("Memory/Block");
-            return memoryblockNode.Count > 0;
+            XmlNodeList memoryBlockNodes = elementNode.SelectNodes("Memory/Block");
+            return memoryBlockNodes.Count > 0;
         }
 
 
@@ -203,7 +203,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers.XLEF
 			public int Resolution;
 			public string LUTName;
 			public System.Windows.Media.Color Color;
-			public long Ofsset;
+			public long Offset;
 		}
 
 		private class XlifDescription
@@ -306,7 +306,7 @@ namespace Maps.Plugins.Services.DataImportService.Importers.XLEF
 						}
 					}
 
-					channels.Add(new ChannelDescription { Color = color, LUTName = lutName, Ofsset = bytesInc, Resolution = resolution, Name = lutName });
+					channels.Add(new ChannelDescription { Color = color, LUTName = lutName, Offset = bytesInc, Resolution = resolution, Name = lutName });
 				}
 
 				// dimension description
@@ -507,19 +507,19 @@ namespace Maps.Plugins.Services.DataImportService.Importers.XLEF
 					{
 						for (int tsFrame = 0; tsFrame < tsCount; tsFrame++)
 						{
-							for (int actChannel = 0; actChannel < channels.Count; actChannel++)
+							for (int channelIndex = 0; channelIndex < channels.Count; channelIndex++)
 							{
 								// find offset in memory of image frame
 								long frameOffset =
 									xlifFileBodyOffset +
 									zPlane * zFrameSize +
 									tsFrame * tsFrameSize +
-									channels[actChannel].Ofsset;
+									channels[channelIndex].Offset;
 
 								// get file path
 								string filename = Path.Combine(Path.GetDirectoryName(xlifPath), imageFiles[frameOffset]);
 
-								imageFilesInMemory[actChannel, zPlane, tsFrame] = filename;
+								imageFilesInMemory[channelIndex, zPlane, tsFrame] = filename;
 							}
 						}
 					}
@@ -816,9 +816,8 @@ namespace Maps.Plugins.Services.DataImportService.Importers.XLEF
 				// if import fails, we remove any pyramid information from disk
 				if (pyramidLocation != null)
 				{
-					string pyramidPath = pyramidLocation;
-					if (Directory.Exists(pyramidPath))
-						Directory.Delete(pyramidPath, true);
+					if (Directory.Exists(pyramidLocation))
+						Directory.Delete(pyramidLocation, true);
 				}
 
 				// throw an exception of the expected type, so we can display an error message
@@ -918,11 +917,11 @@ namespace Maps.Plugins.Services.DataImportService.Importers.XLEF
 
 			// adjust for field size
 			var halfWidth = firstImage.Width / 2.0;
-			var halfHeigth = firstImage.Height / 2.0;
+			var halfHeight = firstImage.Height / 2.0;
 			Length imageLeft = minX - halfWidth;
 			Length imageRight = maxX + halfWidth;
-			Length imageTop = maxY + halfHeigth;
-			Length imageBottom = minY - halfHeigth;
+			Length imageTop = maxY + halfHeight;
+			Length imageBottom = minY - halfHeight;
 
 			totalWidth = imageRight - imageLeft;
 			totalHeight = imageTop - imageBottom;
