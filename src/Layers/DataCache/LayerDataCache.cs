@@ -112,7 +112,7 @@ namespace Maps.Plugins.Services.Layers.DataCache
             }
             if (layer is ILayerPluginInfo)
             {
-                configProvider.DeleteLayerData(pluginGuid, layer);
+                configProvider.DeleteLayerData(pluginGuid, (ILayerPluginInfo) layer);
             }
         }
 
@@ -197,7 +197,7 @@ namespace Maps.Plugins.Services.Layers.DataCache
                 {
                     if (item.Key is ILayerPluginInfo)
                     {
-                        configProvider.StoreLayerData(pluginGuid, item.Key, item.Value);
+                        configProvider.StoreLayerData(pluginGuid, (ILayerPluginInfo)item.Key, item.Value);
                     }
                 }
             }

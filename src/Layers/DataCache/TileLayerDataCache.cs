@@ -35,7 +35,7 @@ namespace Maps.Plugins.Services.Layers.DataCache
                 {
                     // A cache miss first tries stored data; a new T is created only when nothing
                     // is stored and creation was requested.
-                    T parameters = configProvider.GetLayerData<T>(pluginGuid, tileLayer, contractResolver);
+                    T parameters = configProvider.GetLayerData<T>(pluginGuid, (ILayerPluginInfo) tileLayer, contractResolver);
                     if (parameters == null)
                     {
                         if (createIfNotExist)

@@ -24,7 +24,9 @@ namespace Maps.Plugins.Services.Layers.DataCache
             {
                 if (!cache.Keys.Contains(visibleLayer))
                 {
-                    T parameters = configProvider.GetLayerData<T>(pluginGuid, visibleLayer, null);
+                    // The cast to ILayerPluginInfo throws if a visible layer does not implement
+                    // it.
+                    T parameters = configProvider.GetLayerData<T>(pluginGuid, (ILayerPluginInfo) visibleLayer, null);
                     if (parameters == null)
                     {
                         if (createIfNotExist)
